@@ -1,0 +1,155 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Newtonsoft.Json;
+using SecretServer.Model;
+using SCIM.Extensions;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using static SecretServer.Model.SecretServerStubResponse;
+
+#nullable disable
+namespace SCIM.Controllers
+{
+    /// <summary>
+    /// PrivilegedDataController
+    /// </summary>
+    [Route("v2/PrivilegedData")]
+    [Authorize(Roles = "Application")]
+    [ServiceFilter(typeof(SSTokenFilter))]
+    [Log]
+    [ServiceFilter(typeof(UniqueResourceFilter))]
+    public partial class PrivilegedDataController : BaseController
+    {
+        #region Public Methods
+
+        /// <summary>
+        /// Method is used to create or update a secret in SS
+        /// </summary>
+        /// <returns>PrivilegedData or an error response</returns>
+        public async Task<dynamic> CreateOrPatchOrPut(string requestType, string? folderId, string? secretId, string? siteId, PrivilegedData privilegedDataExtension)
+        {
+            if (string.IsNullOrEmpty(secretId) && requestType == @"Put")
+            {
+                return await AttributeRequired("secretId");
+            }
+            else if (string.IsNullOrEmpty(folderId))
+            {
+                return await AttributeRequired("folderId");
+            }
+
+            if (string.IsNullOrEmpty(privilegedDataExtension.CustomPrivilegeddata.templateId))
+            {
+                return await AttributeRequired("templateId");
+            }
+            if (string.IsNullOrEmpty(siteId))
+                siteId = @"-1";
+
+            var _siteId = int.Parse(siteId);
+            baseURI = await ConfigManager.GetMethod() + baseURI;
+            var _folderId = int.Parse(folderId);
+            var _secretId = int.Parse(secretId);
+            var _templateId = privilegedDataExtension.CustomPrivilegeddata.templateId;
+            var __templateId = int.Parse(_templateId);
+
+            var GetTempateResponse = await _httpClientHelper.GetURI(new Uri(baseURI + ScimConstants.SS_URL.SS_SecretFieldsByIDUrl + _templateId), baseURI, await PlatformBaseUrl());
+            if (!GetTempateResponse.IsSuccessStatusCode)
+            {
+                return await ConfigManager.SSError(GetTempateResponse);
+            }
+            var build = new List<SecretServerSecretField>();
+            var req = JsonConvert.DeserializeObject<SecretServerTemplateSummaryRequestResponse>(
+                        await GetTempateResponse.Content.ReadAsStringAsync());
+
+            foreach (var item in req.Fields)
+            {
+                var nested = privilegedDataExtension.CustomPrivilegeddata.Items.FirstOrDefault(e => e.Name == item.Name);
+                var _new = new SecretServerSecretField();
+                if (nested != null)
+                {
+                    if (nested.itemValue is null && item.IsRequired == true)
+                    {
+                        return await AttributeRequired(item.Name);
+                    }
+                    _new.FieldId = item.SecretTemplateFieldId;
+                    _new.ItemValue = nested.itemValue is string ? Convert.ToString(nested.itemValue) : JsonConvert.SerializeObject(nested.itemValue);
+                    _new.FieldName = item.Name;
+                    build.Add(_new);
+                }
+                else
+                {
+                    if (item.IsRequired == true)
+                    {
+                        return await AttributeRequired(item.Name);
+                    }
+                    _new.FieldId = item.SecretTemplateFieldId;
+                    _new.ItemValue = null;
+                    _new.FieldName = item.Name;
+                    build.Add(_new);
+                }
+            }
+            var dynObj = new SecretServerSecretModel() 
+            {
+                FolderId = _folderId,
+                FieldList = build,
+                Id = _secretId,
+                Name = privilegedDataExtension.Name,
+                SecretTemplateId = __templateId,
+                SiteId = _siteId,
+                SecretPolicyId = -1,
+                Active = true,
+                PasswordTypeWebScriptId= -1,
+                EnableInheritPermissions= true                
+            };
+            string json = JsonConvert.SerializeObject(dynObj);
+            dynamic SecretResponse;
+            if (requestType == @"Post")
+            {
+                SecretResponse = await _httpClientHelper.PostJSONURI(new Uri(baseURI + ScimConstants.SS_URL.SS_CreateSecret), json, baseURI, await PlatformBaseUrl());
+            }
+            else
+            {
+                var UpdateSecretResponse = await _httpClientHelper.GetURI(new Uri(baseURI + string.Format(ScimConstants.SS_URL.SS_SecretByIDUrl+ @secretId)), baseURI, await PlatformBaseUrl());
+                if (UpdateSecretResponse.IsSuccessStatusCode)
+                {
+                    SecretServerSecretModel res = JsonConvert.DeserializeObject
+                        <SecretServerSecretModel>(
+                        UpdateSecretResponse.Content.ReadAsStringAsync().Result);
+                    res.FolderId = _folderId;
+                    res.FieldList = build;
+                    res.Id = _secretId;
+                    res.Name = privilegedDataExtension.Name;
+                    json = JsonConvert.SerializeObject(res);
+                    SecretResponse = await _httpClientHelper.PutJSONURI(new Uri(baseURI + ScimConstants.SS_URL.SS_CreateSecret + secretId), json, baseURI, await PlatformBaseUrl());
+                }
+                else
+                {
+                    return await SSErrorResponse(UpdateSecretResponse);
+                }
+            }
+
+            if (SecretResponse.IsSuccessStatusCode)
+            {
+                SecretServerSecretModel secret = JsonConvert.DeserializeObject<SecretServerSecretModel>(
+                    await SecretResponse.Content.ReadAsStringAsync());
+                privilegedDataExtension.Id = $"{"urn:ietf:params:scim:schemas:pam:1.0:PrivilegedData"}:{secret.Id}";
+                privilegedDataExtension.Name = secret.Name;
+                privilegedDataExtension.Type = secret.SecretTemplateName;
+                privilegedDataExtension.Meta.Created = Convert.ToDateTime(secret.LastHeartBeatCheck);
+                privilegedDataExtension.Meta.LastModified = Convert.ToDateTime(secret.LastPasswordChangeAttempt);
+                privilegedDataExtension.Meta.Location = new Uri(SCIMBaseUrl + "v2/PrivilegedData/" + privilegedDataExtension.Id);
+                privilegedDataExtension.Meta.Version = "1";
+                return privilegedDataExtension;
+            }
+            else
+            {
+                return await SSErrorResponse(SecretResponse);
+            }
+        }
+
+
+        #endregion
+    }
+}

@@ -1,0 +1,71 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using Newtonsoft.Json;
+using SCIM.ErrorHandling;
+using SCIM.Extensions;
+using SCIM.Helpers;
+using SCIM.Models;
+using SecretServer.Model;
+using System.Net;
+
+namespace SCIM.Controllers
+{
+    [Log]
+    [Authorize(Roles = "Admin")]
+    public class VerifyEndpointController : Controller
+    {
+        private readonly HTTPClientHelper _httpClientHelper;
+        public VerifyEndpointController(HTTPClientHelper httpClientHelper)
+        {
+            _httpClientHelper = httpClientHelper;
+        }
+
+        public async Task<IActionResult> Post(SSEndpoint endpoint)
+        {
+            if (endpoint == null)
+                return await Task.FromResult(new BadRequestObjectResult(ScimErrorDetail.ObjectNotNull(string.Empty)));
+            string endPoint;
+            if (ModelState.IsValid)
+            {
+                endPoint = ScimConstants.SS_URL.SS_Token_EndPoint;
+                if(Convert.ToString(endpoint.BaseURI).EndsWith("/"))
+                {
+                    endPoint = endPoint.Substring(1);
+                }
+
+                HttpResponseMessage res = await _httpClientHelper.PostVerifyEndpoint(Convert.ToString(endpoint.BaseURI), endpoint.UserName, endpoint.Password, endpoint.Domain, endpoint.PlatformURL);
+                HttpResponseMessage result = await Task.FromResult(res);
+
+                if (result.IsSuccessStatusCode)
+                {
+                    return (IActionResult)result;
+                }
+                if (result.StatusCode == System.Net.HttpStatusCode.NotFound)
+                {
+                    endPoint = ScimConstants.SS_URL.VERIFY_ENDPOINT;
+                    if (Convert.ToString(endpoint.BaseURI).EndsWith("/"))
+                    {
+                        endPoint = endPoint.Substring(1);
+                    }
+
+                    HttpResponseMessage msg = await _httpClientHelper.GetVerifyEndpoint(Convert.ToString(endpoint.BaseURI),endPoint, endpoint.UserName, endpoint.Password);
+                    HttpResponseMessage response = await Task.FromResult(msg);
+                    return (IActionResult)response;
+                }
+                var ssError = await ConfigManager.SSError(result);
+                
+                return  await Task.FromResult(new BadRequestObjectResult(ssError));
+            }
+            List<string> errorList = new List<string>();
+            foreach (var item in ModelState)
+            {
+                foreach (var error in item.Value.Errors)
+                {
+                    errorList.Add(error.ErrorMessage);
+                }
+            }
+            var error1 = await Task.FromResult(new BadRequestObjectResult(errorList));
+            return error1;
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace SCIM.Controllers
+{
+    public partial class ContainersController : BaseController
+    {
+    }
+}

@@ -1,0 +1,11 @@
+namespace SCIM
+{
+	public class AppUserConfig {
+
+		public static void Initialize() {
+     
+            ConfigManager.CreateDefault();
+        }
+    
+	}
+}

@@ -1,0 +1,17 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using SCIM.Helpers;
+using System.Threading.Tasks;
+
+namespace SCIM.Controllers
+{
+    [Authorize(Roles = "Admin")]
+    public class NotificationsController : Controller
+    {
+        public async Task<IActionResult> Get()
+        {
+            var response = await NotificationManager.GetNotifications();
+            return new OkObjectResult(response);
+        }
+    }
+}

@@ -1,0 +1,43 @@
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Http.Extensions;
+using Microsoft.AspNetCore.Mvc;
+using SCIM.Helpers;
+using System.Net;
+using System.Net.Http;
+
+namespace SCIM.Controllers
+{
+    [ApiController]
+    [Route("Ping")]
+    public class PingController : ControllerBase
+    {
+        private readonly HTTPClientHelper _httpClientHelper;
+        public PingController(HTTPClientHelper httpClientHelper)
+        {
+            _httpClientHelper = httpClientHelper;
+        }
+
+        [Produces("application/json")]
+        [AllowAnonymous]
+        [AcceptVerbs("GET")]
+        public IActionResult GET()
+        {
+            var response = string.Empty;
+            if (Request.Scheme.ToLower() != "https")
+            {
+                var httpsUrl = Request.GetDisplayUrl().Replace("http", "https");
+                var request = new HttpRequestMessage()
+                {
+                    RequestUri = new System.Uri(httpsUrl)
+                };
+                var httpResponse = _httpClientHelper.Client.Send(request);
+                if(httpResponse.StatusCode == HttpStatusCode.OK)
+                {
+                    response = "Https supported.";
+                }
+                
+            }
+            return Ok(response);
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using Microsoft.Owin.Security.Infrastructure;
+using System;
+
+namespace SCIM.Providers
+{
+    public class AppRefreshTokenProvider : AuthenticationTokenProvider
+    {
+        public override void Create(AuthenticationTokenCreateContext context)
+        {
+            var expireMinutes =300;
+            context.Ticket.Properties.ExpiresUtc = new DateTimeOffset(DateTime.Now.AddSeconds(expireMinutes));
+
+            context.SetToken(context.SerializeTicket());
+        }
+
+        public override void Receive(AuthenticationTokenReceiveContext context)
+        {
+            context.DeserializeTicket(context.Token);
+
+
+        }
+    }
+}
