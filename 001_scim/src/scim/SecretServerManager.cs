@@ -1,11 +1,8 @@
-using Delinea.Authentication.Utility.SecureStore;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Caching.Memory;
 using Newtonsoft.Json;
 using SCIM;
-using SCIM.Casemanagment;
 using SCIM.Controllers;
-using SCIM.Filters;
 using SCIM.Models;
 using SecretServer.Model;
 using System.Net;
@@ -185,7 +182,7 @@ namespace SCIM.Helpers
             {
                 if (requestSecretType == ScimConstants.SS_URL.SS_SCIM_Secret_Name)
                 {
-                    subscriber.Id = Convert.ToString(((SecretList)secretCheckResult).Id);
+                    subscriber.Id = Convert.ToInt32(((SecretList)secretCheckResult).Id);
                     endpoint.SiteId = ((SecretList)secretCheckResult).SiteId;
                     return subscriber;
                 }

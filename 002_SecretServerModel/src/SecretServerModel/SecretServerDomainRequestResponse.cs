@@ -101,6 +101,11 @@ namespace SecretServer.Model
             public int fieldId { get; set; }
             [JsonProperty("fieldName")]
             public string fieldName { get; set; }
+            /// <summary>
+            /// The field name (same as fieldName).
+            /// </summary>
+            [JsonIgnore]
+            public string Name { get { return fieldName; } set { fieldName = value; } }
             [JsonProperty("slug")]
             public string slug { get; set; }
             [JsonProperty("fieldDescription")]

@@ -26,7 +26,7 @@ namespace SCIM.Helpers
         {
             get
             {
-                var notificationFolder = ConfigurationManager.AppSettings["NOTIFICATION_PATH"];
+                var notificationFolder = System.Configuration.ConfigurationManager.AppSettings["NOTIFICATION_PATH"];
 
                 if (string.IsNullOrEmpty(notificationFolder))
                     return Path.Combine(ScimConstants.ContentRootPath);

@@ -6,8 +6,10 @@ using System.Threading.Tasks;
 namespace SCIM.Controllers
 {
     [Authorize(Roles = "Admin")]
+    [Route("[controller]")]
     public class NotificationsController : Controller
     {
+        [HttpGet]
         public async Task<IActionResult> Get()
         {
             var response = await NotificationManager.GetNotifications();

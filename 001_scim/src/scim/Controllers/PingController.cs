@@ -30,11 +30,15 @@ namespace SCIM.Controllers
                 {
                     RequestUri = new System.Uri(httpsUrl)
                 };
+                try
+                {
                 var httpResponse = _httpClientHelper.Client.Send(request);
                 if(httpResponse.StatusCode == HttpStatusCode.OK)
                 {
                     response = "Https supported.";
                 }
+                }
+                catch (HttpRequestException) { } // no https on this address: answer without the note
                 
             }
             return Ok(response);

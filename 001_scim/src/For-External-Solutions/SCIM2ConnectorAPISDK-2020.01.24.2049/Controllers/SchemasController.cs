@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Authorization;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SCIM.Messages;
 using SCIM.Helpers;
 using System;
 using SCIM.Querying;

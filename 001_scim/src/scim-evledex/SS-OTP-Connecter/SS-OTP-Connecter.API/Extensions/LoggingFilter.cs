@@ -15,7 +15,6 @@ using System.Reflection;
 using System.Text;
 using System.Threading.Tasks;
 using SCIM.Helpers;
-using Microsoft.AspNetCore.Identity.EntityFrameworkCore;
 using SCIM.SignalR;
 using Microsoft.AspNetCore.Http.Extensions;
 using System.Net.Http.Headers;

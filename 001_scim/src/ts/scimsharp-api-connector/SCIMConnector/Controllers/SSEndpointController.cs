@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using SCIM.Extensions;
+using SCIM.Helpers;
 using SCIM.Models;
 using scim;
 using System;
@@ -59,7 +60,7 @@ namespace SCIM.Controllers
 
         [HttpGet]
         [Route("{id}")]
-        public async Task<IActionResult> Get(int id)
+        public async Task<IActionResult> GetById(string id)
         {
             var ssList = await _configManager.GetSSEndpoints();
             var ssEndpoint = ssList.FirstOrDefault(u => u.Id == id);

@@ -1,0 +1,12 @@
+namespace SCIM.Helpers
+{
+    /// <summary>
+    /// How often LogManager starts a new log file.
+    /// </summary>
+    public enum LogFrequency
+    {
+        Hourly,
+        Daily,
+        Weekly
+    }
+}

@@ -1,0 +1,7 @@
+namespace SCIM.Models
+{
+    public enum AuthenticationType
+    {
+        NonExpiryToken
+    }
+}

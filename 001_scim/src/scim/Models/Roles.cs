@@ -1,0 +1,8 @@
+namespace SCIM.Models
+{
+    public enum Roles
+    {
+        Admin,
+        Application
+    }
+}

@@ -1,0 +1,26 @@
+using Microsoft.AspNetCore.SignalR;
+
+namespace SCIM.SignalR
+{
+    public class SignalRService : ISignalRService
+    {
+        private readonly IServiceProvider _services;
+        private IHubContext<NotificationHub> _hubContext;
+
+        public SignalRService(IServiceProvider services)
+        {
+            _services = services;
+        }
+
+        public void ConnectToSignarR()
+        {
+            _hubContext ??= _services.GetRequiredService<IHubContext<NotificationHub>>();
+        }
+
+        public Task Send(string message)
+        {
+            ConnectToSignarR();
+            return _hubContext.Clients.All.SendAsync(NotificationHub.ReceiveMessage, message);
+        }
+    }
+}

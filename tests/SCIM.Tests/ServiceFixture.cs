@@ -1,0 +1,99 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Newtonsoft.Json.Linq;
+using SecretServerStandIn;
+using Xunit;
+
+namespace SCIM.Tests
+{
+    /// <summary>
+    /// The Secret Server stand-in on a loopback port and the connector (as scim.Program wires it) in-process,
+    /// both over a temp copy of the connector's content root, so no test rewrites tracked files.
+    /// </summary>
+    public class ServiceFixture : IAsyncLifetime
+    {
+        public string AdminPassword { get; } = "Pw-" + Guid.NewGuid().ToString("N");
+        public string ContentRoot { get; private set; }
+        public string StubUrl { get; private set; }
+        public string SSBase { get; private set; }
+        public WebApplication Stub { get; private set; }
+        public WebApplicationFactory<scim.Program> Factory { get; private set; }
+        public HttpClient Client { get; private set; }
+
+        public async Task InitializeAsync()
+        {
+            ContentRoot = Path.Combine(Path.GetTempPath(), "scim-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(ContentRoot);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "appsettings.json"), Path.Combine(ContentRoot, "appsettings.json"));
+            foreach (var folder in new[] { "SqlQuery", "Responses" })
+            {
+                Directory.CreateDirectory(Path.Combine(ContentRoot, folder));
+                if (!Directory.Exists(Path.Combine(AppContext.BaseDirectory, folder))) continue;
+                foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, folder)))
+                    File.Copy(file, Path.Combine(ContentRoot, folder, Path.GetFileName(file)));
+            }
+            Directory.SetCurrentDirectory(ContentRoot);
+
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            StubUrl = $"http://127.0.0.1:{port}";
+            SSBase = $"127.0.0.1:{port}/SecretServer";
+            Stub = SecretServerApp.Build(new[] { "--urls", StubUrl, "--AdminPassword", AdminPassword });
+            await Stub.StartAsync();
+
+            Factory = new WebApplicationFactory<scim.Program>().WithWebHostBuilder(b => b.UseContentRoot(ContentRoot));
+            Client = Factory.CreateClient();
+        }
+
+        public async Task DisposeAsync()
+        {
+            Factory?.Dispose();
+            if (Stub != null) await Stub.StopAsync();
+        }
+
+        public Task<HttpResponseMessage> Login(string userName, string password) =>
+            Client.PostAsync("/oauth2/token", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["grant_type"] = "password", ["username"] = userName, ["password"] = password,
+                ["baseurl"] = SSBase, ["allowHttp"] = "true"
+            }));
+
+        /// <summary>Admin login through the real chain; returns the token response (access_token, refresh_token).</summary>
+        public async Task<JObject> AdminLogin()
+        {
+            var response = await Login("admin", AdminPassword);
+            var body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, body);
+            return JObject.Parse(body);
+        }
+
+        /// <summary>A client carrying a fresh admin bearer token.</summary>
+        public async Task<HttpClient> AdminClient()
+        {
+            var client = Factory.CreateClient();
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)(await AdminLogin())["access_token"]);
+            return client;
+        }
+
+        /// <summary>Calls the stand-in's own API as its admin (to seed or check Secret Server data).</summary>
+        public async Task<HttpClient> StubAdminClient()
+        {
+            var http = new HttpClient { BaseAddress = new Uri(StubUrl) };
+            var token = await http.PostAsync("/SecretServer/oauth2/token", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["grant_type"] = "password", ["username"] = "admin", ["password"] = AdminPassword
+            }));
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)JObject.Parse(await token.Content.ReadAsStringAsync())["access_token"]);
+            return http;
+        }
+    }
+
+    [CollectionDefinition("service")]
+    public class ServiceCollection : ICollectionFixture<ServiceFixture> { }
+}
