@@ -30,6 +30,7 @@ namespace SecretServerStandIn
             var lifetime = int.TryParse(config["TokenLifetimeSeconds"], out var seconds) ? seconds : 1200;
 
             app.MapGet("/SecretServer", () => Results.Text("Secret Server stand-in: " + db.Scalar("SELECT COUNT(*) FROM Users") + " users."));
+            Updates.Map(app, config);
 
             app.MapPost("/SecretServer/oauth2/token", async (HttpRequest request) =>
             {

@@ -92,6 +92,55 @@ namespace SCIM.Tests
             http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)JObject.Parse(await token.Content.ReadAsStringAsync())["access_token"]);
             return http;
         }
+
+        /// <summary>The Secret Server account SetUpSCIM is given (created in the stand-in by ApplicationClient).</summary>
+        public const string AppUserName = "scim-app";
+        public string AppPassword { get; } = "App-" + Guid.NewGuid().ToString("N");
+
+        /// <summary>The SCIM endpoint (subscriber) ApplicationClient created.</summary>
+        public JObject Subscriber { get; private set; }
+
+        private Task<HttpClient> _application;
+
+        /// <summary>
+        /// PLAN section 5, run once per fixture: admin login, POST /SetUpSCIM with an account created in the stand-in,
+        /// POST /Subscriber, and that subscriber's application token (nonExpiry=true); a client carrying it (role Application).
+        /// </summary>
+        public Task<HttpClient> ApplicationClient() => _application ??= SetUpApplication();
+
+        private async Task<HttpClient> SetUpApplication()
+        {
+            var stub = await StubAdminClient();
+            await Ok(await stub.PostAsync("/SecretServer/api/v1/users", Json(new JObject { ["userName"] = AppUserName, ["password"] = AppPassword })));
+
+            var admin = await AdminClient();
+            var endpoint = JObject.Parse(await admin.GetStringAsync("/SSEndpoint"));
+            endpoint["userName"] = AppUserName;
+            endpoint["password"] = AppPassword;
+            await Ok(await admin.PostAsync("/SetUpSCIM", Json(endpoint)));
+
+            Subscriber = await Ok(await admin.PostAsync("/Subscriber", Json(new JObject
+            {
+                ["name"] = "SCIM tests", ["baseURI"] = "https://idp.example/scim", ["userName"] = "idp", ["password"] = "idp-secret", ["serverUrl"] = SSBase
+            })));
+            var token = await Ok(await admin.PostAsync("/oauth2/token", new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["grant_type"] = "password", ["nonExpiry"] = "true", ["subscriberId"] = (string)Subscriber["id"], ["serverUrl"] = SSBase
+            })));
+
+            var client = Factory.CreateClient();
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", (string)token["access_token"]);
+            return client;
+        }
+
+        public static StringContent Json(JToken body) => new StringContent(body.ToString(), System.Text.Encoding.UTF8, "application/json");
+
+        private static async Task<JObject> Ok(HttpResponseMessage response)
+        {
+            var body = await response.Content.ReadAsStringAsync();
+            Assert.True(response.IsSuccessStatusCode, response.RequestMessage?.RequestUri + ": " + body);
+            return JObject.Parse(body);
+        }
     }
 
     [CollectionDefinition("service")]

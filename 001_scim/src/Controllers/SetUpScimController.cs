@@ -570,7 +570,7 @@ public class SetUpScimController : Controller
         {
             var secretServerReportReponse = JsonConvert.DeserializeObject<SecretServerReportSummaryRequestResponse>(await resultJson.Content.ReadAsStringAsync());
 
-            if (secretServerReportReponse != default && secretServerReportReponse.ReportList.Any())
+            if (secretServerReportReponse?.ReportList != null)
             {
                 foreach (var report in ScimConstants.SS_URL.SS_Reports)
                 {

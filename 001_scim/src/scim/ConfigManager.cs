@@ -24,10 +24,13 @@ namespace SCIM
     {
         private readonly IConfiguration _configuration;
         private const string Key = "configDECString";
+        // the service's one ConfigManager (a DI singleton), for the static app-user calls of the classic handlers
+        internal static ConfigManager Instance { get; private set; }
 
         public ConfigManager(IConfiguration configuration)
         {
             _configuration = configuration;
+            Instance = this;
         }
         private static string CertificateName => ScimConstants.ApplicationSettings.CERT_NAME;
         public static bool isSSHTTPS { get; set; } = false;
@@ -79,6 +82,8 @@ namespace SCIM
         public string LOG_FREQUENCY => _configuration.GetValue<string>("LOG_FREQUENCY");
 
         public bool Is_Verbose_Logging => _configuration.GetValue<bool>("Is_Verbose_Logging");
+
+        public string UPDATE_CHECK_URL => _configuration.GetValue<string>("UPDATE_CHECK_URL");
 
 
 
@@ -305,6 +310,62 @@ namespace SCIM
             }
 
             return null;
+        }
+
+        public static async Task<List<AppUser>> GetAppUsers()
+        {
+            var configuration = DeSerializeConfiguration(await Instance.GetConfigurations());
+            return configuration.AppUsers;
+        }
+
+        public static async Task<AppUser> AddAppUser(AppUser user)
+        {
+            var configuration = DeSerializeConfiguration(await Instance.GetConfigurations());
+
+            if (!string.IsNullOrEmpty(user.UserName) && !configuration.AppUsers.Exists(u => string.Equals(u.UserName, user.UserName, StringComparison.OrdinalIgnoreCase)))
+            {
+                user.Id = Convert.ToString(Guid.NewGuid());
+                configuration.AppUsers.Add(user);
+
+                if (await Instance.UpdateConfigurations(SerializeConfiguration(configuration)))
+                {
+                    return user;
+                }
+            }
+
+            return null;
+        }
+
+        public static async Task<AppUser> UpdateAppUser(string id, AppUser user)
+        {
+            var configuration = DeSerializeConfiguration(await Instance.GetConfigurations());
+            var existingUser = configuration.AppUsers.Find(u => u.Id == id);
+
+            if (user != null && existingUser != null)
+            {
+                existingUser.UserName = user.UserName;
+                existingUser.FirstName = user.FirstName;
+                existingUser.Role = user.Role;
+
+                if (await Instance.UpdateConfigurations(SerializeConfiguration(configuration)))
+                {
+                    return existingUser;
+                }
+            }
+
+            return null;
+        }
+
+        public static async Task<bool> DeleteAppUser(string id)
+        {
+            var configuration = DeSerializeConfiguration(await Instance.GetConfigurations());
+
+            if (configuration.AppUsers.RemoveAll(u => u.Id == id) > 0)
+            {
+                return await Instance.UpdateConfigurations(SerializeConfiguration(configuration));
+            }
+
+            return false;
         }
 
         internal async Task<AppSettings> GetSettings()

@@ -66,6 +66,8 @@ namespace SCIM
                     options.AddEphemeralSigningKey();
                     options.UseAspNetCore().EnableTokenEndpointPassthrough().DisableTransportSecurityRequirement();
                     options.AddEventHandler<OpenIddictServerEvents.ValidateTokenRequestContext>(builder => builder.UseInlineHandler(context => default));
+                    // the application token (nonExpiry=true) is a password-grant request without username/password: AuthorizationController checks them
+                    options.RemoveEventHandler(OpenIddictServerHandlers.Exchange.ValidateResourceOwnerCredentialsParameters.Descriptor);
                 })
                 .AddValidation(options =>
                 {

@@ -39,7 +39,7 @@ namespace SCIM.Controllers
             var endpoint = lstEndpoint.Find(u => u.BaseURI.ToUpperInvariant() == accessRequest.BaseURI.ToUpperInvariant());
             if (endpoint == null)
             {
-                endpoint = lstEndpoint.Find(u => u.PlatformURL.ToUpperInvariant() == accessRequest.BaseURI.ToUpperInvariant());
+                endpoint = lstEndpoint.Find(u => u.PlatformURL?.ToUpperInvariant() == accessRequest.BaseURI.ToUpperInvariant());
             }
             if (endpoint != null && Startup.SSHttpsEnabled.ContainsKey(endpoint.BaseURI))
             {
@@ -48,7 +48,7 @@ namespace SCIM.Controllers
             else
             {
                 await LogManager.Add(SSErrorType.Invalid_SS_BaseUrl.Message, HttpStatusCode.BadRequest, null);
-                return SSErrorType.Invalid_SS_BaseUrl;
+                return new BadRequestObjectResult(SSErrorType.Invalid_SS_BaseUrl);
             }
             if (!string.IsNullOrEmpty(endpoint.PlatformURL))
             {
@@ -66,6 +66,7 @@ namespace SCIM.Controllers
                 dynamic res = await CreateSecretAccessRequest(endpoint);
                 if (res is SSErrorType ssError)
                 {
+                    _httpClientHelper.ResetSecretServerToken(endpoint.BaseURI, endpoint.PlatformURL);
                     return new BadRequestObjectResult(ssError);
                 }
                 _httpClientHelper.ResetSecretServerToken(endpoint.BaseURI, endpoint.PlatformURL);

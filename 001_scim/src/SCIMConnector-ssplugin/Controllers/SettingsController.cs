@@ -9,6 +9,7 @@ namespace SCIM.Controllers
 
     [Log]
     [Authorize(Roles = "Admin")]
+    [Route("[controller]")]
     public class SettingsController : Controller
     {
         readonly ConfigManager _configManager;
@@ -17,6 +18,7 @@ namespace SCIM.Controllers
             _configManager = configManager;
         }
 
+        [HttpGet]
         public async Task<IActionResult> Get()
         {
             var config = await _configManager.GetSettings();
@@ -24,6 +26,7 @@ namespace SCIM.Controllers
             return new OkObjectResult(config);
         }
 
+        [HttpPost]
         public async Task<IActionResult> Post([FromBody] AppSettings settings)
         {
             var config = await _configManager.AddSettings(settings);

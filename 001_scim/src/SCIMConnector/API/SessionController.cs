@@ -12,6 +12,7 @@ namespace SCIM.Controllers
 {
     [Log]
     [Authorize(Roles = "Admin")]
+    [Route("[controller]")]
     public class VerifyEndpointController : Controller
     {
         private readonly HTTPClientHelper _httpClientHelper;
@@ -20,7 +21,8 @@ namespace SCIM.Controllers
             _httpClientHelper = httpClientHelper;
         }
 
-        public async Task<IActionResult> Post(SSEndpoint endpoint)
+        [HttpPost]
+        public async Task<IActionResult> Post([FromBody] SSEndpoint endpoint)
         {
             if (endpoint == null)
                 return await Task.FromResult(new BadRequestObjectResult(ScimErrorDetail.ObjectNotNull(string.Empty)));
@@ -38,7 +40,7 @@ namespace SCIM.Controllers
 
                 if (result.IsSuccessStatusCode)
                 {
-                    return (IActionResult)result;
+                    return new ObjectResult(JsonConvert.DeserializeObject<dynamic>(await result.Content.ReadAsStringAsync())) { StatusCode = (int)result.StatusCode };
                 }
                 if (result.StatusCode == System.Net.HttpStatusCode.NotFound)
                 {
@@ -50,7 +52,7 @@ namespace SCIM.Controllers
 
                     HttpResponseMessage msg = await _httpClientHelper.GetVerifyEndpoint(Convert.ToString(endpoint.BaseURI),endPoint, endpoint.UserName, endpoint.Password);
                     HttpResponseMessage response = await Task.FromResult(msg);
-                    return (IActionResult)response;
+                    return new ObjectResult(JsonConvert.DeserializeObject<dynamic>(await response.Content.ReadAsStringAsync())) { StatusCode = (int)response.StatusCode };
                 }
                 var ssError = await ConfigManager.SSError(result);
                 

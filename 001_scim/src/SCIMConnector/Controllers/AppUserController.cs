@@ -5,19 +5,20 @@ using System.Net;
 using System.Net.Http;
 using System.Security.Claims;
 using System.Threading.Tasks;
-using System.Web.Http;
-using System.Web.Http.ModelBinding;
+using Microsoft.AspNetCore.Authorization;
+using Microsoft.AspNetCore.Mvc;
+using SCIM.Extensions;
 using SCIM.Models;
 
 namespace SCIM.Controllers
 {
     [Extensions.LogAttribute]
-    [RoutePrefix("appuser")]
-    public class AppUserController : ApiController
+    [Route("appuser")]
+    public class AppUserController : Controller
     {
         [Authorize(Roles = "Admin")]
-        [Route()]
-        public async Task<HttpResponseMessage> Get()
+        [HttpGet]
+        public async Task<IActionResult> Get()
         {
             List<AppUser> appUsers = await ConfigManager.GetAppUsers();           
 
@@ -25,8 +26,9 @@ namespace SCIM.Controllers
         }
 
         [Authorize(Roles = "Admin")]
+        [HttpGet]
         [Route("{id}")]
-        public async Task<HttpResponseMessage> Get(string id)
+        public async Task<IActionResult> Get(string id)
         {
             if (!string.IsNullOrEmpty(id))
             {
@@ -44,8 +46,7 @@ namespace SCIM.Controllers
 
         [Authorize(Roles = "Admin")]
         [HttpPost]
-        [Route()]
-        public async Task<HttpResponseMessage> Post([FromBody]AppUser user)
+        public async Task<IActionResult> Post([FromBody]AppUser user)
         {
             if (ModelState.IsValid)
             {
@@ -61,8 +62,9 @@ namespace SCIM.Controllers
         }
 
         [Authorize(Roles = "Admin")]
+        [HttpPut]
         [Route("{id}")]
-        public async Task<HttpResponseMessage> Put(string id, AppUser user)
+        public async Task<IActionResult> Put(string id, [FromBody]AppUser user)
         {
             var u = await ConfigManager.UpdateAppUser(id, user);
 
@@ -73,8 +75,9 @@ namespace SCIM.Controllers
         }
 
         [Authorize(Roles = "Admin")]
+        [HttpDelete]
         [Route("{id}")]
-        public async Task<HttpResponseMessage> Delete(string id)
+        public async Task<IActionResult> Delete(string id)
         {
             bool deleted = false;
 

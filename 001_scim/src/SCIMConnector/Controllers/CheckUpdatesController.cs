@@ -1,13 +1,16 @@
-using System.Web.Http;
+using Microsoft.AspNetCore.Mvc;
+using SCIM.Extensions;
 using System.Net.Http;
 using System.Net;
 using SCIM.Scheduler;
 
 namespace SCIM.Controllers
 {
-    public class CheckUpdatesController : ApiController
+    [Route("[controller]")]
+    public class CheckUpdatesController : Controller
     {
-        public HttpResponseMessage GET()
+        [HttpGet]
+        public IActionResult GET()
         {            
             Utility u = new Utility();
             u.CheckUpdates();

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
-using System.Web.Http;
+using Microsoft.AspNetCore.Mvc;
+using SCIM.Extensions;
 using System.Net;
 using System.Net.Http;
 
@@ -7,9 +8,11 @@ using SCIM.Models;
 
 namespace SCIM.Controllers
 {
-    public class HelpLinkController : ApiController
+    [Route("[controller]")]
+    public class HelpLinkController : Controller
     {
-        public async Task<HttpResponseMessage> Get(string id)
+        [HttpGet("{id}")]
+        public async Task<IActionResult> Get(string id)
         {
             return Request.CreateResponse(HttpStatusCode.OK, "");
         }

@@ -29,7 +29,7 @@ namespace SCIM.Helpers
                 var notificationFolder = System.Configuration.ConfigurationManager.AppSettings["NOTIFICATION_PATH"];
 
                 if (string.IsNullOrEmpty(notificationFolder))
-                    return Path.Combine(ScimConstants.ContentRootPath);
+                    return Path.Combine(ScimConstants.ContentRootPath) + Path.DirectorySeparatorChar;
 
                 return notificationFolder;
             }

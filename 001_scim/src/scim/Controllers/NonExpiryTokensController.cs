@@ -27,6 +27,7 @@ namespace SCIM.Controllers
         }
 
         // GET: /NonExpiryTokens
+        [HttpGet]
         public async Task<IActionResult> Get()
         {
             var settings = await _configManager.GetSettings();

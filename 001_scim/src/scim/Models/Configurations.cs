@@ -8,5 +8,6 @@ namespace SCIM.Models
         public List<SSEndpoint> SSEndpoints { get; set; } = new List<SSEndpoint>();
         public AppSettings Settings { get; set; } = new AppSettings();
         public List<Language> Languages { get; set; } = new List<Language>();
+        public List<AppUser> AppUsers { get; set; } = new List<AppUser>();
     }
 }
