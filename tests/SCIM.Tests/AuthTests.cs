@@ -49,7 +49,8 @@ namespace SCIM.Tests
             var created = await stub.PostAsync("/SecretServer/api/v1/users", new StringContent(
                 "{\"userName\":\"plainuser\",\"displayName\":\"Plain\",\"password\":\"Plain#123\",\"enabled\":true}", System.Text.Encoding.UTF8, "application/json"));
             Assert.True(created.IsSuccessStatusCode);
-            var notAdmin = await _fx.Login("plainuser", "Plain#123");
+            // first login to this Secret Server (another name for the stand-in): no SetUpSCIM secret yet, the admin permission decides
+            var notAdmin = await _fx.Login("plainuser", "Plain#123", _fx.SSBase.Replace("127.0.0.1", "localhost"));
             Assert.Equal(HttpStatusCode.BadRequest, notAdmin.StatusCode);
             Assert.Equal("NotAdmin", (string)JObject.Parse(await notAdmin.Content.ReadAsStringAsync())["key"]);
         }

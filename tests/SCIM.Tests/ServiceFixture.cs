@@ -57,11 +57,11 @@ namespace SCIM.Tests
             if (Stub != null) await Stub.StopAsync();
         }
 
-        public Task<HttpResponseMessage> Login(string userName, string password) =>
+        public Task<HttpResponseMessage> Login(string userName, string password, string baseUrl = null) =>
             Client.PostAsync("/oauth2/token", new FormUrlEncodedContent(new Dictionary<string, string>
             {
                 ["grant_type"] = "password", ["username"] = userName, ["password"] = password,
-                ["baseurl"] = SSBase, ["allowHttp"] = "true"
+                ["baseurl"] = baseUrl ?? SSBase, ["allowHttp"] = "true"
             }));
 
         /// <summary>Admin login through the real chain; returns the token response (access_token, refresh_token).</summary>

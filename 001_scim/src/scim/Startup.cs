@@ -1,3 +1,4 @@
+using System.Data.SQLite;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -81,6 +82,8 @@ namespace SCIM
         public void Configure(IApplicationBuilder app, IWebHostEnvironment env, ConfigManager configManager, IHttpContextAccessor httpContextAccessor)
         {
             HttpContextHelper.Configure(httpContextAccessor);
+            // the bundled SQLite is built without double-quoted string literals, which the SCIM filter SQL uses
+            SQLiteConnection.Changed += (sender, e) => { if (e.EventType == SQLiteConnectionEventType.Opened && sender is SQLiteConnection connection) connection.SetConfigurationOption(SQLiteConfigDbOpsEnum.SQLITE_DBCONFIG_DQS_DML, true); };
             configManager.CreateDefault();
             app.UseMiddleware<RequestBufferingMiddleware>();
             app.UseRouting();

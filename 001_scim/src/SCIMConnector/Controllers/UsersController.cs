@@ -5,16 +5,11 @@ using Microsoft.Extensions.Caching.Memory;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SCIM.Controllers;
-using SCIM.Exceptions;
 using SCIM.Extensions;
 using SCIM.Helpers;
 using SCIM.Models.Users;
 using SCIM.Querying;
-using SCIMConnector.Data;
-using SCIMConnector.Models.Filter;
 using SCIMConnector.Models.Patch;
-using SCIMConnector.Models.Search;
-using SCIMConnector.Models.Sort;
 using SecretServer.Model;
 using static OpenIddict.Abstractions.OpenIddictConstants;
 namespace SCIM.Controllers
@@ -24,11 +19,6 @@ namespace SCIM.Controllers
     /// Azure and TSS Users. Ideally this should be placed in the implementation project, but as we are separating the SCIMCore
     /// from all implementation this class will not compile without alteration.
     /// </summary>
-    [Route("v2/users")]
-    [Authorize(Roles = "Application")]
-    [ServiceFilter(typeof(SSTokenFilter))]
-    [Log]
-    [ServiceFilter(typeof(UniqueResourceFilter))]
     public partial class UsersController : BaseController
     {
         /// <summary>
@@ -36,11 +26,11 @@ namespace SCIM.Controllers
         /// </summary>
         /// <param name="userId">The ID of the User you wish to patch.</param>
         /// <returns>The updated User.</returns>
-        [HttpPatch, Route("{userId}")]
+        [NonAction]
         [Produces("application/scim+json", "application/json")]
         public async Task<IActionResult> UpdateUserAsync([FromRoute] string userId, [FromBody] PatchRequest patchRequest)
         {
-            IActionResult validationResult = await ValidatePatchRequest(patchRequest);
+            IActionResult validationResult = await CheckPatchError(patchRequest);
             if (validationResult != null)
                 return validationResult;
 

@@ -14,8 +14,6 @@ using Newtonsoft.Json.Linq;
 using SCIM.Extensions;
 using SCIM.Helpers;
 using SCIM.Models;
-using SCIM.Models.Filters;
-using SCIM.Models.JSONPatch;
 using SCIM.Models.Users;
 using SCIM.Querying;
 using SecretServer.Model;
@@ -149,7 +147,7 @@ namespace SCIM.Controllers
                         }
                     }                   
                     usr.Groups = new List<UserGroup>();
-                    foreach (DataRow Groups in drEmails)
+                    foreach (DataRow Groups in dt.Select("Groups.UserId='" + dr["Id"] + "'"))
                     {
                         if (!string.IsNullOrEmpty(Convert.ToString(Groups["Groups.Value"])))
                         {
@@ -219,6 +217,7 @@ namespace SCIM.Controllers
             return lstusr;
         }
 
+        [NonAction]
         public JToken IncludeAndExcludeFields(string data, ScimQueryOptions options)
         {
             string[] arr = new string[] {
@@ -259,7 +258,7 @@ namespace SCIM.Controllers
             {
                 foreach (string ExcluedField in options.ExcludedAttributes)
                 {
-                    PropertyList.Remove(ExcluedField.ToLower());
+                    PropertyList.RemoveAll(x => x == ExcluedField.ToLower() || x.StartsWith(ExcluedField.ToLower() + "."));
                 }
             }
             List<string> UpdatedPropertyList = new List<string>();

@@ -19,8 +19,9 @@ namespace SCIM.Querying
     /// with an SQL keyword in it, e.g. "group.value", is one quoted name that SQLite finds among the column aliases),
     /// eq/ne/gt/ge/lt/le as = != &gt; &gt;= &lt; &lt;=, co/sw/ew as like "%v%" / "v%" / "%v", pr as
     /// "(a is not null and a != '')", and/or/not/parentheses kept; string values in double quotes (a quote inside
-    /// doubled), numbers, true, false as they are; meta.created and meta.lastModified compare as the tables'
-    /// epochcreated / epochlastModified seconds.
+    /// doubled), numbers as they are, true and false as the strings "true" / "false" (the report tables hold booleans
+    /// as text, compared without case); a multi-valued attribute without sub-attribute means its value; meta.created
+    /// and meta.lastModified compare as the tables' epochcreated / epochlastModified seconds.
     /// </summary>
     public class ScimFilter
     {
@@ -36,6 +37,11 @@ namespace SCIM.Querying
         private static readonly Regex AttributePath = new Regex(
             @"^(urn:[a-z0-9_.:\-]+:)?[a-z_$][a-z0-9_$\-]*(\.[a-z_$][a-z0-9_$\-]*)*$",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
+
+        private static readonly HashSet<string> MultiValued = new HashSet<string>
+        {
+            "emails", "phonenumbers", "ims", "photos", "groups", "roles", "members", "entitlements", "x509certificates"
+        };
 
         private static readonly Regex Number = new Regex(@"^-?\d+(\.\d+)?([eE][+-]?\d+)?$", RegexOptions.CultureInvariant);
 
@@ -194,6 +200,9 @@ namespace SCIM.Querying
                     _position++;
                 return new Condition { Text = inner.Text, Grouped = inner.Text.Contains(" or ") };
             }
+            // a multi-valued attribute compared as a whole is compared by its value: emails co "@x" is emails.value co "@x"
+            if (MultiValued.Contains(path))
+                path += ".value";
             if (PeekIs("pr"))
             {
                 _position++;
@@ -234,7 +243,8 @@ namespace SCIM.Querying
             }
 
             string value = isString ? Quote(text)
-                : lower == "true" || lower == "false" || lower == "null" ? lower
+                : lower == "true" || lower == "false" ? Quote(lower)
+                : lower == "null" ? lower
                 : Number.IsMatch(text) ? text
                 : Quote(text);
             return $"{Column(path)} {sqlOperator} {value}";

@@ -10,7 +10,6 @@ using System;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
-using SCIM.Models.SCIMError;
 using SCIM.Models.Users;
 using SCIM.Models;
 using System.Linq;
@@ -29,7 +28,7 @@ namespace SCIM.Controllers
 
             dynamic result = null;
 
-            result = CreateReoprt(ScimConstants.SS_URL.SS_Report_All_User, ScimConstants.SS_URL.SS_UserCategoryID
+            result = await CreateReoprt(ScimConstants.SS_URL.SS_Report_All_User, ScimConstants.SS_URL.SS_UserCategoryID
                                         , System.IO.File.ReadAllText(System.IO.Path.Combine(ScimConstants.ContentRootPath, @"SqlQuery/SS_Report_ALL_User.sql"))
                                         , ScimConstants.SS_URL.SS_Report_All_User);
 
@@ -40,7 +39,7 @@ namespace SCIM.Controllers
             }
             // Add User Activity Report body
             Dictionary<string, string> body = new Dictionary<string, string>();
-            body.Add("id", Convert.ToString(await result));
+            body.Add("id", Convert.ToString(result));
 
             // Execute POST request
             responseMessage = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
@@ -119,7 +118,7 @@ namespace SCIM.Controllers
                 await LogManager.Add(strlogContent, HttpStatusCode.BadRequest, null);
             }
 
-            result = CreateReoprt(ScimConstants.SS_URL.SS_Report_All_User_Groups, ScimConstants.SS_URL.SS_GroupCategoryID
+            result = await CreateReoprt(ScimConstants.SS_URL.SS_Report_All_User_Groups, ScimConstants.SS_URL.SS_GroupCategoryID
                                         , System.IO.File.ReadAllText(System.IO.Path.Combine(ScimConstants.ContentRootPath, @"SqlQuery/SS_Rerport_All_User_Groups.sql"))
                                         , ScimConstants.SS_URL.SS_Report_All_User);
 
@@ -132,7 +131,7 @@ namespace SCIM.Controllers
             responseMessage = null;
             // Add User Activity Report body
             Dictionary<string, object> bodyUserGroup = new Dictionary<string, object>();
-            bodyUserGroup.Add("id", Convert.ToString(await result));
+            bodyUserGroup.Add("id", Convert.ToString(result));
 #pragma warning disable CS0618 // Type or member is obsolete
             bodyUserGroup.Add("parameters", new m<string, int>[] { new m<string, int>("USER", 0) });
 #pragma warning restore CS0618 // Type or member is obsolete
@@ -165,7 +164,7 @@ namespace SCIM.Controllers
             }
             if (_configManager.Fetch_User_Roles)
             {
-                result = CreateReoprt(ScimConstants.SS_URL.SS_Report_All_User_Roles, ScimConstants.SS_URL.SS_RoleCategoryID
+                result = await CreateReoprt(ScimConstants.SS_URL.SS_Report_All_User_Roles, ScimConstants.SS_URL.SS_RoleCategoryID
                                         , System.IO.File.ReadAllText(System.IO.Path.Combine(ScimConstants.ContentRootPath, @"SqlQuery/SS_Rerport_All_User_Roles.sql"))
                                         , ScimConstants.SS_URL.SS_Report_All_User);
 
@@ -178,7 +177,7 @@ namespace SCIM.Controllers
                 responseMessage = null;
                 // Add User Activity Report body
                 Dictionary<string, string> bodyUserRoles = new Dictionary<string, string>();
-                bodyUserRoles.Add("id", Convert.ToString(await result));
+                bodyUserRoles.Add("id", Convert.ToString(result));
 
                 // Execute POST request
                 responseMessage = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), bodyUserRoles, await SSBaseUrl(), await PlatformBaseUrl());

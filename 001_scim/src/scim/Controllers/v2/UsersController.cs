@@ -5,7 +5,6 @@ using Microsoft.Extensions.Primitives;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SCIM.Extensions;
-using SCIM.Factories;
 using SCIM.Helpers;
 using SCIM.Models;
 using SCIM.Models.Users;

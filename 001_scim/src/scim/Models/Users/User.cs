@@ -78,7 +78,7 @@ namespace SCIM.Models.Users
         public IEnumerable<MailingAddress> Addresses { get; set; }
 
         [JsonProperty("groups")]
-        public IEnumerable<UserGroup> Groups { get; set; }
+        public ICollection<UserGroup> Groups { get; set; }
 
         [JsonProperty("roles")]
         public IEnumerable<Role> Roles { get; set; }

@@ -25,7 +25,7 @@ namespace SCIM.Controllers
     [ServiceFilter(typeof(SSTokenFilter))]
     [Log]
     [ServiceFilter(typeof(UniqueResourceFilter))]
-    public class UsersController : BaseController
+    public partial class UsersController : BaseController
     {
         private readonly HTTPClientHelper _httpClientHelper;
         private readonly ConfigManager _configManager;
@@ -67,6 +67,7 @@ namespace SCIM.Controllers
 
                     return response;
                 } // not an applcation account
+                return await ResourceNotFound(userId);
             } // successful web response
 
             return await SSErrorResponse(ssResponse);
@@ -327,10 +328,10 @@ namespace SCIM.Controllers
 
             try
             {
-                var userResult = await SendPatchRequestToSecretServer(userId, patchRequest);
+                dynamic userResult = await UpdateUserAsync(userId, patchRequest);
                 if (userResult == null)
                 {
-                    return await InvalidPath();
+                    return InvalidPath("");
                 }
                 else if (userResult.GetType() != typeof(LinkedObjectUser))
                 {
