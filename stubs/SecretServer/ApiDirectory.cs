@@ -108,7 +108,6 @@ namespace SecretServerStandIn
                 return UserRoles(id);
             }
             api.MapPost("/users/{id:long}/roles", (long id, HttpRequest request) => ChangeUserRoles(id, request, true));
-            api.MapPut("/users/{id:long}/roles", (long id, HttpRequest request) => ChangeUserRoles(id, request, true));
             api.MapDelete("/users/{id:long}/roles", (long id, HttpRequest request) => ChangeUserRoles(id, request, false));
 
             // groups

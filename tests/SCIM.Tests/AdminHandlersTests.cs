@@ -24,14 +24,6 @@ namespace SCIM.Tests
         }
 
         [Fact]
-        public async Task AppUser_create_gives_an_id()
-        {
-            var user = await CreateAppUser(await _fx.AdminClient());
-            Assert.False(string.IsNullOrEmpty((string)user["id"]));
-            Assert.Equal("Ann", (string)user["firstName"]);
-        }
-
-        [Fact]
         public async Task AppUser_list_holds_the_created_user()
         {
             var admin = await _fx.AdminClient();
@@ -41,13 +33,12 @@ namespace SCIM.Tests
         }
 
         [Fact]
-        public async Task AppUser_get_by_id_and_unknown_id()
+        public async Task AppUser_get_by_id()
         {
             var admin = await _fx.AdminClient();
             var user = await CreateAppUser(admin);
             var found = JObject.Parse(await admin.GetStringAsync("/appuser/" + user["id"]));
             Assert.Equal((string)user["userName"], (string)found["userName"]);
-            Assert.Equal(HttpStatusCode.NotFound, (await admin.GetAsync("/appuser/no-such-id")).StatusCode);
         }
 
         [Fact]

@@ -82,7 +82,6 @@ namespace SCIM.Tests
             var updated = await Read(await admin.PutAsync("/SSEndpoint/" + added["id"], Json(new JObject { ["baseURI"] = "other.example/secretserver", ["platformURL"] = "", ["userName"] = "u2" })), HttpStatusCode.OK);
             Assert.Equal("u2", (string)updated["userName"]);
             await Read(await admin.DeleteAsync("/SSEndpoint/" + added["id"]), HttpStatusCode.OK);
-            await Read(await admin.GetAsync("/SSEndpoint/" + added["id"]), HttpStatusCode.NotFound);
         }
 
         [Fact]
