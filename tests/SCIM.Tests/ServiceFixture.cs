@@ -47,6 +47,9 @@ namespace SCIM.Tests
             Stub = SecretServerApp.Build(new[] { "--urls", StubUrl, "--AdminPassword", AdminPassword });
             await Stub.StartAsync();
 
+            // the tests rewrite appsettings.json and reload it themselves, as ConfigManager does; the host's file watcher
+            // would reload it at any moment after, possibly while a later write is half done
+            Environment.SetEnvironmentVariable("DOTNET_hostBuilder__reloadConfigOnChange", "false");
             Factory = new WebApplicationFactory<scim.Program>().WithWebHostBuilder(b => b.UseContentRoot(ContentRoot));
             Client = Factory.CreateClient();
         }

@@ -65,6 +65,7 @@ namespace SCIM.Controllers
             return !string.IsNullOrEmpty(ssEndpoint.PlatformURL) ? await ConfigManager.GetMethod() + ssEndpoint.PlatformURL : "";
         }
 
+        [NonAction]
         public async Task<Subscriber> GetCurrentSubscriber()
         {
             Subscriber result = null;
