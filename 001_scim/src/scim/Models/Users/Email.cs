@@ -1,22 +1,9 @@
-using Newtonsoft.Json;
-
 namespace SCIM.Models.Users
 {
     /// <summary>
     /// An e-mail address of a User.
     /// </summary>
-    public class Email
+    public class Email : MultiValuedAttribute
     {
-        [JsonProperty("value")]
-        public string Value { get; set; }
-
-        [JsonProperty("display")]
-        public string Display { get; set; }
-
-        [JsonProperty("type")]
-        public string Type { get; set; }
-
-        [JsonProperty("primary")]
-        public bool Primary { get; set; }
     }
 }

@@ -1,22 +1,9 @@
-using Newtonsoft.Json;
-
 namespace SCIM.Models.Users
 {
     /// <summary>
     /// A phone number of a User.
     /// </summary>
-    public class PhoneNumber
+    public class PhoneNumber : MultiValuedAttribute
     {
-        [JsonProperty("value")]
-        public string Value { get; set; }
-
-        [JsonProperty("display")]
-        public string Display { get; set; }
-
-        [JsonProperty("type")]
-        public string Type { get; set; }
-
-        [JsonProperty("primary")]
-        public bool Primary { get; set; }
     }
 }
