@@ -14,7 +14,7 @@ namespace SCIM.Tests
         private readonly ServiceFixture _fx;
         public AdminHandlersTests(ServiceFixture fx) => _fx = fx;
 
-        private static StringContent Json(JObject body) => new StringContent(body.ToString(), Encoding.UTF8, "application/json");
+        private static StringContent Json(JObject body) => ServiceFixture.Json(body);
 
         private static async Task<JObject> CreateAppUser(HttpClient admin)
         {

@@ -14,14 +14,7 @@ namespace SCIM.Tests
 
         private static StringContent Json(JToken body) => ServiceFixture.Json(body);
 
-        private static async Task<JToken> Read(HttpResponseMessage response, HttpStatusCode expected)
-        {
-            var body = await response.Content.ReadAsStringAsync();
-            Assert.True(expected == response.StatusCode, response.StatusCode + ": " + body);
-            if (body.Length == 0) return null;
-            try { return JToken.Parse(body); }
-            catch (Newtonsoft.Json.JsonReaderException) { return new JValue(body); }
-        }
+        private static Task<JToken> Read(HttpResponseMessage response, HttpStatusCode expected) => ServiceFixture.Read(response, expected);
 
         private async Task<JObject> Endpoint(HttpClient admin) => (JObject)await Read(await admin.GetAsync("/SSEndpoint"), HttpStatusCode.OK);
 

@@ -138,11 +138,16 @@ namespace SCIM.Tests
 
         public static StringContent Json(JToken body) => new StringContent(body.ToString(), System.Text.Encoding.UTF8, "application/json");
 
-        private static async Task<JObject> Ok(HttpResponseMessage response)
+        private static async Task<JObject> Ok(HttpResponseMessage response) => (JObject)await Read(response, response.IsSuccessStatusCode ? response.StatusCode : HttpStatusCode.OK);
+
+        /// <summary>Asserts the status (the body is in the message) and reads the JSON body; a plain-text body as a string value.</summary>
+        public static async Task<JToken> Read(HttpResponseMessage response, HttpStatusCode expected)
         {
             var body = await response.Content.ReadAsStringAsync();
-            Assert.True(response.IsSuccessStatusCode, response.RequestMessage?.RequestUri + ": " + body);
-            return JObject.Parse(body);
+            Assert.True(expected == response.StatusCode, response.RequestMessage?.RequestUri + " " + response.StatusCode + ": " + body);
+            if (body.Length == 0) return null;
+            try { return JToken.Parse(body); }
+            catch (Newtonsoft.Json.JsonReaderException) { return new JValue(body); }
         }
     }
 

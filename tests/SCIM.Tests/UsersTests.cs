@@ -18,12 +18,7 @@ namespace SCIM.Tests
 
         private static StringContent Json(JToken body) => ServiceFixture.Json(body);
 
-        private static async Task<JObject> Read(HttpResponseMessage response, HttpStatusCode expected)
-        {
-            var body = await response.Content.ReadAsStringAsync();
-            Assert.True(expected == response.StatusCode, response.StatusCode + ": " + body);
-            return body.Length == 0 ? null : JObject.Parse(body);
-        }
+        private static async Task<JObject> Read(HttpResponseMessage response, HttpStatusCode expected) => (JObject)await ServiceFixture.Read(response, expected);
 
         private static string NewName() => "u" + Guid.NewGuid().ToString("N").Substring(0, 10);
 
