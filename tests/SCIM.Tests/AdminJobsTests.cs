@@ -158,14 +158,19 @@ namespace SCIM.Tests
         }
 
         [Fact]
-        public async Task NonExpiryTokens_marks_the_subscriber_and_lists()
+        public async Task NonExpiryTokens_issues_a_working_token_marks_the_subscriber_and_lists()
         {
             await _fx.ApplicationClient();
             var admin = await _fx.AdminClient();
             var id = (int)(await Read(await admin.PostAsync("/Subscriber", Json(NewSubscriber("Token IdP"))), HttpStatusCode.Created))["id"];
-            await Read(await admin.PostAsync("/NonExpiryTokens", Json(new JObject { ["id"] = id, ["serverUrl"] = _fx.SSBase })), HttpStatusCode.OK);
+            var token = (string)await Read(await admin.PostAsync("/NonExpiryTokens", Json(new JObject { ["id"] = id, ["serverUrl"] = _fx.SSBase })), HttpStatusCode.OK);
             var got = await Read(await admin.GetAsync($"/Subscriber/{id}?serverUrl={_fx.SSBase}"), HttpStatusCode.OK);
             Assert.Equal("NonExpiryToken", (string)got["notes"]["authenticationType"]);
+            Assert.Equal(token, (string)got["notes"]["token"]);
+            var application = _fx.Factory.CreateClient();
+            application.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
+            Assert.NotEmpty((JArray)(await Read(await application.GetAsync("/v2/users"), HttpStatusCode.OK))["Resources"]);
+            await Read(await admin.PostAsync("/NonExpiryTokens", Json(new JObject { ["id"] = 99999, ["serverUrl"] = _fx.SSBase })), HttpStatusCode.BadRequest);
             Assert.True((await admin.GetAsync("/NonExpiryTokens")).IsSuccessStatusCode);
         }
 

@@ -6,6 +6,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using OpenIddict.Server;
+using Microsoft.AspNetCore;
 using OpenIddict.Validation.AspNetCore;
 using SCIM.Extensions;
 using SCIM.Helpers;
@@ -69,6 +70,12 @@ namespace SCIM
                     options.AddEventHandler<OpenIddictServerEvents.ValidateTokenRequestContext>(builder => builder.UseInlineHandler(context => default));
                     // the application token (nonExpiry=true) is a password-grant request without username/password: AuthorizationController checks them
                     options.RemoveEventHandler(OpenIddictServerHandlers.Exchange.ValidateResourceOwnerCredentialsParameters.Descriptor);
+                    // a token issued outside the token endpoint (AccessTokenExtensions) has no HTTP response to apply: its caller returns it
+                    options.AddEventHandler<OpenIddictServerEvents.ApplyTokenResponseContext>(builder => builder.UseInlineHandler(context =>
+                    {
+                        if (context.Transaction.GetHttpRequest() == null) context.HandleRequest();
+                        return default;
+                    }));
                 })
                 .AddValidation(options =>
                 {

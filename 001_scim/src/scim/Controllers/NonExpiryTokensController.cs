@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using OpenIddict.Abstractions;
 using SCIM.Extensions;
 using SCIM.Helpers;
 using SCIM.Models;
@@ -56,6 +57,7 @@ namespace SCIM.Controllers
                 if (fSubscriber != null)
                 {
                     List<Claim> claims = new List<Claim>();
+                    claims.Add(new Claim("sub", Convert.ToString(fSubscriber.Id)));
 
                     //User Name
                     claims.Add(new Claim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/name", fSubscriber.Name));
@@ -64,13 +66,17 @@ namespace SCIM.Controllers
                     claims.Add(new Claim("UserID", Convert.ToString(fSubscriber.Id)));
 
                     //Role
-                    claims.Add(new Claim("http://schemas.microsoft.com/ws/2008/06/identity/claims/role", Convert.ToString(fSubscriber.Role)));
+                    claims.Add(new Claim("role", Convert.ToString(fSubscriber.Role)));
 
                     //SS base url
                     var ssEndpoint = await _configManager.SSEndpoint(subscriber.ServerUrl);
                     claims.Add(new Claim("SSBaseUrl", Convert.ToString(ssEndpoint.BaseURI)));
+                    claims.Add(new Claim("PlatformURL", !string.IsNullOrEmpty(ssEndpoint.PlatformURL) ? ssEndpoint.PlatformURL.ToLowerInvariant() : ""));
+                    claims.ForEach(claim => claim.GetAndSetDestinations());
 
-                    var token = "";
+                    var principal = new ClaimsPrincipal(new ClaimsIdentity(claims, "NonExpiryToken"));
+                    principal.SetAccessTokenLifetime(TimeSpan.FromDays(timesToAdd));
+                    var token = await HttpContext.IssueAccessTokenAsync(principal);
                     if (fSubscriber.Notes == null)
                     {
                         fSubscriber.Notes = new Notes();
