@@ -11,10 +11,7 @@ using SCIMConnector.Models.Patch;
 using SecretServer.Model;
 using SCIM.Extensions;
 using Newtonsoft.Json.Linq;
-using SCIMConnector.Helpers;
-using SCIM.Services;
 using SCIM.Helpers;
-using Delinea.Authentication;
 using System.Data.SQLite;
 using System.Linq.Dynamic.Core;
 
@@ -1156,7 +1153,7 @@ namespace SCIM.Controllers
             {
                 return (IActionResult)groupMembers;
             }
-            group.Members = (IEnumerable<Member>)groupMembers;
+            group.Members = (List<Member>)groupMembers;
             return await Task.FromResult(new OkObjectResult(JsonHelper.RemoveEmptyChildren(JToken.FromObject(group))));
         }
 

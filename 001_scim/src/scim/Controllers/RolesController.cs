@@ -6,7 +6,6 @@ using Microsoft.IdentityModel.Tokens;
 using SCIM.Extensions;
 using SCIM.Models;
 using SCIM.Models.Role;
-using SCIMConnector;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -458,7 +457,7 @@ namespace SCIM.Controllers
                 var bodyReport = new Dictionary<string, string>();
                 bodyReport.Add("name", ScimConstants.SS_URL.SS_Report_All_Role);
                 bodyReport.Add("categoryId", ScimConstants.SS_URL.SS_RoleCategoryID);
-                bodyReport.Add("reportSql", File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Report_All_Role.sql")));
+                bodyReport.Add("reportSql", System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Report_All_Role.sql")));
                 bodyReport.Add("description", ScimConstants.SS_URL.SS_Report_All_Role);
 
                 HttpResponseMessage httpCreateReportResponse = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_Create_Custom_Report), bodyReport, await SSBaseUrl(), await PlatformBaseUrl());
@@ -890,7 +889,7 @@ namespace SCIM.Controllers
                             return await SSErrorResponse(httpResponse);
                     }
                 }
-                else
+                else if (await scimfil.ContainsAny(path, "[", ".", "("))
                     return await NoTarget(path, "");
                 return null;
             }
@@ -1003,7 +1002,7 @@ namespace SCIM.Controllers
                             return await SSErrorResponse(httpResponse);
                     }
                 }
-                else
+                else if (await scimfil.ContainsAny(path, "[", ".", "("))
                     return await NoTarget(path, "");
                 return null;
             }
