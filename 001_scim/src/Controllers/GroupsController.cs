@@ -1077,7 +1077,7 @@ namespace SCIM.Controllers
             {
                 foreach (var item in options.ExcludedAttributes)
                 {
-                    list.Remove(item.ToLower());
+                    list.RemoveAll(x => x == item.ToLower() || x.StartsWith(item.ToLower() + "."));
                 }
             }
 

@@ -4,6 +4,8 @@ using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using SecretServer.Model;
 using SCIM.Extensions;
+using SCIM.Helpers;
+using SCIM.Models.PrivilegedData;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -16,11 +18,6 @@ namespace SCIM.Controllers
     /// <summary>
     /// PrivilegedDataController
     /// </summary>
-    [Route("v2/PrivilegedData")]
-    [Authorize(Roles = "Application")]
-    [ServiceFilter(typeof(SSTokenFilter))]
-    [Log]
-    [ServiceFilter(typeof(UniqueResourceFilter))]
     public partial class PrivilegedDataController : BaseController
     {
         #region Public Methods
@@ -29,7 +26,8 @@ namespace SCIM.Controllers
         /// Method is used to create or update a secret in SS
         /// </summary>
         /// <returns>PrivilegedData or an error response</returns>
-        public async Task<dynamic> CreateOrPatchOrPut(string requestType, string? folderId, string? secretId, string? siteId, PrivilegedData privilegedDataExtension)
+        [NonAction]
+        public async Task<dynamic> CreateOrPatchOrPut(string requestType, string? folderId, string? secretId, string? siteId, PrivilegedDataExtension privilegedDataExtension)
         {
             if (string.IsNullOrEmpty(secretId) && requestType == @"Put")
             {
@@ -48,7 +46,7 @@ namespace SCIM.Controllers
                 siteId = @"-1";
 
             var _siteId = int.Parse(siteId);
-            baseURI = await ConfigManager.GetMethod() + baseURI;
+            var baseURI = await SSBaseUrl();
             var _folderId = int.Parse(folderId);
             var _secretId = int.Parse(secretId);
             var _templateId = privilegedDataExtension.CustomPrivilegeddata.templateId;
@@ -57,7 +55,7 @@ namespace SCIM.Controllers
             var GetTempateResponse = await _httpClientHelper.GetURI(new Uri(baseURI + ScimConstants.SS_URL.SS_SecretFieldsByIDUrl + _templateId), baseURI, await PlatformBaseUrl());
             if (!GetTempateResponse.IsSuccessStatusCode)
             {
-                return await ConfigManager.SSError(GetTempateResponse);
+                return await SSErrorResponse(GetTempateResponse);
             }
             var build = new List<SecretServerSecretField>();
             var req = JsonConvert.DeserializeObject<SecretServerTemplateSummaryRequestResponse>(

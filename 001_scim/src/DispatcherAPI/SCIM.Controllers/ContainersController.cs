@@ -5,6 +5,7 @@ using SCIM.ErrorHandling;
 using SCIM.Extensions;
 using SCIM.Helpers;
 using SCIM.Models;
+using SCIM.Models.Containers;
 using SCIM.Querying;
 using SecretServer.Model;
 using System.Net;
@@ -13,8 +14,43 @@ using System.Linq.Dynamic.Core;
 
 namespace SCIM.Controllers
 {
+    [Route("v2/Containers")]
+    [Authorize(Roles = "Application")]
+    [ServiceFilter(typeof(SSTokenFilter))]
+    [Log]
+    [ServiceFilter(typeof(UniqueResourceFilter))]
     public partial class ContainersController : BaseController
     {
+        private readonly HTTPClientHelper _httpClientHelper;
+        public ContainersController(ConfigManager configManager, HTTPClientHelper httpClientHelper, SecretServerManager ssManager) : base(configManager, httpClientHelper, ssManager)
+        {
+            _httpClientHelper = httpClientHelper;
+        }
+
+        #region Post and Put
+        /// <summary>
+        /// Creates a container (folder), under its parent, with its privileged data.
+        /// </summary>
+        /// <param name="container">The container.</param>
+        [HttpPost]
+        public async Task<IActionResult> Post([FromBody] Container container)
+        {
+            return await ContainerResult(await CreateUpdateContainerInSS(null, container, "Post"), container, HttpStatusCode.Created);
+        }
+
+        /// <summary>
+        /// Replaces a container (folder) resource by its identifier.
+        /// </summary>
+        /// <param name="containerId">The container identifier.</param>
+        /// <param name="container">The container.</param>
+        [Route("{containerId}")]
+        [HttpPut]
+        public async Task<IActionResult> Put(string containerId, [FromBody] Container container)
+        {
+            return await ContainerResult(await CreateUpdateContainerInSS(containerId, container, "Put"), container, HttpStatusCode.OK);
+        }
+        #endregion
+
         #region Delete
         /// <summary>
         /// Deletes an container resource by its identifier.
@@ -77,11 +113,11 @@ namespace SCIM.Controllers
                 var responseString = getResponse.Content.ReadAsStringAsync().Result;
                 SecretServerFolderList records = JsonConvert.DeserializeObject<SecretServerFolderList>(responseString);
                 var ssContainer = records.records.Where(x => x.FolderName == container.Name).FirstOrDefault();
-                if (ssContainer is not null && requestType == "Post" && Convert.ToString(ssContainer.Id) == container.Parent.Value)
+                if (ssContainer is not null && requestType == "Post" && Convert.ToString(ssContainer.ParentFolderId) == (SCIM.Models.UniqueResource.GetInstance(container.Parent.Value)?.Id ?? "-1"))
                 {
                     await LogManager.Add(ScimErrorDetail.AttributeUnique("Name"), HttpStatusCode.BadRequest);
                     return await Task.FromResult(new ConflictObjectResult(new ScimError(HttpStatusCode.Conflict, ScimErrorType.Uniqueness.Type, ScimErrorDetail.AttributeUnique("Name"))));
-                }else if (records.records.Where(x => requestType == "Put" ? x.FolderName == container.Name && x.Id != Convert.ToInt32(containerId) : x.FolderName == container.Name && Convert.ToString(ssContainer.Id) == container.Parent.Value).Count() > 0)
+                }else if (records.records.Where(x => requestType == "Put" ? x.FolderName == container.Name && x.Id != Convert.ToInt32(containerId) : x.FolderName == container.Name && Convert.ToString(x.ParentFolderId) == (SCIM.Models.UniqueResource.GetInstance(container.Parent.Value)?.Id ?? "-1")).Count() > 0)
                 {
                     await LogManager.Add(ScimErrorDetail.AttributeUnique("Name"), HttpStatusCode.BadRequest);
                     return await Task.FromResult(new ConflictObjectResult(new ScimError(HttpStatusCode.Conflict, ScimErrorType.Uniqueness.Type, ScimErrorDetail.AttributeUnique("Name"))));
@@ -125,7 +161,7 @@ namespace SCIM.Controllers
                 {
                     SercretServerUserRecord userRecord = JsonConvert.DeserializeObject<SercretServerUserRecord>(await ownerResponse.Content.ReadAsStringAsync());
 
-                    if (userRecord.Enabled == "false")
+                    if (userRecord.Enabled?.ToLower() == "false")
                     {
                         return await ResourceNotFound(container.Owner.Value, "User is disabled.");
                     }
@@ -203,6 +239,42 @@ namespace SCIM.Controllers
             }
             return Ok(response);
 
+        }
+
+        /// <summary>
+        /// ContainerResult answers POST and PUT: the folder CreateUpdateContainerInSS saved, with the container's secrets, as a SCIM container.
+        /// </summary>
+        /// <param name="result">The result of CreateUpdateContainerInSS.</param>
+        /// <param name="container"></param>
+        /// <param name="statusCode"></param>
+        [NonAction]
+        private async Task<IActionResult> ContainerResult(IActionResult result, Container container, HttpStatusCode statusCode)
+        {
+            if (result is not OkObjectResult { Value: HttpResponseMessage response })
+                return result;
+            SecretServerFolder folder = JsonConvert.DeserializeObject<SecretServerFolder>(await response.Content.ReadAsStringAsync());
+            IActionResult invalidResp;
+            if (container.PrivilegedData.Any() && (invalidResp = await ContainerPathOperations(container.PrivilegedData.ToList(), Convert.ToString(folder.Id), statusCode == HttpStatusCode.Created ? "add" : "replace", "privilegedData")) != null)
+                return invalidResp;
+            result = await CreateSCIMFolder(folder);
+            return result is OkObjectResult created ? new ObjectResult(created.Value) { StatusCode = (int)statusCode } : result;
+        }
+
+        /// <summary>
+        /// ContainerPathOperations called in PATCH (and POST, PUT) to add the secrets to a folder; replace first removes the secrets the path selects.
+        /// </summary>
+        /// <param name="secretList"></param>
+        /// <param name="containerId"></param>
+        /// <param name="opType">add or replace</param>
+        /// <param name="path"></param>
+        /// <returns>The error result, or null on success.</returns>
+        [NonAction]
+        private async Task<IActionResult> ContainerPathOperations(List<ContainerPrivilegedData> secretList, string containerId, string opType, string path)
+        {
+            object result = null;
+            if (opType == "replace")
+                result = await RemoveFolderSecret(path, containerId);
+            return (IActionResult)(result ?? await AddFolderSecret(secretList, containerId));
         }
 
         /// <summary>

@@ -195,7 +195,7 @@ namespace SCIM.Controllers
         [NonAction]
         private void CreateSQLiteTable()
         {
-            string sql = @" create table ContainerPermission (Id TEXT primary key, schemas TEXT COLLATE NOCASE); create table Container (ContainerPermissionId TEXT, value TEXT COLLATE NOCASE,ref TEXT COLLATE NOCASE, display TEXT COLLATE NOCASE, name Text COLLATE NOCASE, FOREIGN KEY(ContainerPermissionId) REFERENCES ContainerPermissions(Id)); create table PermissionUser (ContainerPermissionId TEXT, value TEXT COLLATE NOCASE,ref TEXT COLLATE NOCASE,  display TEXT COLLATE NOCASE,rights TEXT COLLATE NOCASE,FOREIGN KEY(ContainerPermissionId) REFERENCES ContainerPermissions(Id)); create table PermissionGroup (ContainerPermissionId TEXT, value TEXT COLLATE NOCASE,ref TEXT COLLATE NOCASE, display TEXT COLLATE NOCASE,rights TEXT COLLATE NOCASE,FOREIGN KEY(ContainerPermissionId) REFERENCES ContainerPermissions(Id)); create table Meta(ContainerPermissionId TEXT, resourceType TEXT COLLATE NOCASE, created  TEXT COLLATE NOCASE, lastModified TEXT COLLATE NOCASE, location  TEXT COLLATE NOCASE, version  TEXT COLLATE NOCASE, epochcreated INTEGER ,epochlastModified INTEGER,FOREIGN KEY(ContainerPermissionId) REFERENCES ContainerPermissions(Id));";
+            string sql = @" create table ContainerPermission (Id TEXT primary key, schemas TEXT COLLATE NOCASE); create table Container (ContainerPermissionId TEXT, value TEXT COLLATE NOCASE,ref TEXT COLLATE NOCASE, display TEXT COLLATE NOCASE, name Text COLLATE NOCASE, FOREIGN KEY(ContainerPermissionId) REFERENCES ContainerPermission(Id)); create table PermissionUser (ContainerPermissionId TEXT, value TEXT COLLATE NOCASE,ref TEXT COLLATE NOCASE,  display TEXT COLLATE NOCASE,rights TEXT COLLATE NOCASE,FOREIGN KEY(ContainerPermissionId) REFERENCES ContainerPermission(Id)); create table PermissionGroup (ContainerPermissionId TEXT, value TEXT COLLATE NOCASE,ref TEXT COLLATE NOCASE, display TEXT COLLATE NOCASE,rights TEXT COLLATE NOCASE,FOREIGN KEY(ContainerPermissionId) REFERENCES ContainerPermission(Id)); create table Meta(ContainerPermissionId TEXT, resourceType TEXT COLLATE NOCASE, created  TEXT COLLATE NOCASE, lastModified TEXT COLLATE NOCASE, location  TEXT COLLATE NOCASE, version  TEXT COLLATE NOCASE, epochcreated INTEGER ,epochlastModified INTEGER,FOREIGN KEY(ContainerPermissionId) REFERENCES ContainerPermission(Id));";
             sqlite_conn = new SQLiteConnection(GetConnectionString());
             sqlite_conn.Open();
             var command = sqlite_conn.CreateCommand();
@@ -359,6 +359,7 @@ namespace SCIM.Controllers
             }
             return lst;
         }
+        [NonAction]
         public JToken IncludeAndExcludeFields( string data, ScimQueryOptions options)
         {
             var fields = new string[] { "id","schemas","meta.resourcetype", "meta.created", "meta.lastmodified", "meta.location", "meta.version", "container.name", "container.value", "container.$ref", "container.display", "user.value", "user.$ref", "user.display", "user.rights", "group.value", "group.$ref", "group.display", "group.rights" };

@@ -313,7 +313,7 @@ namespace SCIM.Controllers
             {
                 var jsonData = await userResponse.Content.ReadAsStringAsync();
                 var namedObject = JsonConvert.DeserializeObject<SercretServerUserRecord>(jsonData);
-                if (namedObject.Enabled == "false")
+                if (namedObject.Enabled?.ToLower() == "false")
                     return await AttributeDisable(userID);
 
             }
@@ -340,7 +340,7 @@ namespace SCIM.Controllers
             {
                 var jsonData = await userResponse.Content.ReadAsStringAsync();
                 var namedObject = JsonConvert.DeserializeObject<SercretServerUserRecord>(jsonData);
-                if (namedObject.Enabled == "false")
+                if (namedObject.Enabled?.ToLower() == "false")
                     return await AttributeDisable(groupID);
             }
 
@@ -573,7 +573,7 @@ namespace SCIM.Controllers
         [NonAction]
         public Settings GetPermissionMapping(Subscriber subscriber, string itemName, string permission)
         {
-            var advancedSettings = subscriber.Notes.Advanced;
+            var advancedSettings = subscriber.Notes?.Advanced;
             if (advancedSettings == null)
                 return null;
 

@@ -10,10 +10,10 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SCIM.Extensions;
 using SCIM.Models;
-using SCIM.Queries;
+using SCIM.Models.Containers;
 using SCIMConnector.Models.Patch;
 using SecretServer.Model;
-using ScimConstants = SCIM.Common.Constants;
+using ScimConstants = SCIM.Helpers.ScimConstants;
 
 namespace SCIM.Controllers
 {
@@ -26,12 +26,12 @@ namespace SCIM.Controllers
         /// <param name="patchRequest"></param>
         /// <returns></returns>
         [HttpPatch("{containerId}")]
-        public async Task<IActionResult> Update(string containerId, [FromBody] SCIMPatchRequest patchRequest)
+        public async Task<IActionResult> Patch(string containerId, [FromBody] PatchRequest patchRequest)
         {
             HttpResponseMessage httpResponse;
             IActionResult invalidResp;
 
-            if ((invalidResp = await ValidatePatchRequest(patchRequest)) != null)
+            if ((invalidResp = await CheckPatchError(patchRequest)) != null)
                 return invalidResp;
 
             string url = await SSBaseUrl() + string.Format(ScimConstants.SS_URL.SS_CreateFolder + containerId);
@@ -142,7 +142,7 @@ namespace SCIM.Controllers
                                     return await UnSupportedValueAttribute("");
                                 }
                             }
-                            if ((invalidResp = await RemoveFolderSecret(op.Path, containerId)) != null)
+                            if ((invalidResp = (IActionResult)await RemoveFolderSecret(op.Path, containerId)) != null)
                                 return invalidResp;
                         }
                     }

@@ -43,6 +43,7 @@ namespace SCIM.Helpers
             { "containers", SCHEMAS.Container },
             { "privilegeddata", SCHEMAS.PrivilegedData },
             { "containerpermissions", SCHEMAS.ContainerPermission },
+            { "containerspermissions", SCHEMAS.ContainerPermission },
             { "privilegeddatapermissions", SCHEMAS.PrivilegedDataPermission }
         };
 
@@ -100,7 +101,6 @@ namespace SCIM.Helpers
 
             public const string SS_CreateSecret = "/api/v1/secrets/";
             public const string SS_SecretByIDUrl = "/api/v1/secrets/";
-            public const string SS_UploadPrivilegedDataUsingSoap = "/api/v1/secrets/";
             public const string SS_FolderSecretsByIDUrl = "/api/v1/secrets?skip=0&take=999999999&filter.folderId={0}";
             public const string SS_FolderSecretsByIDUrls = "/api/v1/secrets?skip=0&take=999999999&filter.folderId={0}";
             public const string SS_RestrictedSecretsFilterUrl = "/api/v1/secrets?skip=0&take=999999999&filter.includeRestricted=true&filter.folderId={0}";

@@ -3,7 +3,7 @@ using System.Web;
 using Newtonsoft.Json;
 using System.ComponentModel.DataAnnotations;
 
-namespace SCIM.Models
+namespace SCIM.Models.PrivilegedData
 {
     public class PrivilegedData : Resource
     {

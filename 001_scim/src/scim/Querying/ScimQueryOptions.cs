@@ -12,7 +12,7 @@ namespace SCIM.Querying
     public class ScimQueryOptions
     {
         [JsonProperty("filter")]
-        public string Filter { get; set; }
+        public string? Filter { get; set; }
 
         [JsonProperty("attributes")]
         public List<string> Attributes { get; set; } = new List<string>();
@@ -21,10 +21,10 @@ namespace SCIM.Querying
         public List<string> ExcludedAttributes { get; set; } = new List<string>();
 
         [JsonProperty("sortBy")]
-        public string SortBy { get; set; }
+        public string? SortBy { get; set; }
 
         [JsonProperty("sortOrder")]
-        public string SortOrder { get; set; }
+        public string? SortOrder { get; set; }
 
         [JsonProperty("startIndex")]
         public int StartIndex { get; set; } = 1;

@@ -1,6 +1,4 @@
 using SCIM.Extensions;
-using SCIMConnector.Assemblies.V2;
-using SCIMConnector.Assemblies.V2.Response;
 using SCIMConnector.Models.Patch;
 using System.Data;
 using Microsoft.CSharp.RuntimeBinder;
@@ -8,16 +6,13 @@ using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using SCIM.Helpers;
 using SCIM.Models;
+using SCIM.Models.PrivilegedData;
 using SCIM.Querying;
 using SecretServer.Model;
 using Microsoft.AspNetCore.Authorization;
 using System.Net;
 using System.Text;
-using static SCIM.Exceptions.ApiException;
-using List = SCIM.Models.List;
 using Newtonsoft.Json.Linq;
-using SCIMConnector.Assemblies;
-using Delinea.Authentication;
 using System.Data.SQLite;
 using System.Net.Http.Headers;
 using Microsoft.AspNetCore.Http;
@@ -223,13 +218,13 @@ namespace SCIM.Controllers
         {
             HttpResponseMessage response = null;
             //****    Get Token   ****
-            var token = CreateReoprt(ScimConstants.SS_URL.SS_Report_All_Secrets_Permission, ScimConstants.SS_URL.SS_SecretCategoryID, System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Report_All_Secrets_Permission.sql")), ScimConstants.SS_URL.SS_Report_All_Secrets_Permission);
+            var token = await CreateReoprt(ScimConstants.SS_URL.SS_Report_All_Secrets_Permission, ScimConstants.SS_URL.SS_SecretCategoryID, System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Report_All_Secrets_Permission.sql")), ScimConstants.SS_URL.SS_Report_All_Secrets_Permission);
             if(token is IActionResult)
             {
                 return token;
             }
             var body = new Dictionary<string, string>();
-            body.Add("id", Convert.ToString(await token));
+            body.Add("id", Convert.ToString(token));
             response = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
 
             DataSet _dataSet = CreateDataSet();
@@ -427,11 +422,12 @@ namespace SCIM.Controllers
             }
             return PrivilegedDataPermissions;
         }
+        [NonAction]
         public JToken IncludeAndExcludeFields(string data, ScimQueryOptions options)
         {
             // toke and minialize ojbect 
             // apply for mutliple objects 
-            string[] fullList = { "id", "schemas", "meta.resourcetype", "meta.created", "meta.lastmodified", "meta.location", "meta.version", "privilegeddata.value", "privilegeddata.$ref", "privilegeddata.display", "user.value", "user.$ref", "user.display", "group.value", "group.$ref", "group.display" };
+            string[] fullList = { "id", "schemas", "meta.resourcetype", "meta.created", "meta.lastmodified", "meta.location", "meta.version", "privilegeddata.value", "privilegeddata.$ref", "privilegeddata.display", "user.value", "user.$ref", "user.display", "group.value", "group.$ref", "group.display", "rights" };
             List<string> list = new List<string>(fullList);
             if (options.Attributes.Count > 0)
             {
@@ -498,9 +494,9 @@ namespace SCIM.Controllers
                     var privilegedDataPermission = new PrivilegedDataPermission();
                     privilegedDataPermission.Id = $"{ScimConstants.SCHEMAS.PrivilegedDataPermission}:" + Convert.ToString(responseContent.id);
                     privilegedDataPermission.PrivilegedData.Value = "urn:ietf:params:scim:schemas:pam:1.0:PrivilegedData:" + Convert.ToString(responseContent.SecretId);
-                    privilegedDataPermission.Group.Value = $"{ScimConstants.SCHEMAS.Group}:" + Convert.ToString(responseContent.groupId);
+                    privilegedDataPermission.Group.Value = responseContent.groupId == null ? null : $"{ScimConstants.SCHEMAS.Group}:" + Convert.ToString(responseContent.groupId);
                     privilegedDataPermission.Group.Display = Convert.ToString(responseContent.groupName);
-                    privilegedDataPermission.User.Value = $"{ScimConstants.SCHEMAS.EnterpriseUser}:" + Convert.ToString(responseContent.userId);
+                    privilegedDataPermission.User.Value = responseContent.userId == null ? null : $"{ScimConstants.SCHEMAS.EnterpriseUser}:" + Convert.ToString(responseContent.userId);
                     privilegedDataPermission.User.Display = Convert.ToString(responseContent.userName);
                     privilegedDataPermission.Rights = new string[] { responseContent.secretAccessRoleName };
                     privilegedDataPermission.Meta.Created = DateTime.SpecifyKind(DateTimeUtils.RemoveSeconds(DateTime.UtcNow), DateTimeKind.Utc);
@@ -560,9 +556,9 @@ namespace SCIM.Controllers
                     var privilegedDataPermission = new PrivilegedDataPermission();
                     privilegedDataPermission.Id = $"{ScimConstants.SCHEMAS.PrivilegedDataPermission}:" + Convert.ToString(responseContent.id);
                     privilegedDataPermission.PrivilegedData.Value = "urn:ietf:params:scim:schemas:pam:1.0:PrivilegedData:" + Convert.ToString(responseContent.SecretId);
-                    privilegedDataPermission.Group.Value = $"{ScimConstants.SCHEMAS.Group}:" + Convert.ToString(responseContent.groupId);
+                    privilegedDataPermission.Group.Value = responseContent.groupId == null ? null : $"{ScimConstants.SCHEMAS.Group}:" + Convert.ToString(responseContent.groupId);
                     privilegedDataPermission.Group.Display = Convert.ToString(responseContent.groupName);
-                    privilegedDataPermission.User.Value = $"{ScimConstants.SCHEMAS.EnterpriseUser}:" + Convert.ToString(responseContent.userId);
+                    privilegedDataPermission.User.Value = responseContent.userId == null ? null : $"{ScimConstants.SCHEMAS.EnterpriseUser}:" + Convert.ToString(responseContent.userId);
                     privilegedDataPermission.User.Display = Convert.ToString(responseContent.userName);
                     privilegedDataPermission.Rights = new string[] { responseContent.secretAccessRoleName };
                     privilegedDataPermission.Meta.Created = DateTime.SpecifyKind(DateTimeUtils.RemoveSeconds(DateTime.UtcNow), DateTimeKind.Utc);
@@ -621,9 +617,9 @@ namespace SCIM.Controllers
                                 var permission = new PrivilegedDataPermission();
                                 permission.Id = $"{ScimConstants.SCHEMAS.PrivilegedDataPermission}:" + Convert.ToString(privilegedDataPermission.id);
                                 permission.PrivilegedData.Value = "urn:ietf:params:scim:schemas:pam:1.0:PrivilegedData:" + Convert.ToString(privilegedDataPermission.SecretId);
-                                permission.Group.Value = $"{ScimConstants.SCHEMAS.Group}:" + Convert.ToString(privilegedDataPermission.groupId);
+                                permission.Group.Value = privilegedDataPermission.groupId == null ? null : $"{ScimConstants.SCHEMAS.Group}:" + Convert.ToString(privilegedDataPermission.groupId);
                                 permission.Group.Display = Convert.ToString(privilegedDataPermission.groupName);
-                                permission.User.Value = $"{ScimConstants.SCHEMAS.EnterpriseUser}:" + Convert.ToString(privilegedDataPermission.userId);
+                                permission.User.Value = privilegedDataPermission.userId == null ? null : $"{ScimConstants.SCHEMAS.EnterpriseUser}:" + Convert.ToString(privilegedDataPermission.userId);
                                 permission.User.Display = Convert.ToString(privilegedDataPermission.userName);
                                 permission.Rights = new string[] { privilegedDataPermission.secretAccessRoleName };
                                 permission.Meta.Created = DateTime.SpecifyKind(DateTimeUtils.RemoveSeconds(DateTime.UtcNow), DateTimeKind.Utc);

@@ -1,3 +1,4 @@
+#nullable disable
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
@@ -14,6 +15,7 @@ using SCIM.Models;
 using SCIM.Extensions;
 using SCIM.Helpers;
 using SCIM.Querying;
+using SCIMConnector.Models.Patch;
 
 namespace SCIM.Controllers
 {
@@ -50,7 +52,7 @@ namespace SCIM.Controllers
             if (!(result is PrivilegedDataExtension))
                 return result;
             else
-                return new ObjectResult((PrivilegedDataExtension)result) { StatusCode = 201 };
+                return new ObjectResult((PrivilegedDataExtension)result) { StatusCode = 200 };
 
 
         }
@@ -66,7 +68,7 @@ namespace SCIM.Controllers
             if (string.IsNullOrEmpty(folderId))
             {
 
-                folderId = await _configManager.CSFolderId(true, ConfigManager.RemoveHttp(baseURI));
+                folderId = Convert.ToString((await _configManager.SSEndpoint(ConfigManager.RemoveHttp(baseURI)))?.FolderId ?? 0);
                 if (Convert.ToInt32(folderId) == 0)
                 {
                     privilegedDataExtension.CustomPrivilegeddata.folderId = "";
@@ -78,70 +80,15 @@ namespace SCIM.Controllers
             }
 
 
-            var secretTemplates = await GetSecretTemplatePasswordtypeId(privilegedDataExtension, baseURI, secretId, requestType, 59);
-            if (secretTemplates == null)
-                return await InvalidValue();
-            if (secretTemplates.Response != null)
-                return await SSErrorResponse(secretTemplates.Response);
-            if (privilegedDataExtension.CustomPrivilegeddata.enableInheritSecretPolicy)
-            {
-                result = false;
-            }
-            else
-            {
-                result = privilegedDataExtension.CustomPrivilegeddata.enableInheritSecretPolicy;
-            }
-            var ssSecretRequest = secretTemplates.SSSecretRequest;
-            var secretTypes = secretTemplates.SSSecretType;
-            JToken jsonUploadSecret = await ssSecretRequest.SetSecret(privilegedDataExtension.CustomPrivilegeddata, secretTypes, privilegedDataExtension.CustomPrivilegeddata.inheritFolderPermissions, result);
-            var jsonUploadSecretWithNull = ssSecretRequest.DoNotValidatePostNull(jsonUploadSecret);
-            var _httpClientHelper = new HTTPClientHelper();
-            Uri uri;
-            if (requestType.Equals("Post"))
-                uri = new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_CreateSecret);
-            else
-                uri = new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_UploadPrivilegedDataUsingSoap + secretId);
-
-            var response = await _httpClientHelper.Put_PostURI(uri, await SSBaseUrl(), await PlatformBaseUrl(),
-                ConfigManager.ApplicationJson(), jsonUploadSecretWithNull.ToString(), requestType);
-            if (response.StatusCode == System.Net.HttpStatusCode.Created || response.StatusCode == System.Net.HttpStatusCode.OK)
-            {
-                response.Headers.TryGetValues("X-Text-Warning", out IEnumerable<string> vs);
-                privilegedDataExtension.CustomPrivilegeddata.exceptionMessage = string.Empty;
-                if (vs != null && vs.Count() > 0)
-                {
-                    privilegedDataExtension.CustomPrivilegeddata.exceptionMessage = vs.FirstOrDefault();
-                }
-
-                var jsonResponse = JsonExtensions.FromJson<dynamic>(await response.Content.ReadAsStringAsync());
-                privilegedDataExtension.CustomPrivilegeddata.id = jsonResponse["id"].ToString();
-
-                return privilegedDataExtension;
-            }
-            else
-            {
-                SSErrorType error = null;
-                if (response.StatusCode == System.Net.HttpStatusCode.BadRequest)
-                {
-                    error = await ConfigManager.SSError(response);
-                    if (error.Type.Equals("API_FIELD_Exception"))
-                    {
-                        SSEndpoint sSEndpoint = await _configManager.SSEndpoint(ConfigManager.RemoveHttp(baseURI));
-                        return await InvalidValue(sSEndpoint.Scim2_Required_Fields_Blank_Text);
-                    }
-                    else if (error.Type.Equals("API_LENGTH_Exception"))
-                        return await InvalidValue();
-                }
-                return await SSErrorResponse(response);
-            }
+            return await CreateOrPatchOrPut(requestType, privilegedDataExtension.CustomPrivilegeddata.folderId, secretId, siteId, privilegedDataExtension);
         }
         #endregion
 
         #region Patch
         [HttpPatch, Route("{privilgedDataId}")]
-        public async Task<HttpResponseMessage> Patch(string privilgedDataId, [FromBody] Patch privilegedData)
+        public async Task<IActionResult> Patch(string privilgedDataId, [FromBody] PatchRequest privilegedData)
         {
-            var response = new HttpResponseMessage(HttpStatusCode.NotImplemented);
+            var response = new StatusCodeResult((int)HttpStatusCode.NotImplemented);
             return await Task.FromResult(response);
         }
         #endregion
