@@ -20,13 +20,9 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web;
-using Delinea.Authentication;
-using SecretServer.Domain.Users;
 using Group = SCIM.Models.Group;
-using SCIM.Models.Properties;
-using SCIM.Authentication;
+using SCIM.ErrorHandling;
 using System.Text.RegularExpressions;
-using Newtonsoft.Json.Schema;
 namespace SCIM.Controllers;
 
 public partial class SCIMConnectorSyncController : BaseController
@@ -133,7 +129,7 @@ public partial class SCIMConnectorSyncController : BaseController
             //Get user from Third party application. If object contains more than 100 user, send another request with start index.
             while (slResponse.TotalResults > count) //if there are more than 100 users.
             {
-                response = await _httpClientHelper.GetURIWithToken(new Uri(SCIMBaseUrl + string.Format("v2/Users?startIndex={0}&count=100", count + 1)), token);
+                response = await _httpClientHelper.GetURIWithToken(new Uri(uri.GetLeftPart(UriPartial.Path) + string.Format("?startIndex={0}&count=100", count + 1)), token);
                 responseMessage = response;
                 if (responseMessage.IsSuccessStatusCode)
                 {
@@ -154,6 +150,13 @@ public partial class SCIMConnectorSyncController : BaseController
         }
         var errRes= await SyncErrorResponse(responseMessage, uri.AbsoluteUri + "API not working");
         return errRes;
+    }
+    [NonAction]
+    private async Task<IActionResult> SyncErrorResponse(HttpResponseMessage response, string message)
+    {
+        string resStr = response.Content != null ? await response.Content.ReadAsStringAsync() : "";
+        await LogManager.Add((message + " " + resStr).Trim(), response.StatusCode);
+        return new ObjectResult(JsonHelper.RemoveEmptyChildren(JToken.FromObject(new ScimError(response.StatusCode, null, (message + " " + resStr).Trim())))) { StatusCode = (int)response.StatusCode };
     }
     [NonAction]
     static bool IsValidEmail(string email)

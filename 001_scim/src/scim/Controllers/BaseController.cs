@@ -111,7 +111,7 @@ namespace SCIM.Controllers
                 }
                 else
                 {
-                    baseUrl = "https://" + HttpContextHelper.Current.Request.Host.Host + ":" + HttpContextHelper.Current.Request.Host.Port.Value.ToString() + "/";
+                    baseUrl = HttpContextHelper.Current.Request.Scheme + "://" + HttpContextHelper.Current.Request.Host.Host + ":" + HttpContextHelper.Current.Request.Host.Port.Value.ToString() + "/";
                 }
 
             }

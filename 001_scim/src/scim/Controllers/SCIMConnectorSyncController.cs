@@ -6,18 +6,27 @@ using SCIM.Helpers;
 using SCIM.Models;
 using System.Net.Http.Headers;
 using System.Text.Json;
+using System.Reflection;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using SCIM.Models.Users;
+using SCIM.Querying;
+using Group = SCIM.Models.Group;
+using ZLogger;
 
 namespace SCIM.Controllers
 {
     [Route("v2/SCIMConnectorSync")]
     [AllowAnonymous]
     [Log]
-    public class SCIMConnectorSyncController : BaseController
+    public partial class SCIMConnectorSyncController : BaseController
     {
         private readonly HTTPClientHelper _httpClientHelper;
-        public SCIMConnectorSyncController(ConfigManager configManager, HTTPClientHelper httpClientHelper, SecretServerManager ssManager) : base(configManager, httpClientHelper, ssManager)
+        private readonly ILogger<SCIMConnectorSyncController> _logger;
+        public SCIMConnectorSyncController(ConfigManager configManager, HTTPClientHelper httpClientHelper, SecretServerManager ssManager, ILogger<SCIMConnectorSyncController> logger) : base(configManager, httpClientHelper, ssManager)
         {
             _httpClientHelper = httpClientHelper;
+            _logger = logger;
         }
 
         [HttpPost]
@@ -27,7 +36,94 @@ namespace SCIM.Controllers
             var result = new Response();
             try
             {
+			var client = new HttpClient();
+		
+			if (!string.IsNullOrEmpty(syncModel.AuthToken)) client.DefaultRequestHeaders.Add("Authorization", "Bearer " + syncModel.AuthToken);
+            var getUsersListResponse = await client.GetAsync(syncModel.ListUsersURL);
+			
+			if (!getUsersListResponse.IsSuccessStatusCode)
+            {
+                return Ok(false);
+            }
+            var getUsersString = await getUsersListResponse.Content.ReadAsStringAsync();
+			
+            ScimListResponse userlist = JsonConvert.DeserializeObject<ScimListResponse>(getUsersString);
+            dynamic scimUsers = await GetListResponse(new Uri(SCIMBaseUrl + "v2/Users?startIndex=1&count=100"), syncModel.SCIM_Token);
+            if (scimUsers is IActionResult)
+                return scimUsers;
+            List<User> Users = JArray.FromObject(((ScimListResponse)scimUsers).Resources).ToObject<List<User>>();
 
+			foreach (JToken user in userlist.Resources)
+			{
+				if (Users.FirstOrDefault(u => u.UserName == Convert.ToString(user["userName"])) == null)
+				{
+					User newUser = new User();
+                    newUser.UserName = (string)user["userName"].ToString();
+					newUser.Emails = new List<Email>();
+					foreach (PropertyInfo pi in newUser.GetType().GetProperties())
+					{
+						if(pi.Name.ToUpperInvariant() == "USERNAME") continue;
+						newUser.SetAttributeValue(pi.Name, null);
+						foreach (JsonPropertyAttribute attr in pi.GetCustomAttributes(typeof(JsonPropertyAttribute), true))
+						{
+							if(user[attr.PropertyName] == null || string.IsNullOrEmpty(user[attr.PropertyName].ToString())) continue;
+							if(attr.PropertyName == "emails"){
+								string emailID = Convert.ToString(user[attr.PropertyName].FirstOrDefault()?["value"]);
+								if (newUser.Emails != null && newUser.Emails.FirstOrDefault(i => i.Type == "work") == null)
+								{
+									((List<Email>)newUser.Emails).Add(new Email{Type = "work", Value = emailID});
+								} else if(newUser.Emails != null) newUser.Emails.Where(i => i.Type == "work").ToList().ForEach(i => i.Value = emailID);
+							} else newUser.SetAttributeValue(pi.Name, user[attr.PropertyName].ToString());
+						}
+					}
+
+					try
+					{
+						var addUser = await _httpClientHelper.PostJSONURI(HTTPClientHelper.ConstructRequestUri(SCIMBaseUrl, "v2/Users"), syncModel.SCIM_Token, JsonConvert.SerializeObject(JsonHelper.RemoveEmptyChildren(JToken.FromObject(newUser))));
+						if (addUser.IsSuccessStatusCode) Users.Add(JsonConvert.DeserializeObject<User>(await addUser.Content.ReadAsStringAsync()));
+					}
+					catch (Exception ex)
+					{
+
+					}
+				}
+			}
+
+			var getGroupsListResponse = await client.GetAsync(syncModel.ListGroupsURL);
+			if (!getGroupsListResponse.IsSuccessStatusCode)
+            {
+                return Ok(false);
+            }
+            var resp201 = await getGroupsListResponse.Content.ReadAsStringAsync();
+
+			ScimListResponse grouplist = JsonConvert.DeserializeObject<ScimListResponse>(resp201);
+            dynamic scimGroups = await GetListResponse(new Uri(SCIMBaseUrl + "v2/Groups?startIndex=1&count=100"), syncModel.SCIM_Token);
+            if (scimGroups is IActionResult)
+                return scimGroups;
+            List<Group> Groups = JArray.FromObject(((ScimListResponse)scimGroups).Resources).ToObject<List<Group>>();
+
+			foreach (Group objgroup in JArray.FromObject(grouplist.Resources).ToObject<List<Group>>())
+			{
+                if (Groups.FirstOrDefault(g => g.DisplayName == (string)objgroup.DisplayName) == null)
+                {
+                    foreach (var user in objgroup.Members)
+                    {
+						var thisUser = Users.FirstOrDefault(u => u.UserName == user.Display.ToString());
+                        user.Value = thisUser.Id;
+                        if (!user.Display.ToString().Equals(thisUser.UserName)) user.Display = thisUser.UserName;
+                    }
+
+                    try
+					{
+						await _httpClientHelper.PostJSONURI(HTTPClientHelper.ConstructRequestUri(SCIMBaseUrl, "v2/Groups"), syncModel.SCIM_Token, JsonConvert.SerializeObject(JsonHelper.RemoveEmptyChildren(JToken.FromObject(objgroup))));
+					}
+					catch (Exception ex)
+					{
+
+					}
+				}
+			}
+			return Ok(true);
             }
             catch (Exception ex)
             {

@@ -12,7 +12,7 @@ using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using SCIM.Extensions;
-using Constants = SCIM.Helpers.Constants;
+using SCIM.ErrorHandling;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -136,7 +136,7 @@ namespace SCIM.Controllers
                 message.Append("\r\n Synchronization ended.");
             return Ok(JsonHelper.RemoveEmptyChildren(
                     JToken.FromObject(
-                        new SCIM.Models.ScimError(System.Net.HttpStatusCode.OK, null, message.ToString())
+                        new SCIM.ErrorHandling.ScimError(System.Net.HttpStatusCode.OK, null, message.ToString())
                     )
                 )
             );

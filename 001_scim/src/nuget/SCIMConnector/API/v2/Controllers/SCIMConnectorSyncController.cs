@@ -9,8 +9,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SCIM.Authentication;
-using SCIM.Controllers.v2.SCIMProvisioning;
+using SCIM.ErrorHandling;
 using SCIM.Helpers;
 using SCIM.Models;
 using SCIM.Querying;
@@ -27,7 +26,9 @@ namespace SCIM.Controllers
         /// </summary>
         /// <param name="syncModel"></param>
         /// <returns></returns>
-        public async Task<IActionResult> SyncUser(SyncModel syncModel)
+        [HttpPost]
+        [Route("SyncUser")]
+        public async Task<IActionResult> SyncUser([FromBody] SyncModel syncModel)
         {
             ScimListResponse returnObject = null, getTPGroups = null;
             dynamic resourceTypes = null;

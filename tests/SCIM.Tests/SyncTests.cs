@@ -1,0 +1,125 @@
+using System.Net;
+using System.Net.Http.Headers;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace SCIM.Tests
+{
+    /// <summary>
+    /// v2/SCIMConnectorSync jobs. They call this connector back at its own url and the third-party SCIM server at
+    /// another, so the connector runs here on Kestrel too (same content root, so the application token holds); the
+    /// third party is that connector itself, or a small list server made in the test.
+    /// </summary>
+    [Collection("service")]
+    public class SyncTests : IDisposable
+    {
+        private readonly ServiceFixture _fx;
+        private WebApplicationFactory<scim.Program> _kestrel;
+        public SyncTests(ServiceFixture fx) => _fx = fx;
+
+        public void Dispose() => _kestrel?.Dispose();
+
+        private static string NewName() => "s" + Guid.NewGuid().ToString("N").Substring(0, 10);
+
+        /// <summary>
+        /// The connector on a loopback port (set up by ApplicationClient); a client to it and an application token it
+        /// issued (tokens name their issuer's url), through admin login and the subscriber's token, as in ApplicationClient.
+        /// </summary>
+        private async Task<(HttpClient client, string token)> Connector()
+        {
+            await _fx.ApplicationClient();
+            _kestrel = _fx.Factory.WithWebHostBuilder(_ => { });
+            _kestrel.UseKestrel(o => o.Listen(IPAddress.Loopback, 0));
+            _kestrel.StartServer();
+            var client = _kestrel.CreateClient();
+            var admin = await Token(client, new() { ["username"] = "admin", ["password"] = _fx.AdminPassword, ["baseurl"] = _fx.SSBase, ["allowHttp"] = "true" });
+            client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", admin);
+            var token = await Token(client, new() { ["nonExpiry"] = "true", ["subscriberId"] = (string)_fx.Subscriber["id"], ["serverUrl"] = _fx.SSBase });
+            client.DefaultRequestHeaders.Authorization = null;
+            return (client, token);
+        }
+
+        private static async Task<string> Token(HttpClient client, Dictionary<string, string> form)
+        {
+            form["grant_type"] = "password";
+            return (string)(await ServiceFixture.Read(await client.PostAsync("/oauth2/token", new FormUrlEncodedContent(form)), HttpStatusCode.OK))["access_token"];
+        }
+
+        private static async Task<JToken> Post(HttpClient client, string job, JObject body, HttpStatusCode expected = HttpStatusCode.OK) =>
+            await ServiceFixture.Read(await client.PostAsync("/v2/SCIMConnectorSync/" + job, ServiceFixture.Json(body)), expected);
+
+        [Fact]
+        public async Task Applications_lists_the_third_party_apps()
+        {
+            var list = (JObject)await ServiceFixture.Read(await (await _fx.ApplicationClient()).GetAsync("/v2/SCIMConnectorSync/applications"), HttpStatusCode.OK);
+            Assert.Equal(2, (int)list["totalResults"]);
+            Assert.Contains("Slack", list["Resources"].Select(a => (string)a["name"]));
+        }
+
+        [Fact]
+        public async Task SyncSCIMUsers_adds_the_missing_users_and_groups_of_the_other_server()
+        {
+            var (client, token) = await Connector();
+            string user = NewName(), group = NewName();
+            var other = WebApplication.Create();
+            other.Urls.Add("http://127.0.0.1:0");
+            other.MapGet("/Users", () => Results.Text(new JObject { ["Resources"] = new JArray(new JObject
+            {
+                ["id"] = "7", ["userName"] = user, ["displayName"] = "D " + user, ["active"] = true,
+                ["emails"] = new JArray(new JObject { ["value"] = user + "@example.com", ["type"] = "work" })
+            }) }.ToString(), "application/json"));
+            other.MapGet("/Groups", () => Results.Text(new JObject { ["Resources"] = new JArray(new JObject
+            {
+                ["id"] = "8", ["displayName"] = group, ["members"] = new JArray(new JObject { ["value"] = "7", ["display"] = user })
+            }) }.ToString(), "application/json"));
+            await other.StartAsync();
+            try
+            {
+                Assert.True((bool)await Post(client, "SyncSCIMUsers", new JObject
+                {
+                    ["SCIM_Token"] = token, ["ListUsersURL"] = other.Urls.Single() + "/Users", ["ListGroupsURL"] = other.Urls.Single() + "/Groups"
+                }));
+            }
+            finally
+            {
+                await other.StopAsync();
+            }
+            var app = await _fx.ApplicationClient();
+            var added = (JObject)await ServiceFixture.Read(await app.GetAsync($"/v2/users?filter=userName eq \"{user}\""), HttpStatusCode.OK);
+            Assert.Equal(user + "@example.com", (string)added["Resources"].Single()["emails"][0]["value"]);
+            var groups = (JObject)await ServiceFixture.Read(await app.GetAsync("/v2/groups?count=1000"), HttpStatusCode.OK);
+            Assert.Equal((string)added["Resources"][0]["id"], (string)groups["Resources"].Single(g => (string)g["displayName"] == group)["members"].Single()["value"]);
+        }
+
+        [Fact]
+        public async Task SyncThirdPartyUsers_updates_the_users_the_third_party_holds()
+        {
+            var (client, token) = await Connector();
+            string name = NewName();
+            await ServiceFixture.Read(await (await _fx.ApplicationClient()).PostAsync("/v2/users", ServiceFixture.Json(new JObject
+            {
+                ["userName"] = name, ["emails"] = new JArray(new JObject { ["value"] = name + "@example.com", ["type"] = "work", ["primary"] = true })
+            })), HttpStatusCode.Created);
+            var done = await Post(client, "SyncThirdPartyUsers", new JObject
+            {
+                ["SCIM_Token"] = token, ["ThirdParty_Token"] = token, ["ThirdParty_Url"] = client.BaseAddress.ToString()
+            });
+            Assert.Contains($"User : {name} updated successfully", (string)done["detail"]);
+        }
+
+        [Fact]
+        public async Task SyncUser_needs_the_resource_types_of_the_third_party()
+        {
+            var (client, token) = await Connector();
+            var error = await Post(client, "SyncUser", new JObject
+            {
+                ["SCIM_Token"] = token, ["ThirdParty_Token"] = token, ["ThirdParty_Url"] = client.BaseAddress.ToString()
+            }, HttpStatusCode.NotFound);
+            Assert.Equal("Resource types not found in third-party application", (string)error["detail"]);
+            Assert.Equal(HttpStatusCode.MethodNotAllowed, (await client.GetAsync("/v2/SCIMConnectorSync/SyncUser")).StatusCode);
+        }
+    }
+}
