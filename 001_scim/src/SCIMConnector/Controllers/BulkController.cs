@@ -8,6 +8,9 @@ using SCIM.Extensions;
 using SCIM.Helpers;
 using SCIM.Models;
 using SCIM.Models.PrivilegedData;
+using SCIM.Models.Containers;
+using SCIM.Models.ContainerPermissions;
+using SCIM.ErrorHandling;
 using SCIM.Models.Users;
 using SCIMConnector.Models.Patch;
 using System;
@@ -86,7 +89,7 @@ namespace SCIM.Controllers
                     {
                         case "users":
                             var userController = controller.GetRequiredService<UsersController>();
-                            userController.ControllerContext.HttpContext = HttpContextHelper.Current;
+                            userController.ControllerContext = ControllerContext;
                             if (bulkRequestOperation.Data != null && bulkRequestOperation.Data is JObject)
                             {
                                 if (responseOperation.Method == "PATCH")
@@ -109,7 +112,7 @@ namespace SCIM.Controllers
 
                         case "groups":
                             var groupController = controller.GetRequiredService<GroupsController>();
-                            groupController.ControllerContext.HttpContext = HttpContextHelper.Current;
+                            groupController.ControllerContext = ControllerContext;
                             if (bulkRequestOperation.Data != null && bulkRequestOperation.Data is JObject)
                             {
                                 if (responseOperation.Method == "PATCH")
@@ -133,14 +136,14 @@ namespace SCIM.Controllers
 
                         case "privilegeddata":
                             var privilegedDataController = controller.GetRequiredService<PrivilegedDataController>();
-                            privilegedDataController.ControllerContext.HttpContext = HttpContextHelper.Current;
-                            await this.BulkRequest<PrivilegedData>(privilegedDataController, bulkRequestOperation, responseOperation, path, null);
+                            privilegedDataController.ControllerContext = ControllerContext;
+                            await this.BulkRequest<PrivilegedDataExtension>(privilegedDataController, bulkRequestOperation, responseOperation, path, bulkRequestOperation.Data?.ToObject<PrivilegedDataExtension>());
                             exitProcess(responseOperation, path, ref exitLoop, ref failOperationCount);
                             break;
 
                         case "privilegeddatapermissions":
                             var privilegedDataPermissionsController = controller.GetRequiredService<PrivilegedDataPermissionsController>();
-                            privilegedDataPermissionsController.ControllerContext.HttpContext = HttpContextHelper.Current;
+                            privilegedDataPermissionsController.ControllerContext = ControllerContext;
                             if (bulkRequestOperation.Data != null && bulkRequestOperation.Data is JObject)
                             {
                                 if (responseOperation.Method == "PATCH")
@@ -163,7 +166,7 @@ namespace SCIM.Controllers
 
                         case "containerpermissions":
                             var containerPermissionController = controller.GetRequiredService<ContainerPermissionsController>();
-                            containerPermissionController.ControllerContext.HttpContext = HttpContextHelper.Current;
+                            containerPermissionController.ControllerContext = ControllerContext;
                             if (bulkRequestOperation.Data != null && bulkRequestOperation.Data is JObject)
                             {
                                 if (responseOperation.Method == "PATCH")
@@ -186,7 +189,7 @@ namespace SCIM.Controllers
 
                         case "containerspermissions":
                             var containerspermissionsController = controller.GetRequiredService<ContainersPermissionsController>();
-                            containerspermissionsController.ControllerContext.HttpContext = HttpContextHelper.Current;
+                            containerspermissionsController.ControllerContext = ControllerContext;
                             if (bulkRequestOperation.Data != null && bulkRequestOperation.Data is JObject)
                             {
                                 if (responseOperation.Method == "PATCH")
@@ -209,7 +212,7 @@ namespace SCIM.Controllers
 
                         case "containers":
                             var containerController = controller.GetRequiredService<ContainersController>();
-                            containerController.ControllerContext.HttpContext = HttpContextHelper.Current;
+                            containerController.ControllerContext = ControllerContext;
                             if (bulkRequestOperation.Data != null && bulkRequestOperation.Data is JObject)
                             {
                                 if (responseOperation.Method == "PATCH")
@@ -249,6 +252,7 @@ namespace SCIM.Controllers
             return await Task.FromResult(new OkObjectResult(JsonHelper.RemoveEmptyChildren(JToken.FromObject(bulkResponse))));
         }
 
+        [NonAction]
         public Group ResolveBulkId(Group group, List<BulkResponseOpearation> responseListOperation)
         {
             if (group?.Members != null)
@@ -274,6 +278,7 @@ namespace SCIM.Controllers
 
         public async Task<IActionResult> BulkRequest<T>(object controller, BulkRequestOperation bulkRequestOperation, BulkResponseOpearation responseOpearation, string[] path, [Optional] T requestData)
         {
+            responseOpearation.Status = HttpStatusCode.BadRequest;
             var methods = new List<string>() { "post", "get", "put", "patch", "delete" };
             var method = bulkRequestOperation.Method.ToLower();
             if (!methods.Contains(method))
@@ -332,6 +337,17 @@ namespace SCIM.Controllers
                             { "put", async (c, i, r) => await ((ContainerPermissionsController)c).Put(i,r as ContainerPermission ) },
                             { "patch", async (c, i, r) => await ((ContainerPermissionsController)c).Patch(i,r as PatchRequest ) },
                             { "delete", async (c, i, r) => await ((ContainerPermissionsController)c).Delete(i) },
+                        }
+                    }
+                    ,
+                    {
+                        typeof(ContainersPermissionsController),
+                        new Dictionary<string, Func<object, string, T, Task<IActionResult>>>
+                        {
+                            { "post", async (c, i, r) => await ((ContainersPermissionsController)c).Post(r as ContainerPermission) },
+                            { "put", async (c, i, r) => await ((ContainersPermissionsController)c).Put(i, r as ContainerPermission) },
+                            { "patch", async (c, i, r) => await ((ContainersPermissionsController)c).Patch(i, r as PatchRequest) },
+                            { "delete", async (c, i, r) => await ((ContainersPermissionsController)c).Delete(i) },
                         }
                     }
                     ,
@@ -497,17 +513,17 @@ namespace SCIM.Controllers
                                     if (objectResult != null)
                                     {
                                         var json = JsonConvert.SerializeObject(objectResult.Value);
-                                        var response = JsonConvert.DeserializeObject<T>(json) as Resource;
+                                        var response = JObject.Parse(json)["meta"]?.ToObject<ResourceMetadata>();
                                         if (objectResult.StatusCode != (int)HttpStatusCode.OK)
                                         {
-                                            responseOpearation.Location = response.Meta?.Location;
+                                            responseOpearation.Location = response?.Location;
                                             responseOpearation.Status = (HttpStatusCode)objectResult.StatusCode;
                                             responseOpearation.Response = JsonConvert.DeserializeObject<JObject>(json);
                                         }
                                         else
                                         {
-                                            responseOpearation.Location = response.Meta?.Location;
-                                            responseOpearation.Version = response?.Meta?.Version?.ToString();
+                                            responseOpearation.Location = response?.Location;
+                                            responseOpearation.Version = response?.Version;
                                             responseOpearation.Status = (HttpStatusCode)objectResult.StatusCode;
                                         }
                                     }
