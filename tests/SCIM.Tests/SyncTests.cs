@@ -111,14 +111,35 @@ namespace SCIM.Tests
         }
 
         [Fact]
-        public async Task SyncUser_needs_the_resource_types_of_the_third_party()
+        public async Task SyncUser_creates_the_connector_users_in_the_third_party()
         {
             var (client, token) = await Connector();
-            var error = await Post(client, "SyncUser", new JObject
+            string name = NewName();
+            await ServiceFixture.Read(await (await _fx.ApplicationClient()).PostAsync("/v2/users", ServiceFixture.Json(new JObject
             {
-                ["SCIM_Token"] = token, ["ThirdParty_Token"] = token, ["ThirdParty_Url"] = client.BaseAddress.ToString()
-            }, HttpStatusCode.NotFound);
-            Assert.Equal("Resource types not found in third-party application", (string)error["detail"]);
+                ["userName"] = name, ["emails"] = new JArray(new JObject { ["value"] = name + "@example.com", ["type"] = "work", ["primary"] = true })
+            })), HttpStatusCode.Created);
+            var created = new List<JObject>();
+            var other = WebApplication.Create();
+            other.Urls.Add("http://127.0.0.1:0");
+            other.MapGet("/v2/ResourceTypes", () => Results.Text(new JObject { ["Resources"] = new JArray(new JObject { ["name"] = "User" }) }.ToString(), "application/json"));
+            other.MapGet("/v2/Users", () => Results.Text(new JObject { ["Resources"] = new JArray() }.ToString(), "application/json"));
+            other.MapPost("/v2/Users", async (HttpRequest request) =>
+            {
+                created.Add(JObject.Parse(await new StreamReader(request.Body).ReadToEndAsync()));
+                return Results.StatusCode(201);
+            });
+            await other.StartAsync();
+            try
+            {
+                var done = await Post(client, "SyncUser", new JObject { ["SCIM_Token"] = token, ["ThirdParty_Token"] = "t", ["ThirdParty_Url"] = other.Urls.Single() + "/" });
+                Assert.True(((string)done["detail"]).Contains($"User : {name} created successfully"), (string)done["detail"]);
+            }
+            finally
+            {
+                await other.StopAsync();
+            }
+            Assert.Equal(name + "@example.com", (string)created.Single(u => (string)u["userName"] == name)["emails"][0]["value"]);
             Assert.Equal(HttpStatusCode.MethodNotAllowed, (await client.GetAsync("/v2/SCIMConnectorSync/SyncUser")).StatusCode);
         }
     }

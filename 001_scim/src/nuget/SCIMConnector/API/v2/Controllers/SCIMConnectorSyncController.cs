@@ -197,7 +197,7 @@ namespace SCIM.Controllers
                         // if include group is not found the we need to remove the scim group information from secret server user json
                         if(!groupFound)
                         {
-                            ((JObject)user).Property("groups").Remove();
+                            ((JObject)user).Property("groups")?.Remove();
                         }
                         else
                         {
