@@ -152,13 +152,6 @@ public partial class SCIMConnectorSyncController : BaseController
         return errRes;
     }
     [NonAction]
-    private async Task<IActionResult> SyncErrorResponse(HttpResponseMessage response, string message)
-    {
-        string resStr = response.Content != null ? await response.Content.ReadAsStringAsync() : "";
-        await LogManager.Add((message + " " + resStr).Trim(), response.StatusCode);
-        return new ObjectResult(JsonHelper.RemoveEmptyChildren(JToken.FromObject(new ScimError(response.StatusCode, null, (message + " " + resStr).Trim())))) { StatusCode = (int)response.StatusCode };
-    }
-    [NonAction]
     static bool IsValidEmail(string email)
     {
         try
