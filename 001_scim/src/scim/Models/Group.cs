@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 
@@ -25,15 +24,7 @@ namespace SCIM.Models
         public List<Member> Members { get; set; }
     }
 
-    public class Member
+    public class Member : ResourceReference
     {
-        [JsonProperty("value")]
-        public string Value { get; set; }
-
-        [JsonProperty("display")]
-        public string Display { get; set; }
-
-        [JsonProperty("$ref")]
-        public Uri Ref { get; set; }
     }
 }

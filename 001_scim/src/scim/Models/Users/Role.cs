@@ -1,4 +1,3 @@
-using System;
 using Newtonsoft.Json;
 
 namespace SCIM.Models.Users
@@ -6,17 +5,8 @@ namespace SCIM.Models.Users
     /// <summary>
     /// A Secret Server role of the User: its SCIM id (URN), display name and reference.
     /// </summary>
-    public class Role
+    public class Role : ResourceReference
     {
-        [JsonProperty("value")]
-        public string Value { get; set; }
-
-        [JsonProperty("$ref")]
-        public Uri Ref { get; set; }
-
-        [JsonProperty("display")]
-        public string Display { get; set; }
-
         [JsonProperty("type")]
         public string Type { get; set; }
     }
