@@ -114,15 +114,21 @@ namespace SCIM.Tests
         public async Task SyncUser_creates_the_connector_users_in_the_third_party()
         {
             var (client, token) = await Connector();
-            string name = NewName();
-            await ServiceFixture.Read(await (await _fx.ApplicationClient()).PostAsync("/v2/users", ServiceFixture.Json(new JObject
+            string name = NewName(), group = NewName();
+            var app = await _fx.ApplicationClient();
+            var user = await ServiceFixture.Read(await app.PostAsync("/v2/users", ServiceFixture.Json(new JObject
             {
                 ["userName"] = name, ["emails"] = new JArray(new JObject { ["value"] = name + "@example.com", ["type"] = "work", ["primary"] = true })
+            })), HttpStatusCode.Created);
+            await ServiceFixture.Read(await app.PostAsync("/v2/groups", ServiceFixture.Json(new JObject
+            {
+                ["displayName"] = group, ["members"] = new JArray(new JObject { ["value"] = user["id"] })
             })), HttpStatusCode.Created);
             var created = new List<JObject>();
             var other = WebApplication.Create();
             other.Urls.Add("http://127.0.0.1:0");
-            other.MapGet("/v2/ResourceTypes", () => Results.Text(new JObject { ["Resources"] = new JArray(new JObject { ["name"] = "User" }) }.ToString(), "application/json"));
+            other.MapGet("/v2/ResourceTypes", () => Results.Text(new JObject { ["Resources"] = new JArray(new JObject { ["name"] = "User" }, new JObject { ["name"] = "Group" }) }.ToString(), "application/json"));
+            other.MapGet("/v2/Groups", () => Results.Text(new JObject { ["Resources"] = new JArray(new JObject { ["id"] = "tp-9", ["displayName"] = group }) }.ToString(), "application/json"));
             other.MapGet("/v2/Users", () => Results.Text(new JObject { ["Resources"] = new JArray() }.ToString(), "application/json"));
             other.MapPost("/v2/Users", async (HttpRequest request) =>
             {
@@ -139,7 +145,9 @@ namespace SCIM.Tests
             {
                 await other.StopAsync();
             }
-            Assert.Equal(name + "@example.com", (string)created.Single(u => (string)u["userName"] == name)["emails"][0]["value"]);
+            var arrived = created.Single(u => (string)u["userName"] == name);
+            Assert.Equal(name + "@example.com", (string)arrived["emails"][0]["value"]);
+            Assert.Equal("tp-9", (string)arrived["groups"].Single()["value"]);
             Assert.Equal(HttpStatusCode.MethodNotAllowed, (await client.GetAsync("/v2/SCIMConnectorSync/SyncUser")).StatusCode);
         }
     }

@@ -206,7 +206,7 @@ namespace SCIM.Controllers
                                 int i = 0;
                                 while (user["groups"].Count > i)
                                 {
-                                    user["groups"][i]["value"] = includeGroup.FirstOrDefault(x => x.DisplayName == Convert.ToString(user["groups"][i]["value"])).Id;
+                                    user["groups"][i]["value"] = includeGroup.FirstOrDefault(x => x.DisplayName == Convert.ToString(user["groups"][i]["display"])).Id;
                                     i++;
                                 }
                             }
