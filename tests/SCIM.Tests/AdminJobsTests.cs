@@ -171,7 +171,8 @@ namespace SCIM.Tests
             application.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
             Assert.NotEmpty((JArray)(await Read(await application.GetAsync("/v2/users"), HttpStatusCode.OK))["Resources"]);
             await Read(await admin.PostAsync("/NonExpiryTokens", Json(new JObject { ["id"] = 99999, ["serverUrl"] = _fx.SSBase })), HttpStatusCode.BadRequest);
-            Assert.True((await admin.GetAsync("/NonExpiryTokens")).IsSuccessStatusCode);
+            Assert.Contains(token, ((JArray)await Read(await admin.GetAsync("/NonExpiryTokens"), HttpStatusCode.OK)).Select(t => (string)t["token"]));
+            Assert.False((await Read(await admin.GetAsync("/Settings"), HttpStatusCode.OK))["nonExpiringAccessTokens"]?.HasValues ?? false);
         }
 
         [Fact]

@@ -89,6 +89,9 @@ namespace SCIM.Controllers
                     {
                         return new BadRequestObjectResult((SecretServer.Model.SSErrorType)updatedSubscriber);
                     }
+                    var settings = await _configManager.GetSettings();
+                    (settings.NonExpiringAccessTokens ??= new List<Notes>()).Add(new Notes { Token = token, AuthenticationType = fSubscriber.Notes.AuthenticationType });
+                    await _configManager.AddSettings(settings);
 
                     return new OkObjectResult(token);
                 }
