@@ -268,6 +268,8 @@ namespace SecretServerStandIn
                     var sid = id ?? db.Insert("INSERT INTO Secrets(Name, FolderId, SecretTemplateId, SiteId, Active, EnableInheritPermissions, CreatedBy, Created, LastModified) VALUES(@name, @folderId, @templateId, @siteId, @active, @inherit, @uid, @now, @now)", args);
                     if (id.HasValue)
                         db.Exec("UPDATE Secrets SET Name = @name, FolderId = @folderId, SiteId = @siteId, Active = @active, EnableInheritPermissions = @inherit, LastModified = @now WHERE SecretId = @sid", args);
+                    if (id.HasValue && folderId <= 0 && old!["FolderId"] is long oldFolderId and > 0 && old["EnableInheritPermissions"] is true)
+                        db.Exec("INSERT INTO SecretPermissions(SecretId, GroupId, UserId, SecretAccessRoleName, Created, LastModified) SELECT @sid, GroupId, UserId, SecretAccessRoleName, @now, @now FROM FolderPermissions WHERE FolderId = @oldFolderId", new { sid, oldFolderId, now = args.now });
                     else if (!args.inherit || folderId <= 0)
                         db.Exec("INSERT INTO SecretPermissions(SecretId, UserId, SecretAccessRoleName, Created, LastModified) VALUES(@sid, @uid, 'Owner', @now, @now)", new { sid, uid, now = args.now });
                     foreach (var item in (body.Get("items") as JsonArray ?? new JsonArray()).OfType<JsonObject>())

@@ -139,6 +139,20 @@ namespace SCIM.Tests
         }
 
         [Fact]
+        public async Task Patch_remove_privileged_data_leaves_the_secret_readable()
+        {
+            var app = await _fx.ApplicationClient();
+            var secret = (string)(await Read(await app.PostAsync("/v2/PrivilegedData", Json(new JObject
+            {
+                ["name"] = NewName(), ["customPrivilegeddata"] = new JObject { ["templateId"] = "9", ["items"] = new JArray(new JObject { ["fieldName"] = "Password", ["itemValue"] = "S3cret!" }) }
+            })), HttpStatusCode.Created))["id"];
+            var container = await Read(await app.PostAsync("/v2/Containers", Json(new JObject { ["name"] = NewName(), ["privilegedData"] = Refs(secret) })), HttpStatusCode.Created);
+
+            await Read(await app.PatchAsync("/v2/Containers/" + container["id"], Json(Patch(Op("remove", "privilegedData", Refs(secret))))), HttpStatusCode.OK);
+            await Read(await app.GetAsync("/v2/PrivilegedData/" + secret), HttpStatusCode.OK);
+        }
+
+        [Fact]
         public async Task Delete_removes_container()
         {
             var app = await _fx.ApplicationClient();
