@@ -21,7 +21,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web;
 using Group = SCIM.Models.Group;
-using SCIM.ErrorHandling;
 using System.Text.RegularExpressions;
 namespace SCIM.Controllers;
 

@@ -7,9 +7,6 @@ namespace SCIM.Models
     /// </summary>
     public class BulkRequest
     {
-        [JsonProperty("schemas")]
-        public string[] Schemas { get; set; }
-
         [JsonProperty("failOnErrors")]
         public int? FailOnErrors { get; set; }
 

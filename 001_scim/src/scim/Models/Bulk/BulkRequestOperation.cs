@@ -14,9 +14,6 @@ namespace SCIM.Models
         [JsonProperty("bulkId")]
         public string BulkId { get; set; }
 
-        [JsonProperty("version")]
-        public string Version { get; set; }
-
         [JsonProperty("path")]
         public string Path { get; set; }
 
