@@ -117,6 +117,11 @@ namespace SCIM.Tests
             Assert.Equal((string)container["id"], (string)put["id"]);
             Assert.Equal(name, (string)put["name"]);
             Assert.Equal(new[] { b }, Values(put["privilegedData"]));
+
+            // a name that is taken only under another parent is free at this level
+            var other = NewName();
+            await NewContainer(app, other, (string)(await NewContainer(app, NewName()))["id"]);
+            Assert.Equal(other, (string)(await Read(await app.PutAsync("/v2/Containers/" + container["id"], Json(new JObject { ["name"] = other })), HttpStatusCode.OK))["name"]);
         }
 
         [Fact]
@@ -159,6 +164,8 @@ namespace SCIM.Tests
             var container = await NewContainer(app, NewName());
 
             Assert.Equal(HttpStatusCode.NoContent, (await app.DeleteAsync("/v2/Containers/" + container["id"])).StatusCode);
+            // the request log holds the status the action answered
+            Assert.Contains(await SCIM.Helpers.LogManager.GetLogs(), l => l.Action == "DELETE" && l.RequestURI.AbsoluteUri.EndsWith((string)container["id"]) && l.ResponseStatus == HttpStatusCode.NoContent);
             var gone = await Read(await app.PatchAsync("/v2/Containers/" + container["id"], Json(Patch(Op("replace", "name", NewName())))), HttpStatusCode.BadRequest);
             Assert.Contains("does not exist", (string)gone["detail"]);
         }

@@ -142,6 +142,11 @@ namespace SCIM.Tests
             var id = await Create(app, NewName());
             await Read(await app.DeleteAsync(Url + "/" + id), HttpStatusCode.NoContent);
             await Read(await app.GetAsync(Url + "/" + id), HttpStatusCode.NotFound);
+
+            // a secret of Secret Server's admin that the application account may not delete
+            var stub = await _fx.StubAdminClient();
+            var theirs = JObject.Parse(await (await stub.PostAsync("/SecretServer/api/v1/secrets", Json(new JObject { ["name"] = NewName(), ["secretTemplateId"] = 9, ["folderId"] = -1 }))).Content.ReadAsStringAsync());
+            await Read(await app.DeleteAsync(Url + "/urn:ietf:params:scim:schemas:pam:1.0:PrivilegedData:" + theirs["id"]), HttpStatusCode.Forbidden);
         }
 
         [Fact]
@@ -221,6 +226,16 @@ namespace SCIM.Tests
             var patch = new JObject { ["schemas"] = new JArray("urn:ietf:params:scim:api:messages:2.0:PatchOp"), ["Operations"] = new JArray(new JObject { ["op"] = "replace", ["path"] = "rights", ["value"] = "Owner" }) };
             await Read(await app.PatchAsync(PermissionsUrl + "/" + permission["id"], Json(patch)), HttpStatusCode.OK);
             Assert.Equal("Owner", (string)(await Read(await app.GetAsync(PermissionsUrl + "/" + permission["id"]), HttpStatusCode.OK))["rights"].Single());
+
+            // every operation counts, the last one last; a field other than rights is not taken as done
+            ((JArray)patch["Operations"]).Add(new JObject { ["op"] = "replace", ["path"] = "rights", ["value"] = "View" });
+            Assert.Equal("View", (string)(await Read(await app.PatchAsync(PermissionsUrl + "/" + permission["id"], Json(patch)), HttpStatusCode.OK))["rights"].Single());
+            patch["Operations"] = new JArray(new JObject { ["op"] = "replace", ["path"] = "user", ["value"] = new JObject { ["value"] = UserUrn + "1" } });
+            Assert.Equal("mutability", (string)(await Read(await app.PatchAsync(PermissionsUrl + "/" + permission["id"], Json(patch)), HttpStatusCode.BadRequest))["scimType"]);
+
+            // an array that is not asked for is left out
+            var list = await Read(await app.GetAsync($"{PermissionsUrl}?filter=privilegedData eq \"{permission["privilegedData"]["value"]}\"&attributes=user"), HttpStatusCode.OK);
+            Assert.Null(list["Resources"].Single()["rights"]);
         }
 
         [Fact]

@@ -95,6 +95,37 @@ namespace SCIM.Tests
         }
 
         [Fact]
+        public async Task SyncSCIMUsers_reports_a_user_it_could_not_add_and_adds_the_group_without_it()
+        {
+            var (client, token) = await Connector();
+            string user = NewName(), noEmail = NewName(), group = NewName();
+            var other = WebApplication.Create();
+            other.Urls.Add("http://127.0.0.1:0");
+            other.MapGet("/Users", () => Results.Text(new JObject { ["Resources"] = new JArray(
+                new JObject { ["id"] = "7", ["userName"] = user, ["emails"] = new JArray(new JObject { ["value"] = user + "@example.com" }) },
+                new JObject { ["id"] = "9", ["userName"] = noEmail }) }.ToString(), "application/json"));
+            other.MapGet("/Groups", () => Results.Text(new JObject { ["Resources"] = new JArray(new JObject
+            {
+                ["id"] = "8", ["displayName"] = group, ["members"] = new JArray(new JObject { ["value"] = "7", ["display"] = user }, new JObject { ["value"] = "9", ["display"] = noEmail })
+            }) }.ToString(), "application/json"));
+            await other.StartAsync();
+            try
+            {
+                // the connector refuses a user without an email (Is_Emailid_Optional is false)
+                Assert.False((bool)await Post(client, "SyncSCIMUsers", new JObject
+                {
+                    ["SCIM_Token"] = token, ["ListUsersURL"] = other.Urls.Single() + "/Users", ["ListGroupsURL"] = other.Urls.Single() + "/Groups"
+                }));
+            }
+            finally
+            {
+                await other.StopAsync();
+            }
+            var groups = (JObject)await ServiceFixture.Read(await (await _fx.ApplicationClient()).GetAsync($"/v2/groups?filter=displayName eq \"{group}\""), HttpStatusCode.OK);
+            Assert.Equal(user, (string)groups["Resources"].Single()["members"].Single()["display"]);
+        }
+
+        [Fact]
         public async Task SyncThirdPartyUsers_updates_the_users_the_third_party_holds()
         {
             var (client, token) = await Connector();
@@ -108,6 +139,26 @@ namespace SCIM.Tests
                 ["SCIM_Token"] = token, ["ThirdParty_Token"] = token, ["ThirdParty_Url"] = client.BaseAddress.ToString()
             });
             Assert.Contains($"User : {name} updated successfully", (string)done["detail"]);
+
+            // of a third-party user's emails, one that is neither primary nor work is not taken over
+            var other = WebApplication.Create();
+            other.Urls.Add("http://127.0.0.1:0");
+            var held = new JObject { ["id"] = "5", ["userName"] = name, ["emails"] = new JArray(
+                new JObject { ["value"] = name + "@home.example", ["type"] = "home", ["primary"] = false },
+                new JObject { ["value"] = name + "@work.example", ["type"] = "work", ["primary"] = true }) };
+            other.MapGet("/v2/Users", () => Results.Text(new JObject { ["Resources"] = new JArray(held) }.ToString(), "application/json"));
+            other.MapGet("/v2/Users/5", () => Results.Text(held.ToString(), "application/json"));
+            await other.StartAsync();
+            try
+            {
+                await Post(client, "SyncThirdPartyUsers", new JObject { ["SCIM_Token"] = token, ["ThirdParty_Token"] = "t", ["ThirdParty_Url"] = other.Urls.Single() + "/" });
+            }
+            finally
+            {
+                await other.StopAsync();
+            }
+            var synced = (JObject)await ServiceFixture.Read(await (await _fx.ApplicationClient()).GetAsync($"/v2/users?filter=userName eq \"{name}\""), HttpStatusCode.OK);
+            Assert.Equal(name + "@work.example", (string)synced["Resources"].Single()["emails"].Single()["value"]);
         }
 
         [Fact]
@@ -149,6 +200,40 @@ namespace SCIM.Tests
             Assert.Equal(name + "@example.com", (string)arrived["emails"][0]["value"]);
             Assert.Equal("tp-9", (string)arrived["groups"].Single()["value"]);
             Assert.Equal(HttpStatusCode.MethodNotAllowed, (await client.GetAsync("/v2/SCIMConnectorSync/SyncUser")).StatusCode);
+        }
+
+        [Fact]
+        public async Task SyncUser_sets_the_primary_email_of_a_user_the_third_party_holds()
+        {
+            var (client, token) = await Connector();
+            string name = NewName();
+            await ServiceFixture.Read(await (await _fx.ApplicationClient()).PostAsync("/v2/users", ServiceFixture.Json(new JObject
+            {
+                ["userName"] = name, ["emails"] = new JArray(new JObject { ["value"] = name + "@example.com", ["type"] = "work", ["primary"] = true })
+            })), HttpStatusCode.Created);
+            var held = new JObject { ["id"] = "tp-1", ["userName"] = name, ["emails"] = new JArray(
+                new JObject { ["value"] = "old@example.com", ["primary"] = true }, new JObject { ["value"] = "other@example.com", ["primary"] = false }) };
+            JObject updated = null;
+            var other = WebApplication.Create();
+            other.Urls.Add("http://127.0.0.1:0");
+            other.MapGet("/v2/ResourceTypes", () => Results.Text(new JObject { ["Resources"] = new JArray(new JObject { ["name"] = "User" }) }.ToString(), "application/json"));
+            other.MapGet("/v2/Users", () => Results.Text(new JObject { ["Resources"] = new JArray(held) }.ToString(), "application/json"));
+            other.MapGet("/v2/Users/tp-1", () => Results.Text(held.ToString(), "application/json"));
+            other.MapPut("/v2/Users/tp-1", async (HttpRequest request) =>
+            {
+                updated = JObject.Parse(await new StreamReader(request.Body).ReadToEndAsync());
+                return Results.Text(updated.ToString(), "application/json");
+            });
+            await other.StartAsync();
+            try
+            {
+                await Post(client, "SyncUser", new JObject { ["SCIM_Token"] = token, ["ThirdParty_Token"] = "t", ["ThirdParty_Url"] = other.Urls.Single() + "/" });
+            }
+            finally
+            {
+                await other.StopAsync();
+            }
+            Assert.Equal(name + "@example.com", (string)updated["emails"].Single(e => (bool?)e["primary"] == true)["value"]);
         }
     }
 }

@@ -134,6 +134,15 @@ namespace SCIM.Tests
             var noName = NewUser(NewName());
             noName.Remove("userName");
             await Read(await app.PostAsync("/v2/users", Json(noName)), HttpStatusCode.BadRequest);
+
+            // a user name that is an email another account holds answers that account, not the first one the search finds
+            var stub = await _fx.StubAdminClient();
+            string email = NewName() + "@example.com", holder = NewName();
+            await stub.PostAsync("/SecretServer/api/v1/users", Json(new JObject { ["userName"] = "a" + email, ["emailAddress"] = NewName() + "@example.com" }));
+            await stub.PostAsync("/SecretServer/api/v1/users", Json(new JObject { ["userName"] = holder, ["emailAddress"] = email }));
+            var byEmail = NewUser(email);
+            byEmail["emails"][0]["value"] = email;
+            Assert.Equal(holder, (string)(await Read(await app.PostAsync("/v2/users", Json(byEmail)), HttpStatusCode.Created))["userName"]);
         }
 
         [Fact]

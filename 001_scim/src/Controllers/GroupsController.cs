@@ -838,6 +838,7 @@ namespace SCIM.Controllers
                     error = response.StatusCode.ToString() + " Method: GroupController => AddJSONToDataTable => ExecuteGetGroupReport";
                 }
                 await LogManager.Add(error, System.Net.HttpStatusCode.BadRequest);
+                return await SSUnKnownReportError();
             }
 
             reportId = secretServerReportReponse.ReportList.FirstOrDefault(x => x.Name == ScimConstants.SS_URL.SS_Report_All_User_Groups)?.ID;
@@ -916,6 +917,7 @@ namespace SCIM.Controllers
                     error = response.StatusCode.ToString() + " Method: GroupController => AddJSONToDataTable => ExecuteAllUserGroupsReport";
                 }
                 await LogManager.Add(error, System.Net.HttpStatusCode.BadRequest);
+                return await SSUnKnownReportError();
             }
             return _dataSet;
 
@@ -969,7 +971,7 @@ namespace SCIM.Controllers
                 strSQLQuerySelect.Append(" where " + options.Filter + " ");
             }
 
-            if (!string.IsNullOrEmpty(options.SortBy))
+            if (!string.IsNullOrEmpty(options.SortBy) && System.Text.RegularExpressions.Regex.IsMatch(options.SortBy, @"^[\w\.""]+$"))
             {
                 strSQLQuerySelect.Append(" Order by " + options.SortBy);
                 if (options.SortOrder == "descending")
@@ -994,7 +996,7 @@ namespace SCIM.Controllers
             var strSQLTotal = "Select count( distinct Id) as Total from TempGroups; drop table TempGroups;";
             ad = new SQLiteDataAdapter(strSQLTotal, sqlite_conn);
             ad.Fill(_dataSet.Tables["TotalRecords"]);
-            sqlite_conn = null;
+            sqlite_conn.Close();
             return _dataSet;
         }
 

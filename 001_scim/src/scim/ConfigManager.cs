@@ -407,9 +407,10 @@ namespace SCIM
         public static async Task<SSErrorType> SSError(HttpResponseMessage response)
         {
 
-            if (response.Content != null)
+            string content = response.Content != null ? await response.Content.ReadAsStringAsync() : null;
+            if (!string.IsNullOrEmpty(content))
             {
-                JObject ssError = JsonConvert.DeserializeObject<JObject>(await response.Content.ReadAsStringAsync());
+                JObject ssError = JsonConvert.DeserializeObject<JObject>(content);
                 var errorMsg = new SSErrorType(Convert.ToString(ssError["errorCode"]), Convert.ToString(ssError["message"] ?? ssError["error"]), "");
                 if (errorMsg.Type == "API_SecretTypeCannotBeCreatedByUser")
                 {

@@ -117,7 +117,7 @@ namespace SCIM.Controllers
                 {
                     await LogManager.Add(ScimErrorDetail.AttributeUnique("Name"), HttpStatusCode.BadRequest);
                     return await Task.FromResult(new ConflictObjectResult(new ScimError(HttpStatusCode.Conflict, ScimErrorType.Uniqueness.Type, ScimErrorDetail.AttributeUnique("Name"))));
-                }else if (records.records.Where(x => requestType == "Put" ? x.FolderName == container.Name && x.Id != Convert.ToInt32(containerId) : x.FolderName == container.Name && Convert.ToString(x.ParentFolderId) == (SCIM.Models.UniqueResource.GetInstance(container.Parent.Value)?.Id ?? "-1")).Count() > 0)
+                }else if (records.records.Where(x => requestType == "Put" ? x.FolderName == container.Name && x.Id != Convert.ToInt32(containerId) && Convert.ToString(x.ParentFolderId) == (SCIM.Models.UniqueResource.GetInstance(container.Parent.Value)?.Id ?? "-1") : x.FolderName == container.Name && Convert.ToString(x.ParentFolderId) == (SCIM.Models.UniqueResource.GetInstance(container.Parent.Value)?.Id ?? "-1")).Count() > 0)
                 {
                     await LogManager.Add(ScimErrorDetail.AttributeUnique("Name"), HttpStatusCode.BadRequest);
                     return await Task.FromResult(new ConflictObjectResult(new ScimError(HttpStatusCode.Conflict, ScimErrorType.Uniqueness.Type, ScimErrorDetail.AttributeUnique("Name"))));

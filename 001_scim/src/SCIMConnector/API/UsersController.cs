@@ -323,7 +323,7 @@ namespace SCIM.Controllers
                                     {
                                         foreach (var records in user!.roles!.Split(','))
                                         {
-                                            if (!listrole!.Any(x => records.ToLower().Contains(x.value!.ToLower())))
+                                            if (!listrole!.Any(x => records.Trim().ToLower() == x.value!.ToLower()))
                                             {
                                                 Delete(domain, cr.id.ToString(), records);
                                             }
@@ -477,9 +477,15 @@ namespace SCIM.Controllers
                                             await _sSHelper.AssignUserRoles(domain, Id, records);
                                     }
                                 }
-                                return new OkObjectResult(response);
+                                HttpResponseMessage msgupdated = await _sSHelper.GetById(Id, domain);
+                                var updatedresult = await msgupdated.Content.ReadAsStringAsync();
+                                var updatedUser = Newtonsoft.Json.JsonConvert.DeserializeObject<SercretServerUserRecord>(updatedresult);
+                                return new OkObjectResult(_userHelper.ToScimResource(updatedUser!, domain));
 
                             }
+                            foreach (string records in userRoles)
+                                if (!string.IsNullOrWhiteSpace(records))
+                                    await _sSHelper.AssignUserRoles(domain, Id, records);
                             if (response.StatusCode == System.Net.HttpStatusCode.Conflict)
                             {
                                 dynamic errors = JsonConvert.DeserializeObject(res);
@@ -659,7 +665,7 @@ namespace SCIM.Controllers
                         {
                             if (operations != null)
                             {
-                                if (operations.SelectToken("value")!.SelectToken("active")!.ToString().ToLower() == CommonConstants.True)
+                                if (activeValue?.ToLower() == CommonConstants.True)
                                 {
                                     result = await _sSHelper.ToggleUser(domain, Id);
                                     string response2 = await result.Content.ReadAsStringAsync();
@@ -679,7 +685,7 @@ namespace SCIM.Controllers
                     {
                         if (body.ContainsKey("Operations"))
                         {
-                            if (operations.SelectToken("value")!.SelectToken("active")!.ToString().ToLower() == valueList.First())
+                            if (activeValue?.ToLower() == valueList.First())
                             {
                                 result = await _sSHelper.DeleteUser(domain, Id);
                                 string response1 = await result.Content.ReadAsStringAsync();
@@ -715,15 +721,15 @@ namespace SCIM.Controllers
                                                 isMode = false;
                                             if (result.StatusCode == System.Net.HttpStatusCode.NotFound)
                                                 return new NotFoundObjectResult(ScimErrorDetail.UserNotExist("User not found"));
-
-                                            return new BadRequestObjectResult(ScimErrorDetail.BadParams("Mode cannot be consumed by ss application. Please try again later."));
+                                            if (result.StatusCode != System.Net.HttpStatusCode.OK)
+                                                return new BadRequestObjectResult(ScimErrorDetail.BadParams("Mode cannot be consumed by ss application. Please try again later."));
                                         }                                     
 
                                         //Logic for "displayName" attribute
                                         if (_jarray1.Path == "displayName")
                                         {
                                             NameValueCollection jobject = new NameValueCollection();
-                                            jobject["itemValue"] = body["Operations"]![0]["value"]!["displayName"]!.ToString();
+                                            jobject["itemValue"] = token["value"]!["displayName"]!.ToString();
                                             var resp = await _sSHelper.UpdateFieldValue(domain, Id, "display name", jobject);
                                             string response2 = await resp.Content.ReadAsStringAsync();
 
@@ -738,7 +744,7 @@ namespace SCIM.Controllers
                                         //Logic for "name" attribute
                                         if (_jarray1.Path == "name")
                                         {
-                                            var rslt = _userHelper.InnerListData(Convert.ToString(operations.SelectToken("value.name"))!).ToList();
+                                            var rslt = _userHelper.InnerListData(Convert.ToString(token.SelectToken("value.name"))!).ToList();
                                             if (rslt.Count() > 0)
                                             {
                                                 foreach (JToken Token in rslt)
@@ -746,7 +752,7 @@ namespace SCIM.Controllers
                                                     if (Token.Path == "givenName")
                                                     {
                                                         NameValueCollection jobject = new NameValueCollection();
-                                                        jobject["itemValue"] = body["Operations"]![1]["value"]!["name"]!["givenName"]!.ToString();
+                                                        jobject["itemValue"] = token["value"]!["name"]!["givenName"]!.ToString();
                                                         var resp = await _sSHelper.UpdateFieldValue(domain, Id, "first name", jobject);
                                                         string response2 = await resp.Content.ReadAsStringAsync();
 
@@ -756,7 +762,7 @@ namespace SCIM.Controllers
                                                     if (Token.Path == "familyName")
                                                     {
                                                         NameValueCollection jobject = new NameValueCollection();
-                                                        jobject["itemValue"] = body["Operations"]![1]["value"]!["name"]!["familyName"]!.ToString();
+                                                        jobject["itemValue"] = token["value"]!["name"]!["familyName"]!.ToString();
                                                         var resp = await _sSHelper.UpdateFieldValue(domain, Id, "last name", jobject);
                                                         string response2 = await resp.Content.ReadAsStringAsync();
 
@@ -775,9 +781,9 @@ namespace SCIM.Controllers
                                         if (_jarray1.Path == "userName")
                                         {
                                             var userRecord = SercretServerUserRecord.GetSample1();
+                                            userRecord.firstName = token["value"]!["name"]!["givenName"]!.ToString();
+                                            userRecord.lastName = token["value"]!["name"]!["familyName"]!.ToString();
                                             userRecord.displayName = userRecord.firstName! + " " + userRecord.lastName;
-                                            userRecord.firstName = body["Operations"]![0]["value"]!["name"]!["givenName"]!.ToString();
-                                            userRecord.lastName = body["Operations"]![0]["value"]!["name"]!.ToString()!.Split(":")[2].TrimStart('\"').Split('"')[0];
                                             result = await _sSHelper.PutName(domain, Id, userRecord);
                                             string response2 = await result.Content.ReadAsStringAsync();
 
@@ -795,7 +801,7 @@ namespace SCIM.Controllers
                                         //Logic for "emails" attribute
                                         if (_jarray1.Path == "emails")
                                         {
-                                            var _jarrayp = (dynamic)JObject.Parse(((JProperty)token).Value.First!.ToString());
+                                            var _jarrayp = (dynamic)JObject.Parse(((JProperty)jToken1).Value.First!.ToString());
                                             if (_jarrayp.primary == "False")
                                             {
                                                 NameValueCollection jobject = new NameValueCollection();
@@ -1038,9 +1044,9 @@ namespace SCIM.Controllers
 
                             if (userModel.roles != null)
                             {
-                                foreach (var records in userModel.roles.Split(','))
+                                foreach (var records in ((string)userModel.roles).Split(','))
                                 {
-                                    if (!listrole.Any(x => records.ToLower().Contains(x.value!.ToLower())))
+                                    if (!listrole.Any(x => records.Trim().ToLower() == x.value!.ToLower()))
                                     {
                                         Delete(domain, Id, records);
                                     }

@@ -270,6 +270,7 @@ namespace SCIM.Controllers
             {
                 string errorMessage = response.Content != null ? await response.Content.ReadAsStringAsync() : response.StatusCode.ToString() + " Method: ContainerPermissionsController => AddJSONToDataTable => ExecuteGetAllFolderPermissionsReport";
                 await LogManager.Add(errorMessage, HttpStatusCode.BadRequest);
+                return await SSUnKnownReportError();
             }
 
             return _dataSet;

@@ -123,7 +123,7 @@ namespace SCIM.Controllers
                             string proxyAuthToken = Constants.Constants.DelegatedAuthType.Bearer + privilegedDataExtension.otherToken;
 
                             privilegedDataExtension.target = privilegedDataExtension.AdminEmail + ":" + privilegedDataExtension.target;
-                            _ = await hTTPClientHelper.PostMultipartAsync(proxyRequestUri, method, await System.IO.File.ReadAllTextAsync(Constants.Constants.FilePathConstants.TempFileName), proxyAuthToken, privilegedDataExtension.target, null, multipartFormDataContent);
+                            _ = await hTTPClientHelper.PostMultipartAsync(proxyRequestUri, methodCreateRequest, await System.IO.File.ReadAllTextAsync(Constants.Constants.FilePathConstants.TempFileName), proxyAuthToken, privilegedDataExtension.target, null, multipartFormDataContent);
                         }
                     }
                     return result2.StatusCode;

@@ -122,7 +122,7 @@ namespace SCIM.Extensions
             SSEndpoint ssEndpoint = ssEndpoints.Find(x => x.BaseURI.ToUpperInvariant() == ssBaseUrl.ToUpperInvariant());
             Dictionary<string, string> configs = new Dictionary<string, string>();
             configs.Add("SSBaseUrl", await ConfigManager.GetMethod() + ssEndpoint.BaseURI);
-            configs.Add("PlatformURL", !string.IsNullOrEmpty(ssEndpoint.PlatformURL) ? await ConfigManager.GetMethod() + ssEndpoint.BaseURI : "");
+            configs.Add("PlatformURL", !string.IsNullOrEmpty(ssEndpoint.PlatformURL) ? await ConfigManager.GetMethod() + ssEndpoint.PlatformURL : "");
             return configs;
         }
 

@@ -38,6 +38,8 @@ namespace SCIM.Helpers
 
         public static Queue<Log> LogQueue { get; set; }
 
+        private static readonly object LogFileLock = new object();
+
         public static async Task Add(Log log)
         { 
             WriteToFile(log);
@@ -110,19 +112,22 @@ namespace SCIM.Helpers
                     Directory.CreateDirectory(logFolder);
                 }
 
-                var logJArray = new JArray();
-
-                if (File.Exists(filePath))
+                lock (LogFileLock)
                 {
-                    var contents = File.ReadAllText(filePath);
-                    logJArray = JArray.Parse(contents);
+                    var logJArray = new JArray();
+
+                    if (File.Exists(filePath))
+                    {
+                        var contents = File.ReadAllText(filePath);
+                        logJArray = JArray.Parse(contents);
+                    }
+
+                    var logToken = JObject.FromObject(log);
+                    logJArray.Add(logToken);
+
+                    var text = Convert.ToString(logJArray);
+                    File.WriteAllText(filePath, text);
                 }
-
-                var logToken = JObject.FromObject(log);
-                logJArray.Add(logToken);
-
-                var text = Convert.ToString(logJArray);
-                File.WriteAllText(filePath, text);
             }
             catch (Exception ex)
             {
@@ -140,7 +145,9 @@ namespace SCIM.Helpers
                 {
                     foreach (var fi in Directory.EnumerateFiles(logFolder, "*.log"))
                     {
-                        var json = File.ReadAllText(fi);
+                        string json;
+                        lock (LogFileLock)
+                            json = File.ReadAllText(fi);
                         var filelogs = JsonConvert.DeserializeObject<List<Log>>(json);
 
                         logs.AddRange(filelogs);

@@ -168,7 +168,7 @@ namespace SCIM.Controllers
         [NonAction]
         public virtual async Task<IActionResult> SQLiteErrorResponse(string message = "")
         {
-            this.sqlite_conn = null;
+            this.sqlite_conn?.Close();
             await LogManager.Add(ScimErrorDetail.SqlError() + " " + message, HttpStatusCode.BadRequest);
             return new BadRequestObjectResult(JsonHelper.RemoveEmptyChildren(JToken.FromObject(new ScimError(HttpStatusCode.BadRequest, null, ScimErrorDetail.SqlError() + " " + message))));
         }
@@ -189,14 +189,14 @@ namespace SCIM.Controllers
                     message = myDeserializedObjList[0].Message;
             }
             await LogManager.Add(message, httpResponse.StatusCode);
-            return new ObjectResult(JsonHelper.RemoveEmptyChildren(JToken.FromObject(new ScimError(httpResponse.StatusCode, null, message))));
+            return new ObjectResult(JsonHelper.RemoveEmptyChildren(JToken.FromObject(new ScimError(httpResponse.StatusCode, null, message)))) { StatusCode = (int)httpResponse.StatusCode };
 
         }
         [NonAction]
         public virtual async Task<IActionResult> AccessDenied()
         {
             await LogManager.Add(ScimErrorDetail.SCIMUnauthorized(), HttpStatusCode.BadRequest);
-            return new ObjectResult(JsonHelper.RemoveEmptyChildren(JToken.FromObject(new ScimError(HttpStatusCode.Forbidden, null, ScimErrorDetail.SCIMUnauthorized()))));
+            return new ObjectResult(JsonHelper.RemoveEmptyChildren(JToken.FromObject(new ScimError(HttpStatusCode.Forbidden, null, ScimErrorDetail.SCIMUnauthorized())))) { StatusCode = (int)HttpStatusCode.Forbidden };
         }
         [NonAction]
         public virtual async Task<IActionResult> ResourceNotFound(string Id, string message = "")
@@ -226,15 +226,15 @@ namespace SCIM.Controllers
         [NonAction]
         public virtual async Task<IActionResult> SSUnKnownReportError(string message = "")
         {
-            this.sqlite_conn = null;
+            this.sqlite_conn?.Close();
             await LogManager.Add(ScimErrorDetail.SSUnKnownReportError() + " " + message, HttpStatusCode.BadRequest);
-            return new ObjectResult(new ScimError(HttpStatusCode.InternalServerError, ScimErrorDetail.SSUnKnownReportError() + " " + message, null));
+            return new ObjectResult(new ScimError(HttpStatusCode.InternalServerError, ScimErrorDetail.SSUnKnownReportError() + " " + message, null)) { StatusCode = (int)HttpStatusCode.InternalServerError };
         }
         [NonAction]
         public virtual async Task<IActionResult> SSCreateReportFail()
         {
             await LogManager.Add(ScimErrorDetail.SSCreateReportFail(), HttpStatusCode.BadRequest);
-            return new ObjectResult(new ScimError(HttpStatusCode.InternalServerError, ScimErrorDetail.SSCreateReportFail(), null));
+            return new ObjectResult(new ScimError(HttpStatusCode.InternalServerError, ScimErrorDetail.SSCreateReportFail(), null)) { StatusCode = (int)HttpStatusCode.InternalServerError };
         }
         [NonAction]
         public virtual async Task<IActionResult> FilterNotInProperFormat(string filter, string message = "")

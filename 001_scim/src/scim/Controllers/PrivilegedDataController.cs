@@ -265,6 +265,7 @@ namespace SCIM.Controllers
       {
         string message = reportResponse.Content != null ? await reportResponse.Content.ReadAsStringAsync() : $"{reportResponse.StatusCode.ToString()} Method: PrivilegedDataController => AddJSONToDataTable => ExecuteGetAllSecretsReport";
         await LogManager.Add(message, HttpStatusCode.BadRequest, null);
+        return await SSUnKnownReportError();
       }      
       return _dataSet;
     }
@@ -331,7 +332,7 @@ namespace SCIM.Controllers
       {
         sqlQuery1.Append(" where " + options.Filter + " ");
       }
-      if (!string.IsNullOrEmpty(options?.SortBy))
+      if (!string.IsNullOrEmpty(options?.SortBy) && System.Text.RegularExpressions.Regex.IsMatch(options.SortBy, @"^[\w\.""]+$"))
       {
         sqlQuery1.Append(" Order by " + options.SortBy);
         if (options.SortOrder == "descending")

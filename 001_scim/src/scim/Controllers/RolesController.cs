@@ -509,6 +509,8 @@ namespace SCIM.Controllers
                     }
                 }
             }
+            else
+                return await SSUnKnownReportError();
             return _dataSet;
         }
 
@@ -649,7 +651,7 @@ namespace SCIM.Controllers
             SQLiteDataAdapter adapterCount = new SQLiteDataAdapter("Select count( distinct Id) as Total from TempRoles; drop table TempRoles;", sqlite_conn);
 
             adapterCount.Fill(dataSet.Tables["TotalRecords"]);
-            sqlite_conn = null;
+            sqlite_conn.Close();
             return dataSet;
         }
         #endregion

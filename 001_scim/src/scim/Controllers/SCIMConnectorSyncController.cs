@@ -52,6 +52,7 @@ namespace SCIM.Controllers
             if (scimUsers is IActionResult)
                 return scimUsers;
             List<User> Users = JArray.FromObject(((ScimListResponse)scimUsers).Resources).ToObject<List<User>>();
+            bool synced = true;
 
 			foreach (JToken user in userlist.Resources)
 			{
@@ -81,10 +82,12 @@ namespace SCIM.Controllers
 					{
 						var addUser = await _httpClientHelper.PostJSONURI(HTTPClientHelper.ConstructRequestUri(SCIMBaseUrl, "v2/Users"), syncModel.SCIM_Token, JsonConvert.SerializeObject(JsonHelper.RemoveEmptyChildren(JToken.FromObject(newUser))));
 						if (addUser.IsSuccessStatusCode) Users.Add(JsonConvert.DeserializeObject<User>(await addUser.Content.ReadAsStringAsync()));
+						else synced = false;
 					}
 					catch (Exception ex)
 					{
-
+						_logger.ZLogError(ex, $"The user {newUser.UserName} could not be synced");
+						synced = false;
 					}
 				}
 			}
@@ -106,24 +109,26 @@ namespace SCIM.Controllers
 			{
                 if (Groups.FirstOrDefault(g => g.DisplayName == (string)objgroup.DisplayName) == null)
                 {
-                    foreach (var user in objgroup.Members)
+                    foreach (var user in objgroup.Members.ToList())
                     {
 						var thisUser = Users.FirstOrDefault(u => u.UserName == user.Display.ToString());
+						if (thisUser == null) { objgroup.Members.Remove(user); continue; }
                         user.Value = thisUser.Id;
                         if (!user.Display.ToString().Equals(thisUser.UserName)) user.Display = thisUser.UserName;
                     }
 
                     try
 					{
-						await _httpClientHelper.PostJSONURI(HTTPClientHelper.ConstructRequestUri(SCIMBaseUrl, "v2/Groups"), syncModel.SCIM_Token, JsonConvert.SerializeObject(JsonHelper.RemoveEmptyChildren(JToken.FromObject(objgroup))));
+						var addGroup = await _httpClientHelper.PostJSONURI(HTTPClientHelper.ConstructRequestUri(SCIMBaseUrl, "v2/Groups"), syncModel.SCIM_Token, JsonConvert.SerializeObject(JsonHelper.RemoveEmptyChildren(JToken.FromObject(objgroup))));
+						if (!addGroup.IsSuccessStatusCode) synced = false;
 					}
 					catch (Exception ex)
 					{
-
+						synced = false;
 					}
 				}
 			}
-			return Ok(true);
+			return Ok(synced);
             }
             catch (Exception ex)
             {

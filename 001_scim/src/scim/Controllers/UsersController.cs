@@ -5,6 +5,7 @@ using System.Data.SQLite;
 using System.Linq;
 using System.Net.Http;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
@@ -65,7 +66,7 @@ namespace SCIM.Controllers
 
                 query.Append(" where " + options.Filter + " ");
             }
-            if (!string.IsNullOrEmpty(options.SortBy))
+            if (!string.IsNullOrEmpty(options.SortBy) && Regex.IsMatch(options.SortBy, @"^[\w\.""]+$"))
             {
                 query.Append(" Order by " + options.SortBy);
                 if (options.SortOrder == "descending")
@@ -88,7 +89,7 @@ namespace SCIM.Controllers
 
             SQLiteDataAdapter daTotalRecord = new SQLiteDataAdapter("Select count( distinct Id) as Total from TempUsers; drop table TempUsers;", sqlite_conn);
             daTotalRecord.Fill(dtresult.Tables["TotalRecords"]);
-            sqlite_conn = null;
+            sqlite_conn.Close();
             return dtresult;
         }
 

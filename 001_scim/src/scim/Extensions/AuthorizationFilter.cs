@@ -32,7 +32,7 @@ namespace SCIM.Extensions
         public AuthorizationFilter()
         {}
         
-        public override async void OnAuthorization(HttpActionContext filterContext)
+        public override async System.Threading.Tasks.Task OnAuthorizationAsync(HttpActionContext filterContext, CancellationToken cancellationToken)
         {
             try
             {

@@ -78,6 +78,8 @@ namespace SCIM.Helpers
                 var copy = new JArray();
                 foreach (var item in token.Children())
                 {
+                    if (item.Type != JTokenType.Object && item.Type != JTokenType.Array && (!keepAll || IsEmpty(item)))
+                        continue;
                     var child = item.Type == JTokenType.Object || item.Type == JTokenType.Array ? Minimal(item, names, path, keepAll) : item.DeepClone();
                     if (child.Type != JTokenType.Object && child.Type != JTokenType.Array || child.HasValues)
                         copy.Add(child);

@@ -8,7 +8,7 @@ namespace SCIM.Providers
         public override void Create(AuthenticationTokenCreateContext context)
         {
             var expireMinutes =300;
-            context.Ticket.Properties.ExpiresUtc = new DateTimeOffset(DateTime.Now.AddSeconds(expireMinutes));
+            context.Ticket.Properties.ExpiresUtc = new DateTimeOffset(DateTime.Now.AddMinutes(expireMinutes));
 
             context.SetToken(context.SerializeTicket());
         }

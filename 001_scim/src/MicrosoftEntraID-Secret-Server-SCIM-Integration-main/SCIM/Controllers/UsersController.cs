@@ -88,7 +88,7 @@ namespace SCIM.Controllers
                         {
                             if (requestType == "Post" && user.UserName == userEmailId)
                             {
-                                var r = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_UsersByIDUrl + SSUserByEmail.UserList.FirstOrDefault().ID), await SSBaseUrl(), await PlatformBaseUrl());
+                                var r = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_UsersByIDUrl + SSUserByEmail.UserList.FirstOrDefault(x => x.EmailAddress == userEmailId).ID), await SSBaseUrl(), await PlatformBaseUrl());
 
                                 if (!r.IsSuccessStatusCode)
                                 {

@@ -67,7 +67,7 @@ namespace SCIM.Controllers
         /// Retrieves a list of PrivilegedData records, including their PrivilegedDataExtension records.
         /// </summary>
         /// <returns>An IActionResult representing the list of PrivilegedData records, including their PrivilegedDataExtension records.</returns>
-        [HttpGet(), EndpointDescription("This endpoint retrieves a list of PrivilegedData records, including their PrivilegedDataExtension records.")]
+        [HttpGet("[controller]/GetWithExtension"), EndpointDescription("This endpoint retrieves a list of PrivilegedData records, including their PrivilegedDataExtension records.")]
         public async Task<IActionResult> GetWithExtension()
         {
             var extensions = base.dbAccess.PrivilegedDataExtension.ToList();
@@ -76,7 +76,7 @@ namespace SCIM.Controllers
             List<PrivilegedData2> privDataToReturn = new List<PrivilegedData2>();
 
             list item = new list(GetPrivData);
-            await item.Invoke(listOfPrivilegedData);
+            privDataToReturn.AddRange(await item.Invoke(listOfPrivilegedData));
 
 
             return Ok(privDataToReturn);
@@ -95,7 +95,7 @@ namespace SCIM.Controllers
             List<PrivilegedData2> privDataToReturn = new List<PrivilegedData2>();
 
             list item = new list(GetPrivData);
-            await item.Invoke(listOfPrivilegedData);
+            privDataToReturn.AddRange(await item.Invoke(listOfPrivilegedData));
 
             return Ok(privDataToReturn);
         }
@@ -113,7 +113,7 @@ namespace SCIM.Controllers
             var privilegedData2s = new List<PrivilegedData2>();
 
             list item = new list(GetPrivData);
-            await item.Invoke(listOfPrivilegedData);
+            privilegedData2s.AddRange(await item.Invoke(listOfPrivilegedData));
 
             var processed = Convert(privilegedData2s);
             return Ok(new List<PrivilegedData3>() { processed });
@@ -314,7 +314,7 @@ namespace SCIM.Controllers
         [HttpPut(), EndpointDescription("This endpoint update PrivilegedDataExtension records in the database with the specified privilegedDataId using the provided ssData.")]
         public IActionResult Put(int privilegedDataId, [FromBody] PrivilegedDataExtension ssData)
         {
-            var exdatas = base.dbAccess.PrivilegedDataExtension.Find(privilegedDataId);
+            var exdatas = base.dbAccess.PrivilegedDataExtension.FirstOrDefault(x => x.privilegedDataId == privilegedDataId);
             if (exdatas == null)
             {
                 _logger.LogError("No record for PrivilegedData with id {0}", privilegedDataId);
@@ -390,7 +390,7 @@ namespace SCIM.Controllers
         [Route("[controller]/UpdateExternalIdBeingDeleted/{privilegedDataId}")]
         public async Task<IActionResult> PutExternalIdBeingDeleted(int privilegedDataId, [FromBody] PrivilegedDataExtension ssData)
         {
-            var exdatas = base.dbAccess.PrivilegedDataExtension.Find(privilegedDataId);
+            var exdatas = base.dbAccess.PrivilegedDataExtension.FirstOrDefault(x => x.privilegedDataId == privilegedDataId);
             if (exdatas == null)
             {
                 _logger.LogError("No record for PrivilegedData with id {0}", privilegedDataId);
@@ -416,7 +416,7 @@ namespace SCIM.Controllers
         /// <param name="privDataId">The ID of the PrivilegedData record to be updated.</param>
         /// <returns>An IActionResult representing the result of the update operation.</returns>
         [HttpPut]
-        [Route("[controller]/UpdateExternalIdBeingDeleted/{privilegedDataId}")]
+        [Route("[controller]/UpdatePrivDataExternalIdBeingDeleted/{privDataId}")]
         public async Task<IActionResult> PutExternalIdBeingDeleted([FromBody] PrivilegedData privData, int privDataId)
         {
             var datas = base.dbAccess.PrivilegedData.Find(privDataId);

@@ -12,6 +12,7 @@ using SecretServer.Model;
 using Microsoft.AspNetCore.Authorization;
 using System.Net;
 using System.Text;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using System.Data.SQLite;
 using System.Net.Http.Headers;
@@ -292,6 +293,7 @@ namespace SCIM.Controllers
             else
             {
                 await LogManager.Add(response.Content != null ? await response.Content.ReadAsStringAsync() : response.StatusCode + " Method: PrivilegedDataPermissionsController => AddJSONToDataTable => ExecuteGetAllSecretPermissionsReport", HttpStatusCode.BadRequest);
+                return await SSUnKnownReportError();
             }
             return _dataSet;
         }
@@ -349,7 +351,7 @@ namespace SCIM.Controllers
             {
                 builder.Append(" where " + options.Filter + " ");
             }
-            if (!string.IsNullOrEmpty(options?.SortBy))
+            if (!string.IsNullOrEmpty(options?.SortBy) && Regex.IsMatch(options.SortBy, @"^[\w\.""]+$"))
             {
                 builder.Append(" Order by " + options.SortBy);
                 if (options.SortOrder == "descending")
@@ -605,6 +607,12 @@ namespace SCIM.Controllers
                                 var rights = await SetPermission(privilegedDataPermissions, $"privilegeddata permission", operation.Value);
                                 privilegedDataPermission.secretAccessRoleName = rights;
                             }
+                            else
+                            {
+                                return await Mutability(field);
+                            }
+                            if (operation != patchRequest.Operations.Last())
+                                continue;
                             var body = JsonConvert.SerializeObject(privilegedDataPermission);
                             //3. update
 

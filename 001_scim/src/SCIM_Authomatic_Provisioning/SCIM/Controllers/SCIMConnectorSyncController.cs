@@ -63,10 +63,10 @@ namespace SCIM.Controllers
                     #region Check valid email address or not. If not found set username as Email
                     if (thirdPartyUser.Emails is not null && thirdPartyUser.Emails?.Count() > 1)
                     {
-                        foreach (var emailItem in thirdPartyUser.Emails)
+                        foreach (var emailItem in thirdPartyUser.Emails.ToList())
                         {
                             if (emailItem.Primary == false && emailItem.Type != "work")
-                                thirdPartyUser.Emails?.ToList().Remove(emailItem);
+                                ((List<Email>)thirdPartyUser.Emails).Remove(emailItem);
                         }
                     }
                     else if (IsValidEmail(thirdPartyUser.UserName))

@@ -116,6 +116,7 @@ namespace SCIM.Controllers
                 string strlogContent = responseMessage.Content != null ? await responseMessage.Content.ReadAsStringAsync() : responseMessage.StatusCode.ToString() + " Method: UserController => AddJSONToDataTable => ExecuteGetUsersReport";
 
                 await LogManager.Add(strlogContent, HttpStatusCode.BadRequest, null);
+                return await SSUnKnownReportError();
             }
 
             result = await CreateReoprt(ScimConstants.SS_URL.SS_Report_All_User_Groups, ScimConstants.SS_URL.SS_GroupCategoryID
@@ -161,6 +162,7 @@ namespace SCIM.Controllers
                 string strlogContent = responseMessage.Content != null ? await responseMessage.Content.ReadAsStringAsync() : responseMessage.StatusCode.ToString() + " Method: UserController => AddJSONToDataTable => ExecuteGetAllUserGroupsReport";
 
                 await LogManager.Add(strlogContent, HttpStatusCode.BadRequest, null);
+                return await SSUnKnownReportError();
             }
             if (_configManager.Fetch_User_Roles)
             {
@@ -205,6 +207,7 @@ namespace SCIM.Controllers
                     string strlogContent = responseMessage.Content != null ? await responseMessage.Content.ReadAsStringAsync() : responseMessage.StatusCode.ToString() + " Method: UserController => AddJSONToDataTable => ExecuteGetUsersRolesReport";
 
                     await LogManager.Add(strlogContent, HttpStatusCode.BadRequest, null);
+                    return await SSUnKnownReportError();
                 }
             }
             return _dataSet;

@@ -21,10 +21,11 @@ namespace SCIM.Extensions
                 message = context.Exception.InnerException.Message;
             }
             LogManager.Add("Message: " + message + ", StackTrace: " + context.Exception.StackTrace, HttpStatusCode.InternalServerError, null);
-            ObjectResult apiResponse = new ObjectResult(new StringContent("An unhandled exception was thrown by service."));            
+            ObjectResult apiResponse = new ObjectResult("An unhandled exception was thrown by service.");            
             apiResponse.StatusCode = 500;
             context.HttpContext.Features.Get<IHttpResponseFeature>().ReasonPhrase = "Internal Server Error.Please Contact your Administrator.";            
-            apiResponse.ExecuteResultAsync(context);           
+            context.Result = apiResponse;
+            context.ExceptionHandled = true;
             return;
         }
     }

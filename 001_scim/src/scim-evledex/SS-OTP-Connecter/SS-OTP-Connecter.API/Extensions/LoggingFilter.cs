@@ -71,13 +71,13 @@ namespace SCIM.Extensions
                 {
 
                    
-                        var property = executedContext.GetType().GetProperty("StatusCode");
+                        var property = executedContext.Result?.GetType().GetProperty("StatusCode");
                         int statusCode = 200;
 
                         // Check if the property exists and is of int type
                         if (property != null && property.CanRead && property.PropertyType == typeof(int))
                         {
-                            statusCode = (int)property.GetValue(executedContext);
+                            statusCode = (int)property.GetValue(executedContext.Result);
                         }
                         else if (executedContext.Exception != null)
                         {

@@ -119,7 +119,7 @@ namespace SCIM.Controllers
                                 break;
                             }
                             //This will merge the SecretServer user properties to 3rdParty user properties
-                            if (includeUser.Emails == null || includeUser.Emails.Count() == 0 || includeUser.Emails.Any(x => x.Primary != true))
+                            if (includeUser.Emails == null || includeUser.Emails.Count() == 0 || includeUser.Emails.All(x => x.Primary != true))
                             {
                                 var mail = new SCIM.Models.Users.Email { Value = emailID, Type = "work", Primary = true };
                                 if (includeUser.Emails == null)
