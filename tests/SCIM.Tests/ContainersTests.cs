@@ -258,6 +258,10 @@ namespace SCIM.Tests
             Assert.Equal("Edit", (string)patched["rights"].Single());
             Assert.Equal("List", (string)(await SSPermission(patched))["secretAccessRoleName"]);
             await Read(await app.PatchAsync(url, Json(Patch(Op("remove", "rights", null)))), HttpStatusCode.BadRequest);
+
+            // every operation counts, the last one last; a field other than rights is not taken as done
+            Assert.Equal("View", (string)(await Read(await app.PatchAsync(url, Json(Patch(Op("replace", "rights", "Owner"), Op("replace", "rights", "View")))), HttpStatusCode.OK))["rights"].Single());
+            Assert.Equal("mutability", (string)(await Read(await app.PatchAsync(url, Json(Patch(Op("replace", "user", new JObject { ["value"] = UserUrn + "1" })))), HttpStatusCode.BadRequest))["scimType"]);
         }
 
         [Fact]

@@ -599,6 +599,8 @@ namespace SCIM.Controllers
 
                                     secretServerFolderPermission.folderAccessRoleName = containerPermission;
                                     secretServerFolderPermission.secretAccessRoleName = privilegedDataPermission;
+                                    if (operation != patchRequest.Operations.Last())
+                                        break;
 
                                     string body = (JsonConvert.SerializeObject(secretServerFolderPermission));
 
@@ -626,7 +628,7 @@ namespace SCIM.Controllers
                                         return await System.Threading.Tasks.Task.FromResult(new OkObjectResult(JsonHelper.RemoveEmptyChildren(JToken.FromObject(model))));
                                     }
                                 default:
-                                    break;
+                                    return await Mutability(path);
                             }
                             break;
                         case "remove":

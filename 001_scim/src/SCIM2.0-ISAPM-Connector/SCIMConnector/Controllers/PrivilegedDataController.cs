@@ -156,12 +156,12 @@ namespace SCIM.Controllers
         /// <summary>
         /// Handles HTTP POST requests to create a new PrivilegedData record and a corresponding PrivilegedDataExtension record.
         /// </summary>
-        /// <param name="privData">The PrivilegedData object to be created.</param>
-        /// <param name="ssData">The PrivilegedDataExtension object to be created.</param>
+        /// <param name="body">The PrivilegedData object to be created, with the PrivilegedDataExtension object to be created.</param>
         /// <returns>An IActionResult representing the HTTP response.</returns>
         [HttpPost, EndpointDescription("This endpoint creates a new PrivilegedData record and a corresponding PrivilegedDataExtension record.")]
-        public IActionResult Post([FromBody] PrivilegedData privData, [FromBody] PrivilegedDataExtension ssData)
+        public IActionResult Post([FromBody] PrivilegedData2 body)
         {
+            PrivilegedData privData = body?.privilegedData; PrivilegedDataExtension ssData = body?.privilegedDataExtension?.FirstOrDefault();
 
             if (privData != null && ssData != null)
             {
@@ -230,12 +230,12 @@ namespace SCIM.Controllers
         /// </summary>
         /// <param name="privDataId">The ID of the PrivilegedData record to update.</param>
         /// <param name="privDataExDataId">The ID of the PrivilegedDataExtension record to update.</param>
-        /// <param name="privData">The data to update the PrivilegedData record with.</param>
-        /// <param name="ssData">The data to update the PrivilegedDataExtension record with.</param>
+        /// <param name="body">The data to update the PrivilegedData record with, with the data to update the PrivilegedDataExtension record with.</param>
         /// <returns>An IActionResult representing the result of the update operation.</returns>
         [HttpPut("{privDataId}/{privDataExDataId}"), EndpointDescription("This endpoint updates the PrivilegedData and PrivilegedDataExtension records with the specified IDs using the provided data.")]
-        public IActionResult Put(int privDataId, int privDataExDataId, [FromBody] PrivilegedData privData, [FromBody] PrivilegedDataExtension ssData)
+        public IActionResult Put(int privDataId, int privDataExDataId, [FromBody] PrivilegedData2 body)
         {
+            PrivilegedData privData = body?.privilegedData; PrivilegedDataExtension ssData = body?.privilegedDataExtension?.FirstOrDefault();
             var datas = base.dbAccess.PrivilegedData.Find(privDataId);
             var exdatas = base.dbAccess.PrivilegedDataExtension.Find(privDataExDataId);
             if (datas == null)
