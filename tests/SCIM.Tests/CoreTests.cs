@@ -55,7 +55,7 @@ namespace SCIM.Tests
                 await stub.PutAsync("/SecretServer/api/v1/reports/" + stored["id"], ServiceFixture.Json(broken));
                 try
                 {
-                    Assert.Equal(HttpStatusCode.InternalServerError, (await app.GetAsync(url)).StatusCode);
+                    Assert.Contains("running the report", (string)(await ServiceFixture.Read(await app.GetAsync(url), HttpStatusCode.InternalServerError))["detail"]);
                 }
                 finally
                 {

@@ -228,13 +228,13 @@ namespace SCIM.Controllers
         {
             this.sqlite_conn?.Close();
             await LogManager.Add(ScimErrorDetail.SSUnKnownReportError() + " " + message, HttpStatusCode.BadRequest);
-            return new ObjectResult(new ScimError(HttpStatusCode.InternalServerError, ScimErrorDetail.SSUnKnownReportError() + " " + message, null)) { StatusCode = (int)HttpStatusCode.InternalServerError };
+            return new ObjectResult(new ScimError(HttpStatusCode.InternalServerError, null, ScimErrorDetail.SSUnKnownReportError() + " " + message)) { StatusCode = (int)HttpStatusCode.InternalServerError };
         }
         [NonAction]
         public virtual async Task<IActionResult> SSCreateReportFail()
         {
             await LogManager.Add(ScimErrorDetail.SSCreateReportFail(), HttpStatusCode.BadRequest);
-            return new ObjectResult(new ScimError(HttpStatusCode.InternalServerError, ScimErrorDetail.SSCreateReportFail(), null)) { StatusCode = (int)HttpStatusCode.InternalServerError };
+            return new ObjectResult(new ScimError(HttpStatusCode.InternalServerError, null, ScimErrorDetail.SSCreateReportFail())) { StatusCode = (int)HttpStatusCode.InternalServerError };
         }
         [NonAction]
         public virtual async Task<IActionResult> FilterNotInProperFormat(string filter, string message = "")
