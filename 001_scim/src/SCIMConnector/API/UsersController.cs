@@ -573,7 +573,7 @@ namespace SCIM.Controllers
                         if (token.First!.Path == "value")
                             jvalue = token.First;
                         else
-                            jvalue = token.First.Next;
+                            jvalue = token["value"];
                         if (jvalue != null)
                         {
                             foreach (JProperty jToken in jvalue)
@@ -701,7 +701,7 @@ namespace SCIM.Controllers
                     {
                         foreach (JToken token in operations)
                         {
-                            JToken? jvalue = token.Last;
+                            JToken? jvalue = token["value"];
                             if (jvalue != null)
                             {
                                 foreach (JToken jToken1 in jvalue)
@@ -805,7 +805,7 @@ namespace SCIM.Controllers
                                             if (_jarrayp.primary == "False")
                                             {
                                                 NameValueCollection jobject = new NameValueCollection();
-                                                jobject["itemValue"] = body["Operations"]![0]["value"]!["emails"][0]["value"]!.ToString();
+                                                jobject["itemValue"] = token["value"]!["emails"][0]["value"]!.ToString();
                                                 var resp = await _sSHelper.UpdateFieldValue(domain, Id, "email", jobject);
                                                 string response2 = await resp.Content.ReadAsStringAsync();
 
@@ -825,7 +825,7 @@ namespace SCIM.Controllers
                                         //Logic for "externalId" attribute
                                         if (_jarray1.Path == "externalId")
                                         {
-                                            var resp = await _sSHelper.SetField(domain, Id, "external id", body["Operations"]![0]["value"]!["externalId"]!.ToString()!);
+                                            var resp = await _sSHelper.SetField(domain, Id, "external id", token["value"]!["externalId"]!.ToString()!);
                                             string response2 = await resp.Content.ReadAsStringAsync();
 
                                             if (resp.StatusCode == System.Net.HttpStatusCode.OK)
@@ -895,7 +895,7 @@ namespace SCIM.Controllers
                                         //Logic for "MISC:DirectoryName" attribute
                                         if (_jarray1.Path == "MISC:DirectoryName")
                                         {
-                                            var resp = await _sSHelper.SetField(domain, Id, "member of active directory", body["Operations"]![0]["value"]!["MISC:DirectoryName"]!.ToString()!);
+                                            var resp = await _sSHelper.SetField(domain, Id, "member of active directory", token["value"]!["MISC:DirectoryName"]!.ToString()!);
                                             string response2 = await resp.Content.ReadAsStringAsync();
 
                                             if (resp.StatusCode == System.Net.HttpStatusCode.OK)
@@ -939,7 +939,7 @@ namespace SCIM.Controllers
                                         //Logic for "password" attribute
                                         if (_jarray1.Path == "password")
                                         {
-                                            result = await _sSHelper.ChangePassword(domain, Id, body["Operations"]![0]["value"]!["password"]!.ToString());
+                                            result = await _sSHelper.ChangePassword(domain, Id, token["value"]!["password"]!.ToString());
                                             string response2 = await result.Content.ReadAsStringAsync();
 
                                             if (result.StatusCode == System.Net.HttpStatusCode.OK)
