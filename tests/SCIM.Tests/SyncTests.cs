@@ -59,34 +59,48 @@ namespace SCIM.Tests
             Assert.Contains("Slack", list["Resources"].Select(a => (string)a["name"]));
         }
 
-        [Fact]
-        public async Task SyncSCIMUsers_adds_the_missing_users_and_groups_of_the_other_server()
+        /// <summary>A small third-party server on a loopback port, mapped by <paramref name="map"/>, for the length of <paramref name="job"/> (given its url).</summary>
+        private static async Task ThirdParty(Action<WebApplication> map, Func<string, Task> job)
         {
-            var (client, token) = await Connector();
-            string user = NewName(), group = NewName();
             var other = WebApplication.Create();
             other.Urls.Add("http://127.0.0.1:0");
-            other.MapGet("/Users", () => Results.Text(new JObject { ["Resources"] = new JArray(new JObject
-            {
-                ["id"] = "7", ["userName"] = user, ["displayName"] = "D " + user, ["active"] = true,
-                ["emails"] = new JArray(new JObject { ["value"] = user + "@example.com", ["type"] = "work" })
-            }) }.ToString(), "application/json"));
-            other.MapGet("/Groups", () => Results.Text(new JObject { ["Resources"] = new JArray(new JObject
-            {
-                ["id"] = "8", ["displayName"] = group, ["members"] = new JArray(new JObject { ["value"] = "7", ["display"] = user })
-            }) }.ToString(), "application/json"));
+            map(other);
             await other.StartAsync();
             try
             {
-                Assert.True((bool)await Post(client, "SyncSCIMUsers", new JObject
-                {
-                    ["SCIM_Token"] = token, ["ListUsersURL"] = other.Urls.Single() + "/Users", ["ListGroupsURL"] = other.Urls.Single() + "/Groups"
-                }));
+                await job(other.Urls.Single());
             }
             finally
             {
                 await other.StopAsync();
             }
+        }
+
+        /// <summary>A user made in the connector, with a primary work email.</summary>
+        private async Task<JToken> ConnectorUser(string name) => await ServiceFixture.Read(await (await _fx.ApplicationClient()).PostAsync("/v2/users", ServiceFixture.Json(new JObject
+        {
+            ["userName"] = name, ["emails"] = new JArray(new JObject { ["value"] = name + "@example.com", ["type"] = "work", ["primary"] = true })
+        })), HttpStatusCode.Created);
+
+        private static IResult List(params JObject[] resources) => Results.Text(new JObject { ["Resources"] = new JArray(resources) }.ToString(), "application/json");
+
+        /// <summary>SyncSCIMUsers from a third party that lists these users and groups; the job's answer.</summary>
+        private static async Task<bool> SyncSCIMUsers(HttpClient client, string token, JObject[] users, JObject[] groups)
+        {
+            bool done = false;
+            await ThirdParty(other => { other.MapGet("/Users", () => List(users)); other.MapGet("/Groups", () => List(groups)); }, async url =>
+                done = (bool)await Post(client, "SyncSCIMUsers", new JObject { ["SCIM_Token"] = token, ["ListUsersURL"] = url + "/Users", ["ListGroupsURL"] = url + "/Groups" }));
+            return done;
+        }
+
+        [Fact]
+        public async Task SyncSCIMUsers_adds_the_missing_users_and_groups_of_the_other_server()
+        {
+            var (client, token) = await Connector();
+            string user = NewName(), group = NewName();
+            Assert.True(await SyncSCIMUsers(client, token,
+                new[] { new JObject { ["id"] = "7", ["userName"] = user, ["displayName"] = "D " + user, ["active"] = true, ["emails"] = new JArray(new JObject { ["value"] = user + "@example.com", ["type"] = "work" }) } },
+                new[] { new JObject { ["id"] = "8", ["displayName"] = group, ["members"] = new JArray(new JObject { ["value"] = "7", ["display"] = user }) } }));
             var app = await _fx.ApplicationClient();
             var added = (JObject)await ServiceFixture.Read(await app.GetAsync($"/v2/users?filter=userName eq \"{user}\""), HttpStatusCode.OK);
             Assert.Equal(user + "@example.com", (string)added["Resources"].Single()["emails"][0]["value"]);
@@ -99,28 +113,10 @@ namespace SCIM.Tests
         {
             var (client, token) = await Connector();
             string user = NewName(), noEmail = NewName(), group = NewName();
-            var other = WebApplication.Create();
-            other.Urls.Add("http://127.0.0.1:0");
-            other.MapGet("/Users", () => Results.Text(new JObject { ["Resources"] = new JArray(
-                new JObject { ["id"] = "7", ["userName"] = user, ["emails"] = new JArray(new JObject { ["value"] = user + "@example.com" }) },
-                new JObject { ["id"] = "9", ["userName"] = noEmail }) }.ToString(), "application/json"));
-            other.MapGet("/Groups", () => Results.Text(new JObject { ["Resources"] = new JArray(new JObject
-            {
-                ["id"] = "8", ["displayName"] = group, ["members"] = new JArray(new JObject { ["value"] = "7", ["display"] = user }, new JObject { ["value"] = "9", ["display"] = noEmail })
-            }) }.ToString(), "application/json"));
-            await other.StartAsync();
-            try
-            {
-                // the connector refuses a user without an email (Is_Emailid_Optional is false)
-                Assert.False((bool)await Post(client, "SyncSCIMUsers", new JObject
-                {
-                    ["SCIM_Token"] = token, ["ListUsersURL"] = other.Urls.Single() + "/Users", ["ListGroupsURL"] = other.Urls.Single() + "/Groups"
-                }));
-            }
-            finally
-            {
-                await other.StopAsync();
-            }
+            // the connector refuses a user without an email (Is_Emailid_Optional is false)
+            Assert.False(await SyncSCIMUsers(client, token,
+                new[] { new JObject { ["id"] = "7", ["userName"] = user, ["emails"] = new JArray(new JObject { ["value"] = user + "@example.com" }) }, new JObject { ["id"] = "9", ["userName"] = noEmail } },
+                new[] { new JObject { ["id"] = "8", ["displayName"] = group, ["members"] = new JArray(new JObject { ["value"] = "7", ["display"] = user }, new JObject { ["value"] = "9", ["display"] = noEmail }) } }));
             var groups = (JObject)await ServiceFixture.Read(await (await _fx.ApplicationClient()).GetAsync($"/v2/groups?filter=displayName eq \"{group}\""), HttpStatusCode.OK);
             Assert.Equal(user, (string)groups["Resources"].Single()["members"].Single()["display"]);
         }
@@ -130,10 +126,7 @@ namespace SCIM.Tests
         {
             var (client, token) = await Connector();
             string name = NewName();
-            await ServiceFixture.Read(await (await _fx.ApplicationClient()).PostAsync("/v2/users", ServiceFixture.Json(new JObject
-            {
-                ["userName"] = name, ["emails"] = new JArray(new JObject { ["value"] = name + "@example.com", ["type"] = "work", ["primary"] = true })
-            })), HttpStatusCode.Created);
+            await ConnectorUser(name);
             var done = await Post(client, "SyncThirdPartyUsers", new JObject
             {
                 ["SCIM_Token"] = token, ["ThirdParty_Token"] = token, ["ThirdParty_Url"] = client.BaseAddress.ToString()
@@ -141,22 +134,11 @@ namespace SCIM.Tests
             Assert.Contains($"User : {name} updated successfully", (string)done["detail"]);
 
             // of a third-party user's emails, one that is neither primary nor work is not taken over
-            var other = WebApplication.Create();
-            other.Urls.Add("http://127.0.0.1:0");
             var held = new JObject { ["id"] = "5", ["userName"] = name, ["emails"] = new JArray(
                 new JObject { ["value"] = name + "@home.example", ["type"] = "home", ["primary"] = false },
                 new JObject { ["value"] = name + "@work.example", ["type"] = "work", ["primary"] = true }) };
-            other.MapGet("/v2/Users", () => Results.Text(new JObject { ["Resources"] = new JArray(held) }.ToString(), "application/json"));
-            other.MapGet("/v2/Users/5", () => Results.Text(held.ToString(), "application/json"));
-            await other.StartAsync();
-            try
-            {
-                await Post(client, "SyncThirdPartyUsers", new JObject { ["SCIM_Token"] = token, ["ThirdParty_Token"] = "t", ["ThirdParty_Url"] = other.Urls.Single() + "/" });
-            }
-            finally
-            {
-                await other.StopAsync();
-            }
+            await ThirdParty(other => { other.MapGet("/v2/Users", () => List(held)); other.MapGet("/v2/Users/5", () => Results.Text(held.ToString(), "application/json")); }, async url =>
+                await Post(client, "SyncThirdPartyUsers", new JObject { ["SCIM_Token"] = token, ["ThirdParty_Token"] = "t", ["ThirdParty_Url"] = url + "/" }));
             var synced = (JObject)await ServiceFixture.Read(await (await _fx.ApplicationClient()).GetAsync($"/v2/users?filter=userName eq \"{name}\""), HttpStatusCode.OK);
             Assert.Equal(name + "@work.example", (string)synced["Resources"].Single()["emails"].Single()["value"]);
         }
@@ -167,35 +149,27 @@ namespace SCIM.Tests
             var (client, token) = await Connector();
             string name = NewName(), group = NewName();
             var app = await _fx.ApplicationClient();
-            var user = await ServiceFixture.Read(await app.PostAsync("/v2/users", ServiceFixture.Json(new JObject
-            {
-                ["userName"] = name, ["emails"] = new JArray(new JObject { ["value"] = name + "@example.com", ["type"] = "work", ["primary"] = true })
-            })), HttpStatusCode.Created);
+            var user = await ConnectorUser(name);
             await ServiceFixture.Read(await app.PostAsync("/v2/groups", ServiceFixture.Json(new JObject
             {
                 ["displayName"] = group, ["members"] = new JArray(new JObject { ["value"] = user["id"] })
             })), HttpStatusCode.Created);
             var created = new List<JObject>();
-            var other = WebApplication.Create();
-            other.Urls.Add("http://127.0.0.1:0");
-            other.MapGet("/v2/ResourceTypes", () => Results.Text(new JObject { ["Resources"] = new JArray(new JObject { ["name"] = "User" }, new JObject { ["name"] = "Group" }) }.ToString(), "application/json"));
-            other.MapGet("/v2/Groups", () => Results.Text(new JObject { ["Resources"] = new JArray(new JObject { ["id"] = "tp-9", ["displayName"] = group }) }.ToString(), "application/json"));
-            other.MapGet("/v2/Users", () => Results.Text(new JObject { ["Resources"] = new JArray() }.ToString(), "application/json"));
-            other.MapPost("/v2/Users", async (HttpRequest request) =>
+            await ThirdParty(other =>
             {
-                created.Add(JObject.Parse(await new StreamReader(request.Body).ReadToEndAsync()));
-                return Results.StatusCode(201);
-            });
-            await other.StartAsync();
-            try
+                other.MapGet("/v2/ResourceTypes", () => List(new JObject { ["name"] = "User" }, new JObject { ["name"] = "Group" }));
+                other.MapGet("/v2/Groups", () => List(new JObject { ["id"] = "tp-9", ["displayName"] = group }));
+                other.MapGet("/v2/Users", () => List());
+                other.MapPost("/v2/Users", async (HttpRequest request) =>
+                {
+                    created.Add(JObject.Parse(await new StreamReader(request.Body).ReadToEndAsync()));
+                    return Results.StatusCode(201);
+                });
+            }, async url =>
             {
-                var done = await Post(client, "SyncUser", new JObject { ["SCIM_Token"] = token, ["ThirdParty_Token"] = "t", ["ThirdParty_Url"] = other.Urls.Single() + "/" });
+                var done = await Post(client, "SyncUser", new JObject { ["SCIM_Token"] = token, ["ThirdParty_Token"] = "t", ["ThirdParty_Url"] = url + "/" });
                 Assert.True(((string)done["detail"]).Contains($"User : {name} created successfully"), (string)done["detail"]);
-            }
-            finally
-            {
-                await other.StopAsync();
-            }
+            });
             var arrived = created.Single(u => (string)u["userName"] == name);
             Assert.Equal(name + "@example.com", (string)arrived["emails"][0]["value"]);
             Assert.Equal("tp-9", (string)arrived["groups"].Single()["value"]);
@@ -207,32 +181,21 @@ namespace SCIM.Tests
         {
             var (client, token) = await Connector();
             string name = NewName();
-            await ServiceFixture.Read(await (await _fx.ApplicationClient()).PostAsync("/v2/users", ServiceFixture.Json(new JObject
-            {
-                ["userName"] = name, ["emails"] = new JArray(new JObject { ["value"] = name + "@example.com", ["type"] = "work", ["primary"] = true })
-            })), HttpStatusCode.Created);
+            await ConnectorUser(name);
             var held = new JObject { ["id"] = "tp-1", ["userName"] = name, ["emails"] = new JArray(
                 new JObject { ["value"] = "old@example.com", ["primary"] = true }, new JObject { ["value"] = "other@example.com", ["primary"] = false }) };
             JObject updated = null;
-            var other = WebApplication.Create();
-            other.Urls.Add("http://127.0.0.1:0");
-            other.MapGet("/v2/ResourceTypes", () => Results.Text(new JObject { ["Resources"] = new JArray(new JObject { ["name"] = "User" }) }.ToString(), "application/json"));
-            other.MapGet("/v2/Users", () => Results.Text(new JObject { ["Resources"] = new JArray(held) }.ToString(), "application/json"));
-            other.MapGet("/v2/Users/tp-1", () => Results.Text(held.ToString(), "application/json"));
-            other.MapPut("/v2/Users/tp-1", async (HttpRequest request) =>
+            await ThirdParty(other =>
             {
-                updated = JObject.Parse(await new StreamReader(request.Body).ReadToEndAsync());
-                return Results.Text(updated.ToString(), "application/json");
-            });
-            await other.StartAsync();
-            try
-            {
-                await Post(client, "SyncUser", new JObject { ["SCIM_Token"] = token, ["ThirdParty_Token"] = "t", ["ThirdParty_Url"] = other.Urls.Single() + "/" });
-            }
-            finally
-            {
-                await other.StopAsync();
-            }
+                other.MapGet("/v2/ResourceTypes", () => List(new JObject { ["name"] = "User" }));
+                other.MapGet("/v2/Users", () => List(held));
+                other.MapGet("/v2/Users/tp-1", () => Results.Text(held.ToString(), "application/json"));
+                other.MapPut("/v2/Users/tp-1", async (HttpRequest request) =>
+                {
+                    updated = JObject.Parse(await new StreamReader(request.Body).ReadToEndAsync());
+                    return Results.Text(updated.ToString(), "application/json");
+                });
+            }, async url => await Post(client, "SyncUser", new JObject { ["SCIM_Token"] = token, ["ThirdParty_Token"] = "t", ["ThirdParty_Url"] = url + "/" }));
             Assert.Equal(name + "@example.com", (string)updated["emails"].Single(e => (bool?)e["primary"] == true)["value"]);
         }
     }
