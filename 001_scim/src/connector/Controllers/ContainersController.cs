@@ -1,6 +1,0 @@
-namespace SCIM.Controllers
-{
-    public partial class ContainersController : BaseController
-    {
-    }
-}
