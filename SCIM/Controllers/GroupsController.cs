@@ -41,17 +41,17 @@ namespace SCIM.Controllers
             if (response.IsSuccessStatusCode)
             {
                 var secretServerGroup = JsonConvert.DeserializeObject<SercretServerGroupRecord>(await response.Content.ReadAsStringAsync());
-                IActionResult objGroup = await CreateSCIMGroup(secretServerGroup);
-                if (objGroup is OkObjectResult)
+                IActionResult scimGroupResult = await CreateSCIMGroup(secretServerGroup);
+                if (scimGroupResult is OkObjectResult)
                 {
-                    var group = JsonConvert.DeserializeObject<Models.Groups.LinkedObjectGroup>((objGroup as OkObjectResult).Value.ToString());
+                    var group = JsonConvert.DeserializeObject<Models.Groups.LinkedObjectGroup>((scimGroupResult as OkObjectResult).Value.ToString());
                     group.LinkGroup.source = secretServerGroup.DomainName;
                     group.LinkGroup.nativeIdentifier = secretServerGroup.AdGuid;
                     return new OkObjectResult(JsonHelper.RemoveEmptyChildren(JToken.FromObject(group)));
                 }
                 else
                 {
-                    return objGroup;
+                    return scimGroupResult;
                 }
             }
             return await SSErrorResponse(response);
@@ -61,16 +61,14 @@ namespace SCIM.Controllers
         [AcceptVerbs("GET")]
         public async Task<IActionResult> Get([FromQuery] ScimQueryOptions options)
         {
-            IActionResult objGroup = await Query(options);
-            return objGroup;
+            return await Query(options);
         }
 
         [AcceptVerbs("POST")]
         [Route("search")]
         public async Task<IActionResult> Search(ScimQueryOptions options)
         {
-            IActionResult objGroup = await Query(options);
-            return objGroup;
+            return await Query(options);
         }
         #endregion
 
@@ -114,12 +112,12 @@ namespace SCIM.Controllers
                         bodyGroupUser.Add("userId", uniqueResourceUser.Id);
 
                         //Add Member
-                        var response1 = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + string.Format(ScimConstants.SS_URL.SS_CreateUserInGroupsUrl, secretServerGroup.ID)), body: bodyGroupUser, await SSBaseUrl(), await PlatformBaseUrl());
-                        if (!response1.IsSuccessStatusCode)
+                        var addMemberResponse = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + string.Format(ScimConstants.SS_URL.SS_CreateUserInGroupsUrl, secretServerGroup.ID)), body: bodyGroupUser, await SSBaseUrl(), await PlatformBaseUrl());
+                        if (!addMemberResponse.IsSuccessStatusCode)
                         {
-                            return await SSErrorResponse(response1);
+                            return await SSErrorResponse(addMemberResponse);
                         }
-                        var secretServerGroupUser = JsonConvert.DeserializeObject<SecretServerUserGroupRecord>(await response1.Content.ReadAsStringAsync());
+                        var secretServerGroupUser = JsonConvert.DeserializeObject<SecretServerUserGroupRecord>(await addMemberResponse.Content.ReadAsStringAsync());
                         objGroup.Members.Add(new Member()
                         {
                             Value = "urn:ietf:params:scim:schemas:extension:enterprise:2.0:User:" + secretServerGroupUser.UserId,
@@ -131,7 +129,7 @@ namespace SCIM.Controllers
 
                 return await Task.FromResult(new ObjectResult(JsonHelper.RemoveEmptyChildren(JToken.FromObject(objGroup)))
                 {
-                    StatusCode = 201
+                    StatusCode = (int)System.Net.HttpStatusCode.Created
                 });
             }
             else
@@ -217,13 +215,13 @@ namespace SCIM.Controllers
                         }
                         bodyGroupUser.Add("userId", uniqueResourceUser.Id);
 
-                        var response1 = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + string.Format(ScimConstants.SS_URL.SS_CreateUserInGroupsUrl, secretServerGroup.ID)), body: bodyGroupUser, await SSBaseUrl(), await PlatformBaseUrl());
+                        var addMemberResponse = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + string.Format(ScimConstants.SS_URL.SS_CreateUserInGroupsUrl, secretServerGroup.ID)), body: bodyGroupUser, await SSBaseUrl(), await PlatformBaseUrl());
 
-                        if (!response1.IsSuccessStatusCode)
+                        if (!addMemberResponse.IsSuccessStatusCode)
                         {
-                            return await SSErrorResponse(response1);
+                            return await SSErrorResponse(addMemberResponse);
                         }
-                        var secretServerGroupUser = JsonConvert.DeserializeObject<SecretServerUserGroupRecord>(await response1.Content.ReadAsStringAsync());
+                        var secretServerGroupUser = JsonConvert.DeserializeObject<SecretServerUserGroupRecord>(await addMemberResponse.Content.ReadAsStringAsync());
                         objGroup.Members.Add(new Member()
                         {
                             Value = "urn:ietf:params:scim:schemas:extension:enterprise:2.0:User:" + secretServerGroupUser.UserId,
@@ -251,10 +249,10 @@ namespace SCIM.Controllers
                     //Delete remaining users
                     foreach (var member in secretServerUserGroupsSummaryRequestResponse.UserGroupList)
                     {
-                        var response1 = await _httpClientHelper.DeleteURI(new Uri(await SSBaseUrl() + string.Format(ScimConstants.SS_URL.SS_DeleteUserFromGroupUrl, groupId, member.UserId)), await SSBaseUrl(), await PlatformBaseUrl());
-                        if (!response1.IsSuccessStatusCode)
+                        var deleteMemberResponse = await _httpClientHelper.DeleteURI(new Uri(await SSBaseUrl() + string.Format(ScimConstants.SS_URL.SS_DeleteUserFromGroupUrl, groupId, member.UserId)), await SSBaseUrl(), await PlatformBaseUrl());
+                        if (!deleteMemberResponse.IsSuccessStatusCode)
                         {
-                            return await SSErrorResponse(response1);
+                            return await SSErrorResponse(deleteMemberResponse);
                         }
                     }
 
@@ -298,8 +296,7 @@ namespace SCIM.Controllers
 
                     if (fieldItem == "id")
                     {
-                        var iActionResult = await Mutability("id");
-                        return iActionResult;
+                        return await Mutability("id");
                     }
                     if (operation == "add")
                     {
@@ -378,8 +375,7 @@ namespace SCIM.Controllers
                     {
                         if (fieldItem == "displayname")
                         {
-                            var iActionResult = await Mutability("displayName");
-                            return iActionResult;
+                            return await Mutability("displayName");
                         }
                         else if (fieldItem == "members")
                         {
@@ -633,9 +629,9 @@ namespace SCIM.Controllers
 
                 try
                 {
-                    var filter1 = new ScimFilter();
-                    options.Filter = filter1.FormatStringSQLite(options.Filter?.ToLower()).ToString();
-                    options.SortBy = filter1.ChangeDateColumn(options.SortBy?.ToLower());
+                    var scimFilter = new ScimFilter();
+                    options.Filter = scimFilter.FormatStringSQLite(options.Filter?.ToLower()).ToString();
+                    options.SortBy = scimFilter.ChangeDateColumn(options.SortBy?.ToLower());
                     ds = FilterDataFromSQLite(options);
                     resources = IncludeAndExcludeFields(JsonConvert.SerializeObject(ConvertDataSetTOListObject(ds.Tables["Records"])), options);
                 }
@@ -717,8 +713,8 @@ namespace SCIM.Controllers
             _dataTableMember.Columns.Add("$ref", typeof(string));
 
             _dataSet.Tables.Add(_dataTableMember);
-            var _relation1 = new DataRelation("_relMember", _dataSet.Tables["Groups"].Columns["Id"], _dataSet.Tables["Members"].Columns["GroupId"]);
-            _dataSet.Relations.Add(_relation1);
+            var _relationMember = new DataRelation("_relMember", _dataSet.Tables["Groups"].Columns["Id"], _dataSet.Tables["Members"].Columns["GroupId"]);
+            _dataSet.Relations.Add(_relationMember);
 
 
             _dataTablelinkedObject.Columns.Add("GroupId", typeof(string));
@@ -726,8 +722,8 @@ namespace SCIM.Controllers
             _dataTablelinkedObject.Columns.Add("nativeIdentifier", typeof(string));
 
             _dataSet.Tables.Add(_dataTablelinkedObject);
-            var _relation3 = new DataRelation("_rellinkedObject", _dataSet.Tables["Groups"].Columns["Id"], _dataSet.Tables["LinkedObject"].Columns["GroupId"]);
-            _dataSet.Relations.Add(_relation3);
+            var _relationLinkedObject = new DataRelation("_rellinkedObject", _dataSet.Tables["Groups"].Columns["Id"], _dataSet.Tables["LinkedObject"].Columns["GroupId"]);
+            _dataSet.Relations.Add(_relationLinkedObject);
             return _dataSet;
         }
 
@@ -736,9 +732,9 @@ namespace SCIM.Controllers
         {
             HttpResponseMessage response = null;
 
-            var response1 = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_All_Report), await SSBaseUrl(), await PlatformBaseUrl());
-            var secretServerReportReponse = JsonConvert.DeserializeObject<SecretServerReportSummaryRequestResponse>(await response1.Content.ReadAsStringAsync());
-            int? reportId = secretServerReportReponse.ReportList.FirstOrDefault(x => x.Name == ScimConstants.SS_URL.SS_Report_All_Group)?.ID;
+            var reportsResponse = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_All_Report), await SSBaseUrl(), await PlatformBaseUrl());
+            var secretServerReportResponse = JsonConvert.DeserializeObject<SecretServerReportSummaryRequestResponse>(await reportsResponse.Content.ReadAsStringAsync());
+            int? reportId = secretServerReportResponse.ReportList.FirstOrDefault(x => x.Name == ScimConstants.SS_URL.SS_Report_All_Group)?.ID;
             if (reportId.GetValueOrDefault() == 0)
             {
                 var bodyReport = new Dictionary<string, string>();
@@ -746,23 +742,22 @@ namespace SCIM.Controllers
                 bodyReport.Add("categoryId", ScimConstants.SS_URL.SS_GroupCategoryID);
                 bodyReport.Add("reportSql", System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Report_All_Group.sql")));
                 bodyReport.Add("description", ScimConstants.SS_URL.SS_Report_All_Group);
-                var response2 = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_Create_Custom_Report), bodyReport, await SSBaseUrl(), await PlatformBaseUrl());
-                if (response2.IsSuccessStatusCode)
+                var createReportResponse = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_Create_Custom_Report), bodyReport, await SSBaseUrl(), await PlatformBaseUrl());
+                if (createReportResponse.IsSuccessStatusCode)
                 {
-                    var report = JsonConvert.DeserializeObject<SecretServerReport>(await response2.Content.ReadAsStringAsync());
+                    var report = JsonConvert.DeserializeObject<SecretServerReport>(await createReportResponse.Content.ReadAsStringAsync());
                     reportId = report.ID;
                 }
                 else
                 {
                     string error;
-                    if (response2.Content != null)
+                    if (createReportResponse.Content != null)
                     {
-                        Task<string> content = response2.Content.ReadAsStringAsync();
-                        error = await content;
+                        error = await createReportResponse.Content.ReadAsStringAsync();
                     }
                     else
                     {
-                        error = response2.StatusCode.ToString() + " Method: GroupController => AddJSONToDataTable => CreateUserReport";
+                        error = createReportResponse.StatusCode.ToString() + " Method: GroupController => AddJSONToDataTable => CreateUserReport";
                     }
                     await LogManager.Add(error, System.Net.HttpStatusCode.BadRequest);
                     return await SSCreateReportFail();
@@ -772,19 +767,18 @@ namespace SCIM.Controllers
 
             var body = new Dictionary<string, string>();
             body.Add("id", Convert.ToString(reportId));
-            var response3 = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
-            response = response3;
+            response = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
 
             DataSet _dataSet = CreateDataSet();
             if (response.IsSuccessStatusCode)
             {
                 var secretServerReportUserActivity = JsonConvert.DeserializeObject<SecretServerReportUserActivity>(await response.Content.ReadAsStringAsync());
 
-                if (((List<List<object>>)secretServerReportUserActivity.rows).Count() > 0)
+                if (secretServerReportUserActivity.rows.Count() > 0)
                 {
                     var userGroup = new Group();
                     // get list of all groups
-                    foreach (var item in (List<List<object>>)secretServerReportUserActivity.rows)
+                    foreach (var item in secretServerReportUserActivity.rows)
                     {
                         var Id = item[0];
 
@@ -830,8 +824,7 @@ namespace SCIM.Controllers
                 string error;
                 if (response.Content != null)
                 {
-                    Task<string> content = response.Content.ReadAsStringAsync();
-                    error = await content;
+                    error = await response.Content.ReadAsStringAsync();
                 }
                 else
                 {
@@ -841,7 +834,7 @@ namespace SCIM.Controllers
                 return await SSUnKnownReportError();
             }
 
-            reportId = secretServerReportReponse.ReportList.FirstOrDefault(x => x.Name == ScimConstants.SS_URL.SS_Report_All_User_Groups)?.ID;
+            reportId = secretServerReportResponse.ReportList.FirstOrDefault(x => x.Name == ScimConstants.SS_URL.SS_Report_All_User_Groups)?.ID;
 
             if (reportId.GetValueOrDefault() == 0)
             {
@@ -851,24 +844,23 @@ namespace SCIM.Controllers
                 bodyReport.Add("reportSql", System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Rerport_All_User_Groups.sql")));
                 bodyReport.Add("description", ScimConstants.SS_URL.SS_Report_All_Group);
 
-                var response2 = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_Create_Custom_Report), bodyReport, await SSBaseUrl(), await PlatformBaseUrl());
+                var createReportResponse = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_Create_Custom_Report), bodyReport, await SSBaseUrl(), await PlatformBaseUrl());
 
-                if (response2.IsSuccessStatusCode)
+                if (createReportResponse.IsSuccessStatusCode)
                 {
-                    var report = JsonConvert.DeserializeObject<SecretServerReport>(await response2.Content.ReadAsStringAsync());
+                    var report = JsonConvert.DeserializeObject<SecretServerReport>(await createReportResponse.Content.ReadAsStringAsync());
                     reportId = report.ID;
                 }
                 else
                 {
                     string error;
-                    if (response2.Content != null)
+                    if (createReportResponse.Content != null)
                     {
-                        Task<string> content = response2.Content.ReadAsStringAsync();
-                        error = await content;
+                        error = await createReportResponse.Content.ReadAsStringAsync();
                     }
                     else
                     {
-                        error = response2.StatusCode.ToString() + " Method: GroupController => AddJSONToDataTable => CreateAllUserGroupsReport";
+                        error = createReportResponse.StatusCode.ToString() + " Method: GroupController => AddJSONToDataTable => CreateAllUserGroupsReport";
                     }
                     await LogManager.Add(error, System.Net.HttpStatusCode.BadRequest);
                     return await SSCreateReportFail();
@@ -880,17 +872,16 @@ namespace SCIM.Controllers
             var bodyGroupUsers = new Dictionary<string, string>();
             bodyGroupUsers.Add("id", Convert.ToString(reportId));
 
-            var response31 = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), bodyGroupUsers, await SSBaseUrl(), await PlatformBaseUrl());
+            response = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), bodyGroupUsers, await SSBaseUrl(), await PlatformBaseUrl());
 
-            response = response31;
             if (response.IsSuccessStatusCode)
             {
                 var secretServerReportUserActivity = JsonConvert.DeserializeObject<SecretServerReportUserActivity>(await response.Content.ReadAsStringAsync());
 
-                if (((List<List<object>>)secretServerReportUserActivity.rows).Count() > 0)
+                if (secretServerReportUserActivity.rows.Count() > 0)
                 {
                     // get list of all group members
-                    foreach (var item in (List<List<object>>)secretServerReportUserActivity.rows)
+                    foreach (var item in secretServerReportUserActivity.rows)
                     {
                         var row = _dataSet.Tables["Members"].NewRow();
 
@@ -909,8 +900,7 @@ namespace SCIM.Controllers
                 string error;
                 if (response.Content != null)
                 {
-                    Task<string> content = response.Content.ReadAsStringAsync();
-                    error = await content;
+                    error = await response.Content.ReadAsStringAsync();
                 }
                 else
                 {
@@ -1003,14 +993,14 @@ namespace SCIM.Controllers
         [NonAction()]
         private List<Group> ConvertDataSetTOListObject(System.Data.DataTable dt)
         {
-            var group1 = new List<Group>();
+            var groups = new List<Group>();
             foreach (DataRow dr in dt.Rows)
             {
 
 
                 var group = new Models.Groups.LinkedObjectGroup();
                 //check if group is not duplicate
-                if (group1.Where(x => x.Id == "urn:ietf:params:scim:schemas:core:2.0:Group:" + Convert.ToString(dr["Id"])).Count() == 0)
+                if (groups.Where(x => x.Id == "urn:ietf:params:scim:schemas:core:2.0:Group:" + Convert.ToString(dr["Id"])).Count() == 0)
                 {
                     group.Id = "urn:ietf:params:scim:schemas:core:2.0:Group:" + Convert.ToString(dr["Id"]);
                     group.DisplayName = Convert.ToString(dr["displayName"]);
@@ -1032,30 +1022,30 @@ namespace SCIM.Controllers
                         //check duplication
                         if (group.Members.FirstOrDefault(x => x.Value == m.Value) == null)
                         {
-                            ((List<Member>)group.Members).Add(m);
+                            group.Members.Add(m);
                         }
                     }
                     var rowLinkedObj = dt.Select("LinkedObject.GroupId='" + dr["Id"] + "'");
                     if (rowLinkedObj.Any())
                     {
-                        var linkedUserObject = new Models.Groups.LinkedObjectGroup();
+                        var linkedGroupObject = new Models.Groups.LinkedObjectGroup();
                         foreach (var linkedObj in rowLinkedObj)
                         {
-                            linkedUserObject = (Models.Groups.LinkedObjectGroup)group;
-                            linkedUserObject.LinkGroup.source = Convert.ToString(linkedObj["LinkedObject.source"]);
-                            linkedUserObject.LinkGroup.nativeIdentifier = Convert.ToString(linkedObj["LinkedObject.nativeIdentifier"]);
+                            linkedGroupObject = group;
+                            linkedGroupObject.LinkGroup.source = Convert.ToString(linkedObj["LinkedObject.source"]);
+                            linkedGroupObject.LinkGroup.nativeIdentifier = Convert.ToString(linkedObj["LinkedObject.nativeIdentifier"]);
 
                         }
-                        group1.Add(linkedUserObject);
+                        groups.Add(linkedGroupObject);
                     }
                     else
                     {
-                        group1.Add(group);
+                        groups.Add(group);
                     }
                 }
 
             }
-            return group1;
+            return groups;
         }
 
         [NonAction()]
@@ -1111,8 +1101,7 @@ namespace SCIM.Controllers
             body.Add("hasGroupOwners", "false");
             body.Add("id", ssGroup.ID);
             //send a request
-            var response = await _httpClientHelper.PutURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_CreateUpdateGroupsUrl + ssGroup.ID), body, await SSBaseUrl(), await PlatformBaseUrl());
-            return response;
+            return await _httpClientHelper.PutURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_CreateUpdateGroupsUrl + ssGroup.ID), body, await SSBaseUrl(), await PlatformBaseUrl());
         }
 
         [NonAction()]
@@ -1182,8 +1171,8 @@ namespace SCIM.Controllers
         {
             try
             {
-                var sciFilter = new ScimFilter();
-                string filterstring = sciFilter.FormatStringSQLite(path).ToString().Replace("members.", "");
+                var scimFilter = new ScimFilter();
+                string filterstring = scimFilter.FormatStringSQLite(path).ToString().Replace("members.", "");
 
                 var groupUsers = await GetGroupUsers(groupId);
                 if (groupUsers is IActionResult)
@@ -1193,7 +1182,7 @@ namespace SCIM.Controllers
                 List<Member> Users = (List<Member>)groupUsers;
                 if (Users.Count() > 0)
                 {
-                    if (await sciFilter.ContainsAny(path, new string[] { "[", ".", "(" }))
+                    if (await scimFilter.ContainsAny(path, new string[] { "[", ".", "(" }))
                     {
                         var dynamicfilter = await CreateMultivaluedObjQuery(filterstring, path);
                         if (dynamicfilter is string)

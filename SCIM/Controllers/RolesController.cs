@@ -179,21 +179,21 @@ namespace SCIM.Controllers
                     {
                         try
                         {
-                            JObject myObject = JObject.Parse(pathOperation.Value.ToString());
-                            foreach (var attribute in myObject.Children())
+                            JObject valueObject = JObject.Parse(pathOperation.Value.ToString());
+                            foreach (var attribute in valueObject.Children())
                             {
                                 
                                 var prop = ((JProperty)attribute);
                                 if (prop.Name.ToLowerInvariant() == ScimConstants.Users.ToLowerInvariant())
                                 {
-                                    List<Member> userList = (List<Member>)JsonConvert.DeserializeObject<List<Member>>(Convert.ToString(prop.Value));
+                                    List<Member> userList = JsonConvert.DeserializeObject<List<Member>>(Convert.ToString(prop.Value));
                                     var res = await RoleUsersPathOperations(userList, roleId, operation, pathOperation.Path);
                                     if (res != null)
                                         return (IActionResult)res;
                                 }
                                 else if (prop.Name.ToLowerInvariant() == ScimConstants.Groups.ToLowerInvariant())
                                 {
-                                    List<UserGroup> roleGroupList = (List<UserGroup>)JsonConvert.DeserializeObject<List<UserGroup>>(Convert.ToString(prop.Value));
+                                    List<UserGroup> roleGroupList = JsonConvert.DeserializeObject<List<UserGroup>>(Convert.ToString(prop.Value));
                                     var res = await RoleGroupsPathOperations(roleGroupList, roleId, operation, pathOperation.Path);
                                     if (res != null)
                                         return (IActionResult)res;
@@ -251,10 +251,10 @@ namespace SCIM.Controllers
                                 try
                                 {
                                     string final_filter = "";
-                                    List<UserGroup> userList = (List<UserGroup>)JsonConvert.DeserializeObject<List<UserGroup>>(Convert.ToString(pathOperation.Value));
-                                    string[] userListInFilterFormat = userList.Select(x => "value =\"" + x.Value + "\"").ToArray();
+                                    List<UserGroup> groupList = (List<UserGroup>)JsonConvert.DeserializeObject<List<UserGroup>>(Convert.ToString(pathOperation.Value));
+                                    string[] groupListInFilterFormat = groupList.Select(x => "value =\"" + x.Value + "\"").ToArray();
                                     //convert userlist to filter query
-                                    final_filter = string.Join(" or ", userListInFilterFormat);
+                                    final_filter = string.Join(" or ", groupListInFilterFormat);
                                     pathOperation.Path = ScimConstants.Groups + "[" + final_filter + "]";
                                 }
                                 catch (Exception)
@@ -309,21 +309,21 @@ namespace SCIM.Controllers
                     {
                         try
                         {
-                            JObject myObject = JObject.Parse(pathOperation.Value.ToString());
-                            foreach (var attribute in myObject.Children())
+                            JObject valueObject = JObject.Parse(pathOperation.Value.ToString());
+                            foreach (var attribute in valueObject.Children())
                             {
                                
                                 var prop = ((JProperty)attribute);
                                 if (prop.Name.ToLowerInvariant() == ScimConstants.Users.ToLowerInvariant())
                                 {
-                                    List<Member> userList = (List<Member>)JsonConvert.DeserializeObject<List<Member>>(Convert.ToString(prop.Value));
+                                    List<Member> userList = JsonConvert.DeserializeObject<List<Member>>(Convert.ToString(prop.Value));
                                     var res = await RoleUsersPathOperations(userList, roleId, operation, prop.Name.ToLowerInvariant());
                                     if (res != null)
                                         return (IActionResult)res;
                                 }
                                 else if (prop.Name.ToLowerInvariant() == ScimConstants.Groups.ToLowerInvariant())
                                 {
-                                    List<UserGroup> roleGroupList = (List<UserGroup>)JsonConvert.DeserializeObject<List<UserGroup>>(Convert.ToString(prop.Value));
+                                    List<UserGroup> roleGroupList = JsonConvert.DeserializeObject<List<UserGroup>>(Convert.ToString(prop.Value));
                                     var res = await RoleGroupsPathOperations(roleGroupList, roleId, operation, prop.Name.ToLowerInvariant());
                                     if (res != null)
                                         return (IActionResult)res;
@@ -480,31 +480,31 @@ namespace SCIM.Controllers
             if (httpResponse.IsSuccessStatusCode)
             {
                 var secretServerReport = JsonConvert.DeserializeObject<SecretServerReportUserActivity>(await httpResponse.Content.ReadAsStringAsync());
-                if (((List<List<object>>)secretServerReport.rows).Count() > 0)
+                if (secretServerReport.rows.Count() > 0)
                 {
                     var role = new RoleExtension();
-                    foreach (var row in ((List<List<object>>)secretServerReport.rows))
+                    foreach (var row in secretServerReport.rows)
                     {
-                        var secretId = row[0];
+                        var roleId = row[0];
 
-                        var drUserRow = _dataSet.Tables["Roles"].NewRow();
-                        drUserRow["Id"] = secretId;
-                        drUserRow["Schemas"] = role.Schemas;
-                        drUserRow["Value"] = row[1];
-                        drUserRow[ScimConstants.Display] = row[1];
-                        drUserRow["Enabled"] = row[2];
+                        var drRoleRow = _dataSet.Tables["Roles"].NewRow();
+                        drRoleRow["Id"] = roleId;
+                        drRoleRow["Schemas"] = role.Schemas;
+                        drRoleRow["Value"] = row[1];
+                        drRoleRow[ScimConstants.Display] = row[1];
+                        drRoleRow["Enabled"] = row[2];
 
-                        _dataSet.Tables["Roles"].Rows.Add(drUserRow);
+                        _dataSet.Tables["Roles"].Rows.Add(drRoleRow);
 
                         var drmetaRow = _dataSet.Tables["Meta"].NewRow();
-                        drmetaRow["RoleId"] = secretId;
+                        drmetaRow["RoleId"] = roleId;
                         drmetaRow["ResourceType"] = "Role";
                         drmetaRow["Created"] = row[3];
                         drmetaRow["LastModified"] = row[4];
                         drmetaRow["epochcreated"] = DateTimeUtils.ConvertDateTimetoUTCSecond(DateTime.SpecifyKind(Convert.ToDateTime(row[3]), DateTimeKind.Utc));
                         drmetaRow["epochlastModified"] = DateTimeUtils.ConvertDateTimetoUTCSecond(DateTime.SpecifyKind(Convert.ToDateTime(row[4]), DateTimeKind.Utc));
                         drmetaRow["Version"] = "1";
-                        drmetaRow["Location"] = this.SCIMBaseUrl + "v2/roles/" + secretId?.ToString();
+                        drmetaRow["Location"] = this.SCIMBaseUrl + "v2/roles/" + roleId?.ToString();
                         _dataSet.Tables["Meta"].Rows.Add(drmetaRow);
                     }
                 }
@@ -523,25 +523,25 @@ namespace SCIM.Controllers
         {
             var _dataSet = new DataSet();
 
-            var userDataTable = new DataTable();
+            var roleDataTable = new DataTable();
             var metaTable = new DataTable();
 
-            userDataTable.TableName = "Roles";
+            roleDataTable.TableName = "Roles";
             metaTable.TableName = "Meta";
 
-            var keyCol = userDataTable.Columns.Add("Id", typeof(System.String));
+            var keyCol = roleDataTable.Columns.Add("Id", typeof(System.String));
 
             // Make the id column the primary key column.
-            userDataTable.PrimaryKey = new DataColumn[] { keyCol };
+            roleDataTable.PrimaryKey = new DataColumn[] { keyCol };
 
             // Add data columns
-            userDataTable.Columns.Add("Schemas", typeof(System.String));
-            userDataTable.Columns.Add("Value", typeof(System.String));
-            userDataTable.Columns.Add("Display", typeof(System.String));
-            userDataTable.Columns.Add("Type", typeof(System.String));
-            userDataTable.Columns.Add("Enabled", typeof(System.String));
+            roleDataTable.Columns.Add("Schemas", typeof(System.String));
+            roleDataTable.Columns.Add("Value", typeof(System.String));
+            roleDataTable.Columns.Add("Display", typeof(System.String));
+            roleDataTable.Columns.Add("Type", typeof(System.String));
+            roleDataTable.Columns.Add("Enabled", typeof(System.String));
 
-            _dataSet.Tables.Add(userDataTable);
+            _dataSet.Tables.Add(roleDataTable);
 
             // Add meta columns
             metaTable.Columns.Add("RoleId", typeof(System.String));
@@ -864,13 +864,13 @@ namespace SCIM.Controllers
                     foreach (var user in memberAssignments)
                     {
 
-                        var obj = roleAssignments.FirstOrDefault(x => x.UserId == user.Value);
-                        if (obj != null)
+                        var roleAssignment = roleAssignments.FirstOrDefault(x => x.UserId == user.Value);
+                        if (roleAssignment != null)
                         {
-                            UniqueResource uniqueResourceGroup = UniqueResource.GetInstance(obj.GroupId);
+                            UniqueResource uniqueResourceGroup = UniqueResource.GetInstance(roleAssignment.GroupId);
                             if (uniqueResourceGroup == null || uniqueResourceGroup?.ResourceType != ScimConstants.Groups)
                             {
-                                return await ResourceNotFound(obj.GroupId);
+                                return await ResourceNotFound(roleAssignment.GroupId);
                             }
                             groupIdsToRemove.Add(Convert.ToInt32(uniqueResourceGroup.Id));
                         }
@@ -945,9 +945,9 @@ namespace SCIM.Controllers
                 membershipResult = await GetRoleAssignments(roleId, false);
                 if (membershipResult is IActionResult)
                     return membershipResult;
-                var groupassignments = (membershipResult as List<RoleGroup>).ToList();
+                var roleGroups = (membershipResult as List<RoleGroup>).ToList();
                 var groupAssignments = new List<UserGroup>();
-                foreach (var roleGroup in groupassignments)
+                foreach (var roleGroup in roleGroups)
                 {
 
                     UserGroup userGroup = new UserGroup
@@ -1079,12 +1079,12 @@ namespace SCIM.Controllers
         [NonAction]
         private async Task<object> GetGroupMembership(string groupId)
         {
-            UniqueResource uniqueResourceUser = UniqueResource.GetInstance(groupId);
-            if (uniqueResourceUser == null || uniqueResourceUser?.ResourceType != ScimConstants.Groups)
+            UniqueResource uniqueResourceGroup = UniqueResource.GetInstance(groupId);
+            if (uniqueResourceGroup == null || uniqueResourceGroup?.ResourceType != ScimConstants.Groups)
             {
                 return await ResourceNotFound(groupId);
             }
-            HttpResponseMessage httpResponse = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl() + string.Format(ScimConstants.SS_URL.SS_GetGroupMembership, uniqueResourceUser.Id)), await SSBaseUrl(), await PlatformBaseUrl());
+            HttpResponseMessage httpResponse = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl() + string.Format(ScimConstants.SS_URL.SS_GetGroupMembership, uniqueResourceGroup.Id)), await SSBaseUrl(), await PlatformBaseUrl());
             if (httpResponse.IsSuccessStatusCode)
             {
                 SecretServerGroupMembershipResponse secretServerGroupMembership = JsonConvert.DeserializeObject<SecretServerGroupMembershipResponse>(await httpResponse.Content.ReadAsStringAsync());
