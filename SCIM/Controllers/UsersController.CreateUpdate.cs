@@ -166,12 +166,12 @@ namespace SCIM.Controllers
             {
                 foreach (var roles in user.Roles.GroupBy(a => a.Value).Select(g => g.First()).ToList())
                 {
-                    UniqueResource? uniqueResourceGroup = UniqueResource.GetInstance(roles.Value);
-                    if (uniqueResourceGroup == null || uniqueResourceGroup?.ResourceType != "roles")
+                    UniqueResource? uniqueResourceRole = UniqueResource.GetInstance(roles.Value);
+                    if (uniqueResourceRole == null || uniqueResourceRole?.ResourceType != "roles")
                     {
                         return await ResourceNotFound(roles.Value, "The resource type does not match.");
                     }
-                    var rolesGetResponse = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl()+ScimConstants.SS_URL.SS_GetRoleById + uniqueResourceGroup.Id), await SSBaseUrl(), await PlatformBaseUrl());
+                    var rolesGetResponse = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl()+ScimConstants.SS_URL.SS_GetRoleById + uniqueResourceRole.Id), await SSBaseUrl(), await PlatformBaseUrl());
 
                     if (rolesGetResponse.IsSuccessStatusCode)
                     {

@@ -346,8 +346,7 @@ namespace SCIM.Controllers
 
                 return userGroups;
             }
-            var errorResponse = await SSErrorResponse(response);
-            return errorResponse;
+            return await SSErrorResponse(response);
         }
 
         [NonAction]
@@ -412,8 +411,7 @@ namespace SCIM.Controllers
                 return link;
             }
             
-            var errorResponse = await SSErrorResponse(response);
-            return errorResponse;
+            return await SSErrorResponse(response);
         }
 
         [NonAction]
@@ -426,10 +424,10 @@ namespace SCIM.Controllers
         if (response.IsSuccessStatusCode)
             {
                 var responseString = await response.Content.ReadAsStringAsync();
-                SecretServerUserRolesSummaryRequestResponse userRoleRespnose = JsonConvert.DeserializeObject<SecretServerUserRolesSummaryRequestResponse>(responseString);
-                foreach (SecretServerUserRoleRecord userRole in userRoleRespnose.UserRolesList)
+                SecretServerUserRolesSummaryRequestResponse userRoleResponse = JsonConvert.DeserializeObject<SecretServerUserRolesSummaryRequestResponse>(responseString);
+                foreach (SecretServerUserRoleRecord userRole in userRoleResponse.UserRolesList)
                 {
-                    var userGroup = new Role()
+                    var role = new Role()
                     {
                         Display = userRole.Name,
                         Value = "urn:ietf:params:scim:schemas:2.0:Roles:" + userRole.RoleId,
@@ -437,12 +435,11 @@ namespace SCIM.Controllers
                     };
 
 
-                    userRoles.Add(userGroup);
+                    userRoles.Add(role);
                 }
                 return userRoles;
         }
-            var errorResponse = await SSErrorResponse(response);
-            return errorResponse;
+            return await SSErrorResponse(response);
     
         }
     }

@@ -84,8 +84,8 @@ namespace SCIM.Controllers
                 query.Append(" Order by DisplayName COLLATE NOCASE ASC ");
             }
             query.Append("; Select * from TempUsers T1 inner join (Select distinct Id from TempUsers LIMIT " + options.Count.ToString() + " OFFSET (" + options.StartIndex.ToString() + "-1)) as T2 On T1.Id=T2.Id ");
-            SQLiteDataAdapter dr = new SQLiteDataAdapter(query.ToString(), sqlite_conn);
-            dr.Fill(dtresult.Tables["Records"]);
+            SQLiteDataAdapter daRecords = new SQLiteDataAdapter(query.ToString(), sqlite_conn);
+            daRecords.Fill(dtresult.Tables["Records"]);
 
             SQLiteDataAdapter daTotalRecord = new SQLiteDataAdapter("Select count( distinct Id) as Total from TempUsers; drop table TempUsers;", sqlite_conn);
             daTotalRecord.Fill(dtresult.Tables["TotalRecords"]);
@@ -196,11 +196,11 @@ namespace SCIM.Controllers
                         usr.EnterpriseUser.Manager.Ref = new Uri(Convert.ToString(dr["manager.Ref"]));
                         usr.EnterpriseUser.Manager.Display = Convert.ToString(dr["manager.Display"]);
                     }
-                    DataRow[] JsonItemsRepeatedRow = dt.Select("LinkedObject.UserId='" + dr["Id"] + "'");
-                    if (JsonItemsRepeatedRow.Any())
+                    DataRow[] linkedObjectRows = dt.Select("LinkedObject.UserId='" + dr["Id"] + "'");
+                    if (linkedObjectRows.Any())
                     {
                         LinkedObjectUser scimUser= new LinkedObjectUser();
-                        foreach (DataRow linkedobject in JsonItemsRepeatedRow)
+                        foreach (DataRow linkedobject in linkedObjectRows)
                         {
                             scimUser = (LinkedObjectUser)usr;
                             scimUser.Link.source = Convert.ToString(linkedobject["LinkedObject.source"]);
@@ -257,9 +257,9 @@ namespace SCIM.Controllers
             }
             if (options.ExcludedAttributes.Count > 0)
             {
-                foreach (string ExcluedField in options.ExcludedAttributes)
+                foreach (string excludedField in options.ExcludedAttributes)
                 {
-                    PropertyList.RemoveAll(x => x == ExcluedField.ToLower() || x.StartsWith(ExcluedField.ToLower() + "."));
+                    PropertyList.RemoveAll(x => x == excludedField.ToLower() || x.StartsWith(excludedField.ToLower() + "."));
                 }
             }
             List<string> UpdatedPropertyList = new List<string>();

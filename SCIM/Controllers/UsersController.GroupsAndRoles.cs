@@ -250,9 +250,9 @@ namespace SCIM.Controllers
                     return getUserRolesResult;
                 }
 
-                List<Role> rolesUser = getUserRolesResult;
+                List<Role> userRoles = getUserRolesResult;
 
-                if (rolesUser.Count > 0)
+                if (userRoles.Count > 0)
                 {
                     var hasIndexs = await scimFilter.ContainsAny(path, "[", ".", "(");
 
@@ -261,9 +261,9 @@ namespace SCIM.Controllers
                         var query = await CreateMultivaluedObjQuery(filterstring, path);
                         if (query is string)
                         {
-                            rolesUser = rolesUser.AsQueryable().Where(query as string).ToList();
+                            userRoles = userRoles.AsQueryable().Where(query as string).ToList();
 
-                            if (rolesUser.Count() == 0)
+                            if (userRoles.Count() == 0)
                             {
                                 return await NoTarget(path, "");
                             }
@@ -274,7 +274,7 @@ namespace SCIM.Controllers
                         }
                     }
 
-                    foreach (var role in rolesUser)
+                    foreach (var role in userRoles)
                     {
                         List<int> roleIdList = new List<int>();
                         var uniqueResourceRole = UniqueResource.GetInstance(role.Value);

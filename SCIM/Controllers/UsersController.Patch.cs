@@ -143,13 +143,13 @@ namespace SCIM.Controllers
                         }
                         else if (stringValue == "displayname")
                         {
-                            return (IActionResult)await Mutability("displayName");
+                            return await Mutability("displayName");
                         }
                         else if (stringValue == "emails")
                         {
                             if (Paths.Any(scimFilter.FormatStringSQLite(operation.Path).ToString().Replace("\"", "").Contains))
                             {
-                                return (IActionResult)await Mutability("primary emails");
+                                return await Mutability("primary emails");
                             }
                         }
                         else if (stringValue == "groups")
@@ -170,18 +170,18 @@ namespace SCIM.Controllers
                                     }
                                     catch (Exception ex)
                                     {
-                                        return (IActionResult)await NoTarget(stringValue, ex.InnerException == null ? ex.Message : ex.InnerException.Message);
+                                        return await NoTarget(stringValue, ex.InnerException == null ? ex.Message : ex.InnerException.Message);
                                     }
                                 }
                                 else
                                 {
-                                    return (IActionResult)await UnSupportedValueAttribute("");
+                                    return await UnSupportedValueAttribute("");
                                 }
                             }
-                            object status1 = await RemoveUserGroups(operation.Path, userId);
-                            if (status1 != null)
+                            object removeGroupsResult = await RemoveUserGroups(operation.Path, userId);
+                            if (removeGroupsResult != null)
                             {
-                                return (IActionResult)status1;
+                                return (IActionResult)removeGroupsResult;
                             }
                         }
                         else if (stringValue == "roles")
@@ -194,25 +194,25 @@ namespace SCIM.Controllers
                                     {
                                         string rolesvalues = "";
                                         var roles = JsonConvert.DeserializeObject<List<Role>>((string)Convert.ToString(operation.Value));
-                                        var groupIds = roles.Select(x => $"value =\"{x.Value}\"").ToArray();
-                                        rolesvalues = string.Join(" or ", groupIds);
+                                        var roleIds = roles.Select(x => $"value =\"{x.Value}\"").ToArray();
+                                        rolesvalues = string.Join(" or ", roleIds);
 
                                         operation.Path = $"roles[{rolesvalues}]";
                                     }
                                     catch (Exception ex)
                                     {
-                                        return (IActionResult)await NoTarget(stringValue, ex.InnerException == null ? ex.Message : ex.InnerException.Message);
+                                        return await NoTarget(stringValue, ex.InnerException == null ? ex.Message : ex.InnerException.Message);
                                     }
                                 }
                                 else
                                 {
-                                    return (IActionResult)await UnSupportedValueAttribute("");
+                                    return await UnSupportedValueAttribute("");
                                 }
                             }
-                            object status2 = await RemoveUserRoles(operation.Path, userId);
-                            if (status2 != null)
+                            object removeRolesResult = await RemoveUserRoles(operation.Path, userId);
+                            if (removeRolesResult != null)
                             {
-                                return (IActionResult)status2;
+                                return (IActionResult)removeRolesResult;
                             }
                         }
                     }
@@ -220,7 +220,7 @@ namespace SCIM.Controllers
                     {
                         if (!(await IsUserClassFields(stringValue)) && !string.IsNullOrEmpty(stringValue))
                         {
-                            return (IActionResult)await NoTarget(stringValue, "");
+                            return await NoTarget(stringValue, "");
                         }
 
                         ScimFilter scimFilter = new ScimFilter();
@@ -263,39 +263,39 @@ namespace SCIM.Controllers
                             }
                             catch (Exception ex)
                             {
-                                return (IActionResult)await InvalidOperationType("Operation", ex.InnerException == null ? ex.Message : ex.InnerException.Message);
+                                return await InvalidOperationType("Operation", ex.InnerException == null ? ex.Message : ex.InnerException.Message);
                             }
                         }
                         else if (stringValue == "groups")
                         {
                             try
                             {
-                                object status3 = await RemoveUserGroups(operation.Path, userId);
-                                if (status3 != null)
+                                object removeGroupsResult = await RemoveUserGroups(operation.Path, userId);
+                                if (removeGroupsResult != null)
                                 {
-                                    return (IActionResult)status3;
+                                    return (IActionResult)removeGroupsResult;
                                 }
                                 status = await AddUserGroups(JsonConvert.DeserializeObject<List<UserGroup>>((string)Convert.ToString(operation.Value)), userId);
                                 if (status != null) return status;
                             }
                             catch (Exception ex)
                             {
-                                return (IActionResult)await InvalidValue(ex.InnerException == null ? ex.Message : ex.InnerException.Message);
+                                return await InvalidValue(ex.InnerException == null ? ex.Message : ex.InnerException.Message);
                             }
                         }
                         else if (stringValue == "roles")
                         {
                             var roles = JsonConvert.DeserializeObject<List<Role>>((string)Convert.ToString(operation.Value));
 
-                            object status4 = await RemoveUserRoles(operation.Path, userId);
-                            if (status4 != null)
+                            object removeRolesResult = await RemoveUserRoles(operation.Path, userId);
+                            if (removeRolesResult != null)
                             {
-                                return (IActionResult)status4;
+                                return (IActionResult)removeRolesResult;
                             }
-                            object status5 = await AddUserRoles(roles, userId);
-                            if (status5 != null)
+                            object addRolesResult = await AddUserRoles(roles, userId);
+                            if (addRolesResult != null)
                             {
-                                return (IActionResult)status5;
+                                return (IActionResult)addRolesResult;
                             }
                         }
                         else if (string.IsNullOrEmpty(stringValue))
@@ -309,16 +309,16 @@ namespace SCIM.Controllers
                                     {
                                         var Roles = JsonConvert.DeserializeObject<List<Role>>(Convert.ToString(jToken.Value));
 
-                                        object Result = await RemoveUserRoles(jToken.Path, userId);
-                                        if (Result != null)
+                                        object removeRolesResult = await RemoveUserRoles(jToken.Path, userId);
+                                        if (removeRolesResult != null)
                                         {
-                                            return (IActionResult)Result;
+                                            return (IActionResult)removeRolesResult;
                                         }
 
-                                        object Result1 = await AddUserRoles(Roles, userId);
-                                        if (Result1 != null)
+                                        object addRolesResult = await AddUserRoles(Roles, userId);
+                                        if (addRolesResult != null)
                                         {
-                                            return (IActionResult)Result1;
+                                            return (IActionResult)addRolesResult;
                                         }
                                     }
                                     else
@@ -334,7 +334,7 @@ namespace SCIM.Controllers
                             }
                             catch (Exception ex)
                             {
-                                return (IActionResult)await InvalidValue(ex.InnerException == null ? ex.Message : ex.InnerException.Message);
+                                return await InvalidValue(ex.InnerException == null ? ex.Message : ex.InnerException.Message);
                             }
                         }
                     }

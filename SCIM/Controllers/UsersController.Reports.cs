@@ -98,15 +98,15 @@ namespace SCIM.Controllers
                         _dataSet.Tables["Meta"].Rows.Add(_dataRowMeta);
 
                         //for schemas
-                        DataRow _dataRowSechmas = _dataSet.Tables["schemas"].NewRow();
-                        _dataRowSechmas["UserId"] = userId;
-                        _dataRowSechmas["schemas"] = "urn:ietf:params:scim:schemas:core:2.0:User";
-                        _dataSet.Tables["schemas"].Rows.Add(_dataRowSechmas);
+                        DataRow _dataRowSchemas = _dataSet.Tables["schemas"].NewRow();
+                        _dataRowSchemas["UserId"] = userId;
+                        _dataRowSchemas["schemas"] = "urn:ietf:params:scim:schemas:core:2.0:User";
+                        _dataSet.Tables["schemas"].Rows.Add(_dataRowSchemas);
 
-                        DataRow _dataRowSechmasenterprise = _dataSet.Tables["schemas"].NewRow();
-                        _dataRowSechmasenterprise["UserId"] = userId;
-                        _dataRowSechmasenterprise["schemas"] = "urn:ietf:params:scim:schemas:extension:enterprise:2.0:User";
-                        _dataSet.Tables["schemas"].Rows.Add(_dataRowSechmasenterprise);
+                        DataRow _dataRowSchemasEnterprise = _dataSet.Tables["schemas"].NewRow();
+                        _dataRowSchemasEnterprise["UserId"] = userId;
+                        _dataRowSchemasEnterprise["schemas"] = "urn:ietf:params:scim:schemas:extension:enterprise:2.0:User";
+                        _dataSet.Tables["schemas"].Rows.Add(_dataRowSchemasEnterprise);
                     }
                 }
             }

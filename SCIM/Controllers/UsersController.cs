@@ -168,15 +168,15 @@ namespace SCIM.Controllers
                 objUser.Roles = new List<Role>();
                 foreach (Role scimroles in user.Roles.GroupBy(a => a.Value).Select(g => g.First()).ToList())
                 {
-                    Dictionary<string, string> bodyUserGroup = new Dictionary<string, string>();
+                    Dictionary<string, string> bodyUserRole = new Dictionary<string, string>();
                     var uniqueResource = UniqueResource.GetInstance(scimroles.Value);
                     // If the resource doesnt match type return
                     if (uniqueResource == null || uniqueResource?.ResourceType != "roles")
                     {
                         return await ResourceNotFound(scimroles.Value, $"The resource type does not match.");
                     }
-                    bodyUserGroup.Add("roleIds", uniqueResource.Id);
-                    HttpResponseMessage ssResponse = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + string.Format(ScimConstants.SS_URL.SS_AddRolesInUser, secretServerUser.ID)), bodyUserGroup, await SSBaseUrl(), await PlatformBaseUrl());
+                    bodyUserRole.Add("roleIds", uniqueResource.Id);
+                    HttpResponseMessage ssResponse = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + string.Format(ScimConstants.SS_URL.SS_AddRolesInUser, secretServerUser.ID)), bodyUserRole, await SSBaseUrl(), await PlatformBaseUrl());
                     if (!ssResponse.IsSuccessStatusCode)
                     {
                         return await SSErrorResponse(ssResponse);
@@ -277,15 +277,15 @@ namespace SCIM.Controllers
                 objUser.Roles = new List<Role>();
                 foreach (Role scimroles in user.Roles.GroupBy(a => a.Value).Select(g => g.First()).ToList())
                 {
-                    Dictionary<string, string> bodyUserGroup = new Dictionary<string, string>();
+                    Dictionary<string, string> bodyUserRole = new Dictionary<string, string>();
                     var uniqueResource = UniqueResource.GetInstance(scimroles.Value);
                     // If the resource doesnt match type return
                     if (uniqueResource == null || uniqueResource?.ResourceType != "roles")
                     {
                         return await ResourceNotFound(scimroles.Value, $"The resource type does not match.");
                     }
-                    bodyUserGroup.Add("roleIds", uniqueResource.Id);
-                    HttpResponseMessage ssResponse = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + string.Format(ScimConstants.SS_URL.SS_AddRolesInUser, secretServerUser.ID)), bodyUserGroup, await SSBaseUrl(), await PlatformBaseUrl());
+                    bodyUserRole.Add("roleIds", uniqueResource.Id);
+                    HttpResponseMessage ssResponse = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + string.Format(ScimConstants.SS_URL.SS_AddRolesInUser, secretServerUser.ID)), bodyUserRole, await SSBaseUrl(), await PlatformBaseUrl());
                     if (!ssResponse.IsSuccessStatusCode)
                     {
                         return await SSErrorResponse(ssResponse);
