@@ -79,8 +79,8 @@ namespace SCIM.Controllers
                 var result = await AddJSONToDataTable();
                 if(result is DataSet)
                 {
-                    DataSet json = result as DataSet;
-                    InsertDataIntoSqliteTable(json);
+                    DataSet dataSet = result as DataSet;
+                    InsertDataIntoSqliteTable(dataSet);
                 }
                 else
                 {
@@ -129,30 +129,30 @@ namespace SCIM.Controllers
         [NonAction]
         public DataSet CreateDataSet()
         {
-            DataTable userpermissions = new DataTable();
-            DataSet dataSet = new DataSet();
             DataTable container = new DataTable();
+            DataSet dataSet = new DataSet();
+            DataTable containerPermission = new DataTable();
             DataTable permissionUser = new DataTable();
             DataTable meta = new DataTable();
             DataTable permissionGroup = new DataTable();
-            container.TableName = "ContainerPermission";
-            userpermissions.TableName = "Container";
+            containerPermission.TableName = "ContainerPermission";
+            container.TableName = "Container";
             permissionUser.TableName = "PermissionUser";
             meta.TableName = "Meta";
             permissionGroup.TableName = "PermissionGroup";
-            DataColumn Id = container.Columns.Add("Id", typeof(string));
-            container.PrimaryKey = new DataColumn[] { Id };
-            container.Columns.Add("schemas", typeof(string));
-            dataSet.Tables.Add(container);
+            DataColumn Id = containerPermission.Columns.Add("Id", typeof(string));
+            containerPermission.PrimaryKey = new DataColumn[] { Id };
+            containerPermission.Columns.Add("schemas", typeof(string));
+            dataSet.Tables.Add(containerPermission);
 
-            userpermissions.Columns.Add("ContainerPermissionId", typeof(string));
-            userpermissions.Columns.Add("Value", typeof(string));
-            userpermissions.Columns.Add("ref", typeof(string));
-            userpermissions.Columns.Add("Display", typeof(string));
-            userpermissions.Columns.Add("Name", typeof(string));
-            dataSet.Tables.Add(userpermissions);
-            DataRelation UserPermissionsRelation = new DataRelation("_relContainer", dataSet.Tables["ContainerPermission"].Columns["Id"], dataSet.Tables["Container"].Columns["ContainerPermissionId"]);
-            dataSet.Relations.Add(UserPermissionsRelation);
+            container.Columns.Add("ContainerPermissionId", typeof(string));
+            container.Columns.Add("Value", typeof(string));
+            container.Columns.Add("ref", typeof(string));
+            container.Columns.Add("Display", typeof(string));
+            container.Columns.Add("Name", typeof(string));
+            dataSet.Tables.Add(container);
+            DataRelation ContainerRelation = new DataRelation("_relContainer", dataSet.Tables["ContainerPermission"].Columns["Id"], dataSet.Tables["Container"].Columns["ContainerPermissionId"]);
+            dataSet.Relations.Add(ContainerRelation);
             
 
             permissionUser.Columns.Add("ContainerPermissionId", typeof(string));
@@ -207,10 +207,10 @@ namespace SCIM.Controllers
         public async Task<object> AddJSONToDataTable()
         {
             HttpResponseMessage response = null;
-            var FolderId = await CreateReoprt(ScimConstants.SS_URL.SS_Report_All_Folders_Permission, ScimConstants.SS_URL.SS_FolderCategoryID, System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Report_All_Folders_Permission.sql")), ScimConstants.SS_URL.SQL_File_Name_All_Folders_Permission);
-            if (FolderId is IActionResult) {  return FolderId as IActionResult; }
+            var reportId = await CreateReoprt(ScimConstants.SS_URL.SS_Report_All_Folders_Permission, ScimConstants.SS_URL.SS_FolderCategoryID, System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Report_All_Folders_Permission.sql")), ScimConstants.SS_URL.SQL_File_Name_All_Folders_Permission);
+            if (reportId is IActionResult) {  return reportId as IActionResult; }
             Dictionary<string, string> body = new Dictionary<string, string>();
-            body.Add("id", Convert.ToString(FolderId));
+            body.Add("id", Convert.ToString(reportId));
             response = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
             DataSet _dataSet = CreateDataSet();
             if (response.IsSuccessStatusCode)
@@ -221,10 +221,10 @@ namespace SCIM.Controllers
                 {                    
                     foreach (List<Object> result in resource.rows)
                     {
-                        DataRow NewUserPermRow = _dataSet.Tables["ContainerPermission"].NewRow();
-                        NewUserPermRow["Id"] = result[0];
-                        NewUserPermRow["schemas"] = "urn:ietf:params:scim:schemas:pam:1.0:ContainerPermission";
-                        _dataSet.Tables["ContainerPermission"].Rows.Add(NewUserPermRow);
+                        DataRow NewContainerPermissionRow = _dataSet.Tables["ContainerPermission"].NewRow();
+                        NewContainerPermissionRow["Id"] = result[0];
+                        NewContainerPermissionRow["schemas"] = "urn:ietf:params:scim:schemas:pam:1.0:ContainerPermission";
+                        _dataSet.Tables["ContainerPermission"].Rows.Add(NewContainerPermissionRow);
                         DataRow newcontainerrow = _dataSet.Tables["Container"].NewRow();
                         newcontainerrow["ContainerPermissionId"] = result[0];
                         newcontainerrow["Value"] = result[1];

@@ -204,8 +204,8 @@ namespace SCIM.Controllers
                     if (!httpResponse.IsSuccessStatusCode)
                         return await SSErrorResponse(httpResponse);
 
-                    var FOlderObj = JsonConvert.DeserializeObject<SecretServerFolder>(await httpResponse.Content.ReadAsStringAsync());
-                    return await CreateSCIMFolder(FOlderObj);
+                    var updatedFolder = JsonConvert.DeserializeObject<SecretServerFolder>(await httpResponse.Content.ReadAsStringAsync());
+                    return await CreateSCIMFolder(updatedFolder);
                 }
                 else
                     return await CreateSCIMFolder(FolderObj);

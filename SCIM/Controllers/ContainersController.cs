@@ -179,20 +179,20 @@ namespace SCIM.Controllers
                 {
                     if (!string.IsNullOrEmpty(privilegedData))
                     {
-                        SCIM.Models.UniqueResource uniqueResourcecontainerOwner = SCIM.Models.UniqueResource.GetInstance(privilegedData);
-                        if (uniqueResourcecontainerOwner == null || uniqueResourcecontainerOwner?.ResourceType != "privilegeddata")
+                        SCIM.Models.UniqueResource uniqueResourcePrivilegedData = SCIM.Models.UniqueResource.GetInstance(privilegedData);
+                        if (uniqueResourcePrivilegedData == null || uniqueResourcePrivilegedData?.ResourceType != "privilegeddata")
                         {
                             return await ResourceNotFound(privilegedData, "The resource type does not match.");
                         }
 
                         HTTPClientHelper httpClientHelper = _httpClientHelper;
-                        Uri requestUri = new(await SSBaseUrl() + ScimConstants.SS_URL.SS_CreateSecret + uniqueResourcecontainerOwner.Id);
+                        Uri requestUri = new(await SSBaseUrl() + ScimConstants.SS_URL.SS_CreateSecret + uniqueResourcePrivilegedData.Id);
                         string ssBaseUrl = await SSBaseUrl();
                         string platformUrl = await PlatformBaseUrl();
-                        HttpResponseMessage response1 = await httpClientHelper.GetURI(requestUri, ssBaseUrl, platformUrl);
-                        if (response1.IsSuccessStatusCode)
+                        HttpResponseMessage secretResponse = await httpClientHelper.GetURI(requestUri, ssBaseUrl, platformUrl);
+                        if (secretResponse.IsSuccessStatusCode)
                         {
-                            SecretServerSecretModel secretServerSecret = JsonConvert.DeserializeObject<SecretServerSecretModel>(await response1.Content.ReadAsStringAsync());
+                            SecretServerSecretModel secretServerSecret = JsonConvert.DeserializeObject<SecretServerSecretModel>(await secretResponse.Content.ReadAsStringAsync());
                             if (!string.IsNullOrEmpty(Convert.ToString(secretServerSecret.Id)))
                             {
                                 continue;
@@ -200,9 +200,9 @@ namespace SCIM.Controllers
                             return await ResourceNotFound(privilegedData, "Secret is disabled.");
 
                         }
-                        else if (!response1.IsSuccessStatusCode)
+                        else if (!secretResponse.IsSuccessStatusCode)
                         {
-                            return await SSErrorResponse(response1);
+                            return await SSErrorResponse(secretResponse);
                         }
                     }
                 }
@@ -221,8 +221,7 @@ namespace SCIM.Controllers
                 Uri requestUri = new(await SSBaseUrl() + ScimConstants.SS_URL.SS_CreateFolder + containerId);
                 string ssBaseUrl = await SSBaseUrl();
                 string platformUrl = await PlatformBaseUrl();
-                HttpResponseMessage response1 = await httpClientHelper.PutURI(requestUri, body, ssBaseUrl, platformUrl);
-                response = response1;
+                response = await httpClientHelper.PutURI(requestUri, body, ssBaseUrl, platformUrl);
             }
             else
             {
@@ -230,8 +229,7 @@ namespace SCIM.Controllers
                 Uri requestUri = new(await SSBaseUrl() + ScimConstants.SS_URL.SS_CreateFolder);
                 string ssBaseUrl = await SSBaseUrl();
                 string platformUrl = await PlatformBaseUrl();
-                HttpResponseMessage response1 = await httpClientHelper.PostURI(requestUri, body, ssBaseUrl, platformUrl);
-                response = response1;
+                response = await httpClientHelper.PostURI(requestUri, body, ssBaseUrl, platformUrl);
             }
             if (!response.IsSuccessStatusCode)
             {
@@ -290,12 +288,12 @@ namespace SCIM.Controllers
             Uri requestGetUri = new(await SSBaseUrl() + ScimConstants.SS_URL.SS_CreateFolder + containerId);
             string ssGetBaseUrl = await SSBaseUrl();
             string platformGetUrl = await PlatformBaseUrl();
-            HttpResponseMessage secretResponse = await httpGetClientHelper.GetURI(requestGetUri, ssGetBaseUrl, platformGetUrl);
-            if (!secretResponse.IsSuccessStatusCode)
+            HttpResponseMessage folderResponse = await httpGetClientHelper.GetURI(requestGetUri, ssGetBaseUrl, platformGetUrl);
+            if (!folderResponse.IsSuccessStatusCode)
             {
-                return await SSErrorResponse(secretResponse);
+                return await SSErrorResponse(folderResponse);
             }
-            SecretServerFolder secretServerContainer = JsonConvert.DeserializeObject<SecretServerFolder>(await secretResponse.Content.ReadAsStringAsync());
+            SecretServerFolder secretServerContainer = JsonConvert.DeserializeObject<SecretServerFolder>(await folderResponse.Content.ReadAsStringAsync());
 
             foreach (var secret in secretList)
             {
@@ -308,15 +306,14 @@ namespace SCIM.Controllers
                 Uri requestUri = new(await SSBaseUrl() + ScimConstants.SS_URL.SS_CreateSecret + uniqueResourceSecret.Id);
                 string ssBaseUrl = await SSBaseUrl();
                 string platformUrl = await PlatformBaseUrl();
-                HttpResponseMessage response1 = await httpClientHelper.GetURI(requestUri, ssBaseUrl, platformUrl);
-                if (response1.IsSuccessStatusCode)
+                HttpResponseMessage secretResponse = await httpClientHelper.GetURI(requestUri, ssBaseUrl, platformUrl);
+                if (secretResponse.IsSuccessStatusCode)
                 {
-                    var requestbody = JsonConvert.DeserializeObject<SecretServerSecretModel>(await response1.Content.ReadAsStringAsync());
+                    var requestbody = JsonConvert.DeserializeObject<SecretServerSecretModel>(await secretResponse.Content.ReadAsStringAsync());
                     requestbody.FolderId = secretServerContainer.Id;
-                    var obj = JsonConvert.SerializeObject(requestbody);
+                    string content = JsonConvert.SerializeObject(requestbody);
                     HTTPClientHelper httpPutClientHelper = _httpClientHelper;
                     Uri requestPutUri = new(await SSBaseUrl() + ScimConstants.SS_URL.SS_CreateSecret + uniqueResourceSecret.Id);
-                    string content = obj;
                     string ssPutBaseUrl = await SSBaseUrl();
                     string platformPutUrl = await PlatformBaseUrl();
                     HttpResponseMessage newResponse = await httpPutClientHelper.PutJSONURI(requestPutUri, content, ssPutBaseUrl, platformPutUrl);
@@ -325,9 +322,9 @@ namespace SCIM.Controllers
                         return await SSErrorResponse(newResponse);
                     }
                 }
-                else if (!response1.IsSuccessStatusCode)
+                else if (!secretResponse.IsSuccessStatusCode)
                 {
-                    return await SSErrorResponse(response1);
+                    return await SSErrorResponse(secretResponse);
                 }
             }
 
@@ -342,10 +339,9 @@ namespace SCIM.Controllers
         [NonAction]
         public async Task<HttpResponseMessage>CreateContainerPatch(SecretServerFolder ssFolder)
         {
-            var obj = JsonConvert.SerializeObject(ssFolder);
+            string content = JsonConvert.SerializeObject(ssFolder);
             HTTPClientHelper httpClientHelper = _httpClientHelper;
             Uri requestUri = new(await SSBaseUrl() + ScimConstants.SS_URL.SS_CreateFolder + ssFolder.Id.ToString());
-            string content = obj;
             string ssBaseUrl = await SSBaseUrl();
             string platformUrl = await PlatformBaseUrl();
             return await httpClientHelper.PutJSONURI(requestUri, content, ssBaseUrl, platformUrl);
@@ -471,15 +467,14 @@ namespace SCIM.Controllers
                         Uri requestUri = new(await SSBaseUrl() + ScimConstants.SS_URL.SS_CreateSecret + uniqueResourceSecret.Id);
                         string ssBaseUrl = await SSBaseUrl();
                         string platformUrl = await PlatformBaseUrl();
-                        HttpResponseMessage response1 = await httpClientHelper.GetURI(requestUri, ssBaseUrl, platformUrl);
-                        if (response1.IsSuccessStatusCode)
+                        HttpResponseMessage response = await httpClientHelper.GetURI(requestUri, ssBaseUrl, platformUrl);
+                        if (response.IsSuccessStatusCode)
                         {
-                            SecretServerSecretModel ssSecretRecord = JsonConvert.DeserializeObject<SecretServerSecretModel>(await response1.Content.ReadAsStringAsync());
+                            SecretServerSecretModel ssSecretRecord = JsonConvert.DeserializeObject<SecretServerSecretModel>(await response.Content.ReadAsStringAsync());
                             ssSecretRecord.FolderId = -1;
-                            var obj = JsonConvert.SerializeObject(ssSecretRecord);
+                            string content = JsonConvert.SerializeObject(ssSecretRecord);
                             HTTPClientHelper httpPutClientHelper = _httpClientHelper;
                             Uri requestPutUri = new(await SSBaseUrl() + ScimConstants.SS_URL.SS_CreateSecret + uniqueResourceSecret.Id);
-                            string content = obj;
                             string ssPutBaseUrl = await SSBaseUrl();
                             string platformPutUrl = await PlatformBaseUrl();
                             HttpResponseMessage newResponse = await httpPutClientHelper.PutJSONURI(requestPutUri, content, ssPutBaseUrl, platformPutUrl);

@@ -50,31 +50,31 @@ namespace SCIM.Controllers
             var _folderId = int.Parse(folderId);
             var _secretId = int.Parse(secretId);
             var _templateId = privilegedDataExtension.CustomPrivilegeddata.templateId;
-            var __templateId = int.Parse(_templateId);
+            var secretTemplateId = int.Parse(_templateId);
 
-            var GetTempateResponse = await _httpClientHelper.GetURI(new Uri(baseURI + ScimConstants.SS_URL.SS_SecretFieldsByIDUrl + _templateId), baseURI, await PlatformBaseUrl());
-            if (!GetTempateResponse.IsSuccessStatusCode)
+            var templateResponse = await _httpClientHelper.GetURI(new Uri(baseURI + ScimConstants.SS_URL.SS_SecretFieldsByIDUrl + _templateId), baseURI, await PlatformBaseUrl());
+            if (!templateResponse.IsSuccessStatusCode)
             {
-                return await SSErrorResponse(GetTempateResponse);
+                return await SSErrorResponse(templateResponse);
             }
-            var build = new List<SecretServerSecretField>();
-            var req = JsonConvert.DeserializeObject<SecretServerTemplateSummaryRequestResponse>(
-                        await GetTempateResponse.Content.ReadAsStringAsync());
+            var fields = new List<SecretServerSecretField>();
+            var template = JsonConvert.DeserializeObject<SecretServerTemplateSummaryRequestResponse>(
+                        await templateResponse.Content.ReadAsStringAsync());
 
-            foreach (var item in req.Fields)
+            foreach (var item in template.Fields)
             {
                 var nested = privilegedDataExtension.CustomPrivilegeddata.Items.FirstOrDefault(e => e.Name == item.Name);
-                var _new = new SecretServerSecretField();
+                var secretField = new SecretServerSecretField();
                 if (nested != null)
                 {
                     if (nested.itemValue is null && item.IsRequired == true)
                     {
                         return await AttributeRequired(item.Name);
                     }
-                    _new.FieldId = item.SecretTemplateFieldId;
-                    _new.ItemValue = nested.itemValue is string ? Convert.ToString(nested.itemValue) : JsonConvert.SerializeObject(nested.itemValue);
-                    _new.FieldName = item.Name;
-                    build.Add(_new);
+                    secretField.FieldId = item.SecretTemplateFieldId;
+                    secretField.ItemValue = nested.itemValue is string ? Convert.ToString(nested.itemValue) : JsonConvert.SerializeObject(nested.itemValue);
+                    secretField.FieldName = item.Name;
+                    fields.Add(secretField);
                 }
                 else
                 {
@@ -82,26 +82,26 @@ namespace SCIM.Controllers
                     {
                         return await AttributeRequired(item.Name);
                     }
-                    _new.FieldId = item.SecretTemplateFieldId;
-                    _new.ItemValue = null;
-                    _new.FieldName = item.Name;
-                    build.Add(_new);
+                    secretField.FieldId = item.SecretTemplateFieldId;
+                    secretField.ItemValue = null;
+                    secretField.FieldName = item.Name;
+                    fields.Add(secretField);
                 }
             }
-            var dynObj = new SecretServerSecretModel() 
+            var secretModel = new SecretServerSecretModel() 
             {
                 FolderId = _folderId,
-                FieldList = build,
+                FieldList = fields,
                 Id = _secretId,
                 Name = privilegedDataExtension.Name,
-                SecretTemplateId = __templateId,
+                SecretTemplateId = secretTemplateId,
                 SiteId = _siteId,
                 SecretPolicyId = -1,
                 Active = true,
                 PasswordTypeWebScriptId= -1,
                 EnableInheritPermissions= true                
             };
-            string json = JsonConvert.SerializeObject(dynObj);
+            string json = JsonConvert.SerializeObject(secretModel);
             dynamic SecretResponse;
             if (requestType == @"Post")
             {
@@ -116,7 +116,7 @@ namespace SCIM.Controllers
                         <SecretServerSecretModel>(
                         UpdateSecretResponse.Content.ReadAsStringAsync().Result);
                     res.FolderId = _folderId;
-                    res.FieldList = build;
+                    res.FieldList = fields;
                     res.Id = _secretId;
                     res.Name = privilegedDataExtension.Name;
                     json = JsonConvert.SerializeObject(res);

@@ -154,11 +154,11 @@ namespace SCIM.Controllers
                 var accountResult = await GetUnencryptedFields("0", slugname);
                 if (accountResult is IActionResult)
                     return accountResult;
-                List<PrivilegedDataExtension> privilegedDataExtension = accountResult;
+                List<PrivilegedDataExtension> privilegedDataExtensions = accountResult;
                 List<PrivilegedDataExtension> temp = new List<PrivilegedDataExtension>();
                 foreach (var obj in list)
                 {
-                    var item = privilegedDataExtension.Find(x => x.Id == obj.Id);
+                    var item = privilegedDataExtensions.Find(x => x.Id == obj.Id);
                     if (item != null)
                     {
                         temp.Add(item);

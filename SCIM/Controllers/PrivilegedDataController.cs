@@ -100,8 +100,7 @@ namespace SCIM.Controllers
     [AcceptVerbs("GET")]
     public async Task<IActionResult> Get([FromQuery] ScimQueryOptions options)
     {
-      var result = await Query(options);
-      return result;
+      return await Query(options);
     }
 
     /// <summary>
@@ -224,13 +223,13 @@ namespace SCIM.Controllers
     public async Task<object> AddJSONToDataTable()
     {
       HttpResponseMessage reportResponse = null;
-      var dataReponse = await CreateReoprt(ScimConstants.SS_URL.SS_Report_All_Secrets, ScimConstants.SS_URL.SS_SecretCategoryID, System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Report_All_Secrets.sql")), ScimConstants.SS_URL.SS_Report_All_Secrets);
-      if (dataReponse is IActionResult)
+      var reportId = await CreateReoprt(ScimConstants.SS_URL.SS_Report_All_Secrets, ScimConstants.SS_URL.SS_SecretCategoryID, System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Report_All_Secrets.sql")), ScimConstants.SS_URL.SS_Report_All_Secrets);
+      if (reportId is IActionResult)
       {
-        return dataReponse;
+        return reportId;
       }
       Dictionary<string, string> body = new Dictionary<string, string>();
-      body.Add("id", Convert.ToString(dataReponse));
+      body.Add("id", Convert.ToString(reportId));
 
       reportResponse = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
       DataSet _dataSet = CreateDataSet();
@@ -317,8 +316,8 @@ namespace SCIM.Controllers
       _dataSet.Tables.Add("Records");
       _dataSet.Tables.Add("TotalRecords");
 
-      StringBuilder sqlQuery1 = new StringBuilder();
-      sqlQuery1.Append("CREATE TABLE TempPrivilegedData AS " +
+      StringBuilder sqlQuery = new StringBuilder();
+      sqlQuery.Append("CREATE TABLE TempPrivilegedData AS " +
         " Select PrivilegedData.Id , PrivilegedData.name, PrivilegedData.displayName," +
         "PrivilegedData.schemas, PrivilegedData.description, PrivilegedData.type, " +
         "Meta.PrivilegedDataId as \"meta.privilegedDataId\", " +
@@ -330,28 +329,28 @@ namespace SCIM.Controllers
         " left join Meta on PrivilegedData.Id=Meta.PrivilegedDataId");
       if (!string.IsNullOrEmpty(options?.Filter))
       {
-        sqlQuery1.Append(" where " + options.Filter + " ");
+        sqlQuery.Append(" where " + options.Filter + " ");
       }
       if (!string.IsNullOrEmpty(options?.SortBy) && System.Text.RegularExpressions.Regex.IsMatch(options.SortBy, @"^[\w\.""]+$"))
       {
-        sqlQuery1.Append(" Order by " + options.SortBy);
+        sqlQuery.Append(" Order by " + options.SortBy);
         if (options.SortOrder == "descending")
         {
-          sqlQuery1.Append(" DESC");
+          sqlQuery.Append(" DESC");
         }
         else
         {
-          sqlQuery1.Append(" ASC");
+          sqlQuery.Append(" ASC");
         }
       }
       else
       {
-        sqlQuery1.Append(" Order by displayName ASC ");
+        sqlQuery.Append(" Order by displayName ASC ");
       }
-      sqlQuery1.Append("; Select * from TempPrivilegedData T1 inner join (Select distinct Id from " +
+      sqlQuery.Append("; Select * from TempPrivilegedData T1 inner join (Select distinct Id from " +
         "TempPrivilegedData LIMIT " + (options.Count).ToString() + " OFFSET (" + (options.StartIndex).ToString() + "-1)) as T2 On T1.Id=T2.Id ");
-      var da1 = new SQLiteDataAdapter(sqlQuery1.ToString(), sqlite_conn);
-      da1.Fill(_dataSet.Tables["Records"]);
+      var da = new SQLiteDataAdapter(sqlQuery.ToString(), sqlite_conn);
+      da.Fill(_dataSet.Tables["Records"]);
       var total = new SQLiteDataAdapter("Select count( distinct Id) as Total from TempPrivilegedData; drop table TempPrivilegedData;", sqlite_conn);
       total.Fill(_dataSet.Tables["TotalRecords"]);
 
@@ -450,8 +449,7 @@ namespace SCIM.Controllers
       {
         return await SSErrorResponse(responseObj);
       }
-      SecretServerStubResponse response = JsonConvert.DeserializeObject<SecretServerStubResponse>(await responseObj.Content.ReadAsStringAsync());
-      return response;
+      return JsonConvert.DeserializeObject<SecretServerStubResponse>(await responseObj.Content.ReadAsStringAsync());
     }
 
         [NonAction]
@@ -493,27 +491,27 @@ namespace SCIM.Controllers
                 List<Models.PrivilegedData.PrivilegedDataExtension> privilegedDataList = new List<Models.PrivilegedData.PrivilegedDataExtension>();
                 Models.PrivilegedData.PrivilegedDataExtension privilegedData = new Models.PrivilegedData.PrivilegedDataExtension();
 
-                var sercretResponse = JsonConvert.DeserializeObject<SecretServerReportUserActivity>(jsonResponse);
-                if (sercretResponse.rows.Count > 0)
+                var secretResponse = JsonConvert.DeserializeObject<SecretServerReportUserActivity>(jsonResponse);
+                if (secretResponse.rows.Count > 0)
                 {
-                    var uniqueSecretId = sercretResponse.rows.Select(v => (dynamic)v).GroupBy(row => row[1]).Select(group => group).ToList();
-                    foreach (var privilegeddataItem in uniqueSecretId)
+                    var secretGroups = secretResponse.rows.Select(v => (dynamic)v).GroupBy(row => row[1]).Select(group => group).ToList();
+                    foreach (var privilegeddataItem in secretGroups)
                     {
-                        var privilegedd = privilegeddataItem.FirstOrDefault();
+                        var firstRow = privilegeddataItem.FirstOrDefault();
                         privilegedData = new Models.PrivilegedData.PrivilegedDataExtension();
                         privilegedData.CustomPrivilegeddata.Items = new List<SecretServerStubResponse.Item>();
-                        if (privilegedd != null)
+                        if (firstRow != null)
                         {
-                            privilegedData.CustomPrivilegeddata.folderId = Convert.ToString(privilegedd[0]);
-                            privilegedData.Id = "urn:ietf:params:scim:schemas:pam:1.0:PrivilegedData:" + Convert.ToString(privilegedd[1]);
-                            privilegedData.Name = Convert.ToString(privilegedd[2]);
-                            privilegedData.DisplayName = Convert.ToString(privilegedd[2]);
+                            privilegedData.CustomPrivilegeddata.folderId = Convert.ToString(firstRow[0]);
+                            privilegedData.Id = "urn:ietf:params:scim:schemas:pam:1.0:PrivilegedData:" + Convert.ToString(firstRow[1]);
+                            privilegedData.Name = Convert.ToString(firstRow[2]);
+                            privilegedData.DisplayName = Convert.ToString(firstRow[2]);
                             privilegedData.Description = string.Empty;
-                            privilegedData.Type = Convert.ToString(privilegedd[3]);
+                            privilegedData.Type = Convert.ToString(firstRow[3]);
                             privilegedData.Meta.ResourceType = "PrivilegedData";
-                            privilegedData.Meta.Created = privilegedd[4] != null ? DateTime.SpecifyKind(Convert.ToDateTime(privilegedd[4]), DateTimeKind.Utc) : null;
-                            privilegedData.Meta.LastModified = privilegedd[5] != null ? DateTime.SpecifyKind(Convert.ToDateTime(privilegedd[5]), DateTimeKind.Utc) : null;
-                            privilegedData.Meta.Location = new System.Uri(SCIMBaseUrl + "v2/PrivilegedData" + "/" + Convert.ToString(privilegedd[1]));
+                            privilegedData.Meta.Created = firstRow[4] != null ? DateTime.SpecifyKind(Convert.ToDateTime(firstRow[4]), DateTimeKind.Utc) : null;
+                            privilegedData.Meta.LastModified = firstRow[5] != null ? DateTime.SpecifyKind(Convert.ToDateTime(firstRow[5]), DateTimeKind.Utc) : null;
+                            privilegedData.Meta.Location = new System.Uri(SCIMBaseUrl + "v2/PrivilegedData" + "/" + Convert.ToString(firstRow[1]));
                             privilegedData.Meta.Version = "1";
                         }
 

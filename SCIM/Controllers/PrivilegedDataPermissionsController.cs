@@ -38,9 +38,9 @@ namespace SCIM.Controllers
             var scimOptions = new ScimQueryOptions();
             scimOptions.Filter = "id eq " + permissionId;         
             var scimQuery = await Query(scimOptions);
-            if (scimQuery as OkObjectResult is OkObjectResult okObject)
+            if (scimQuery is OkObjectResult okObject)
             {
-                var queryResult = (ScimListResponse)(okObject as OkObjectResult).Value;
+                var queryResult = (ScimListResponse)okObject.Value;
                 if (queryResult.Resources.Count() == 1)
                 {
                     var resource = queryResult.Resources.FirstOrDefault();
@@ -178,8 +178,8 @@ namespace SCIM.Controllers
             _dataTableValue.Columns.Add("ref", typeof(string));
             _dataTableValue.Columns.Add("Display", typeof(string));
             _dataSet.Tables.Add(_dataTableValue);
-            var relationv = new DataRelation("_relContainer", _dataSet.Tables["PrivilegedDataPermissions"].Columns["Id"], _dataSet.Tables["PrivilegedData"].Columns["PrivilegedDataPermissionId"]);
-            _dataSet.Relations.Add(relationv);
+            var relationValue = new DataRelation("_relContainer", _dataSet.Tables["PrivilegedDataPermissions"].Columns["Id"], _dataSet.Tables["PrivilegedData"].Columns["PrivilegedDataPermissionId"]);
+            _dataSet.Relations.Add(relationValue);
 
             _dataTableSecretPermissionUser.Columns.Add("PrivilegedDataPermissionId", typeof(string));
             _dataTableSecretPermissionUser.Columns.Add("Value", typeof(string));
@@ -219,13 +219,13 @@ namespace SCIM.Controllers
         {
             HttpResponseMessage response = null;
             //****    Get Token   ****
-            var token = await CreateReoprt(ScimConstants.SS_URL.SS_Report_All_Secrets_Permission, ScimConstants.SS_URL.SS_SecretCategoryID, System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Report_All_Secrets_Permission.sql")), ScimConstants.SS_URL.SS_Report_All_Secrets_Permission);
-            if(token is IActionResult)
+            var reportId = await CreateReoprt(ScimConstants.SS_URL.SS_Report_All_Secrets_Permission, ScimConstants.SS_URL.SS_SecretCategoryID, System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Report_All_Secrets_Permission.sql")), ScimConstants.SS_URL.SS_Report_All_Secrets_Permission);
+            if(reportId is IActionResult)
             {
-                return token;
+                return reportId;
             }
             var body = new Dictionary<string, string>();
-            body.Add("id", Convert.ToString(token));
+            body.Add("id", Convert.ToString(reportId));
             response = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
 
             DataSet _dataSet = CreateDataSet();
@@ -234,9 +234,9 @@ namespace SCIM.Controllers
                 // Deserialize SecretServer secrets permissions Response
                 var responseContent = JsonConvert.DeserializeObject<SecretServerReportUserActivity>(await response.Content.ReadAsStringAsync());
 
-                if (Enumerable.Count((List<List<object>>)(responseContent.rows as List<List<object>>))>0)
+                if (Enumerable.Count(responseContent.rows)>0)
                 {
-                    foreach (var item in (responseContent.rows as List<List<object>>))
+                    foreach (var item in responseContent.rows)
                     {
                         var row = _dataSet.Tables["PrivilegedDataPermissions"].NewRow();
 
@@ -483,7 +483,7 @@ namespace SCIM.Controllers
                 body.Add("secretId", permission.PrivilegedData?.Value);
                 body.Add("groupId", permission.Group?.Value);
                 body.Add("userId", permission.User?.Value);
-                body.Add("secretAccessRoleName", (string)rights);
+                body.Add("secretAccessRoleName", rights);
                 body.Add("userName", permission.User?.Name);
 
                 //Process Request to SS
@@ -545,7 +545,7 @@ namespace SCIM.Controllers
                 body.Add("secretId", permission.PrivilegedData?.Value);
                 body.Add("groupId", permission.Group?.Value);
                 body.Add("userId", permission.User?.Value);
-                body.Add("secretAccessRoleName", (string)rights);
+                body.Add("secretAccessRoleName", rights);
                 body.Add("userName", permission.User?.Name);
 
                 //Process Request to SS
@@ -592,14 +592,14 @@ namespace SCIM.Controllers
                         string field = await FindField(operation.Path);
 
                         field = string.IsNullOrEmpty(field) ? field : field.ToLower();
-                        var operatioNType = operation.OperationType.ToLower();
+                        var operationType = operation.OperationType.ToLower();
 
                         //id 
                         if (field == "id")
                         {
                             return await Mutability("id");
                         }
-                        else if (operatioNType == "add" || operatioNType == "replace")
+                        else if (operationType == "add" || operationType == "replace")
                         {
                             //rights 
                             if (field == "rights")
@@ -640,7 +640,7 @@ namespace SCIM.Controllers
                                 return await SSErrorResponse(secretServerResponse);
                             }
                         }
-                        else if (operatioNType == "remove")
+                        else if (operationType == "remove")
                         {
                             return await Mutability(field);
 
