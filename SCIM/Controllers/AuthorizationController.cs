@@ -28,10 +28,10 @@ namespace SCIM.Controllers
 
         #region Constructor
 
-        public AuthorizationController(ConfigManager configManager, HTTPClientHelper httpClinetHelper, SecretServerManager ssManager)
+        public AuthorizationController(ConfigManager configManager, HTTPClientHelper httpClientHelper, SecretServerManager ssManager)
         {
             _configManager = configManager;
-            _httpClientHelper = httpClinetHelper;
+            _httpClientHelper = httpClientHelper;
             _ssManager = ssManager;
         }
         #endregion Constructor
@@ -171,8 +171,7 @@ namespace SCIM.Controllers
                 PlatformUrl = authRes.IsPlatformLogin ? ConfigManager.RemoveHttp(authRes.ServerURL.TrimEnd('/')) : string.Empty
             };
 
-            var resp = await CreateAuthToken(request, loginModel);
-            return resp;
+            return await CreateAuthToken(request, loginModel);
         }
 
 
@@ -198,9 +197,9 @@ namespace SCIM.Controllers
             //Make sure to include the required claims
             var claims = new[]
             {
-                new Claim("sub", (string)appUser.Id),
+                new Claim("sub", appUser.Id),
                 new Claim(ClaimTypes.Name, loginModel.UserName),
-                new Claim("UserID", (string)appUser.Id),
+                new Claim("UserID", appUser.Id),
                 new Claim("role", appUser.Role),
                 new Claim("SSBaseUrl", loginModel.BaseUrl),
                 new Claim("Password", loginModel.Password),

@@ -38,10 +38,10 @@ namespace SCIM.Controllers
         private readonly HTTPClientHelper _httpClientHelper;
         private readonly SecretServerManager _ssManager;
 
-        public BaseController(ConfigManager configManager, HTTPClientHelper httpClinetHelper, SecretServerManager ssManager)
+        public BaseController(ConfigManager configManager, HTTPClientHelper httpClientHelper, SecretServerManager ssManager)
         {
             _configManager = configManager;
-            _httpClientHelper = httpClinetHelper;
+            _httpClientHelper = httpClientHelper;
             _ssManager = ssManager;
         }
 
@@ -179,14 +179,14 @@ namespace SCIM.Controllers
             string message = string.Empty;
             try
             {
-                var myDeserializedObjList = JsonConvert.DeserializeObject<SSErrorType>(httpResponse.Content.ReadAsStringAsync().Result);
-                message = myDeserializedObjList.Message;
+                var ssError = JsonConvert.DeserializeObject<SSErrorType>(httpResponse.Content.ReadAsStringAsync().Result);
+                message = ssError.Message;
             }
             catch (Exception)
             {
-                var myDeserializedObjList = JsonConvert.DeserializeObject<List<SSErrorType>>(httpResponse.Content.ReadAsStringAsync().Result);
-                if (myDeserializedObjList.Count > 0)
-                    message = myDeserializedObjList[0].Message;
+                var ssErrors = JsonConvert.DeserializeObject<List<SSErrorType>>(httpResponse.Content.ReadAsStringAsync().Result);
+                if (ssErrors.Count > 0)
+                    message = ssErrors[0].Message;
             }
             await LogManager.Add(message, httpResponse.StatusCode);
             return new ObjectResult(JsonHelper.RemoveEmptyChildren(JToken.FromObject(new ScimError(httpResponse.StatusCode, null, message)))) { StatusCode = (int)httpResponse.StatusCode };
@@ -312,8 +312,8 @@ namespace SCIM.Controllers
             if (userResponse.IsSuccessStatusCode)
             {
                 var jsonData = await userResponse.Content.ReadAsStringAsync();
-                var namedObject = JsonConvert.DeserializeObject<SercretServerUserRecord>(jsonData);
-                if (namedObject.Enabled?.ToLower() == "false")
+                var userRecord = JsonConvert.DeserializeObject<SercretServerUserRecord>(jsonData);
+                if (userRecord.Enabled?.ToLower() == "false")
                     return await AttributeDisable(userID);
 
             }
@@ -335,16 +335,16 @@ namespace SCIM.Controllers
             var client = _httpClientHelper;
 
             var uri = new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_GroupsByIDUrl + uniqueResourceGroup.Id);
-            var userResponse = await client.GetURI(uri, await SSBaseUrl(), await PlatformBaseUrl());
-            if (userResponse.IsSuccessStatusCode)
+            var groupResponse = await client.GetURI(uri, await SSBaseUrl(), await PlatformBaseUrl());
+            if (groupResponse.IsSuccessStatusCode)
             {
-                var jsonData = await userResponse.Content.ReadAsStringAsync();
-                var namedObject = JsonConvert.DeserializeObject<SercretServerUserRecord>(jsonData);
-                if (namedObject.Enabled?.ToLower() == "false")
+                var jsonData = await groupResponse.Content.ReadAsStringAsync();
+                var groupRecord = JsonConvert.DeserializeObject<SercretServerUserRecord>(jsonData);
+                if (groupRecord.Enabled?.ToLower() == "false")
                     return await AttributeDisable(groupID);
             }
 
-            if (userResponse.StatusCode == HttpStatusCode.BadRequest)
+            if (groupResponse.StatusCode == HttpStatusCode.BadRequest)
                 return await ResourceNotFound(groupID);
             else
                 return uniqueResourceGroup;
@@ -398,8 +398,7 @@ namespace SCIM.Controllers
             var uri = new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_All_Report);
             var response = await client.GetURI(uri, await SSBaseUrl(), await PlatformBaseUrl());
             var jsonData = await response.Content.ReadAsStringAsync();
-            var reportSummaryObj = JsonConvert.DeserializeObject<SecretServerReportSummaryRequestResponse>(jsonData);
-            return reportSummaryObj;
+            return JsonConvert.DeserializeObject<SecretServerReportSummaryRequestResponse>(jsonData);
         }
 
         [NonAction]
@@ -627,7 +626,7 @@ namespace SCIM.Controllers
             return ssValue;
         }
         [NonAction]
-        public async Task<object> CreateReoprt(string name, string categroryId, string reportSql, string description)
+        public async Task<object> CreateReoprt(string name, string categoryId, string reportSql, string description)
         {
             var client = _httpClientHelper;
             var uri = new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_All_Report);
@@ -639,7 +638,7 @@ namespace SCIM.Controllers
                 var bodyReport = new Dictionary<string, string>()
                 {
                     { "name", name },
-                    { "categoryId", categroryId },
+                    { "categoryId", categoryId },
                     { "reportSql", reportSql },
                     { "description", description }
                 };

@@ -84,11 +84,11 @@ namespace SCIM.Controllers
                 if (!string.IsNullOrEmpty(bulkRequestOperation.Path))
                 {
                     string[] path = bulkRequestOperation.Path.ToLower().Split("/");
-                    var controller = Request.HttpContext.RequestServices;
+                    var services = Request.HttpContext.RequestServices;
                     switch (path[1])
                     {
                         case "users":
-                            var userController = controller.GetRequiredService<UsersController>();
+                            var userController = services.GetRequiredService<UsersController>();
                             userController.ControllerContext = ControllerContext;
                             if (bulkRequestOperation.Data != null && bulkRequestOperation.Data is JObject)
                             {
@@ -105,13 +105,13 @@ namespace SCIM.Controllers
                             }
                             else
                             {
-                                await this.BulkRequest<EnterpriseUserExtension>(userController, bulkRequestOperation, responseOperation, path, (EnterpriseUserExtension)null);
+                                await this.BulkRequest<EnterpriseUserExtension>(userController, bulkRequestOperation, responseOperation, path, null);
                             }
                             exitProcess(responseOperation, path, ref exitLoop, ref failOperationCount);
                             break;
 
                         case "groups":
-                            var groupController = controller.GetRequiredService<GroupsController>();
+                            var groupController = services.GetRequiredService<GroupsController>();
                             groupController.ControllerContext = ControllerContext;
                             if (bulkRequestOperation.Data != null && bulkRequestOperation.Data is JObject)
                             {
@@ -135,14 +135,14 @@ namespace SCIM.Controllers
                             break;
 
                         case "privilegeddata":
-                            var privilegedDataController = controller.GetRequiredService<PrivilegedDataController>();
+                            var privilegedDataController = services.GetRequiredService<PrivilegedDataController>();
                             privilegedDataController.ControllerContext = ControllerContext;
                             await this.BulkRequest<PrivilegedDataExtension>(privilegedDataController, bulkRequestOperation, responseOperation, path, bulkRequestOperation.Data?.ToObject<PrivilegedDataExtension>());
                             exitProcess(responseOperation, path, ref exitLoop, ref failOperationCount);
                             break;
 
                         case "privilegeddatapermissions":
-                            var privilegedDataPermissionsController = controller.GetRequiredService<PrivilegedDataPermissionsController>();
+                            var privilegedDataPermissionsController = services.GetRequiredService<PrivilegedDataPermissionsController>();
                             privilegedDataPermissionsController.ControllerContext = ControllerContext;
                             if (bulkRequestOperation.Data != null && bulkRequestOperation.Data is JObject)
                             {
@@ -165,7 +165,7 @@ namespace SCIM.Controllers
                             break;
 
                         case "containerpermissions":
-                            var containerPermissionController = controller.GetRequiredService<ContainerPermissionsController>();
+                            var containerPermissionController = services.GetRequiredService<ContainerPermissionsController>();
                             containerPermissionController.ControllerContext = ControllerContext;
                             if (bulkRequestOperation.Data != null && bulkRequestOperation.Data is JObject)
                             {
@@ -188,7 +188,7 @@ namespace SCIM.Controllers
                             break;
 
                         case "containerspermissions":
-                            var containerspermissionsController = controller.GetRequiredService<ContainersPermissionsController>();
+                            var containerspermissionsController = services.GetRequiredService<ContainersPermissionsController>();
                             containerspermissionsController.ControllerContext = ControllerContext;
                             if (bulkRequestOperation.Data != null && bulkRequestOperation.Data is JObject)
                             {
@@ -211,7 +211,7 @@ namespace SCIM.Controllers
                             break;
 
                         case "containers":
-                            var containerController = controller.GetRequiredService<ContainersController>();
+                            var containerController = services.GetRequiredService<ContainersController>();
                             containerController.ControllerContext = ControllerContext;
                             if (bulkRequestOperation.Data != null && bulkRequestOperation.Data is JObject)
                             {
@@ -276,9 +276,9 @@ namespace SCIM.Controllers
             return group;
         }
 
-        public async Task<IActionResult> BulkRequest<T>(object controller, BulkRequestOperation bulkRequestOperation, BulkResponseOpearation responseOpearation, string[] path, [Optional] T requestData)
+        public async Task<IActionResult> BulkRequest<T>(object controller, BulkRequestOperation bulkRequestOperation, BulkResponseOpearation responseOperation, string[] path, [Optional] T requestData)
         {
-            responseOpearation.Status = HttpStatusCode.BadRequest;
+            responseOperation.Status = HttpStatusCode.BadRequest;
             var methods = new List<string>() { "post", "get", "put", "patch", "delete" };
             var method = bulkRequestOperation.Method.ToLower();
             if (!methods.Contains(method))
@@ -385,17 +385,17 @@ namespace SCIM.Controllers
                                     var response = JsonConvert.DeserializeObject<T>(json) as Resource;
                                     if (objectResult.StatusCode != (int)HttpStatusCode.Created)
                                     {
-                                        responseOpearation.BulkId = bulkRequestOperation.BulkId;
-                                        responseOpearation.Status = (HttpStatusCode)objectResult.StatusCode;
-                                        responseOpearation.Response = JsonConvert.DeserializeObject<JObject>(json);
+                                        responseOperation.BulkId = bulkRequestOperation.BulkId;
+                                        responseOperation.Status = (HttpStatusCode)objectResult.StatusCode;
+                                        responseOperation.Response = JsonConvert.DeserializeObject<JObject>(json);
                                     }
                                     else
                                     {
-                                        responseOpearation.Location = response.Meta?.Location;
-                                        responseOpearation.Version = response.Meta?.Version?.ToString();
-                                        responseOpearation.BulkId = bulkRequestOperation.BulkId;
-                                        responseOpearation.Value = response.Id;
-                                        responseOpearation.Status = (HttpStatusCode)objectResult.StatusCode;
+                                        responseOperation.Location = response.Meta?.Location;
+                                        responseOperation.Version = response.Meta?.Version?.ToString();
+                                        responseOperation.BulkId = bulkRequestOperation.BulkId;
+                                        responseOperation.Value = response.Id;
+                                        responseOperation.Status = (HttpStatusCode)objectResult.StatusCode;
                                     }
                                 }
                                 else
@@ -433,11 +433,11 @@ namespace SCIM.Controllers
                                 UniqueResource resource = UniqueResource.GetInstance(path[2]);
                                 if (resource == null || resource?.ResourceType != path[1])
                                 {
-                                    responseOpearation.Status = HttpStatusCode.NotFound;
+                                    responseOperation.Status = HttpStatusCode.NotFound;
                                     var notFoundResult = await this.ResourceNotFound(path[2], "");
-                                    var objectResult1 = (ObjectResult)notFoundResult;
-                                    var json1 = JsonConvert.SerializeObject(objectResult1.Value);
-                                    responseOpearation.Response = JsonConvert.DeserializeObject<JObject>(json1);
+                                    var objectResult = (ObjectResult)notFoundResult;
+                                    var json = JsonConvert.SerializeObject(objectResult.Value);
+                                    responseOperation.Response = JsonConvert.DeserializeObject<JObject>(json);
                                     break;
                                 }
                                 if (controllerMethods.TryGetValue(controllerType, out var methodDict)
@@ -451,15 +451,15 @@ namespace SCIM.Controllers
                                         var response = JsonConvert.DeserializeObject<T>(json) as Resource;
                                         if (objectResult.StatusCode != (int)HttpStatusCode.OK)
                                         {
-                                            responseOpearation.Location = response.Meta?.Location;
-                                            responseOpearation.Status = (HttpStatusCode)objectResult.StatusCode;
-                                            responseOpearation.Response = JsonConvert.DeserializeObject<JObject>(json);
+                                            responseOperation.Location = response.Meta?.Location;
+                                            responseOperation.Status = (HttpStatusCode)objectResult.StatusCode;
+                                            responseOperation.Response = JsonConvert.DeserializeObject<JObject>(json);
                                         }
                                         else
                                         {
-                                            responseOpearation.Location = response.Meta?.Location;
-                                            responseOpearation.Version = response?.Meta?.Version?.ToString();
-                                            responseOpearation.Status = (HttpStatusCode)objectResult.StatusCode;
+                                            responseOperation.Location = response.Meta?.Location;
+                                            responseOperation.Version = response?.Meta?.Version?.ToString();
+                                            responseOperation.Status = (HttpStatusCode)objectResult.StatusCode;
                                         }
                                     }
                                     else
@@ -491,18 +491,18 @@ namespace SCIM.Controllers
                         {
                             var data = requestData;
                             var controllerType = controller.GetType();
-                            var putMethod = controllerType.GetMethod("Patch");
+                            var patchMethod = controllerType.GetMethod("Patch");
 
-                            if (putMethod != null)
+                            if (patchMethod != null)
                             {
                                 UniqueResource resource = UniqueResource.GetInstance(path[2]);
                                 if (resource == null || resource?.ResourceType != path[1])
                                 {
-                                    responseOpearation.Status = HttpStatusCode.NotFound;
+                                    responseOperation.Status = HttpStatusCode.NotFound;
                                     var notFoundResult = await this.ResourceNotFound(path[2], "");
-                                    var objectResult1 = (ObjectResult)notFoundResult;
-                                    var json1 = JsonConvert.SerializeObject(objectResult1.Value);
-                                    responseOpearation.Response = JsonConvert.DeserializeObject<JObject>(json1);
+                                    var objectResult = (ObjectResult)notFoundResult;
+                                    var json = JsonConvert.SerializeObject(objectResult.Value);
+                                    responseOperation.Response = JsonConvert.DeserializeObject<JObject>(json);
                                     break;
                                 }
                                 if (controllerMethods.TryGetValue(controllerType, out var methodDict)
@@ -516,15 +516,15 @@ namespace SCIM.Controllers
                                         var response = JObject.Parse(json)["meta"]?.ToObject<ResourceMetadata>();
                                         if (objectResult.StatusCode != (int)HttpStatusCode.OK)
                                         {
-                                            responseOpearation.Location = response?.Location;
-                                            responseOpearation.Status = (HttpStatusCode)objectResult.StatusCode;
-                                            responseOpearation.Response = JsonConvert.DeserializeObject<JObject>(json);
+                                            responseOperation.Location = response?.Location;
+                                            responseOperation.Status = (HttpStatusCode)objectResult.StatusCode;
+                                            responseOperation.Response = JsonConvert.DeserializeObject<JObject>(json);
                                         }
                                         else
                                         {
-                                            responseOpearation.Location = response?.Location;
-                                            responseOpearation.Version = response?.Version;
-                                            responseOpearation.Status = (HttpStatusCode)objectResult.StatusCode;
+                                            responseOperation.Location = response?.Location;
+                                            responseOperation.Version = response?.Version;
+                                            responseOperation.Status = (HttpStatusCode)objectResult.StatusCode;
                                         }
                                     }
                                     else
@@ -553,18 +553,18 @@ namespace SCIM.Controllers
                     if (path.Count() > 2 && !string.IsNullOrEmpty(path[2]))
                     {
                         var controllerType = controller.GetType();
-                        var putMethod = controllerType.GetMethod("Delete");
+                        var deleteMethod = controllerType.GetMethod("Delete");
 
-                        if (putMethod != null)
+                        if (deleteMethod != null)
                         {
                             UniqueResource resource = UniqueResource.GetInstance(path[2]);
                             if (resource == null || resource?.ResourceType != path[1])
                             {
-                                responseOpearation.Status = HttpStatusCode.NotFound;
+                                responseOperation.Status = HttpStatusCode.NotFound;
                                 var notFoundResult = await this.ResourceNotFound(path[2], "");
-                                var objectResult1 = (ObjectResult)notFoundResult;
-                                var json1 = JsonConvert.SerializeObject(objectResult1.Value);
-                                responseOpearation.Response = JsonConvert.DeserializeObject<JObject>(json1);
+                                var objectResult = (ObjectResult)notFoundResult;
+                                var json = JsonConvert.SerializeObject(objectResult.Value);
+                                responseOperation.Response = JsonConvert.DeserializeObject<JObject>(json);
                                 break;
                             }
                             if (controllerMethods.TryGetValue(controllerType, out var methodDict)
@@ -574,19 +574,19 @@ namespace SCIM.Controllers
                                 var objectResult = actionResult as ObjectResult;
                                 if (actionResult is NoContentResult)
                                 {
-                                    objectResult = new ObjectResult(null) { StatusCode = 204 };
+                                    objectResult = new ObjectResult(null) { StatusCode = (int)HttpStatusCode.NoContent };
                                 }
                                 if (objectResult != null)
                                 {
-                                    if (objectResult.StatusCode != 204)
+                                    if (objectResult.StatusCode != (int)HttpStatusCode.NoContent)
                                     {
-                                        responseOpearation.Status = (HttpStatusCode)objectResult.StatusCode;
+                                        responseOperation.Status = (HttpStatusCode)objectResult.StatusCode;
                                         var json = JsonConvert.SerializeObject(objectResult.Value);
-                                        responseOpearation.Response = JsonConvert.DeserializeObject<JObject>(json);
+                                        responseOperation.Response = JsonConvert.DeserializeObject<JObject>(json);
                                     }
                                     else
                                     {
-                                        responseOpearation.Status = (HttpStatusCode)objectResult.StatusCode;
+                                        responseOperation.Status = (HttpStatusCode)objectResult.StatusCode;
                                     }
                                 }
                                 else
@@ -610,7 +610,7 @@ namespace SCIM.Controllers
                     break;
             }
 
-            return await Task.FromResult(new OkObjectResult(responseOpearation));
+            return await Task.FromResult(new OkObjectResult(responseOperation));
         }
 
         private static void exitProcess(BulkResponseOpearation responseOperation, string[] path, ref bool exitLoop, ref int? failOperationCount)
@@ -620,7 +620,7 @@ namespace SCIM.Controllers
                 exitLoop = true;
                 return;
             }
-            if ((int)responseOperation.Status >= (int)400)
+            if ((int)responseOperation.Status >= 400)
             {
                 failOperationCount -= 1;
                 if (failOperationCount == 0)

@@ -30,7 +30,7 @@ namespace SCIM.Controllers
         [Route("SyncUser")]
         public async Task<IActionResult> SyncUser([FromBody] SyncModel syncModel)
         {
-            ScimListResponse returnObject = null, getTPGroups = null;
+            ScimListResponse scimUsers = null, thirdPartyUsers = null;
             dynamic resourceTypes = null;
             var groupFound = false;
             StringBuilder stringBuilder = new StringBuilder();
@@ -38,25 +38,24 @@ namespace SCIM.Controllers
             ScimError error = null;
 
             // get secret server users
-            var returnObjectContainer = await GetListResponse(new Uri(SCIMBaseUrl + "v2/" + $"Users?startIndex=1&count=100"), syncModel.SCIM_Token); 
-            if (returnObjectContainer is IActionResult)
-                return (IActionResult)returnObjectContainer;
-            returnObject = (ScimListResponse)returnObjectContainer;
+            var scimUsersResponse = await GetListResponse(new Uri(SCIMBaseUrl + "v2/" + $"Users?startIndex=1&count=100"), syncModel.SCIM_Token); 
+            if (scimUsersResponse is IActionResult)
+                return (IActionResult)scimUsersResponse;
+            scimUsers = (ScimListResponse)scimUsersResponse;
             // get third party users
             var getTPUsersResponse = await GetListResponse(new Uri(syncModel.ThirdParty_Url + "v2/" + $"Users?startIndex=1&count=100"), syncModel.ThirdParty_Token);
             if (getTPUsersResponse is IActionResult)
                 return (IActionResult)getTPUsersResponse;
-            getTPGroups = (ScimListResponse)getTPUsersResponse;
+            thirdPartyUsers = (ScimListResponse)getTPUsersResponse;
             //1.Check if Included group is present in third party if present then we need to pass included groupId instead null 
-            var checkGroups = await _httpClientHelper.GetResourceTypes(HTTPClientHelper.ConstructRequestUri(syncModel.ThirdParty_Url, "v2/ResourceTypes"));
-            if (checkGroups.IsSuccessStatusCode)
+            var resourceTypesResponse = await _httpClientHelper.GetResourceTypes(HTTPClientHelper.ConstructRequestUri(syncModel.ThirdParty_Url, "v2/ResourceTypes"));
+            if (resourceTypesResponse.IsSuccessStatusCode)
             {
-                resourceTypes = JsonConvert.DeserializeObject<ScimListResponse>(await checkGroups.Content.ReadAsStringAsync()).Resources;
+                resourceTypes = JsonConvert.DeserializeObject<ScimListResponse>(await resourceTypesResponse.Content.ReadAsStringAsync()).Resources;
             }
             else
             {
-                var err = await SyncErrorResponse(checkGroups, "Resource types not found in third-party application");
-                return err;
+                return await SyncErrorResponse(resourceTypesResponse, "Resource types not found in third-party application");
             }
             List<Group> includeGroup = new List<Group>();
             // Check the group resource type exists in response
@@ -79,7 +78,7 @@ namespace SCIM.Controllers
             }
             //get all secret server users and add user to 3 party
 
-            foreach (dynamic user in returnObject.Resources)
+            foreach (dynamic user in scimUsers.Resources)
             {
                 try
                 {
@@ -91,7 +90,7 @@ namespace SCIM.Controllers
                         continue;
                     }
 
-                    Newtonsoft.Json.Linq.JArray returnValues = (Newtonsoft.Json.Linq.JArray)Newtonsoft.Json.Linq.JToken.FromObject(getTPGroups.Resources);
+                    Newtonsoft.Json.Linq.JArray returnValues = (Newtonsoft.Json.Linq.JArray)Newtonsoft.Json.Linq.JToken.FromObject(thirdPartyUsers.Resources);
                     JToken includedUser = returnValues?.FirstOrDefault(x => (string)x["userName"] == (string)user["userName"]);
                     //User exist in third party
                     if (includedUser != null)
@@ -236,7 +235,7 @@ namespace SCIM.Controllers
                                         $"\r\n Failed to sync User : {user["userName"]}");
                 }
             }
-            if (returnObject.Resources.Count() <= 0)
+            if (scimUsers.Resources.Count() <= 0)
                 stringBuilder.Append("\r\n Users are not vailable to sync");
             else
                 stringBuilder.Append("\r\n Synchronization ended.");

@@ -47,9 +47,7 @@ public partial class SCIMConnectorSyncController : BaseController
     {
         //get group from scim
         var grouplist = new List<Group>();
-        HttpResponseMessage responseMessage = null;
-        var response = await _httpClientHelper.GetURIWithToken(new Uri(SCIMBaseUrl + "v2/Groups?startIndex=1&count=100"), scimToken);
-        responseMessage = response;
+        var responseMessage = await _httpClientHelper.GetURIWithToken(new Uri(SCIMBaseUrl + "v2/Groups?startIndex=1&count=100"), scimToken);
         ScimListResponse scimGroupList;
         if (responseMessage.IsSuccessStatusCode)
         {
@@ -60,8 +58,7 @@ public partial class SCIMConnectorSyncController : BaseController
             return await SyncErrorResponse(responseMessage, "");
         }
         //get group from third party
-        response = await _httpClientHelper.GetURIWithToken(new Uri(thirdPartyUrl), thirdPartyToken);
-        responseMessage = response;
+        responseMessage = await _httpClientHelper.GetURIWithToken(new Uri(thirdPartyUrl), thirdPartyToken);
         ScimListResponse thirdPartyGroupList;
 
         if (responseMessage.IsSuccessStatusCode)
@@ -81,10 +78,9 @@ public partial class SCIMConnectorSyncController : BaseController
             var objGroup = new Group();
 
             string groupJson = string.Empty; ;
-            HttpResponseMessage addResponseMessage = null;
             if (thirdPartyGroupList != null && thirdPartyGroupList.Resources != null)
             {
-                var grp = ((JArray)JArray.FromObject(thirdPartyGroupList.Resources))?.FirstOrDefault(x => (string)x["displayName"] == Convert.ToString(group["displayName"]));
+                var grp = JArray.FromObject(thirdPartyGroupList.Resources)?.FirstOrDefault(x => (string)x["displayName"] == Convert.ToString(group["displayName"]));
                 if (grp != null && grp.Count() > 0)
                 {
                     objGroup.Id = Convert.ToString(grp["id"]);
@@ -100,8 +96,7 @@ public partial class SCIMConnectorSyncController : BaseController
                 groupJson = JsonConvert.SerializeObject(new { displayName = (string)Convert.ToString(group["displayName"]) });
             }
 
-            var addResponse = await _httpClientHelper.PostJSONURI(SCIM.Helpers.HTTPClientHelper.ConstructRequestUri(thirdPartyUrl, ""), thirdPartyToken, groupJson);
-            addResponseMessage = addResponse;
+            var addResponseMessage = await _httpClientHelper.PostJSONURI(SCIM.Helpers.HTTPClientHelper.ConstructRequestUri(thirdPartyUrl, ""), thirdPartyToken, groupJson);
             if (addResponseMessage.IsSuccessStatusCode)
             {
                 var tempGroup = JsonConvert.DeserializeObject<Group>(await addResponseMessage.Content.ReadAsStringAsync());
@@ -117,9 +112,7 @@ public partial class SCIMConnectorSyncController : BaseController
     [NonAction]
     private async Task<Object> GetListResponse(Uri uri, string token)
     {
-        HttpResponseMessage responseMessage = null;
-        var response = await _httpClientHelper.GetURIWithToken(uri, token);
-        responseMessage = response;
+        var responseMessage = await _httpClientHelper.GetURIWithToken(uri, token);
         if (responseMessage.IsSuccessStatusCode)
         {
             var slResponse = JsonConvert.DeserializeObject<ScimListResponse>(await responseMessage.Content.ReadAsStringAsync());
@@ -128,8 +121,7 @@ public partial class SCIMConnectorSyncController : BaseController
             //Get user from Third party application. If object contains more than 100 user, send another request with start index.
             while (slResponse.TotalResults > count) //if there are more than 100 users.
             {
-                response = await _httpClientHelper.GetURIWithToken(new Uri(uri.GetLeftPart(UriPartial.Path) + string.Format("?startIndex={0}&count=100", count + 1)), token);
-                responseMessage = response;
+                responseMessage = await _httpClientHelper.GetURIWithToken(new Uri(uri.GetLeftPart(UriPartial.Path) + string.Format("?startIndex={0}&count=100", count + 1)), token);
                 if (responseMessage.IsSuccessStatusCode)
                 {
                     var resp = JsonConvert.DeserializeObject<ScimListResponse>(await responseMessage.Content.ReadAsStringAsync());
@@ -141,14 +133,12 @@ public partial class SCIMConnectorSyncController : BaseController
                 }
                 else
                 {
-                    var res = await SyncErrorResponse(responseMessage, uri.AbsoluteUri + "API not working");
-                    return res;
+                    return await SyncErrorResponse(responseMessage, uri.AbsoluteUri + "API not working");
                 };
             }
             return slResponse;
         }
-        var errRes= await SyncErrorResponse(responseMessage, uri.AbsoluteUri + "API not working");
-        return errRes;
+        return await SyncErrorResponse(responseMessage, uri.AbsoluteUri + "API not working");
     }
     [NonAction]
     static bool IsValidEmail(string email)

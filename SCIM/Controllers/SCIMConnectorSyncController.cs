@@ -59,7 +59,7 @@ namespace SCIM.Controllers
 				if (Users.FirstOrDefault(u => u.UserName == Convert.ToString(user["userName"])) == null)
 				{
 					User newUser = new User();
-                    newUser.UserName = (string)user["userName"].ToString();
+                    newUser.UserName = user["userName"].ToString();
 					newUser.Emails = new List<Email>();
 					foreach (PropertyInfo pi in newUser.GetType().GetProperties())
 					{
@@ -97,9 +97,9 @@ namespace SCIM.Controllers
             {
                 return Ok(false);
             }
-            var resp201 = await getGroupsListResponse.Content.ReadAsStringAsync();
+            var getGroupsString = await getGroupsListResponse.Content.ReadAsStringAsync();
 
-			ScimListResponse grouplist = JsonConvert.DeserializeObject<ScimListResponse>(resp201);
+			ScimListResponse grouplist = JsonConvert.DeserializeObject<ScimListResponse>(getGroupsString);
             dynamic scimGroups = await GetListResponse(new Uri(SCIMBaseUrl + "v2/Groups?startIndex=1&count=100"), syncModel.SCIM_Token);
             if (scimGroups is IActionResult)
                 return scimGroups;
@@ -107,7 +107,7 @@ namespace SCIM.Controllers
 
 			foreach (Group objgroup in JArray.FromObject(grouplist.Resources).ToObject<List<Group>>())
 			{
-                if (Groups.FirstOrDefault(g => g.DisplayName == (string)objgroup.DisplayName) == null)
+                if (Groups.FirstOrDefault(g => g.DisplayName == objgroup.DisplayName) == null)
                 {
                     foreach (var user in objgroup.Members.ToList())
                     {

@@ -80,7 +80,7 @@ namespace SCIM.Controllers
                 var newSSEndpoint = await _configManager.AddSSEndpoint(ssEndpoint);
                 if (newSSEndpoint != null)
                 {
-                    return new ObjectResult(newSSEndpoint) { StatusCode = 201 };
+                    return new ObjectResult(newSSEndpoint) { StatusCode = (int)HttpStatusCode.Created };
                 }
             }
 

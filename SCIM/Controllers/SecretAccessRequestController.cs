@@ -59,9 +59,7 @@ namespace SCIM.Controllers
             HttpResponseMessage response = await this._httpClientHelper.GetToken(endpoint.BaseURI, accessRequest.UserName, accessRequest.Domain, accessRequest.Password, endpoint.PlatformURL, true);
 
 
-            dynamic result = response;
-
-            if (result.IsSuccessStatusCode)
+            if (response.IsSuccessStatusCode)
             {
                 dynamic res = await CreateSecretAccessRequest(endpoint);
                 if (res is SSErrorType ssError)
@@ -74,7 +72,7 @@ namespace SCIM.Controllers
                 objectResult.StatusCode = (int)HttpStatusCode.Created;
                 return objectResult;
             }
-            else if (result.StatusCode == HttpStatusCode.ServiceUnavailable)
+            else if (response.StatusCode == HttpStatusCode.ServiceUnavailable)
             {
                 return new BadRequestObjectResult(SSErrorType.ServiceUnavailable);
             }
@@ -92,8 +90,8 @@ namespace SCIM.Controllers
             if (response.IsSuccessStatusCode)
             {
 
-                var secret = Newtonsoft.Json.JsonConvert.DeserializeObject<SecretServerSecretAccessRequestSummaryRequestResponse>(response.Content.ReadAsStringAsync().Result);
-                if (!secret.Records.Exists(x => x.SecretId == endpoint.SecretId && x.Status == "Pending"))
+                var accessRequestSummary = Newtonsoft.Json.JsonConvert.DeserializeObject<SecretServerSecretAccessRequestSummaryRequestResponse>(response.Content.ReadAsStringAsync().Result);
+                if (!accessRequestSummary.Records.Exists(x => x.SecretId == endpoint.SecretId && x.Status == "Pending"))
                 {
 
                     //Create new request

@@ -226,7 +226,7 @@ public class SetUpScimController : Controller
                     }
 
                     //if workflow is enabled for admin permission then automatically we approved the request user request
-                    if (shareResult is HttpResponseMessage Approved && Approved.IsSuccessStatusCode)
+                    if (shareResult is HttpResponseMessage shareResponse && shareResponse.IsSuccessStatusCode)
                     {
                         var approvedResult = await CreateSecretApproval(ss_BaseUrl, endpoint.SecretId, userId, platformUrl);
                         if (approvedResult is HttpResponseMessage approvedResponse && !approvedResponse.IsSuccessStatusCode)
@@ -381,11 +381,9 @@ public class SetUpScimController : Controller
     [NonAction]
     public async Task<dynamic> CreateSecretPermissions(SSEndpoint endpoint, SecretServerCreateSecretPermission permission, string baseURI)
     {
-        var result = await _httpClientHelper.PostJSONURI(HTTPClientHelper.ConstructRequestUri(baseURI, ScimConstants.SS_URL.SS_CreateSecretPermissions),
+        return await _httpClientHelper.PostJSONURI(HTTPClientHelper.ConstructRequestUri(baseURI, ScimConstants.SS_URL.SS_CreateSecretPermissions),
                                                                 JsonConvert.SerializeObject(permission),
                                                                 baseURI, await ParsePlatformUrl(endpoint.PlatformURL));
-
-        return result;
     }
 
     [NonAction]
@@ -402,10 +400,9 @@ public class SetUpScimController : Controller
             Data = content
         };
 
-        var result = await _httpClientHelper.PutJSONURI(HTTPClientHelper.ConstructRequestUri(BaseURI, string.Format(ScimConstants.SS_URL.SS_SecretApproval, secretId)),
+        return await _httpClientHelper.PutJSONURI(HTTPClientHelper.ConstructRequestUri(BaseURI, string.Format(ScimConstants.SS_URL.SS_SecretApproval, secretId)),
                                                                 JsonConvert.SerializeObject(requestModel),
                                                                 BaseURI, platformUrl);
-        return result;
     }
 
     [NonAction]
@@ -568,16 +565,16 @@ public class SetUpScimController : Controller
 
         if (resultJson.IsSuccessStatusCode)
         {
-            var secretServerReportReponse = JsonConvert.DeserializeObject<SecretServerReportSummaryRequestResponse>(await resultJson.Content.ReadAsStringAsync());
+            var secretServerReportResponse = JsonConvert.DeserializeObject<SecretServerReportSummaryRequestResponse>(await resultJson.Content.ReadAsStringAsync());
 
-            if (secretServerReportReponse?.ReportList != null)
+            if (secretServerReportResponse?.ReportList != null)
             {
                 foreach (var report in ScimConstants.SS_URL.SS_Reports)
                 {
-                    if (secretServerReportReponse.ReportList.Exists(x => x.Name == report.Key))
+                    if (secretServerReportResponse.ReportList.Exists(x => x.Name == report.Key))
                     {
                         Dictionary<string, string> updateReport = new Dictionary<string, string>();
-                        updateReport.Add("id", Convert.ToString(secretServerReportReponse.ReportList.Find(x => x.Name == report.Key)?.ID));
+                        updateReport.Add("id", Convert.ToString(secretServerReportResponse.ReportList.Find(x => x.Name == report.Key)?.ID));
                         updateReport.Add("name", report.Key);
                         updateReport.Add("categoryId", ScimConstants.SS_URL.SS_Reports_Categories.FirstOrDefault(x => x.Key == report.Key).Value);
                         updateReport.Add("reportSql", System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, string.Format("SqlQuery/{0}", report.Value))));
@@ -594,13 +591,13 @@ public class SetUpScimController : Controller
                     }
                     else
                     {
-                        Dictionary<string, string> creteReport = new Dictionary<string, string>();
-                        creteReport.Add("name", report.Key);
-                        creteReport.Add("categoryId", ScimConstants.SS_URL.SS_Reports_Categories.FirstOrDefault(x => x.Key == report.Key).Value);
-                        creteReport.Add("reportSql", System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, string.Format("SqlQuery/{0}", report.Value))));
-                        creteReport.Add("description", report.Key);
+                        Dictionary<string, string> createReport = new Dictionary<string, string>();
+                        createReport.Add("name", report.Key);
+                        createReport.Add("categoryId", ScimConstants.SS_URL.SS_Reports_Categories.FirstOrDefault(x => x.Key == report.Key).Value);
+                        createReport.Add("reportSql", System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, string.Format("SqlQuery/{0}", report.Value))));
+                        createReport.Add("description", report.Key);
 
-                        resultJson = await _httpClientHelper.PostURI(HTTPClientHelper.ConstructRequestUri(ss_BaseUrl, ScimConstants.SS_URL.SS_Create_Custom_Report), creteReport, ss_BaseUrl, platformUrl);
+                        resultJson = await _httpClientHelper.PostURI(HTTPClientHelper.ConstructRequestUri(ss_BaseUrl, ScimConstants.SS_URL.SS_Create_Custom_Report), createReport, ss_BaseUrl, platformUrl);
 
                         if (!resultJson.IsSuccessStatusCode)
                         {

@@ -156,8 +156,8 @@ namespace SCIM.Controllers
             if (response is SSErrorType)
                 return (SSErrorType)response;
 
-            var existingSubsribers = (List<Subscriber>)response;
-            bool isSubscriber = existingSubsribers.Any(x => x.Name.ToLower() == subscriber.Name.ToLower() &&
+            var existingSubscribers = (List<Subscriber>)response;
+            bool isSubscriber = existingSubscribers.Any(x => x.Name.ToLower() == subscriber.Name.ToLower() &&
             x.Id != Convert.ToInt32(subscriber.Id));
 
 

@@ -35,8 +35,7 @@ namespace SCIM.Controllers
                     endPoint = endPoint.Substring(1);
                 }
 
-                HttpResponseMessage res = await _httpClientHelper.PostVerifyEndpoint(Convert.ToString(endpoint.BaseURI), endpoint.UserName, endpoint.Password, endpoint.Domain, endpoint.PlatformURL);
-                HttpResponseMessage result = await Task.FromResult(res);
+                HttpResponseMessage result = await _httpClientHelper.PostVerifyEndpoint(Convert.ToString(endpoint.BaseURI), endpoint.UserName, endpoint.Password, endpoint.Domain, endpoint.PlatformURL);
 
                 if (result.IsSuccessStatusCode)
                 {
@@ -50,8 +49,7 @@ namespace SCIM.Controllers
                         endPoint = endPoint.Substring(1);
                     }
 
-                    HttpResponseMessage msg = await _httpClientHelper.GetVerifyEndpoint(Convert.ToString(endpoint.BaseURI),endPoint, endpoint.UserName, endpoint.Password);
-                    HttpResponseMessage response = await Task.FromResult(msg);
+                    HttpResponseMessage response = await _httpClientHelper.GetVerifyEndpoint(Convert.ToString(endpoint.BaseURI),endPoint, endpoint.UserName, endpoint.Password);
                     return new ObjectResult(JsonConvert.DeserializeObject<dynamic>(await response.Content.ReadAsStringAsync())) { StatusCode = (int)response.StatusCode };
                 }
                 var ssError = await ConfigManager.SSError(result);
@@ -66,8 +64,7 @@ namespace SCIM.Controllers
                     errorList.Add(error.ErrorMessage);
                 }
             }
-            var error1 = await Task.FromResult(new BadRequestObjectResult(errorList));
-            return error1;
+            return await Task.FromResult(new BadRequestObjectResult(errorList));
         }
     }
 }
