@@ -154,8 +154,7 @@ namespace SCIM
                 string actualFilePath = Program.IsHighAvailabilitySetup ? Path.Combine(Program.SharedFolderPath, "appsettings.json") : Path.Combine(ConfigFilePath, "appsettings.json");
                 if (File.Exists(actualFilePath))
                 {
-                    string text = await System.IO.File.ReadAllTextAsync(path: actualFilePath);
-                    var jsonData = text;
+                    string jsonData = await System.IO.File.ReadAllTextAsync(path: actualFilePath);
                     var configObject = JObject.Parse(jsonData);
                     var configurationsValue = (string)configObject["Configurations"];
 
@@ -166,8 +165,7 @@ namespace SCIM
                     }
                     else
                     {
-                        string configdata = CryptoEngine.Decrypt(configurationsValue, KEY, IV);
-                        return configdata;
+                        return CryptoEngine.Decrypt(configurationsValue, KEY, IV);
                     }
                 }
             }
@@ -181,8 +179,7 @@ namespace SCIM
 
             if (System.IO.File.Exists(filePath))
             {
-                string text = await System.IO.File.ReadAllTextAsync(path: filePath);
-                var jsonData = text;
+                string jsonData = await System.IO.File.ReadAllTextAsync(path: filePath);
                 var settings = new JsonSerializerSettings();
                 settings.Converters.Add(new ExpandoObjectConverter());
                 settings.Converters.Add(new StringEnumConverter());
@@ -215,28 +212,26 @@ namespace SCIM
             var configuration = DeSerializeConfiguration(await GetConfigurations());
 
             //update the baseurl without http/https
-            foreach (SSEndpoint? object1 in configuration.SSEndpoints)
+            foreach (SSEndpoint? endpoint in configuration.SSEndpoints)
             {
-                if (object1.BaseURI.ToLower().StartsWith("http"))
+                if (endpoint.BaseURI.ToLower().StartsWith("http"))
                 {
-                    var baseUrl = RemoveHttp(object1.BaseURI);
-                    var user = configuration.SSEndpoints.Find(x => (x.BaseURI.ToUpperInvariant() == (baseUrl.ToUpperInvariant())));
-                    if (user != null)
+                    var baseUrl = RemoveHttp(endpoint.BaseURI);
+                    var existingEndpoint = configuration.SSEndpoints.Find(x => (x.BaseURI.ToUpperInvariant() == (baseUrl.ToUpperInvariant())));
+                    if (existingEndpoint != null)
                     {
-                        await RemoveSSEndpoint(object1.Id);
+                        await RemoveSSEndpoint(endpoint.Id);
                     }
                     else
                     {
-                        object1.BaseURI = baseUrl;
-                        await UpdateSSEndpoint(object1.Id, object1);
+                        endpoint.BaseURI = baseUrl;
+                        await UpdateSSEndpoint(endpoint.Id, endpoint);
                     }
                 }
             }
 
 
-            var ssendpoint = configuration.SSEndpoints;
-
-            return ssendpoint;
+            return configuration.SSEndpoints;
         }
 
         internal async Task<SSEndpoint> AddSSEndpoint(SSEndpoint endpoint)
@@ -270,11 +265,9 @@ namespace SCIM
             if (configuration.SSEndpoints.Exists(ep => ep.Id == id))
             {
 
-                configuration.SSEndpoints.Remove(configuration.SSEndpoints.Where(user => user.Id == id).FirstOrDefault());
+                configuration.SSEndpoints.Remove(configuration.SSEndpoints.Where(ep => ep.Id == id).FirstOrDefault());
 
-                var result = await UpdateConfigurations(SerializeConfiguration(configuration).ToString());
-
-                return result;
+                return await UpdateConfigurations(SerializeConfiguration(configuration).ToString());
             }
 
             return false;
@@ -288,18 +281,18 @@ namespace SCIM
             if (configuration.SSEndpoints.Exists(ep => ep.Id == id))
             {
 
-                configuration.SSEndpoints.Where(user => user.Id == id).ToList().ForEach(existingUser =>
+                configuration.SSEndpoints.Where(ep => ep.Id == id).ToList().ForEach(existingEndpoint =>
                 {
-                    existingUser.UserName = endpoint.UserName;
-                    existingUser.Password = endpoint.Password;
-                    existingUser.BaseURI = endpoint.BaseURI;
-                    existingUser.SecretId = endpoint.SecretId;
-                    existingUser.FolderId = endpoint.FolderId;
-                    existingUser.Role = Convert.ToString(Roles.Application);
-                    existingUser.SiteId = endpoint.SiteId;
-                    existingUser.Domain = endpoint.Domain;
-                    existingUser.PlatformURL = endpoint.PlatformURL;
-                    endpoint = existingUser;
+                    existingEndpoint.UserName = endpoint.UserName;
+                    existingEndpoint.Password = endpoint.Password;
+                    existingEndpoint.BaseURI = endpoint.BaseURI;
+                    existingEndpoint.SecretId = endpoint.SecretId;
+                    existingEndpoint.FolderId = endpoint.FolderId;
+                    existingEndpoint.Role = Convert.ToString(Roles.Application);
+                    existingEndpoint.SiteId = endpoint.SiteId;
+                    existingEndpoint.Domain = endpoint.Domain;
+                    existingEndpoint.PlatformURL = endpoint.PlatformURL;
+                    endpoint = existingEndpoint;
                 });
                 var result = await UpdateConfigurations(SerializeConfiguration(configuration));
 
@@ -399,8 +392,7 @@ namespace SCIM
         internal async Task<SSEndpoint> SSEndpoint(string baseUrl)
         {
             SSEndpointController endpointController = new SSEndpointController(new ConfigManager(_configuration));
-            var endpoint = await endpointController.GetSSEndpoint(baseUrl);
-            return endpoint;
+            return await endpointController.GetSSEndpoint(baseUrl);
         }
 
 
@@ -443,8 +435,7 @@ namespace SCIM
 
             if (System.IO.File.Exists(jsonFile))
             {
-                string text = await System.IO.File.ReadAllTextAsync(path: jsonFile);
-                var filecontent = text;
+                string filecontent = await System.IO.File.ReadAllTextAsync(path: jsonFile);
                 appsetting = Newtonsoft.Json.JsonConvert.DeserializeObject<ApplicationSettings>(filecontent);
             }
 
@@ -579,8 +570,7 @@ namespace SCIM
             try
             {
                 string jsonFile = Program.IsHighAvailabilitySetup ? Path.Combine(Program.SharedFolderPath, "appsettings.json") : Path.Combine(Directory.GetCurrentDirectory(), "appsettings.json");
-                string text = await System.IO.File.ReadAllTextAsync(path: jsonFile);
-                var filecontent = text;
+                string filecontent = await System.IO.File.ReadAllTextAsync(path: jsonFile);
                 var settings = new JsonSerializerSettings();
                 settings.Converters.Add(new ExpandoObjectConverter());
                 settings.Converters.Add(new StringEnumConverter());
@@ -623,8 +613,7 @@ namespace SCIM
                 var httpsResponse = (HttpWebResponse)httpsWebRequest.GetResponse();
                 if (httpsResponse.StatusCode == HttpStatusCode.ServiceUnavailable)
                 {
-                    var httpResult = await CheckSSHttpUrl(baseUrl); //Call the http based url
-                    return httpResult;
+                    return await CheckSSHttpUrl(baseUrl); //Call the http based url
                 }
                 else
                 {
@@ -636,8 +625,7 @@ namespace SCIM
             {
                 if (e.Status == WebExceptionStatus.ConnectFailure)
                 {
-                    var httpResult = await CheckSSHttpUrl(baseUrl); //Call the http based url
-                    return httpResult;
+                    return await CheckSSHttpUrl(baseUrl); //Call the http based url
                 }
                 else
                 {

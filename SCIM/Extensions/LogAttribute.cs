@@ -49,8 +49,7 @@ namespace SCIM.Extensions
                     using (var reader = new StreamReader(context.HttpContext.Request.Body, Encoding.UTF8, true, -1, true))
                     {
                         var body = await reader.ReadToEndAsync();
-                        var Message = body;
-                        log.RequestMessage = Message;
+                        log.RequestMessage = body;
                         context.HttpContext.Request.Body.Position = 0;
                     }
                 }

@@ -80,17 +80,17 @@ namespace SCIM.Extensions
             if (keys.Contains(parameter.Key))
             {
                 string id = Convert.ToString(parameterId);
-                UniqueResource cm = UniqueResource.GetInstance(id);
-                if (cm == null)
+                UniqueResource resource = UniqueResource.GetInstance(id);
+                if (resource == null)
                 {
                     await LogManager.Add(ScimErrorDetail.NotFound(id), System.Net.HttpStatusCode.BadRequest);
                     actionContext.Result = new ObjectResult(JsonHelper.RemoveEmptyChildren(JToken.FromObject(
                     new ScimError(System.Net.HttpStatusCode.NotFound, null, ScimErrorDetail.NotFound(id))))) { StatusCode = 404 };
                     return;
                 }
-                else if (ScimConstants.ResourcesKeys.ContainsKey(controllerName) && ScimConstants.ResourcesKeys[controllerName] == cm.Schema)
+                else if (ScimConstants.ResourcesKeys.ContainsKey(controllerName) && ScimConstants.ResourcesKeys[controllerName] == resource.Schema)
                 {
-                    actionContext.ActionArguments[parameter.Key] = cm.Id;
+                    actionContext.ActionArguments[parameter.Key] = resource.Id;
                 }
                 else
                 {

@@ -18,10 +18,10 @@ namespace SCIM.Helpers
         private readonly ConfigManager? _configManager;
         private readonly IMemoryCache _memoryCache;
 
-        public SecretServerManager(ConfigManager configManager, HTTPClientHelper httpClinetHelper,IMemoryCache memoryCache)
+        public SecretServerManager(ConfigManager configManager, HTTPClientHelper httpClientHelper,IMemoryCache memoryCache)
         {
             _configManager = configManager;
-            _httpClientHelper = httpClinetHelper;
+            _httpClientHelper = httpClientHelper;
             _memoryCache = memoryCache;
         }
 
@@ -107,8 +107,7 @@ namespace SCIM.Helpers
 
                                 }
                                 await LogManager.Add(jsonError, System.Net.HttpStatusCode.BadRequest);
-                                var result = await ConfigManager.SSError(secretResponse);
-                                return result;
+                                return await ConfigManager.SSError(secretResponse);
                             }
                         }
                     }
@@ -127,8 +126,7 @@ namespace SCIM.Helpers
 
                     }
                     await LogManager.Add(jsonError, System.Net.HttpStatusCode.BadRequest);
-                    var result = await ConfigManager.SSError(secretsResponse);
-                    return result;
+                    return await ConfigManager.SSError(secretsResponse);
                 }
 
             }
@@ -199,15 +197,14 @@ namespace SCIM.Helpers
                     return null;
                 }
             }
-            var secerttemplateresponse = await _httpClientHelper!.GetURI(new Uri(baseURI + ScimConstants.SS_URL.SS_SecretFieldsByIDUrl + ScimConstants.SS_URL.SS_WebPasswordSecretTemplateID), baseURI, platformUrl);
-            if (!secerttemplateresponse.IsSuccessStatusCode)
+            var secretTemplateResponse = await _httpClientHelper!.GetURI(new Uri(baseURI + ScimConstants.SS_URL.SS_SecretFieldsByIDUrl + ScimConstants.SS_URL.SS_WebPasswordSecretTemplateID), baseURI, platformUrl);
+            if (!secretTemplateResponse.IsSuccessStatusCode)
             {
-                var result = await ConfigManager.SSError(secerttemplateresponse);
-                return result;
+                return await ConfigManager.SSError(secretTemplateResponse);
             }
 
-            var secerttemplateresponsedata = await secerttemplateresponse.Content.ReadAsStringAsync();
-            var secretTemplateFields = JsonConvert.DeserializeObject<SecretServerTemplateSummaryRequestResponse>(secerttemplateresponsedata);
+            var secretTemplateResponseData = await secretTemplateResponse.Content.ReadAsStringAsync();
+            var secretTemplateFields = JsonConvert.DeserializeObject<SecretServerTemplateSummaryRequestResponse>(secretTemplateResponseData);
             var secretFieldList = new List<SecretServerSecretField>();
             foreach (var secretTemplateField in secretTemplateFields.Fields)
             {
@@ -271,15 +268,15 @@ namespace SCIM.Helpers
             else
             {
                 var secretByIdResponse = await _httpClientHelper.GetURI(new Uri(baseURI + string.Format(ScimConstants.SS_URL.SS_SecretByIDUrl + secretId, Array.Empty<object>())), baseURI, platformUrl);
-                var secretServerSecretModelC = JsonConvert.DeserializeObject<SecretServerSecretModel>(secretByIdResponse.Content.ReadAsStringAsync().Result);
+                var existingSecretModel = JsonConvert.DeserializeObject<SecretServerSecretModel>(secretByIdResponse.Content.ReadAsStringAsync().Result);
 
-                secretServerSecretModelC.FolderId = endpoint?.FolderId;
-                secretServerSecretModelC.FieldList = secretFieldList;
-                secretServerSecretModelC.Id = secretId;
-                secretServerSecretModelC.Name = subscriber.Name;
-                secretServerSecretModelC.SiteId = endpoint?.SiteId ?? 1;
+                existingSecretModel.FolderId = endpoint?.FolderId;
+                existingSecretModel.FieldList = secretFieldList;
+                existingSecretModel.Id = secretId;
+                existingSecretModel.Name = subscriber.Name;
+                existingSecretModel.SiteId = endpoint?.SiteId ?? 1;
 
-                postString = JsonConvert.SerializeObject(secretServerSecretModelC);
+                postString = JsonConvert.SerializeObject(existingSecretModel);
 
                 response = await _httpClientHelper!.PutJSONURI(new Uri(baseURI + ScimConstants.SS_URL.SS_CreateSecret + secretId), postString, baseURI, platformUrl);
             }
@@ -312,8 +309,7 @@ namespace SCIM.Helpers
             }
             else
             {
-                var result = await ConfigManager.SSError(response);
-                return result;
+                return await ConfigManager.SSError(response);
             }
         }
         private async Task<object?> CheckExistsSecret(string baseURI, int? folderId, string secretName, string platformUrl = "")
@@ -321,9 +317,9 @@ namespace SCIM.Helpers
             var responseSecretId = await _httpClientHelper!.GetURI(new Uri(baseURI + string.Format(ScimConstants.SS_URL.SS_RestrictedSecretsFilterUrl, folderId)), baseURI, platformUrl);
             if (responseSecretId.IsSuccessStatusCode)
             {
-                var secertSummaryRequestResonse =
+                var secretSummaryRequestResponse =
                     JsonConvert.DeserializeObject<SecretServerSecretsSummaryRequestResponse>(responseSecretId.Content.ReadAsStringAsync().Result);
-                var secret = secertSummaryRequestResonse.Records.Where(x => x.Name == secretName).FirstOrDefault();
+                var secret = secretSummaryRequestResponse.Records.Where(x => x.Name == secretName).FirstOrDefault();
                 if (secret != null)
                 {
                     return secret;
@@ -332,8 +328,7 @@ namespace SCIM.Helpers
             }
             else
             {
-                var result = await ConfigManager.SSError(responseSecretId);
-                return result;
+                return await ConfigManager.SSError(responseSecretId);
             }
         }
         internal async Task<object?> AddSubscriber(Subscriber subscriber)
@@ -342,15 +337,13 @@ namespace SCIM.Helpers
             var endpoint = await _configManager.SSEndpoint(subscriber.ServerUrl);
 
 
-            var result = await CreateUpdateSecret(endpoint, subscriber, 0, "Post", string.Empty);
-            return result;
+            return await CreateUpdateSecret(endpoint, subscriber, 0, "Post", string.Empty);
         }
         internal async Task<object?> UpdateSubscriber(int id, Subscriber subscriber)
         {
             var endpoint = await _configManager.SSEndpoint(subscriber.ServerUrl);
 
-            var result = await CreateUpdateSecret(endpoint, subscriber, id, "Put", string.Empty);
-            return result;
+            return await CreateUpdateSecret(endpoint, subscriber, id, "Put", string.Empty);
         }
         public async Task<object?> CreateFolder(SSEndpoint ssEndpoint,string folderName, string baseURI)
         {
@@ -391,15 +384,13 @@ namespace SCIM.Helpers
                     }
                     else
                     {
-                        var result = await ConfigManager.SSError(responseFolder);
-                        return result;
+                        return await ConfigManager.SSError(responseFolder);
                     }
                 }
             }
             else
             {
-                var result = await ConfigManager.SSError(response);
-                return result;
+                return await ConfigManager.SSError(response);
             }
         }
         internal async Task<object> GetSubscriberById(int id, string baseUrl)
@@ -469,8 +460,7 @@ namespace SCIM.Helpers
 
                 }
                 await LogManager.Add(jsonError, System.Net.HttpStatusCode.BadRequest);
-                var result = await ConfigManager.SSError(secretResponse);
-                return result;
+                return await ConfigManager.SSError(secretResponse);
             }
         }
     }

@@ -112,9 +112,7 @@ namespace SCIM.Services
             {
                 if (ss_EndPoint == null || ss_EndPoint.SecretId == 0 || ss_EndPoint.SecretId == null)
                 {
-                    var endPointResult = await SaveSSEndpoint(loginModel!, http_GateWayUrl, platformUrl);
-                     
-                    return endPointResult;
+                    return await SaveSSEndpoint(loginModel!, http_GateWayUrl, platformUrl);
                 }
                 else if(ss_EndPoint.SecretId > 0)
                 {
@@ -133,14 +131,14 @@ namespace SCIM.Services
                         else
                         {
                             ConfigManager.SetThresholdValue(loginModel.BaseUrl!, 0);
-                            var user1 = new AppUser
+                            var user = new AppUser
                             {
                                 Id = Convert.ToString(Guid.NewGuid()),
                                 UserName = loginModel.UserName,
                                 Role = "Admin",
                                 FirstName = loginModel.UserName
                             };
-                            return user1;
+                            return user;
                         }
                     }
                     else if (credentialsResponse.StatusCode == HttpStatusCode.Forbidden)
@@ -152,9 +150,7 @@ namespace SCIM.Services
                     {
                         if (await _configManager.RemoveSSEndpoint(ss_EndPoint.Id))
                         {
-                            var endPointSave = await SaveSSEndpoint(loginModel!, http_GateWayUrl, platformUrl);
-                             
-                            return endPointSave;
+                            return await SaveSSEndpoint(loginModel!, http_GateWayUrl, platformUrl);
                         }
 
                         await LogManager.Add(SSErrorType.Access_Denied.Message, HttpStatusCode.BadRequest, credentialsResponse);
@@ -185,9 +181,9 @@ namespace SCIM.Services
             }
             else if (response.StatusCode == HttpStatusCode.BadRequest)
             {
-                var reult = await response.Content.ReadAsStringAsync();
+                var result = await response.Content.ReadAsStringAsync();
 
-                var responseResult = JsonConvert.DeserializeObject<JObject>(reult);
+                var responseResult = JsonConvert.DeserializeObject<JObject>(result);
 
                 if (Convert.ToString(responseResult["error"]) == "Invalid grant_type")
                 {
@@ -250,8 +246,8 @@ namespace SCIM.Services
             }
             else
             {
-                var reult = await response.Content.ReadAsStringAsync();
-                var responseResult = JsonConvert.DeserializeObject<JObject>(reult);
+                var result = await response.Content.ReadAsStringAsync();
+                var responseResult = JsonConvert.DeserializeObject<JObject>(result);
                 var message = Convert.ToString(responseResult["message"] ?? responseResult["error"]);
                 var ssResponse = new SSErrorType("Forbidden", message, "");
 
