@@ -31,8 +31,7 @@ namespace SCIM.Controllers
             var datas = base.dbAccess.PrivilegedData.FirstOrDefault(x => x.id == id);
             if (datas != null)
             {
-                var cpr = await base.GetPrivData(datas);
-                return Ok(cpr);
+                return Ok(await base.GetPrivData(datas));
             }
 
             _logger.LogError("No record for PrivilegedData with id {0}", id);
@@ -364,17 +363,17 @@ namespace SCIM.Controllers
         {
             if (urids.Any())
             {
-                List<PrivilegedData> tempUser = new List<PrivilegedData>();
+                List<PrivilegedData> matchedData = new List<PrivilegedData>();
                 foreach (var item in dbAccess.PrivilegedData)
                 {
-                    var itdata = urids.Where(x => x == item.externalId).FirstOrDefault();
-                    if (itdata != null)
+                    var matchingId = urids.Where(x => x == item.externalId).FirstOrDefault();
+                    if (matchingId != null)
                     {
-                        item.externalId = itdata;
-                        tempUser.Add(item);
+                        item.externalId = matchingId;
+                        matchedData.Add(item);
                     }
                 }
-                dbAccess.PrivilegedData.UpdateRange(tempUser);
+                dbAccess.PrivilegedData.UpdateRange(matchedData);
                 dbAccess.SaveChanges();
             }
             return Ok();
@@ -442,8 +441,8 @@ namespace SCIM.Controllers
             if (datas  != null)
             {
                 _logger.LogWarning("Deleting privileged data for user {0}. Removing data...", datas.userName);
-                var datax = dbAccess.PrivilegedDataExtension.Where(x => x.privilegedDataId == id);
-                base.dbAccess.PrivilegedDataExtension.RemoveRange(datax);
+                var extensions = dbAccess.PrivilegedDataExtension.Where(x => x.privilegedDataId == id);
+                base.dbAccess.PrivilegedDataExtension.RemoveRange(extensions);
                 base.dbAccess.PrivilegedData.Remove(datas);
                 base.dbAccess.SaveChanges();
                 return Ok();

@@ -34,11 +34,11 @@ namespace SCIM.Controllers
                 string url = string.Format(Constants.Constants.UrlConstants.SecretTemplateFieldsGet, privilegedDataExtension.DelineaTokenObject.ssServerUrl, privilegedDataExtension.customSecretTemplateId);
                 string authToken = Constants.Constants.DelegatedAuthType.Bearer + privilegedDataExtension.DelineaTokenObject.delineaAccessToken;
 
-                HTTPClientHelper hTTPClientHelper = new HTTPClientHelper(logger);
+                HTTPClientHelper httpClientHelper = new HTTPClientHelper(logger);
 
                 Uri requestUri = new Uri(url);
                 string method = HttpMethod.Get.ToString();
-                var response = await hTTPClientHelper.GetResponseAsync(requestUri, method, await System.IO.File.ReadAllTextAsync(Constants.Constants.FilePathConstants.TempFileName), authToken, null, null, null, HTTPConstants.ContentType.Json, null);
+                var response = await httpClientHelper.GetResponseAsync(requestUri, method, await System.IO.File.ReadAllTextAsync(Constants.Constants.FilePathConstants.TempFileName), authToken, null, null, null, HTTPConstants.ContentType.Json, null);
                 response.EnsureSuccessStatusCode();
                 var ssSecretTemplate = await response.Content.ReadFromJsonAsync<SecretServerTemplateResponse>();
                 if (ssSecretTemplate == null)
@@ -76,8 +76,8 @@ namespace SCIM.Controllers
                         FieldValue = fieldValue,
                     });
                 }
-                string urlSecreteCreate = string.Format(Constants.Constants.UrlConstants.SecretCreate, privilegedDataExtension.DelineaTokenObject.ssServerUrl);
-                Uri requestUriSecreteCreate = new Uri(urlSecreteCreate);
+                string urlSecretCreate = string.Format(Constants.Constants.UrlConstants.SecretCreate, privilegedDataExtension.DelineaTokenObject.ssServerUrl);
+                Uri requestUriSecretCreate = new Uri(urlSecretCreate);
                 string methodCreateRequest = HttpMethod.Post.ToString();
                 string body =
             "{" +
@@ -88,10 +88,10 @@ namespace SCIM.Controllers
              "\"items\":" + JsonConvert.SerializeObject(fields.ToArray()) +
             "}";
 
-                var result2 = await hTTPClientHelper.GetResponseAsync(requestUriSecreteCreate, methodCreateRequest, await System.IO.File.ReadAllTextAsync(Constants.Constants.FilePathConstants.TempFileName), authToken, null, null, null, HTTPConstants.ContentType.Json, body);
-                if (result2.IsSuccessStatusCode)
+                var createResponse = await httpClientHelper.GetResponseAsync(requestUriSecretCreate, methodCreateRequest, await System.IO.File.ReadAllTextAsync(Constants.Constants.FilePathConstants.TempFileName), authToken, null, null, null, HTTPConstants.ContentType.Json, body);
+                if (createResponse.IsSuccessStatusCode)
                 {
-                    SecretServerSecretModel? secretServerSecretModel = await result2.Content.ReadFromJsonAsync<SecretServerSecretModel>();
+                    SecretServerSecretModel? secretServerSecretModel = await createResponse.Content.ReadFromJsonAsync<SecretServerSecretModel>();
                     if (secretServerSecretModel == null)
                     {
                         return BadRequest("Unable to create secret");
@@ -123,10 +123,10 @@ namespace SCIM.Controllers
                             string proxyAuthToken = Constants.Constants.DelegatedAuthType.Bearer + privilegedDataExtension.otherToken;
 
                             privilegedDataExtension.target = privilegedDataExtension.AdminEmail + ":" + privilegedDataExtension.target;
-                            _ = await hTTPClientHelper.PostMultipartAsync(proxyRequestUri, methodCreateRequest, await System.IO.File.ReadAllTextAsync(Constants.Constants.FilePathConstants.TempFileName), proxyAuthToken, privilegedDataExtension.target, null, multipartFormDataContent);
+                            _ = await httpClientHelper.PostMultipartAsync(proxyRequestUri, methodCreateRequest, await System.IO.File.ReadAllTextAsync(Constants.Constants.FilePathConstants.TempFileName), proxyAuthToken, privilegedDataExtension.target, null, multipartFormDataContent);
                         }
                     }
-                    return result2.StatusCode;
+                    return createResponse.StatusCode;
                 }
             }
             catch (HttpRequestException ex)

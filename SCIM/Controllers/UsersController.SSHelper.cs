@@ -52,12 +52,12 @@ namespace SCIM.Controllers
                     }).ToList();
                     foreach (var record in UsersModel)
                     {
-                        var result1 = await _sSHelper.GetSrecretServerRoles(record.id, domain);
+                        var rolesResult = await _sSHelper.GetSrecretServerRoles(record.id, domain);
 
-                        if (result1.StatusCode == System.Net.HttpStatusCode.OK)
+                        if (rolesResult.StatusCode == System.Net.HttpStatusCode.OK)
                         {
-                            var stringData1 = await result1.Content.ReadAsStringAsync();
-                            var userModelWithRole = JsonConvert.DeserializeObject<SercretServerUsers>(stringData1);
+                            var rolesData = await rolesResult.Content.ReadAsStringAsync();
+                            var userModelWithRole = JsonConvert.DeserializeObject<SercretServerUsers>(rolesData);
                             var roles = userModelWithRole!.records!.Select(record => record.roleName);
                             string propertyName = "roles";
                             string propertyValue = string.Join(",", roles);
@@ -142,10 +142,10 @@ namespace SCIM.Controllers
                     {
 
                         HttpResponseMessage result = await _sSHelper.ChangeItemCode(Id, domain);
-                        var content1 = await result.Content.ReadAsStringAsync();
-                        if (content1 != string.Empty && result.StatusCode == System.Net.HttpStatusCode.OK)
+                        var itemCodeContent = await result.Content.ReadAsStringAsync();
+                        if (itemCodeContent != string.Empty && result.StatusCode == System.Net.HttpStatusCode.OK)
                         {
-                            dynamic changeUser = JsonConvert.DeserializeObject(content1);
+                            dynamic changeUser = JsonConvert.DeserializeObject(itemCodeContent);
 
                             return Ok(changeUser);
                         }
@@ -190,10 +190,10 @@ namespace SCIM.Controllers
                     }                  
 
                     HttpResponseMessage result = await _sSHelper.GenerateActiveCode(Id, domain, itemCode!);
-                    var content1 = await result.Content.ReadAsStringAsync();
-                    if (content1 != string.Empty && result.StatusCode == System.Net.HttpStatusCode.OK)
+                    var activeCodeContent = await result.Content.ReadAsStringAsync();
+                    if (activeCodeContent != string.Empty && result.StatusCode == System.Net.HttpStatusCode.OK)
                     {
-                        dynamic changeUser = JsonConvert.DeserializeObject(content1);
+                        dynamic changeUser = JsonConvert.DeserializeObject(activeCodeContent);
 
                         return Ok(changeUser);
                     }
@@ -230,21 +230,21 @@ namespace SCIM.Controllers
                 int cnt = 0;
                 if (body.ContainsKey("emails"))
                 {
-                    var str1 = _userHelper.InnerListData(Convert.ToString(body["emails"]) ?? "").ToList();
-                    if (str1.Count > 0)
+                    var emails = _userHelper.InnerListData(Convert.ToString(body["emails"]) ?? "").ToList();
+                    if (emails.Count > 0)
                     {
-                        foreach (JToken Token in str1)
+                        foreach (JToken Token in emails)
                         {
                             if (Token.SelectToken("primary")!.ToString() == CommonConstants.True) { cnt++; }
                         }
                     }
-                    if (cnt > 1) { return StatusCode(400, ScimErrorDetail.BadParams("primary can not be true for multiple email address")); }
+                    if (cnt > 1) { return StatusCode((int)System.Net.HttpStatusCode.BadRequest, ScimErrorDetail.BadParams("primary can not be true for multiple email address")); }
                 }
 
                 if (ModelState.IsValid)
                 {
-                    var _users = _userHelper.ToUserResource(body);
-                    var user = Newtonsoft.Json.JsonConvert.DeserializeObject<SercretServerUserRecord>(_users);
+                    var userJson = _userHelper.ToUserResource(body);
+                    var user = Newtonsoft.Json.JsonConvert.DeserializeObject<SercretServerUserRecord>(userJson);
 
                     using HttpResponseMessage msg = await _sSHelper.AddIntoBatAPI(domain, user!);
                     string result = await msg.Content.ReadAsStringAsync();
@@ -279,11 +279,11 @@ namespace SCIM.Controllers
                         }
                         if (body.ContainsKey("name") && !string.IsNullOrWhiteSpace(body["name"]!.ToString()))
                         {
-                            var _jarray = (dynamic)JObject.Parse(body["name"]!.ToString());
-                            if (_jarray.givenName != null)
-                                firstName = _jarray.givenName;
-                            if (_jarray != null && _jarray.familyName != null)
-                                lastName = _jarray.familyName;
+                            var nameObject = (dynamic)JObject.Parse(body["name"]!.ToString());
+                            if (nameObject.givenName != null)
+                                firstName = nameObject.givenName;
+                            if (nameObject != null && nameObject.familyName != null)
+                                lastName = nameObject.familyName;
                         }
                         if (body.ContainsKey("externalId"))
                         {
@@ -392,23 +392,23 @@ namespace SCIM.Controllers
                 int cnt = 0;
                 if (body.ContainsKey("emails"))
                 {
-                    var str1 = _userHelper.InnerListData(Convert.ToString(body["emails"]) ?? "").ToList();
-                    if (str1.Count > 0)
+                    var emails = _userHelper.InnerListData(Convert.ToString(body["emails"]) ?? "").ToList();
+                    if (emails.Count > 0)
                     {
-                        foreach (JToken Token in str1)
+                        foreach (JToken Token in emails)
                         {
                             if (Token.SelectToken("primary")!.ToString() == CommonConstants.True) { cnt++; }
                         }
                     }
-                    if (cnt > 1) { return StatusCode(400, ScimErrorDetail.BadParams("primary can not be true for multiple email address")); }
+                    if (cnt > 1) { return StatusCode((int)System.Net.HttpStatusCode.BadRequest, ScimErrorDetail.BadParams("primary can not be true for multiple email address")); }
                 }
                 if (ModelState.IsValid)
                 {
-                    HttpResponseMessage msg1 = await _sSHelper.GetById(Id, domain);
-                    var content1 = await msg1.Content.ReadAsStringAsync();
-                    if (content1 != string.Empty && msg1.StatusCode == System.Net.HttpStatusCode.OK)
+                    HttpResponseMessage userMsg = await _sSHelper.GetById(Id, domain);
+                    var userContent = await userMsg.Content.ReadAsStringAsync();
+                    if (userContent != string.Empty && userMsg.StatusCode == System.Net.HttpStatusCode.OK)
                     {
-                        dynamic userModel = JsonConvert.DeserializeObject(content1);
+                        dynamic userModel = JsonConvert.DeserializeObject(userContent);
                         if (userModel!.isLocked == true)
                         {
                             return new BadRequestObjectResult(ScimErrorDetail.UserLock("User is locked. Please unlock the user using unlock option or try after 30 seconds."));
@@ -418,18 +418,18 @@ namespace SCIM.Controllers
                             //Need to fetech user roles for restoring back after new update
                             List<string> userRoles = new List<string>();
                             using HttpResponseMessage msg = await _httpClientHelper.GetUserRolesAPI(domain, Id);
-                            string result1 = await msg.Content.ReadAsStringAsync();
+                            string rolesContent = await msg.Content.ReadAsStringAsync();
                             if (msg.StatusCode is System.Net.HttpStatusCode.OK)
                             {
-                                dynamic jsonData = JsonConvert.DeserializeObject(result1);
+                                dynamic jsonData = JsonConvert.DeserializeObject(rolesContent);
                                 foreach (var item in jsonData.records)
                                     userRoles.Add(item.roleName.ToString());
                                 using HttpResponseMessage msgRemove = await _sSHelper.PutRemoveRole(domain, Id);
                             }
 
 
-                            var _users = _userHelper.ToUserResource(body);
-                            var user = Newtonsoft.Json.JsonConvert.DeserializeObject<SercretServerUserRecord>(_users);
+                            var userJson = _userHelper.ToUserResource(body);
+                            var user = Newtonsoft.Json.JsonConvert.DeserializeObject<SercretServerUserRecord>(userJson);
                             using HttpResponseMessage response = await _sSHelper.UpdateUser(domain, Id, user!);
                             string res = await response.Content.ReadAsStringAsync();
                             if (response.StatusCode is System.Net.HttpStatusCode.OK or System.Net.HttpStatusCode.Created)
@@ -453,11 +453,11 @@ namespace SCIM.Controllers
                                     }
                                     if (body.ContainsKey("name") && !string.IsNullOrWhiteSpace(body["name"]!.ToString()))
                                     {
-                                        var _jarray = (dynamic)JObject.Parse(body["name"]!.ToString());
-                                        if (_jarray.givenName != null)
-                                            await _sSHelper.SetField(domain, Id, "First name", _jarray.givenName);
-                                        if (_jarray != null && _jarray.familyName != null)
-                                            await _sSHelper.SetField(domain, Id, "Last name", _jarray.familyName);
+                                        var nameObject = (dynamic)JObject.Parse(body["name"]!.ToString());
+                                        if (nameObject.givenName != null)
+                                            await _sSHelper.SetField(domain, Id, "First name", nameObject.givenName);
+                                        if (nameObject != null && nameObject.familyName != null)
+                                            await _sSHelper.SetField(domain, Id, "Last name", nameObject.familyName);
 
                                     }
                                 }
@@ -499,31 +499,31 @@ namespace SCIM.Controllers
                             if (body.ContainsKey("active") && (System.Convert.ToString(body.GetValue("active"))).ToLower() == CommonConstants.False)
                             {
                                 using HttpResponseMessage resp = await _sSHelper.DeleteUser(domain, Id);
-                                string resp2 = await resp.Content.ReadAsStringAsync();
+                                string responseBody = await resp.Content.ReadAsStringAsync();
                                 if (resp.StatusCode == System.Net.HttpStatusCode.OK)
                                 {
-                                    return new OkObjectResult(resp2);
+                                    return new OkObjectResult(responseBody);
                                 }
                                 return new BadRequestObjectResult(ScimErrorDetail.BadParams("Something went wrong while deluting the user."));
                             }
                             if (body.ContainsKey("active") && (System.Convert.ToString(body.GetValue("active"))).ToLower() == CommonConstants.True)
                             {
                                 using HttpResponseMessage resp = await _sSHelper.ToggleUser(domain, Id);
-                                string resp2 = await resp.Content.ReadAsStringAsync();
+                                string responseBody = await resp.Content.ReadAsStringAsync();
                                 if (resp.StatusCode == System.Net.HttpStatusCode.OK)
                                 {
-                                    return new OkObjectResult(resp2);
+                                    return new OkObjectResult(responseBody);
                                 }
                                 return new BadRequestObjectResult(ScimErrorDetail.BadParams("Something went wrong while reactivating the user."));
                             }
                             return new BadRequestObjectResult(ScimErrorDetail.BadParams("Please pass a valid input under active property."));
                         }
                     }
-                    if (msg1.StatusCode == System.Net.HttpStatusCode.NotFound)
+                    if (userMsg.StatusCode == System.Net.HttpStatusCode.NotFound)
                     {
                         return new NotFoundObjectResult(ScimErrorDetail.UserNotExist("User not found"));
                     }
-                    var ssError = await ConfigManager.SSError(msg1);
+                    var ssError = await ConfigManager.SSError(userMsg);
 
                     return await Task.FromResult(new BadRequestObjectResult(ssError));
                 }
@@ -585,21 +585,21 @@ namespace SCIM.Controllers
                                     break;
                                 }
                             }
-                            foreach (JToken jToken1 in jvalue)
+                            foreach (JToken jToken in jvalue)
                             {
-                                if (jToken1.Type == JTokenType.Property)
+                                if (jToken.Type == JTokenType.Property)
                                 {
-                                    dynamic _jarray1 = new ExpandoObject();
-                                    ((dynamic)_jarray1).Path = (((JProperty)jToken1).Name);
-                                    _jarray1.Type = token.SelectToken("op");
+                                    dynamic attribute = new ExpandoObject();
+                                    attribute.Path = ((JProperty)jToken).Name;
+                                    attribute.Type = token.SelectToken("op");
 
-                                    if (_jarray1.Path == "userName")
+                                    if (attribute.Path == "userName")
                                         usernameCounter++;
-                                    if (_jarray1.Path == "active")
+                                    if (attribute.Path == "active")
                                         activecounter++;
-                                    if (_jarray1.Path == "itemCode")
+                                    if (attribute.Path == "itemCode")
                                         itemCodeCounter++;
-                                    if (_jarray1.Path == "password")
+                                    if (attribute.Path == "password")
                                         passwordCounter++;
                                     isMode = true;
                                 }
@@ -668,10 +668,10 @@ namespace SCIM.Controllers
                                 if (activeValue?.ToLower() == CommonConstants.True)
                                 {
                                     result = await _sSHelper.ToggleUser(domain, Id);
-                                    string response2 = await result.Content.ReadAsStringAsync();
+                                    string responseBody = await result.Content.ReadAsStringAsync();
                                     if (result.StatusCode == System.Net.HttpStatusCode.OK)
                                     {
-                                        return new OkObjectResult(response2);
+                                        return new OkObjectResult(responseBody);
                                     }
                                     return new BadRequestObjectResult(ScimErrorDetail.BadParams("Something went wrong while reactivating the user."));
                                 }
@@ -688,10 +688,10 @@ namespace SCIM.Controllers
                             if (activeValue?.ToLower() == valueList.First())
                             {
                                 result = await _sSHelper.DeleteUser(domain, Id);
-                                string response1 = await result.Content.ReadAsStringAsync();
+                                string responseBody = await result.Content.ReadAsStringAsync();
                                 if (result.StatusCode == System.Net.HttpStatusCode.OK)
                                 {
-                                    return new OkObjectResult(response1);
+                                    return new OkObjectResult(responseBody);
                                 }
                                 return new BadRequestObjectResult(ScimErrorDetail.BadParams("Something went wrong while deluting the user."));
                             }
@@ -704,13 +704,13 @@ namespace SCIM.Controllers
                             JToken? jvalue = token["value"];
                             if (jvalue != null)
                             {
-                                foreach (JToken jToken1 in jvalue)
+                                foreach (JToken jToken in jvalue)
                                 {
-                                    if (jToken1.Type == JTokenType.Property)
+                                    if (jToken.Type == JTokenType.Property)
                                     {
-                                        dynamic _jarray1 = new ExpandoObject();
-                                        ((dynamic)_jarray1).Path = (((JProperty)jToken1).Name);
-                                        _jarray1.Type = token.SelectToken("op");
+                                        dynamic attribute = new ExpandoObject();
+                                        attribute.Path = ((JProperty)jToken).Name;
+                                        attribute.Type = token.SelectToken("op");
 
 
                                         if (isMode == true)
@@ -726,121 +726,121 @@ namespace SCIM.Controllers
                                         }                                     
 
                                         //Logic for "displayName" attribute
-                                        if (_jarray1.Path == "displayName")
+                                        if (attribute.Path == "displayName")
                                         {
-                                            NameValueCollection jobject = new NameValueCollection();
-                                            jobject["itemValue"] = token["value"]!["displayName"]!.ToString();
-                                            var resp = await _sSHelper.UpdateFieldValue(domain, Id, "display name", jobject);
-                                            string response2 = await resp.Content.ReadAsStringAsync();
+                                            NameValueCollection fieldValue = new NameValueCollection();
+                                            fieldValue["itemValue"] = token["value"]!["displayName"]!.ToString();
+                                            var resp = await _sSHelper.UpdateFieldValue(domain, Id, "display name", fieldValue);
+                                            string responseBody = await resp.Content.ReadAsStringAsync();
 
                                             if (resp.StatusCode == System.Net.HttpStatusCode.OK)
                                             {
-                                                return new OkObjectResult(response2);
+                                                return new OkObjectResult(responseBody);
                                             }
 
-                                            return new BadRequestObjectResult(response2);
+                                            return new BadRequestObjectResult(responseBody);
                                         }
 
                                         //Logic for "name" attribute
-                                        if (_jarray1.Path == "name")
+                                        if (attribute.Path == "name")
                                         {
-                                            var rslt = _userHelper.InnerListData(Convert.ToString(token.SelectToken("value.name"))!).ToList();
-                                            if (rslt.Count() > 0)
+                                            var nameTokens = _userHelper.InnerListData(Convert.ToString(token.SelectToken("value.name"))!).ToList();
+                                            if (nameTokens.Count() > 0)
                                             {
-                                                foreach (JToken Token in rslt)
+                                                foreach (JToken Token in nameTokens)
                                                 {
                                                     if (Token.Path == "givenName")
                                                     {
-                                                        NameValueCollection jobject = new NameValueCollection();
-                                                        jobject["itemValue"] = token["value"]!["name"]!["givenName"]!.ToString();
-                                                        var resp = await _sSHelper.UpdateFieldValue(domain, Id, "first name", jobject);
-                                                        string response2 = await resp.Content.ReadAsStringAsync();
+                                                        NameValueCollection fieldValue = new NameValueCollection();
+                                                        fieldValue["itemValue"] = token["value"]!["name"]!["givenName"]!.ToString();
+                                                        var resp = await _sSHelper.UpdateFieldValue(domain, Id, "first name", fieldValue);
+                                                        string responseBody = await resp.Content.ReadAsStringAsync();
 
                                                         if (resp.StatusCode != System.Net.HttpStatusCode.OK)
-                                                            return new BadRequestObjectResult(response2);
+                                                            return new BadRequestObjectResult(responseBody);
                                                     }
                                                     if (Token.Path == "familyName")
                                                     {
-                                                        NameValueCollection jobject = new NameValueCollection();
-                                                        jobject["itemValue"] = token["value"]!["name"]!["familyName"]!.ToString();
-                                                        var resp = await _sSHelper.UpdateFieldValue(domain, Id, "last name", jobject);
-                                                        string response2 = await resp.Content.ReadAsStringAsync();
+                                                        NameValueCollection fieldValue = new NameValueCollection();
+                                                        fieldValue["itemValue"] = token["value"]!["name"]!["familyName"]!.ToString();
+                                                        var resp = await _sSHelper.UpdateFieldValue(domain, Id, "last name", fieldValue);
+                                                        string responseBody = await resp.Content.ReadAsStringAsync();
 
                                                         if (resp.StatusCode != System.Net.HttpStatusCode.OK)
-                                                            return new BadRequestObjectResult(response2);
+                                                            return new BadRequestObjectResult(responseBody);
                                                     }
                                                 }
-                                                HttpResponseMessage msg1 = await _sSHelper.GetById(Id, domain);
-                                                var content1 = await msg1.Content.ReadAsStringAsync();
-                                                var userModel1 = JsonConvert.DeserializeObject<SercretServerUserRecord>(content1);
-                                                return new OkObjectResult(_userHelper.ToScimResource(userModel1!, domain));
+                                                HttpResponseMessage updatedMsg = await _sSHelper.GetById(Id, domain);
+                                                var updatedContent = await updatedMsg.Content.ReadAsStringAsync();
+                                                var updatedUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(updatedContent);
+                                                return new OkObjectResult(_userHelper.ToScimResource(updatedUser!, domain));
                                             }
                                         }
 
                                         //Logic for "userName" attribute
-                                        if (_jarray1.Path == "userName")
+                                        if (attribute.Path == "userName")
                                         {
                                             var userRecord = SercretServerUserRecord.GetSample1();
                                             userRecord.firstName = token["value"]!["name"]!["givenName"]!.ToString();
                                             userRecord.lastName = token["value"]!["name"]!["familyName"]!.ToString();
                                             userRecord.displayName = userRecord.firstName! + " " + userRecord.lastName;
                                             result = await _sSHelper.PutName(domain, Id, userRecord);
-                                            string response2 = await result.Content.ReadAsStringAsync();
+                                            string responseBody = await result.Content.ReadAsStringAsync();
 
                                             if (result.StatusCode == System.Net.HttpStatusCode.OK)
                                             {
-                                                HttpResponseMessage msg1 = await _sSHelper.GetById(Id, domain);
-                                                var content1 = await msg1.Content.ReadAsStringAsync();
-                                                var userModel1 = JsonConvert.DeserializeObject<SercretServerUserRecord>(content1);
-                                                return new OkObjectResult(_userHelper.ToScimResource(userModel1!, domain));
+                                                HttpResponseMessage updatedMsg = await _sSHelper.GetById(Id, domain);
+                                                var updatedContent = await updatedMsg.Content.ReadAsStringAsync();
+                                                var updatedUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(updatedContent);
+                                                return new OkObjectResult(_userHelper.ToScimResource(updatedUser!, domain));
                                             }
-                                            return new BadRequestObjectResult(response2);
+                                            return new BadRequestObjectResult(responseBody);
                                         }                                      
 
 
                                         //Logic for "emails" attribute
-                                        if (_jarray1.Path == "emails")
+                                        if (attribute.Path == "emails")
                                         {
-                                            var _jarrayp = (dynamic)JObject.Parse(((JProperty)jToken1).Value.First!.ToString());
-                                            if (_jarrayp.primary == "False")
+                                            var firstEmail = (dynamic)JObject.Parse(((JProperty)jToken).Value.First!.ToString());
+                                            if (firstEmail.primary == "False")
                                             {
-                                                NameValueCollection jobject = new NameValueCollection();
-                                                jobject["itemValue"] = token["value"]!["emails"][0]["value"]!.ToString();
-                                                var resp = await _sSHelper.UpdateFieldValue(domain, Id, "email", jobject);
-                                                string response2 = await resp.Content.ReadAsStringAsync();
+                                                NameValueCollection fieldValue = new NameValueCollection();
+                                                fieldValue["itemValue"] = token["value"]!["emails"][0]["value"]!.ToString();
+                                                var resp = await _sSHelper.UpdateFieldValue(domain, Id, "email", fieldValue);
+                                                string responseBody = await resp.Content.ReadAsStringAsync();
 
                                                 if (resp.StatusCode == System.Net.HttpStatusCode.OK)
                                                 {
-                                                    HttpResponseMessage msg1 = await _sSHelper.GetById(Id, domain);
-                                                    var content1 = await msg1.Content.ReadAsStringAsync();
-                                                    var userModel1 = JsonConvert.DeserializeObject<SercretServerUserRecord>(content1);
+                                                    HttpResponseMessage updatedMsg = await _sSHelper.GetById(Id, domain);
+                                                    var updatedContent = await updatedMsg.Content.ReadAsStringAsync();
+                                                    var updatedUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(updatedContent);
 
-                                                    return new OkObjectResult(_userHelper.ToScimResource(userModel1!, domain));
+                                                    return new OkObjectResult(_userHelper.ToScimResource(updatedUser!, domain));
                                                 }
-                                                return new BadRequestObjectResult(response2);
+                                                return new BadRequestObjectResult(responseBody);
                                             }
                                             return new BadRequestObjectResult(ScimErrorDetail.BadParams("You cannot pass primary as TRUE for email address, because it will override the Outlook email address."));
                                         }
 
                                         //Logic for "externalId" attribute
-                                        if (_jarray1.Path == "externalId")
+                                        if (attribute.Path == "externalId")
                                         {
                                             var resp = await _sSHelper.SetField(domain, Id, "external id", token["value"]!["externalId"]!.ToString()!);
-                                            string response2 = await resp.Content.ReadAsStringAsync();
+                                            string responseBody = await resp.Content.ReadAsStringAsync();
 
                                             if (resp.StatusCode == System.Net.HttpStatusCode.OK)
                                             {
-                                                HttpResponseMessage msg1 = await _sSHelper.GetById(Id, domain);
-                                                var content1 = await msg1.Content.ReadAsStringAsync();
-                                                var userModel1 = JsonConvert.DeserializeObject<SercretServerUserRecord>(content1);
-                                                return new OkObjectResult(_userHelper.ToScimResource(userModel1!, domain));
+                                                HttpResponseMessage updatedMsg = await _sSHelper.GetById(Id, domain);
+                                                var updatedContent = await updatedMsg.Content.ReadAsStringAsync();
+                                                var updatedUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(updatedContent);
+                                                return new OkObjectResult(_userHelper.ToScimResource(updatedUser!, domain));
                                             }
-                                            return new BadRequestObjectResult(response2);
+                                            return new BadRequestObjectResult(responseBody);
 
                                         }
 
                                         //Logic for "MISC:role:role" attribute
-                                        if (_jarray1.Path == "MISC:role")
+                                        if (attribute.Path == "MISC:role")
                                         {
                                             if (operations != null)
                                             {
@@ -849,15 +849,15 @@ namespace SCIM.Controllers
                                                     var roles = operations.SelectToken("value.MISC:role")!;
                                                     if (_userHelper.InnerListData(Convert.ToString(operations.SelectToken("value.MISC:role"))!).Count() > 0)
                                                     {                                                        
-                                                        var content1 = await msg.Content.ReadAsStringAsync();
-                                                        var userModel1 = JsonConvert.DeserializeObject<SercretServerUserRecord>(content1);
-                                                        string? userRole = userModel1!.roles!.Trim();
+                                                        var userContent = await msg.Content.ReadAsStringAsync();
+                                                        var userRecord = JsonConvert.DeserializeObject<SercretServerUserRecord>(userContent);
+                                                        string? userRole = userRecord!.roles!.Trim();
                                                         if (!string.IsNullOrWhiteSpace(userRole))
                                                         {
                                                             var list = roles.First!.ToList();                                                            
-                                                            bool isMutiValues = false;
+                                                            bool isMultiValues = false;
                                                             if (roles.First!.Children().Count() > 1)
-                                                                isMutiValues = true;
+                                                                isMultiValues = true;
 
                                                             if (roles.First!.SelectToken("value")!.ToString() != String.Empty)
                                                             { 
@@ -867,7 +867,7 @@ namespace SCIM.Controllers
                                                                     {                                                                        
                                                                         if (Token.Children().First()!.ToString() == String.Empty)
                                                                         {
-                                                                            if (isMutiValues)
+                                                                            if (isMultiValues)
                                                                             {
                                                                                 return new BadRequestObjectResult(ScimErrorDetail.BadParams("You cannt pass % and other roles together, Please correct the input and try again."));
                                                                             }                                                                          
@@ -875,7 +875,7 @@ namespace SCIM.Controllers
                                                                             var stringData = await result.Content.ReadAsStringAsync();
                                                                             if (result.StatusCode == System.Net.HttpStatusCode.OK)
                                                                             {
-                                                                                return new OkObjectResult(_userHelper.ToScimResource(userModel1, domain));
+                                                                                return new OkObjectResult(_userHelper.ToScimResource(userRecord, domain));
                                                                             }
                                                                             return new BadRequestObjectResult(ScimErrorDetail.BadParams("There was some error while reseting the user roles. Please try again."));
                                                                         }
@@ -893,63 +893,63 @@ namespace SCIM.Controllers
                                         }
 
                                         //Logic for "MISC:DirectoryName" attribute
-                                        if (_jarray1.Path == "MISC:DirectoryName")
+                                        if (attribute.Path == "MISC:DirectoryName")
                                         {
                                             var resp = await _sSHelper.SetField(domain, Id, "member of active directory", token["value"]!["MISC:DirectoryName"]!.ToString()!);
-                                            string response2 = await resp.Content.ReadAsStringAsync();
+                                            string responseBody = await resp.Content.ReadAsStringAsync();
 
                                             if (resp.StatusCode == System.Net.HttpStatusCode.OK)
                                             {
-                                                HttpResponseMessage msg1 = await _sSHelper.GetById(Id, domain);
-                                                var content1 = await msg1.Content.ReadAsStringAsync();
-                                                var userModel1 = JsonConvert.DeserializeObject<SercretServerUserRecord>(content1);
-                                                return new OkObjectResult(_userHelper.ToScimResource(userModel1!, domain));
+                                                HttpResponseMessage updatedMsg = await _sSHelper.GetById(Id, domain);
+                                                var updatedContent = await updatedMsg.Content.ReadAsStringAsync();
+                                                var updatedUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(updatedContent);
+                                                return new OkObjectResult(_userHelper.ToScimResource(updatedUser!, domain));
                                             }
-                                            return new BadRequestObjectResult(response2);
+                                            return new BadRequestObjectResult(responseBody);
                                         }
 
                                         //Logic for "itemCode" attribute
-                                        if (_jarray1.Path == "itemCode")
+                                        if (attribute.Path == "itemCode")
                                         {
-                                            var resp1 = await _sSHelper.GetByIdForPatch(Id, domain);
-                                            var content1 = await resp1.Content.ReadAsStringAsync();
-                                            var userModel1 = JsonConvert.DeserializeObject<SercretServerUserRecord>(content1);
-                                            userModel1!.isActive = true;
-                                            userModel1!.isEnabled = true;
-                                            userModel1!.isPasswordResetNeeded = false;
-                                            userModel1!.isSelfResetEnabled = false;
-                                            userModel1!.isNoPasswordConfigured = false;
-                                            userModel1!.isExpired = false;
-                                            userModel1!.accountExpireDate = null;
-                                            userModel1!.activationCode = setCode;
-                                            userModel1!.sendActivationCode = false;
-                                            result = await _sSHelper.PostGenerateCode(domain, Id, userModel1);
-                                            string response2 = await result.Content.ReadAsStringAsync();
+                                            var resp = await _sSHelper.GetByIdForPatch(Id, domain);
+                                            var userContent = await resp.Content.ReadAsStringAsync();
+                                            var userRecord = JsonConvert.DeserializeObject<SercretServerUserRecord>(userContent);
+                                            userRecord!.isActive = true;
+                                            userRecord!.isEnabled = true;
+                                            userRecord!.isPasswordResetNeeded = false;
+                                            userRecord!.isSelfResetEnabled = false;
+                                            userRecord!.isNoPasswordConfigured = false;
+                                            userRecord!.isExpired = false;
+                                            userRecord!.accountExpireDate = null;
+                                            userRecord!.activationCode = setCode;
+                                            userRecord!.sendActivationCode = false;
+                                            result = await _sSHelper.PostGenerateCode(domain, Id, userRecord);
+                                            string responseBody = await result.Content.ReadAsStringAsync();
 
                                             if (result.StatusCode == System.Net.HttpStatusCode.OK)
                                             {
-                                                HttpResponseMessage msg2 = await _sSHelper.GetById(Id, domain);
-                                                var content2 = await msg2.Content.ReadAsStringAsync();
-                                                var userModel2 = JsonConvert.DeserializeObject<SercretServerUserRecord>(content2);
-                                                return new OkObjectResult(_userHelper.ToScimResource(userModel2!, domain));
+                                                HttpResponseMessage updatedMsg = await _sSHelper.GetById(Id, domain);
+                                                var updatedContent = await updatedMsg.Content.ReadAsStringAsync();
+                                                var updatedUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(updatedContent);
+                                                return new OkObjectResult(_userHelper.ToScimResource(updatedUser!, domain));
                                             }
-                                            return new BadRequestObjectResult(response2);
+                                            return new BadRequestObjectResult(responseBody);
                                         }
 
                                         //Logic for "password" attribute
-                                        if (_jarray1.Path == "password")
+                                        if (attribute.Path == "password")
                                         {
                                             result = await _sSHelper.ChangePassword(domain, Id, token["value"]!["password"]!.ToString());
-                                            string response2 = await result.Content.ReadAsStringAsync();
+                                            string responseBody = await result.Content.ReadAsStringAsync();
 
                                             if (result.StatusCode == System.Net.HttpStatusCode.OK)
                                             {
-                                                HttpResponseMessage msg1 = await _sSHelper.GetById(Id, domain);
-                                                var content1 = await msg1.Content.ReadAsStringAsync();
-                                                var userModel1 = JsonConvert.DeserializeObject<SercretServerUserRecord>(content1);
-                                                return new OkObjectResult(_userHelper.ToScimResource(userModel1!, domain));
+                                                HttpResponseMessage updatedMsg = await _sSHelper.GetById(Id, domain);
+                                                var updatedContent = await updatedMsg.Content.ReadAsStringAsync();
+                                                var updatedUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(updatedContent);
+                                                return new OkObjectResult(_userHelper.ToScimResource(updatedUser!, domain));
                                             }
-                                            return new BadRequestObjectResult(response2);
+                                            return new BadRequestObjectResult(responseBody);
                                         }
                                     }
                                 }
@@ -984,11 +984,11 @@ namespace SCIM.Controllers
             {
                 string domain = HttpContext.Request.Headers["Domain"] == StringValues.Empty ? "" : HttpContext.Request.Headers["Domain"];
                 HttpResponseMessage result = await _sSHelper.DeleteUser(domain, Id);
-                string response2 = await result.Content.ReadAsStringAsync();
+                string responseBody = await result.Content.ReadAsStringAsync();
 
                 if (result.StatusCode == System.Net.HttpStatusCode.OK)
                 {
-                    return new OkObjectResult(response2);
+                    return new OkObjectResult(responseBody);
                 }
 
                 return new BadRequestObjectResult(ScimErrorDetail.BadParams("There was some error while deleting the user,please try again later."));

@@ -133,10 +133,8 @@ namespace SCIM.Extensions
 
         public HttpResponseMessage GetErrorResponse(HttpActionContext filterContext, HttpStatusCode status)
         {
-            var res = filterContext.Request.CreateResponse(status, JsonHelper.RemoveEmptyChildren(
+            return filterContext.Request.CreateResponse(status, JsonHelper.RemoveEmptyChildren(
                 Newtonsoft.Json.Linq.JToken.FromObject(new ScimError(status, null, ScimErrorDetail.SCIMUnauthorized()))));
-
-            return res;
         }
 
         /// <summary>

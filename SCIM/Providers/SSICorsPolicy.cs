@@ -25,10 +25,10 @@ namespace SCIM.Providers
             
             var origins = subscribers.Select(sub => sub.BaseURI.OriginalString).ToList();
 
-            foreach (var method in origins)
+            foreach (var origin in origins)
             {
-                _policy.Origins.Add(method.ToString());
-                _policy.Origins.Add(method.ToString());
+                _policy.Origins.Add(origin.ToString());
+                _policy.Origins.Add(origin.ToString());
             }
         }
 

@@ -20,9 +20,9 @@ namespace SCIMConnector.Helpers
 
         public static FailedLogin IncrementCounter(string user)
         {
-            var cUser = ConfigManager.GetAppUsers().Result;
+            var appUsers = ConfigManager.GetAppUsers().Result;
 
-            if (cUser.Exists(eu => eu.UserName == user))
+            if (appUsers.Exists(eu => eu.UserName == user))
             {
 
                 var flEntry = new FailedLogin()
