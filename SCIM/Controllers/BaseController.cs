@@ -27,7 +27,7 @@ namespace SCIM.Controllers
     public class BaseController : ControllerBase
     {
         public SQLiteConnection sqlite_conn = null;
-        public bool IsUnsuppportedChangeRequest { get; set; }
+        public bool IsUnsupportedChangeRequest { get; set; }
         string baseUrl;
         public string[] Fields = new string[] { "externalId", "name", "nickName", "profileUrl", "addresses", "phoneNumbers", "ims", "photos", "userType", "title", "preferredLanguage", "locale", "timezone", "password", "x509Certificates", "meta" };
         public string[] OperationTypes = new string[] { "add", "replace", "remove" };
@@ -493,7 +493,7 @@ namespace SCIM.Controllers
         public async Task<object> CreateMultivaluedObjQuery(string filterstring, string path)
         {
             var scimFilter = new ScimFilter();
-            var arrayFilter = await scimFilter.SpliteString(filterstring);
+            var arrayFilter = await scimFilter.SplitString(filterstring);
             string queryStr = null;
             if (filterstring.Contains("value =") && filterstring.Contains(" and ") && filterstring.Contains("display "))
             {
@@ -626,7 +626,7 @@ namespace SCIM.Controllers
             return ssValue;
         }
         [NonAction]
-        public async Task<object> CreateReoprt(string name, string categoryId, string reportSql, string description)
+        public async Task<object> CreateReport(string name, string categoryId, string reportSql, string description)
         {
             var client = _httpClientHelper;
             var uri = new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_All_Report);

@@ -49,7 +49,7 @@ namespace SCIM.Controllers
         public async Task<IActionResult> Bulk([FromBody] BulkRequest bulkRequests)
         {
             BulkResponse bulkResponse = new BulkResponse();
-            List<BulkResponseOpearation> responseListOperation = new List<BulkResponseOpearation>();
+            List<BulkResponseOperation> responseListOperation = new List<BulkResponseOperation>();
 
             if (bulkRequests == null)
             {
@@ -79,7 +79,7 @@ namespace SCIM.Controllers
 
             foreach (BulkRequestOperation bulkRequestOperation in bulkRequests.Operations)
             {
-                BulkResponseOpearation responseOperation = new BulkResponseOpearation();
+                BulkResponseOperation responseOperation = new BulkResponseOperation();
                 responseOperation.Method = bulkRequestOperation.Method.ToUpper();
                 if (!string.IsNullOrEmpty(bulkRequestOperation.Path))
                 {
@@ -253,7 +253,7 @@ namespace SCIM.Controllers
         }
 
         [NonAction]
-        public Group ResolveBulkId(Group group, List<BulkResponseOpearation> responseListOperation)
+        public Group ResolveBulkId(Group group, List<BulkResponseOperation> responseListOperation)
         {
             if (group?.Members != null)
             {
@@ -264,7 +264,7 @@ namespace SCIM.Controllers
                         var bulkId = member.Value.Split(':')[1];
                         if (!string.IsNullOrEmpty(bulkId))
                         {
-                            BulkResponseOpearation response = responseListOperation.Find(x => (x.BulkId == bulkId));
+                            BulkResponseOperation response = responseListOperation.Find(x => (x.BulkId == bulkId));
                             if (response != null)
                             {
                                 member.Value = response.Value;
@@ -276,7 +276,7 @@ namespace SCIM.Controllers
             return group;
         }
 
-        public async Task<IActionResult> BulkRequest<T>(object controller, BulkRequestOperation bulkRequestOperation, BulkResponseOpearation responseOperation, string[] path, [Optional] T requestData)
+        public async Task<IActionResult> BulkRequest<T>(object controller, BulkRequestOperation bulkRequestOperation, BulkResponseOperation responseOperation, string[] path, [Optional] T requestData)
         {
             responseOperation.Status = HttpStatusCode.BadRequest;
             var methods = new List<string>() { "post", "get", "put", "patch", "delete" };
@@ -613,7 +613,7 @@ namespace SCIM.Controllers
             return await Task.FromResult(new OkObjectResult(responseOperation));
         }
 
-        private static void exitProcess(BulkResponseOpearation responseOperation, string[] path, ref bool exitLoop, ref int? failOperationCount)
+        private static void exitProcess(BulkResponseOperation responseOperation, string[] path, ref bool exitLoop, ref int? failOperationCount)
         {
             if (path[1] == "users" && responseOperation.Response != null && responseOperation.Method == "POST" && responseOperation.Status == HttpStatusCode.BadRequest && responseOperation.Response.ToString().Contains("User licensing limit has been reached"))
             {

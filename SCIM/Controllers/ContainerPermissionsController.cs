@@ -207,11 +207,11 @@ namespace SCIM.Controllers
         public async Task<object> AddJSONToDataTable()
         {
             HttpResponseMessage response = null;
-            var reportId = await CreateReoprt(ScimConstants.SS_URL.SS_Report_All_Folders_Permission, ScimConstants.SS_URL.SS_FolderCategoryID, System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Report_All_Folders_Permission.sql")), ScimConstants.SS_URL.SQL_File_Name_All_Folders_Permission);
+            var reportId = await CreateReport(ScimConstants.SS_URL.SS_Report_All_Folders_Permission, ScimConstants.SS_URL.SS_FolderCategoryID, System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Report_All_Folders_Permission.sql")), ScimConstants.SS_URL.SQL_File_Name_All_Folders_Permission);
             if (reportId is IActionResult) {  return reportId as IActionResult; }
             Dictionary<string, string> body = new Dictionary<string, string>();
             body.Add("id", Convert.ToString(reportId));
-            response = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
+            response = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserActivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
             DataSet _dataSet = CreateDataSet();
             if (response.IsSuccessStatusCode)
             {

@@ -767,7 +767,7 @@ namespace SCIM.Controllers
 
             var body = new Dictionary<string, string>();
             body.Add("id", Convert.ToString(reportId));
-            response = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
+            response = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserActivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
 
             DataSet _dataSet = CreateDataSet();
             if (response.IsSuccessStatusCode)
@@ -872,7 +872,7 @@ namespace SCIM.Controllers
             var bodyGroupUsers = new Dictionary<string, string>();
             bodyGroupUsers.Add("id", Convert.ToString(reportId));
 
-            response = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), bodyGroupUsers, await SSBaseUrl(), await PlatformBaseUrl());
+            response = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserActivityUrl), bodyGroupUsers, await SSBaseUrl(), await PlatformBaseUrl());
 
             if (response.IsSuccessStatusCode)
             {

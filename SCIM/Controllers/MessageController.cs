@@ -18,7 +18,7 @@ namespace SCIM.Controllers
         [HttpGet]
         public IActionResult Get()
         {
-            _signalRService.ConnectToSignarR();
+            _signalRService.ConnectToSignalR();
             return Ok();
         }
 

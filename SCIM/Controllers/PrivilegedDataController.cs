@@ -223,7 +223,7 @@ namespace SCIM.Controllers
     public async Task<object> AddJSONToDataTable()
     {
       HttpResponseMessage reportResponse = null;
-      var reportId = await CreateReoprt(ScimConstants.SS_URL.SS_Report_All_Secrets, ScimConstants.SS_URL.SS_SecretCategoryID, System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Report_All_Secrets.sql")), ScimConstants.SS_URL.SS_Report_All_Secrets);
+      var reportId = await CreateReport(ScimConstants.SS_URL.SS_Report_All_Secrets, ScimConstants.SS_URL.SS_SecretCategoryID, System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Report_All_Secrets.sql")), ScimConstants.SS_URL.SS_Report_All_Secrets);
       if (reportId is IActionResult)
       {
         return reportId;
@@ -231,7 +231,7 @@ namespace SCIM.Controllers
       Dictionary<string, string> body = new Dictionary<string, string>();
       body.Add("id", Convert.ToString(reportId));
 
-      reportResponse = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
+      reportResponse = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserActivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
       DataSet _dataSet = CreateDataSet();
       if (reportResponse.IsSuccessStatusCode)
       {
@@ -482,7 +482,7 @@ namespace SCIM.Controllers
             sqlQuery = sqlQuery.Replace("@SecretID", Convert.ToString(SecretID));
             sqlQuery = sqlQuery.Replace("@FieldSlugName", slugName);
             body.Add("previewSql", sqlQuery); 
-            var result = await _httpClientHelper.PostURI(new Uri($"{await SSBaseUrl()}{ScimConstants.SS_URL.SS_ReportUserAcivityUrl}"), body, await SSBaseUrl(), await PlatformBaseUrl());
+            var result = await _httpClientHelper.PostURI(new Uri($"{await SSBaseUrl()}{ScimConstants.SS_URL.SS_ReportUserActivityUrl}"), body, await SSBaseUrl(), await PlatformBaseUrl());
 
             if (result.IsSuccessStatusCode)
             {

@@ -219,14 +219,14 @@ namespace SCIM.Controllers
         {
             HttpResponseMessage response = null;
             //****    Get Token   ****
-            var reportId = await CreateReoprt(ScimConstants.SS_URL.SS_Report_All_Secrets_Permission, ScimConstants.SS_URL.SS_SecretCategoryID, System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Report_All_Secrets_Permission.sql")), ScimConstants.SS_URL.SS_Report_All_Secrets_Permission);
+            var reportId = await CreateReport(ScimConstants.SS_URL.SS_Report_All_Secrets_Permission, ScimConstants.SS_URL.SS_SecretCategoryID, System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Report_All_Secrets_Permission.sql")), ScimConstants.SS_URL.SS_Report_All_Secrets_Permission);
             if(reportId is IActionResult)
             {
                 return reportId;
             }
             var body = new Dictionary<string, string>();
             body.Add("id", Convert.ToString(reportId));
-            response = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
+            response = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserActivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
 
             DataSet _dataSet = CreateDataSet();
             if (response.IsSuccessStatusCode)

@@ -474,7 +474,7 @@ namespace SCIM.Controllers
             var body = new Dictionary<string, string>();
             body.Add("id", Convert.ToString(reportID));
             //calling report api to fetch all role data
-            httpResponse = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
+            httpResponse = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserActivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
 
             DataSet _dataSet = CreateDataSet();
             if (httpResponse.IsSuccessStatusCode)

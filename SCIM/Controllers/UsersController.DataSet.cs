@@ -305,7 +305,7 @@ namespace SCIM.Controllers
         private async Task<dynamic> GetUserGroups(string userId)
         {
             //fetch user group
-            var reportGroupAllUserResponse = await CreateReoprt(ScimConstants.SS_URL.SS_Report_All_User_Groups, ScimConstants.SS_URL.SS_GroupCategoryID, System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Rerport_All_User_Groups.sql")), ScimConstants.SS_URL.SS_Report_All_User);
+            var reportGroupAllUserResponse = await CreateReport(ScimConstants.SS_URL.SS_Report_All_User_Groups, ScimConstants.SS_URL.SS_GroupCategoryID, System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Rerport_All_User_Groups.sql")), ScimConstants.SS_URL.SS_Report_All_User);
             if (reportGroupAllUserResponse is IActionResult)
             {
                 return reportGroupAllUserResponse;
@@ -320,7 +320,7 @@ namespace SCIM.Controllers
 
 
 
-            response = await _httpClientHelper.PostJSONURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), JsonConvert.SerializeObject(bodyUserGroup), await SSBaseUrl(), await PlatformBaseUrl());
+            response = await _httpClientHelper.PostJSONURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserActivityUrl), JsonConvert.SerializeObject(bodyUserGroup), await SSBaseUrl(), await PlatformBaseUrl());
             if (response.IsSuccessStatusCode)
             {
                 List<UserGroup> userGroups = new List<UserGroup>();
@@ -381,7 +381,7 @@ namespace SCIM.Controllers
 
                 body.Add("previewSql", sql);
 
-                var response = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
+                var response = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserActivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
 
                 Link link = new Link();
 

@@ -28,7 +28,7 @@ namespace SCIM.Controllers
 
             dynamic result = null;
 
-            result = await CreateReoprt(ScimConstants.SS_URL.SS_Report_All_User, ScimConstants.SS_URL.SS_UserCategoryID
+            result = await CreateReport(ScimConstants.SS_URL.SS_Report_All_User, ScimConstants.SS_URL.SS_UserCategoryID
                                         , System.IO.File.ReadAllText(System.IO.Path.Combine(ScimConstants.ContentRootPath, @"SqlQuery/SS_Report_ALL_User.sql"))
                                         , ScimConstants.SS_URL.SS_Report_All_User);
 
@@ -42,7 +42,7 @@ namespace SCIM.Controllers
             body.Add("id", Convert.ToString(result));
 
             // Execute POST request
-            responseMessage = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
+            responseMessage = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserActivityUrl), body, await SSBaseUrl(), await PlatformBaseUrl());
 
             DataSet _dataSet = CreateDataSet();
             if (responseMessage.IsSuccessStatusCode)
@@ -119,7 +119,7 @@ namespace SCIM.Controllers
                 return await SSUnKnownReportError();
             }
 
-            result = await CreateReoprt(ScimConstants.SS_URL.SS_Report_All_User_Groups, ScimConstants.SS_URL.SS_GroupCategoryID
+            result = await CreateReport(ScimConstants.SS_URL.SS_Report_All_User_Groups, ScimConstants.SS_URL.SS_GroupCategoryID
                                         , System.IO.File.ReadAllText(System.IO.Path.Combine(ScimConstants.ContentRootPath, @"SqlQuery/SS_Rerport_All_User_Groups.sql"))
                                         , ScimConstants.SS_URL.SS_Report_All_User);
 
@@ -137,7 +137,7 @@ namespace SCIM.Controllers
             bodyUserGroup.Add("parameters", new m<string, int>[] { new m<string, int>("USER", 0) });
 #pragma warning restore CS0618 // Type or member is obsolete
             // Execute POST request
-            responseMessage = await _httpClientHelper.PostJSONURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), Newtonsoft.Json.JsonConvert.SerializeObject(bodyUserGroup), await SSBaseUrl(), await PlatformBaseUrl());
+            responseMessage = await _httpClientHelper.PostJSONURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserActivityUrl), Newtonsoft.Json.JsonConvert.SerializeObject(bodyUserGroup), await SSBaseUrl(), await PlatformBaseUrl());
 
             if (responseMessage.IsSuccessStatusCode)
             {
@@ -166,7 +166,7 @@ namespace SCIM.Controllers
             }
             if (_configManager.Fetch_User_Roles)
             {
-                result = await CreateReoprt(ScimConstants.SS_URL.SS_Report_All_User_Roles, ScimConstants.SS_URL.SS_RoleCategoryID
+                result = await CreateReport(ScimConstants.SS_URL.SS_Report_All_User_Roles, ScimConstants.SS_URL.SS_RoleCategoryID
                                         , System.IO.File.ReadAllText(System.IO.Path.Combine(ScimConstants.ContentRootPath, @"SqlQuery/SS_Rerport_All_User_Roles.sql"))
                                         , ScimConstants.SS_URL.SS_Report_All_User);
 
@@ -182,7 +182,7 @@ namespace SCIM.Controllers
                 bodyUserRoles.Add("id", Convert.ToString(result));
 
                 // Execute POST request
-                responseMessage = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserAcivityUrl), bodyUserRoles, await SSBaseUrl(), await PlatformBaseUrl());
+                responseMessage = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserActivityUrl), bodyUserRoles, await SSBaseUrl(), await PlatformBaseUrl());
 
                 if (responseMessage.IsSuccessStatusCode)
                 {

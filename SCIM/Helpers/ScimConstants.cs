@@ -124,7 +124,7 @@ namespace SCIM.Helpers
             // reports
             public const string SS_All_Report = "/api/v1/reports?skip=0&take=999999999";
             public const string SS_Create_Custom_Report = "/api/v1/reports/";
-            public const string SS_ReportUserAcivityUrl = "/api/v1/reports/execute";
+            public const string SS_ReportUserActivityUrl = "/api/v1/reports/execute";
             public const string SS_Report_Page_Size = "999999999";
 
             public const string SS_UserCategoryID = "2";

@@ -84,7 +84,7 @@ namespace SCIM.Querying
         /// <summary>
         /// The conditions of a translated filter, split at its and / or (outside quoted values).
         /// </summary>
-        public async Task<string[]> SpliteString(string filter)
+        public async Task<string[]> SplitString(string filter)
         {
             var parts = new List<string>();
             if (!string.IsNullOrEmpty(filter))

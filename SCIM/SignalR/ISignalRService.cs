@@ -5,7 +5,7 @@ namespace SCIM.SignalR
     /// </summary>
     public interface ISignalRService
     {
-        void ConnectToSignarR();
+        void ConnectToSignalR();
         Task Send(string message);
     }
 }

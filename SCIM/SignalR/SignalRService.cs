@@ -12,14 +12,14 @@ namespace SCIM.SignalR
             _services = services;
         }
 
-        public void ConnectToSignarR()
+        public void ConnectToSignalR()
         {
             _hubContext ??= _services.GetRequiredService<IHubContext<NotificationHub>>();
         }
 
         public Task Send(string message)
         {
-            ConnectToSignarR();
+            ConnectToSignalR();
             return _hubContext.Clients.All.SendAsync(NotificationHub.ReceiveMessage, message);
         }
     }

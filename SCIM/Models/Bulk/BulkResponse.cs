@@ -11,6 +11,6 @@ namespace SCIM.Models
         public string[] Schemas { get; set; } = new[] { "urn:ietf:params:scim:api:messages:2.0:BulkResponse" };
 
         [JsonProperty("Operations")]
-        public List<BulkResponseOpearation> Operations { get; set; }
+        public List<BulkResponseOperation> Operations { get; set; }
     }
 }

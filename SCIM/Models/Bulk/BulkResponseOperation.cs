@@ -8,7 +8,7 @@ namespace SCIM.Models
     /// The result of one bulk operation: location and version of the resource, its status, the error response on
     /// failure; Value is the id of the resource created under BulkId, which later operations refer to as "bulkId:...".
     /// </summary>
-    public class BulkResponseOpearation
+    public class BulkResponseOperation
     {
         [JsonProperty("location")]
         public Uri Location { get; set; }
