@@ -312,7 +312,7 @@ namespace SCIM.Controllers
             if (userResponse.IsSuccessStatusCode)
             {
                 var jsonData = await userResponse.Content.ReadAsStringAsync();
-                var userRecord = JsonConvert.DeserializeObject<SercretServerUserRecord>(jsonData);
+                var userRecord = JsonConvert.DeserializeObject<SecretServerUserRecord>(jsonData);
                 if (userRecord.Enabled?.ToLower() == "false")
                     return await AttributeDisable(userID);
 
@@ -339,7 +339,7 @@ namespace SCIM.Controllers
             if (groupResponse.IsSuccessStatusCode)
             {
                 var jsonData = await groupResponse.Content.ReadAsStringAsync();
-                var groupRecord = JsonConvert.DeserializeObject<SercretServerUserRecord>(jsonData);
+                var groupRecord = JsonConvert.DeserializeObject<SecretServerUserRecord>(jsonData);
                 if (groupRecord.Enabled?.ToLower() == "false")
                     return await AttributeDisable(groupID);
             }

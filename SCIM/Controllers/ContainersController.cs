@@ -159,7 +159,7 @@ namespace SCIM.Controllers
                 HttpResponseMessage ownerResponse = await httpClientHelper.GetURI(requestUri, ssBaseUrl, platformUrl);
                 if (ownerResponse.IsSuccessStatusCode)
                 {
-                    SercretServerUserRecord userRecord = JsonConvert.DeserializeObject<SercretServerUserRecord>(await ownerResponse.Content.ReadAsStringAsync());
+                    SecretServerUserRecord userRecord = JsonConvert.DeserializeObject<SecretServerUserRecord>(await ownerResponse.Content.ReadAsStringAsync());
 
                     if (userRecord.Enabled?.ToLower() == "false")
                     {
@@ -385,7 +385,7 @@ namespace SCIM.Controllers
             {
                 return await SSErrorResponse(responseCurrentUser);
             }
-            SercretServerUserRecord objCurrentUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(await responseCurrentUser.Content.ReadAsStringAsync());
+            SecretServerUserRecord objCurrentUser = JsonConvert.DeserializeObject<SecretServerUserRecord>(await responseCurrentUser.Content.ReadAsStringAsync());
 
             objContainer.Owner.Value = "urn:ietf:params:scim:schemas:extension:enterprise:2.0:User:" + objCurrentUser.ID;
             objContainer.Owner.Ref = new Uri((SCIMBaseUrl + "v2/users/" + objContainer.Owner.Value));

@@ -40,7 +40,7 @@ namespace SCIM.Controllers
             var response = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_GroupsByIDUrl + groupId), await SSBaseUrl(), await PlatformBaseUrl());
             if (response.IsSuccessStatusCode)
             {
-                var secretServerGroup = JsonConvert.DeserializeObject<SercretServerGroupRecord>(await response.Content.ReadAsStringAsync());
+                var secretServerGroup = JsonConvert.DeserializeObject<SecretServerGroupRecord>(await response.Content.ReadAsStringAsync());
                 IActionResult scimGroupResult = await CreateSCIMGroup(secretServerGroup);
                 if (scimGroupResult is OkObjectResult)
                 {
@@ -85,7 +85,7 @@ namespace SCIM.Controllers
             if (createGroupResult is OkObjectResult)
             {
                 var response = (HttpResponseMessage)(createGroupResult as OkObjectResult).Value;
-                var secretServerGroup = JsonConvert.DeserializeObject<SercretServerGroupRecord>(await response.Content.ReadAsStringAsync());
+                var secretServerGroup = JsonConvert.DeserializeObject<SecretServerGroupRecord>(await response.Content.ReadAsStringAsync());
                 Group objGroup = new Group();
                 objGroup.Id = "urn:ietf:params:scim:schemas:core:2.0:Group:" + secretServerGroup.ID;
                 objGroup.DisplayName = secretServerGroup.Name;
@@ -155,7 +155,7 @@ namespace SCIM.Controllers
             if (createGroupResult is OkObjectResult)
             {
                 var response = (HttpResponseMessage)(createGroupResult as OkObjectResult).Value;
-                var secretServerGroup = JsonConvert.DeserializeObject<SercretServerGroupRecord>(await response.Content.ReadAsStringAsync());
+                var secretServerGroup = JsonConvert.DeserializeObject<SecretServerGroupRecord>(await response.Content.ReadAsStringAsync());
                 Group objGroup = new Group();
                 objGroup.Id = "urn:ietf:params:scim:schemas:core:2.0:Group:" + secretServerGroup.ID;
                 objGroup.DisplayName = secretServerGroup.Name;
@@ -283,7 +283,7 @@ namespace SCIM.Controllers
             var responseGroup = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_GroupsByIDUrl + groupId), await SSBaseUrl(), await PlatformBaseUrl());
             if (responseGroup.IsSuccessStatusCode)
             {
-                var secretServerGroup = JsonConvert.DeserializeObject<SercretServerGroupRecord>(await responseGroup.Content.ReadAsStringAsync());
+                var secretServerGroup = JsonConvert.DeserializeObject<SecretServerGroupRecord>(await responseGroup.Content.ReadAsStringAsync());
                 var addGroup = false;
                 foreach (var _operation in patchRequest.Operations)
                 {
@@ -353,7 +353,7 @@ namespace SCIM.Controllers
                                                 }
                                                 else
                                                 {
-                                                    secretServerGroup = (SercretServerGroupRecord)secretServerField;
+                                                    secretServerGroup = (SecretServerGroupRecord)secretServerField;
                                                 }
                                             }
                                         }
@@ -471,7 +471,7 @@ namespace SCIM.Controllers
                                             }
                                             else
                                             {
-                                                secretServerGroup = (SercretServerGroupRecord)secretServerField;
+                                                secretServerGroup = (SecretServerGroupRecord)secretServerField;
                                             }
                                         }
                                     }
@@ -512,7 +512,7 @@ namespace SCIM.Controllers
             var responseGroup = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_GroupsByIDUrl + groupId), await SSBaseUrl(), await PlatformBaseUrl());
             if (responseGroup.IsSuccessStatusCode)
             {
-                var secretServerGroup = JsonConvert.DeserializeObject<SercretServerGroupRecord>(await responseGroup.Content.ReadAsStringAsync());
+                var secretServerGroup = JsonConvert.DeserializeObject<SecretServerGroupRecord>(await responseGroup.Content.ReadAsStringAsync());
                 if (secretServerGroup.Enabled)
                 {
                     responseGroup = await _httpClientHelper.DeleteURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_CreateUpdateGroupsUrl + groupId), await SSBaseUrl(), await PlatformBaseUrl());
@@ -556,7 +556,7 @@ namespace SCIM.Controllers
                     var response = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_UsersByIDUrl + uniqueResourceUser.Id), await SSBaseUrl(), await PlatformBaseUrl());
                     if (response.IsSuccessStatusCode)
                     {
-                        var secretServerUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(await response.Content.ReadAsStringAsync());
+                        var secretServerUser = JsonConvert.DeserializeObject<SecretServerUserRecord>(await response.Content.ReadAsStringAsync());
                         if (!Convert.ToBoolean(secretServerUser.Enabled) || secretServerUser.IsApplicationAccount)
                         {
                             return await ResourceNotFound(member.Value, "User is disabled or application user.");
@@ -1092,7 +1092,7 @@ namespace SCIM.Controllers
         }
 
         [NonAction()]
-        public async Task<HttpResponseMessage> CreateGroupPatch(SercretServerGroupRecord ssGroup)
+        public async Task<HttpResponseMessage> CreateGroupPatch(SecretServerGroupRecord ssGroup)
         {
             //Prepare body
             var body = new Dictionary<string, string>();
@@ -1126,7 +1126,7 @@ namespace SCIM.Controllers
         }
 
         [NonAction()]
-        private async Task<IActionResult> CreateSCIMGroup(SercretServerGroupRecord secretServerGroup)
+        private async Task<IActionResult> CreateSCIMGroup(SecretServerGroupRecord secretServerGroup)
         {
             var group = new Models.Groups.LinkedObjectGroup();
             group.Id = "urn:ietf:params:scim:schemas:core:2.0:Group:" + secretServerGroup.ID;
@@ -1236,7 +1236,7 @@ namespace SCIM.Controllers
                 var response = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_UsersByIDUrl + uniqueResourceUser.Id), await SSBaseUrl(), await PlatformBaseUrl());
                 if (response.IsSuccessStatusCode)
                 {
-                    var secretServerUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(await response.Content.ReadAsStringAsync());
+                    var secretServerUser = JsonConvert.DeserializeObject<SecretServerUserRecord>(await response.Content.ReadAsStringAsync());
                     if (!Convert.ToBoolean(secretServerUser.Enabled) || secretServerUser.IsApplicationAccount)
                     {
                         return await ResourceNotFound(member.Value, "User is disabled or application user.");
@@ -1254,7 +1254,7 @@ namespace SCIM.Controllers
         }
 
         [NonAction()]
-        private async Task<dynamic> FindPathSetValue(SercretServerGroupRecord secretServerGroup, string path, dynamic value)
+        private async Task<dynamic> FindPathSetValue(SecretServerGroupRecord secretServerGroup, string path, dynamic value)
         {
             if (!IsGroupClassFields(path))
             {

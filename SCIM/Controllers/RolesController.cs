@@ -766,7 +766,7 @@ namespace SCIM.Controllers
                 HttpResponseMessage httpResponse = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_UsersByIDUrl + uniqueResourceUser.Id), await SSBaseUrl(), await PlatformBaseUrl());
                 if (httpResponse.IsSuccessStatusCode)
                 {
-                    SercretServerUserRecord secretServerUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(await httpResponse.Content.ReadAsStringAsync());
+                    SecretServerUserRecord secretServerUser = JsonConvert.DeserializeObject<SecretServerUserRecord>(await httpResponse.Content.ReadAsStringAsync());
                     if (Convert.ToBoolean(secretServerUser.Enabled) && secretServerUser.IsApplicationAccount == false)
                         continue;
                     else
@@ -1058,7 +1058,7 @@ namespace SCIM.Controllers
                 HttpResponseMessage httpResponse = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_UsersByIDUrl + uniqueResourceUser.Id), await SSBaseUrl(), await PlatformBaseUrl());
                 if (httpResponse.IsSuccessStatusCode)
                 {
-                    SercretServerUserRecord secretServerUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(await httpResponse.Content.ReadAsStringAsync());
+                    SecretServerUserRecord secretServerUser = JsonConvert.DeserializeObject<SecretServerUserRecord>(await httpResponse.Content.ReadAsStringAsync());
                     UserGroup userGroup = new UserGroup
                     {
                         Display = "GROUP_FOR_" + secretServerUser.UserName,

@@ -68,7 +68,7 @@ public class SetUpScimController : Controller
             //Check request is Successfull (e.g. HTTP 200)
             if (userResponse.IsSuccessStatusCode)
             {
-                var userRecord = JsonConvert.DeserializeObject<SercretServerUserRecord>(await userResponse.Content.ReadAsStringAsync());
+                var userRecord = JsonConvert.DeserializeObject<SecretServerUserRecord>(await userResponse.Content.ReadAsStringAsync());
                 if (userRecord.IsApplicationAccount || (userRecord.PlatformIntegrationType != "None"))
                 {
                     return await InvalidUser();

@@ -138,7 +138,7 @@ namespace SCIM.Controllers
 
                     if (groupGetResponse.IsSuccessStatusCode)
                     {
-                        SercretServerGroupRecord? secretserverGroupById = JsonConvert.DeserializeObject<SercretServerGroupRecord>(await groupGetResponse.Content.ReadAsStringAsync());
+                        SecretServerGroupRecord? secretserverGroupById = JsonConvert.DeserializeObject<SecretServerGroupRecord>(await groupGetResponse.Content.ReadAsStringAsync());
 
                         if (Convert.ToBoolean(secretserverGroupById.Enabled) && !secretserverGroupById.SystemGroup)
                         {

@@ -314,7 +314,7 @@ namespace SCIM.Controllers
             var bodyUserGroup = new Dictionary<string, object>();
 
             bodyUserGroup.Add("id", Convert.ToString(reportGroupAllUserResponse));
-            bodyUserGroup.Add("parameters", new[] { new M<string, string>("USER", userId) });
+            bodyUserGroup.Add("parameters", new[] { new ReportParameter<string, string>("USER", userId) });
  
 
 

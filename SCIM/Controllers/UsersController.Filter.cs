@@ -279,7 +279,7 @@ namespace SCIM.Controllers
         }
 
         [NonAction]
-        public async Task<HttpResponseMessage> CreateUserPatch(SercretServerUserRecord ssUser)
+        public async Task<HttpResponseMessage> CreateUserPatch(SecretServerUserRecord ssUser)
         {
             Dictionary<string, string> body = new Dictionary<string, string>();
             body.Add("username", ssUser.UserName);

@@ -29,7 +29,7 @@ namespace SCIM.Controllers
         #region Helpers
 
         [NonAction]
-        private async Task<object> FindPathSetValue(SercretServerUserRecord secretServerUser, string path, dynamic value)
+        private async Task<object> FindPathSetValue(SecretServerUserRecord secretServerUser, string path, dynamic value)
         {
             if (!await IsUserClassFields(path))
                 return await InvalidValue("");
@@ -71,7 +71,7 @@ namespace SCIM.Controllers
         }
 
         [NonAction]
-        private async Task<IActionResult> CreateSCIMUser(SercretServerUserRecord secretServerUser, bool fetchGroups = true)
+        private async Task<IActionResult> CreateSCIMUser(SecretServerUserRecord secretServerUser, bool fetchGroups = true)
         {
             var user = new LinkedObjectUser();
 

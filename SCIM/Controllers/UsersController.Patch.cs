@@ -36,12 +36,12 @@ namespace SCIM.Controllers
 
             var response = await _httpClientHelper.GetURI(new Uri((await SSBaseUrl()) + string.Format(ScimConstants.SS_URL.SS_UsersByIDUrl + userId)), await SSBaseUrl(), await PlatformBaseUrl());
 
-            SercretServerUserRecord userSummary;
+            SecretServerUserRecord userSummary;
             User User = null;
 
             if (response.IsSuccessStatusCode)
             {
-                userSummary = JsonConvert.DeserializeObject<SercretServerUserRecord>(await response.Content.ReadAsStringAsync());
+                userSummary = JsonConvert.DeserializeObject<SecretServerUserRecord>(await response.Content.ReadAsStringAsync());
                 var Paths = new[] { ".primary = true", ".primary like true", ".primary like %true", ".primary like true%" };
                 bool currentuser = false;
                 foreach (Operation operation in patchRequest.Operations)
@@ -113,7 +113,7 @@ namespace SCIM.Controllers
                                                 {
                                                     return (IActionResult)result;
                                                 }
-                                                userSummary = (SercretServerUserRecord)result;
+                                                userSummary = (SecretServerUserRecord)result;
                                             }
                                         }
                                     }
@@ -328,7 +328,7 @@ namespace SCIM.Controllers
                                         {
                                             return (IActionResult)result;
                                         }
-                                        userSummary = (SercretServerUserRecord)result;
+                                        userSummary = (SecretServerUserRecord)result;
                                     }
                                 }
                             }

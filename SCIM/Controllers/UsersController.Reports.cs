@@ -134,7 +134,7 @@ namespace SCIM.Controllers
             Dictionary<string, object> bodyUserGroup = new Dictionary<string, object>();
             bodyUserGroup.Add("id", Convert.ToString(result));
 #pragma warning disable CS0618 // Type or member is obsolete
-            bodyUserGroup.Add("parameters", new m<string, int>[] { new m<string, int>("USER", 0) });
+            bodyUserGroup.Add("parameters", new ReportParameter<string, int>[] { new ReportParameter<string, int>("USER", 0) });
 #pragma warning restore CS0618 // Type or member is obsolete
             // Execute POST request
             responseMessage = await _httpClientHelper.PostJSONURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_ReportUserActivityUrl), Newtonsoft.Json.JsonConvert.SerializeObject(bodyUserGroup), await SSBaseUrl(), await PlatformBaseUrl());

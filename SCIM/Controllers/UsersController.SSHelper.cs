@@ -39,7 +39,7 @@ namespace SCIM.Controllers
                 {
                     var stringData = await result.Content.ReadAsStringAsync();
                     var ssUsers = JsonConvert.DeserializeObject<SercretServerUsers>(stringData);
-                    var UsersModel = ssUsers!.records!.Select(record => new SercretServerUserRecord
+                    var UsersModel = ssUsers!.records!.Select(record => new SecretServerUserRecord
                     {
                         id = record.id,
                         displayName = record.displayName,
@@ -244,7 +244,7 @@ namespace SCIM.Controllers
                 if (ModelState.IsValid)
                 {
                     var userJson = _userHelper.ToUserResource(body);
-                    var user = Newtonsoft.Json.JsonConvert.DeserializeObject<SercretServerUserRecord>(userJson);
+                    var user = Newtonsoft.Json.JsonConvert.DeserializeObject<SecretServerUserRecord>(userJson);
 
                     using HttpResponseMessage msg = await _sSHelper.AddIntoBatAPI(domain, user!);
                     string result = await msg.Content.ReadAsStringAsync();
@@ -311,7 +311,7 @@ namespace SCIM.Controllers
 
                         HttpResponseMessage msgupdated = await _sSHelper.GetById(System.Convert.ToString(cr.id), domain);
                         var updatedresult = await msgupdated.Content.ReadAsStringAsync();
-                        var addUser = Newtonsoft.Json.JsonConvert.DeserializeObject<SercretServerUserRecord>(updatedresult);
+                        var addUser = Newtonsoft.Json.JsonConvert.DeserializeObject<SecretServerUserRecord>(updatedresult);
                         if (body.ContainsKey("MISC:role"))
                         {
                             try
@@ -429,7 +429,7 @@ namespace SCIM.Controllers
 
 
                             var userJson = _userHelper.ToUserResource(body);
-                            var user = Newtonsoft.Json.JsonConvert.DeserializeObject<SercretServerUserRecord>(userJson);
+                            var user = Newtonsoft.Json.JsonConvert.DeserializeObject<SecretServerUserRecord>(userJson);
                             using HttpResponseMessage response = await _sSHelper.UpdateUser(domain, Id, user!);
                             string res = await response.Content.ReadAsStringAsync();
                             if (response.StatusCode is System.Net.HttpStatusCode.OK or System.Net.HttpStatusCode.Created)
@@ -479,7 +479,7 @@ namespace SCIM.Controllers
                                 }
                                 HttpResponseMessage msgupdated = await _sSHelper.GetById(Id, domain);
                                 var updatedresult = await msgupdated.Content.ReadAsStringAsync();
-                                var updatedUser = Newtonsoft.Json.JsonConvert.DeserializeObject<SercretServerUserRecord>(updatedresult);
+                                var updatedUser = Newtonsoft.Json.JsonConvert.DeserializeObject<SecretServerUserRecord>(updatedresult);
                                 return new OkObjectResult(_userHelper.ToScimResource(updatedUser!, domain));
 
                             }
@@ -772,7 +772,7 @@ namespace SCIM.Controllers
                                                 }
                                                 HttpResponseMessage updatedMsg = await _sSHelper.GetById(Id, domain);
                                                 var updatedContent = await updatedMsg.Content.ReadAsStringAsync();
-                                                var updatedUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(updatedContent);
+                                                var updatedUser = JsonConvert.DeserializeObject<SecretServerUserRecord>(updatedContent);
                                                 return new OkObjectResult(_userHelper.ToScimResource(updatedUser!, domain));
                                             }
                                         }
@@ -780,7 +780,7 @@ namespace SCIM.Controllers
                                         //Logic for "userName" attribute
                                         if (attribute.Path == "userName")
                                         {
-                                            var userRecord = SercretServerUserRecord.GetSample1();
+                                            var userRecord = SecretServerUserRecord.GetSample1();
                                             userRecord.firstName = token["value"]!["name"]!["givenName"]!.ToString();
                                             userRecord.lastName = token["value"]!["name"]!["familyName"]!.ToString();
                                             userRecord.displayName = userRecord.firstName! + " " + userRecord.lastName;
@@ -791,7 +791,7 @@ namespace SCIM.Controllers
                                             {
                                                 HttpResponseMessage updatedMsg = await _sSHelper.GetById(Id, domain);
                                                 var updatedContent = await updatedMsg.Content.ReadAsStringAsync();
-                                                var updatedUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(updatedContent);
+                                                var updatedUser = JsonConvert.DeserializeObject<SecretServerUserRecord>(updatedContent);
                                                 return new OkObjectResult(_userHelper.ToScimResource(updatedUser!, domain));
                                             }
                                             return new BadRequestObjectResult(responseBody);
@@ -813,7 +813,7 @@ namespace SCIM.Controllers
                                                 {
                                                     HttpResponseMessage updatedMsg = await _sSHelper.GetById(Id, domain);
                                                     var updatedContent = await updatedMsg.Content.ReadAsStringAsync();
-                                                    var updatedUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(updatedContent);
+                                                    var updatedUser = JsonConvert.DeserializeObject<SecretServerUserRecord>(updatedContent);
 
                                                     return new OkObjectResult(_userHelper.ToScimResource(updatedUser!, domain));
                                                 }
@@ -832,7 +832,7 @@ namespace SCIM.Controllers
                                             {
                                                 HttpResponseMessage updatedMsg = await _sSHelper.GetById(Id, domain);
                                                 var updatedContent = await updatedMsg.Content.ReadAsStringAsync();
-                                                var updatedUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(updatedContent);
+                                                var updatedUser = JsonConvert.DeserializeObject<SecretServerUserRecord>(updatedContent);
                                                 return new OkObjectResult(_userHelper.ToScimResource(updatedUser!, domain));
                                             }
                                             return new BadRequestObjectResult(responseBody);
@@ -850,7 +850,7 @@ namespace SCIM.Controllers
                                                     if (_userHelper.InnerListData(Convert.ToString(operations.SelectToken("value.MISC:role"))!).Count() > 0)
                                                     {                                                        
                                                         var userContent = await msg.Content.ReadAsStringAsync();
-                                                        var userRecord = JsonConvert.DeserializeObject<SercretServerUserRecord>(userContent);
+                                                        var userRecord = JsonConvert.DeserializeObject<SecretServerUserRecord>(userContent);
                                                         string? userRole = userRecord!.roles!.Trim();
                                                         if (!string.IsNullOrWhiteSpace(userRole))
                                                         {
@@ -902,7 +902,7 @@ namespace SCIM.Controllers
                                             {
                                                 HttpResponseMessage updatedMsg = await _sSHelper.GetById(Id, domain);
                                                 var updatedContent = await updatedMsg.Content.ReadAsStringAsync();
-                                                var updatedUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(updatedContent);
+                                                var updatedUser = JsonConvert.DeserializeObject<SecretServerUserRecord>(updatedContent);
                                                 return new OkObjectResult(_userHelper.ToScimResource(updatedUser!, domain));
                                             }
                                             return new BadRequestObjectResult(responseBody);
@@ -913,7 +913,7 @@ namespace SCIM.Controllers
                                         {
                                             var resp = await _sSHelper.GetByIdForPatch(Id, domain);
                                             var userContent = await resp.Content.ReadAsStringAsync();
-                                            var userRecord = JsonConvert.DeserializeObject<SercretServerUserRecord>(userContent);
+                                            var userRecord = JsonConvert.DeserializeObject<SecretServerUserRecord>(userContent);
                                             userRecord!.isActive = true;
                                             userRecord!.isEnabled = true;
                                             userRecord!.isPasswordResetNeeded = false;
@@ -930,7 +930,7 @@ namespace SCIM.Controllers
                                             {
                                                 HttpResponseMessage updatedMsg = await _sSHelper.GetById(Id, domain);
                                                 var updatedContent = await updatedMsg.Content.ReadAsStringAsync();
-                                                var updatedUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(updatedContent);
+                                                var updatedUser = JsonConvert.DeserializeObject<SecretServerUserRecord>(updatedContent);
                                                 return new OkObjectResult(_userHelper.ToScimResource(updatedUser!, domain));
                                             }
                                             return new BadRequestObjectResult(responseBody);
@@ -946,7 +946,7 @@ namespace SCIM.Controllers
                                             {
                                                 HttpResponseMessage updatedMsg = await _sSHelper.GetById(Id, domain);
                                                 var updatedContent = await updatedMsg.Content.ReadAsStringAsync();
-                                                var updatedUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(updatedContent);
+                                                var updatedUser = JsonConvert.DeserializeObject<SecretServerUserRecord>(updatedContent);
                                                 return new OkObjectResult(_userHelper.ToScimResource(updatedUser!, domain));
                                             }
                                             return new BadRequestObjectResult(responseBody);

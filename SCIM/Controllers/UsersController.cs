@@ -44,7 +44,7 @@ namespace SCIM.Controllers
             if (ssResponse.IsSuccessStatusCode)
             {
                 dynamic domainResponse = await GetDomain(userId);
-                SercretServerUserRecord ssUserRecord = JsonConvert.DeserializeObject<SercretServerUserRecord>(await ssResponse.Content.ReadAsStringAsync());
+                SecretServerUserRecord ssUserRecord = JsonConvert.DeserializeObject<SecretServerUserRecord>(await ssResponse.Content.ReadAsStringAsync());
 
                 if (!ssUserRecord.IsApplicationAccount)
                 {
@@ -106,7 +106,7 @@ namespace SCIM.Controllers
             }
             HttpResponseMessage response = (HttpResponseMessage)(result as OkObjectResult).Value;
 
-            SercretServerUserRecord secretServerUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(await response.Content.ReadAsStringAsync());
+            SecretServerUserRecord secretServerUser = JsonConvert.DeserializeObject<SecretServerUserRecord>(await response.Content.ReadAsStringAsync());
 
             EnterpriseUserExtension objUser = new EnterpriseUserExtension();
             objUser.Id = "urn:ietf:params:scim:schemas:extension:enterprise:2.0:User:" + secretServerUser.ID;
@@ -216,7 +216,7 @@ namespace SCIM.Controllers
             }
             HttpResponseMessage response = (HttpResponseMessage)(result as OkObjectResult).Value;
 
-            SercretServerUserRecord secretServerUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(await response.Content.ReadAsStringAsync());
+            SecretServerUserRecord secretServerUser = JsonConvert.DeserializeObject<SecretServerUserRecord>(await response.Content.ReadAsStringAsync());
 
             EnterpriseUserExtension objUser = new EnterpriseUserExtension();
             objUser.Id = "urn:ietf:params:scim:schemas:extension:enterprise:2.0:User:" + secretServerUser.ID;
@@ -342,7 +342,7 @@ namespace SCIM.Controllers
                 HttpResponseMessage finUserResponse = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_UsersByIDUrl + userId), await SSBaseUrl(), await PlatformBaseUrl());
                 if (finUserResponse.IsSuccessStatusCode)
                 {
-                    SercretServerUserRecord ssUserRecord = JsonConvert.DeserializeObject<SercretServerUserRecord>(await finUserResponse.Content.ReadAsStringAsync());
+                    SecretServerUserRecord ssUserRecord = JsonConvert.DeserializeObject<SecretServerUserRecord>(await finUserResponse.Content.ReadAsStringAsync());
                     IActionResult response = await CreateSCIMUser(ssUserRecord, _configManager.Fetch_User_Groups);
                     if (response is OkObjectResult)
                     {

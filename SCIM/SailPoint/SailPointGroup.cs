@@ -31,7 +31,7 @@ namespace SCIM.SailPoint
             var response = await httpClientHelper.GetURI(new Uri(ssBaseUrl + ScimConstants.SS_URL.SS_GroupsByIDUrl + resource.Id), ssBaseUrl, platformUrl);
             if (!response.IsSuccessStatusCode)
                 return null;
-            var ssGroup = JsonConvert.DeserializeObject<SercretServerGroupRecord>(await response.Content.ReadAsStringAsync());
+            var ssGroup = JsonConvert.DeserializeObject<SecretServerGroupRecord>(await response.Content.ReadAsStringAsync());
             return ssGroup != null && !ssGroup.Enabled ? new SailPointResponse { StatusCode = (int)HttpStatusCode.NoContent } : null;
         }
     }

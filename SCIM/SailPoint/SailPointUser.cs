@@ -33,7 +33,7 @@ namespace SCIM.SailPoint
                 var response = await httpClientHelper.GetURI(new Uri(ssBaseUrl + ScimConstants.SS_URL.SS_UsersByIDUrl + resource.Id), ssBaseUrl, platformUrl);
                 if (!response.IsSuccessStatusCode)
                     return null;
-                var ssUser = JsonConvert.DeserializeObject<SercretServerUserRecord>(await response.Content.ReadAsStringAsync());
+                var ssUser = JsonConvert.DeserializeObject<SecretServerUserRecord>(await response.Content.ReadAsStringAsync());
                 return IsDisabled(ssUser) ? new SailPointResponse { StatusCode = (int)HttpStatusCode.NoContent } : null;
             }
 
@@ -44,7 +44,7 @@ namespace SCIM.SailPoint
                 if (!response.IsSuccessStatusCode)
                     return null;
                 var users = JsonConvert.DeserializeObject<SecretServerUsersSummaryRequestResponse>(await response.Content.ReadAsStringAsync());
-                SercretServerUserRecord ssUser = users?.UserList?.FirstOrDefault(x => string.Equals(x.UserName, user.UserName, StringComparison.OrdinalIgnoreCase));
+                SecretServerUserRecord ssUser = users?.UserList?.FirstOrDefault(x => string.Equals(x.UserName, user.UserName, StringComparison.OrdinalIgnoreCase));
                 if (ssUser == null || !IsDisabled(ssUser))
                     return null;
 
@@ -68,7 +68,7 @@ namespace SCIM.SailPoint
             return null;
         }
 
-        private static bool IsDisabled(SercretServerUserRecord ssUser)
+        private static bool IsDisabled(SecretServerUserRecord ssUser)
         {
             return string.Equals(ssUser?.Enabled, "false", StringComparison.OrdinalIgnoreCase);
         }

@@ -5,11 +5,7 @@ namespace SecretServer.Model
     {
     }
 
-    public class SecretServerSortBy
-    {
-    }
-
-    public class SortBy : SecretServerSortBy
+    public class SortBy
     {
     }
 }

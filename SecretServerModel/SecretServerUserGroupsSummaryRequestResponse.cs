@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace SecretServer.Model
 {
-    public class SecretServerUsersSummaryRequestResponse
+    public class SecretServerUserGroupsSummaryRequestResponse
     {
 
         [JsonProperty("filter")]
@@ -40,10 +40,10 @@ namespace SecretServer.Model
         public string HasNext { get; set; }
 
         [JsonProperty("records")]
-        public List<SercretServerUserRecord> UserList { get; set; }
-        
+        public List<SecretServerUserGroupRecord> UserGroupList { get; set; }
+
         [JsonProperty("sortBy")]
-        public List<SecretServerSortBy> SortByList { get; set; }
+        public List<SortBy> SortByList { get; set; }
 
         [JsonProperty("success")]
         public string Success { get; set; }

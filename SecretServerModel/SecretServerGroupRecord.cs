@@ -3,7 +3,7 @@ using System;
 
 namespace SecretServer.Model
 {
-    public class SercretServerGroupRecord
+    public class SecretServerGroupRecord
     {
 
 

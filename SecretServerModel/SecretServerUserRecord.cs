@@ -3,7 +3,7 @@ using System;
 
 namespace SecretServer.Model
 {
-    public class SercretServerUserRecord
+    public class SecretServerUserRecord
     {
         [JsonProperty("id")]
         public string ID { get; set; }

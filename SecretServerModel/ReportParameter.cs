@@ -1,14 +1,13 @@
 using Newtonsoft.Json;
-using System;
 
 namespace SecretServer.Model
 {
     /// <summary>
     /// A report parameter (name and value) sent with a report execution.
     /// </summary>
-    public class M<TName, TValue>
+    public class ReportParameter<TName, TValue>
     {
-        public M(TName name, TValue value)
+        public ReportParameter(TName name, TValue value)
         {
             Name = name;
             Value = value;
@@ -19,13 +18,5 @@ namespace SecretServer.Model
 
         [JsonProperty("value")]
         public TValue Value { get; set; }
-    }
-
-    [Obsolete("Use M<TName, TValue>.")]
-    public class m<TName, TValue> : M<TName, TValue>
-    {
-        public m(TName name, TValue value) : base(name, value)
-        {
-        }
     }
 }
