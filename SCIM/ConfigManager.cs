@@ -610,7 +610,7 @@ namespace SCIM
             try
             {
                 var httpsWebRequest = (HttpWebRequest)WebRequest.Create("https://" + baseUrl);
-                var httpsResponse = (HttpWebResponse)httpsWebRequest.GetResponse();
+                using var httpsResponse = (HttpWebResponse)httpsWebRequest.GetResponse();
                 if (httpsResponse.StatusCode == HttpStatusCode.ServiceUnavailable)
                 {
                     return await CheckSSHttpUrl(baseUrl); //Call the http based url
@@ -623,7 +623,7 @@ namespace SCIM
             }
             catch (WebException e)
             {
-                if (e.Status == WebExceptionStatus.ConnectFailure)
+                if (e.Status == WebExceptionStatus.ConnectFailure || (e.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.ServiceUnavailable)
                 {
                     return await CheckSSHttpUrl(baseUrl); //Call the http based url
                 }
@@ -639,7 +639,7 @@ namespace SCIM
             try
             {
                 var httpWebRequest = (HttpWebRequest)WebRequest.Create("http://" + baseUrl);
-                var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                using var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
                 if (httpResponse.StatusCode == HttpStatusCode.OK)
                 {
                     return false;
@@ -660,7 +660,7 @@ namespace SCIM
             if (Startup.SSHttpsEnabled.ContainsKey(baseUrl))
                 Startup.SSHttpsEnabled[baseUrl] = value;
             else
-                Startup.SSHttpsEnabled.Add(baseUrl, value);
+                Startup.SSHttpsEnabled.TryAdd(baseUrl, value);
 
         }
         public static void SetThresholdValue(string baseUrl, int value)
@@ -668,7 +668,7 @@ namespace SCIM
             if (Startup.EndpointFailures.ContainsKey(baseUrl))
                 Startup.EndpointFailures[baseUrl] = value;
             else
-                Startup.EndpointFailures.Add(baseUrl, value);
+                Startup.EndpointFailures.TryAdd(baseUrl, value);
 
         }
 

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Data.SQLite;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
@@ -16,8 +17,8 @@ namespace SCIM
 {
     public class Startup
     {
-        public static Dictionary<string, bool> SSHttpsEnabled { get; } = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
-        public static Dictionary<string, int> EndpointFailures { get; } = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        public static ConcurrentDictionary<string, bool> SSHttpsEnabled { get; } = new ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+        public static ConcurrentDictionary<string, int> EndpointFailures { get; } = new ConcurrentDictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
         public Startup(IConfiguration configuration, IWebHostEnvironment environment)
         {

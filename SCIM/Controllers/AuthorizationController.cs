@@ -9,7 +9,6 @@ using SCIM.Services;
 using SecretServer.Model;
 using System.Net;
 using System.Security.Claims;
-using System.Web;
 using System.Linq;
 using SCIM.Models;
 using SCIM.Extensions;
@@ -103,7 +102,7 @@ namespace SCIM.Controllers
         private async Task<IActionResult> CreateLoginToken(OpenIddictRequest request, IFormCollection formData)
         {
             var username = request.Username;
-            var password = HttpUtility.UrlDecode(request.Password);
+            var password = request.Password;
             var baseurl = formData["baseurl"].SingleOrDefault();
             var domain = formData["domain"].SingleOrDefault();
 
@@ -151,12 +150,12 @@ namespace SCIM.Controllers
                 var ssEndPoint = ssEndPoints[i];
                 if (!Startup.SSHttpsEnabled.ContainsKey(ssEndPoint.BaseURI.ToLower()))
                 {
-                    Startup.SSHttpsEnabled.Add(ssEndPoint.BaseURI.ToLower(), ConfigManager.CheckSSHttpsUrl(ssEndPoint.BaseURI).Result);
+                    Startup.SSHttpsEnabled.TryAdd(ssEndPoint.BaseURI.ToLower(), ConfigManager.CheckSSHttpsUrl(ssEndPoint.BaseURI).Result);
                     if (!string.IsNullOrEmpty(ssEndPoint.PlatformURL))
                     {
-                        Startup.SSHttpsEnabled.Add(ssEndPoint.PlatformURL.ToLower(), ConfigManager.CheckSSHttpsUrl(ssEndPoint.BaseURI).Result);
+                        Startup.SSHttpsEnabled.TryAdd(ssEndPoint.PlatformURL.ToLower(), ConfigManager.CheckSSHttpsUrl(ssEndPoint.PlatformURL).Result);
                     }
-                    Startup.EndpointFailures.Add(ssEndPoint.BaseURI.ToLower(), 0);
+                    Startup.EndpointFailures.TryAdd(ssEndPoint.BaseURI.ToLower(), 0);
                 }
             }
             var loginModel = new Login

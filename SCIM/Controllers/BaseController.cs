@@ -320,7 +320,7 @@ namespace SCIM.Controllers
             else
             if (userResponse.StatusCode == HttpStatusCode.BadRequest)
                 return await ResourceNotFound(userID);
-            else return uniqueResourceUser;
+            else return await SSErrorResponse(userResponse);
 
             return uniqueResourceUser;
         }
@@ -346,6 +346,8 @@ namespace SCIM.Controllers
 
             if (groupResponse.StatusCode == HttpStatusCode.BadRequest)
                 return await ResourceNotFound(groupID);
+            else if (!groupResponse.IsSuccessStatusCode)
+                return await SSErrorResponse(groupResponse);
             else
                 return uniqueResourceGroup;
         }
@@ -467,10 +469,10 @@ namespace SCIM.Controllers
                     return await InvalidOperationType(operation.OperationType);
             }
 
-            if (patchRequest.Operations.Where(x => (x.OperationType == "add" || x.OperationType == "replace") && (string.IsNullOrEmpty(Convert.ToString(x.Value)))).Count() > 0)
+            if (patchRequest.Operations.Where(x => (x.OperationType.ToLower() == "add" || x.OperationType.ToLower() == "replace") && (string.IsNullOrEmpty(Convert.ToString(x.Value)))).Count() > 0)
                 return await AttributeRequired("value");
 
-            if (patchRequest.Operations.Where(x => x.OperationType == "remove" && string.IsNullOrEmpty(x.Path)).Count() > 0)
+            if (patchRequest.Operations.Where(x => x.OperationType.ToLower() == "remove" && string.IsNullOrEmpty(x.Path)).Count() > 0)
                 return await AttributeRequired("path");
             return null;
         }

@@ -486,13 +486,13 @@ namespace SCIM.Controllers
 
                 var uniqueResource = UniqueResource.GetInstance(permission.Id);
 
-                if (uniqueResource is null || uniqueResource?.ResourceType is not "containerpermissions")
+                if (!string.IsNullOrEmpty(permission.Id) && (uniqueResource is null || uniqueResource?.ResourceType is not "containerpermissions" || uniqueResource.Id != permissionId))
                 {
                     return await ResourceNotFound(permission.Id, "The resource type does not match.");
                 }
 
                 Dictionary<string, string> body = new Dictionary<string, string>();
-                body.Add("id", uniqueResource.Id);
+                body.Add("id", permissionId);
                 body.Add("folderId", permission.Container?.Value);
                 body.Add("groupId", permission.Group?.Value);
                 body.Add("userId", permission.User?.Value);

@@ -252,7 +252,7 @@ namespace SCIM.Controllers
                 return result;
             SecretServerFolder folder = JsonConvert.DeserializeObject<SecretServerFolder>(await response.Content.ReadAsStringAsync());
             IActionResult invalidResp;
-            if (container.PrivilegedData.Any() && (invalidResp = await ContainerPathOperations(container.PrivilegedData.ToList(), Convert.ToString(folder.Id), statusCode == HttpStatusCode.Created ? "add" : "replace", "privilegedData")) != null)
+            if ((container.PrivilegedData.Any() || statusCode != HttpStatusCode.Created) && (invalidResp = await ContainerPathOperations(container.PrivilegedData.ToList(), Convert.ToString(folder.Id), statusCode == HttpStatusCode.Created ? "add" : "replace", "privilegedData")) != null)
                 return invalidResp;
             result = await CreateSCIMFolder(folder);
             return result is OkObjectResult created ? new ObjectResult(created.Value) { StatusCode = (int)statusCode } : result;
@@ -482,6 +482,10 @@ namespace SCIM.Controllers
                             {
                                 return await SSErrorResponse(newResponse);
                             }
+                        }
+                        else
+                        {
+                            return await SSErrorResponse(response);
                         }
                     }
 

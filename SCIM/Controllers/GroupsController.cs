@@ -842,7 +842,7 @@ namespace SCIM.Controllers
                 bodyReport.Add("name", ScimConstants.SS_URL.SS_Report_All_User_Groups);
                 bodyReport.Add("categoryId", ScimConstants.SS_URL.SS_GroupCategoryID);
                 bodyReport.Add("reportSql", System.IO.File.ReadAllText(Path.Combine(ScimConstants.ContentRootPath, "SqlQuery/SS_Rerport_All_User_Groups.sql")));
-                bodyReport.Add("description", ScimConstants.SS_URL.SS_Report_All_Group);
+                bodyReport.Add("description", ScimConstants.SS_URL.SS_Report_All_User_Groups);
 
                 var createReportResponse = await _httpClientHelper.PostURI(new Uri(await SSBaseUrl() + ScimConstants.SS_URL.SS_Create_Custom_Report), bodyReport, await SSBaseUrl(), await PlatformBaseUrl());
 

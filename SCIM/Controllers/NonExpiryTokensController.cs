@@ -91,16 +91,19 @@ namespace SCIM.Controllers
                     }
                     var settings = await _configManager.GetSettings();
                     (settings.NonExpiringAccessTokens ??= new List<Notes>()).Add(new Notes { Token = token, AuthenticationType = fSubscriber.Notes.AuthenticationType });
-                    await _configManager.AddSettings(settings);
+                    if (await _configManager.AddSettings(settings) == null)
+                    {
+                        return new BadRequestObjectResult(SecretServer.Model.SSErrorType.Web_Config_Failed);
+                    }
 
                     return new OkObjectResult(token);
                 }
 
                 return new BadRequestObjectResult(HttpStatusCode.BadRequest);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                return BadRequest();
+                return BadRequest(ex.Message);
             }
         }
     }

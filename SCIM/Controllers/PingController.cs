@@ -25,7 +25,7 @@ namespace SCIM.Controllers
             var response = string.Empty;
             if (Request.Scheme.ToLower() != "https")
             {
-                var httpsUrl = Request.GetDisplayUrl().Replace("http", "https");
+                var httpsUrl = "https" + Request.GetDisplayUrl().Substring("http".Length);
                 var request = new HttpRequestMessage()
                 {
                     RequestUri = new System.Uri(httpsUrl)

@@ -102,6 +102,7 @@ namespace SCIM.Controllers
                         privilegedDataExtension.DelineaTokenObject.delineaAccessToken, privilegedDataExtension.Base64String, privilegedDataExtension.items.Count, logger);
                     if (responseUpload != null)
                     {
+                        await DeletSecretHTTPRequestAsync("", privilegedDataExtension.DelineaTokenObject.ssServerUrl, privilegedDataExtension.DelineaTokenObject.delineaAccessToken, secretId);
                         return responseUpload;
                     }
 
@@ -126,6 +127,10 @@ namespace SCIM.Controllers
                             _ = await httpClientHelper.PostMultipartAsync(proxyRequestUri, methodCreateRequest, await System.IO.File.ReadAllTextAsync(Constants.Constants.FilePathConstants.TempFileName), proxyAuthToken, privilegedDataExtension.target, null, multipartFormDataContent);
                         }
                     }
+                    return createResponse.StatusCode;
+                }
+                else
+                {
                     return createResponse.StatusCode;
                 }
             }

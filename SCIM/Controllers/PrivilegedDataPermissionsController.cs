@@ -534,14 +534,14 @@ namespace SCIM.Controllers
 
                 //Check Id is valid 
                 var obj = UniqueResource.GetInstance(permission.Id);
-                if (obj is null || obj?.ResourceType != "privilegeddatapermissions")
+                if (!string.IsNullOrEmpty(permission.Id) && (obj is null || obj?.ResourceType != "privilegeddatapermissions" || obj.Id != permissionId))
                 {
                     return await ResourceNotFound(permission.Id, "");
                 }
 
                 //Set Body
                 var body = new Dictionary<string, string>();
-                body.Add("id", Convert.ToString(obj.Id));
+                body.Add("id", permissionId);
                 body.Add("secretId", permission.PrivilegedData?.Value);
                 body.Add("groupId", permission.Group?.Value);
                 body.Add("userId", permission.User?.Value);

@@ -96,12 +96,15 @@ public partial class SCIMConnectorSyncController : BaseController
                 groupJson = JsonConvert.SerializeObject(new { displayName = (string)Convert.ToString(group["displayName"]) });
             }
 
-            var addResponseMessage = await _httpClientHelper.PostJSONURI(SCIM.Helpers.HTTPClientHelper.ConstructRequestUri(thirdPartyUrl, ""), thirdPartyToken, groupJson);
-            if (addResponseMessage.IsSuccessStatusCode)
+            if (!string.IsNullOrEmpty(groupJson))
             {
-                var tempGroup = JsonConvert.DeserializeObject<Group>(await addResponseMessage.Content.ReadAsStringAsync());
-                objGroup.DisplayName = tempGroup.DisplayName;
-                objGroup.Id = tempGroup.Id;
+                var addResponseMessage = await _httpClientHelper.PostJSONURI(SCIM.Helpers.HTTPClientHelper.ConstructRequestUri(thirdPartyUrl, ""), thirdPartyToken, groupJson);
+                if (addResponseMessage.IsSuccessStatusCode)
+                {
+                    var tempGroup = JsonConvert.DeserializeObject<Group>(await addResponseMessage.Content.ReadAsStringAsync());
+                    objGroup.DisplayName = tempGroup.DisplayName;
+                    objGroup.Id = tempGroup.Id;
+                }
             }
 
             grouplist.Add(objGroup);

@@ -54,6 +54,8 @@ namespace SCIM.Controllers
         [Route("GetEndpointsByServerUrl")]
         public async Task<IActionResult> Get(string serverUrl)
         {
+            if (string.IsNullOrEmpty(serverUrl))
+                return new BadRequestObjectResult(SecretServer.Model.SSErrorType.Baseurl_Required);
             var ssList = await _configManager.GetSSEndpoints();
             return new OkObjectResult(ssList.FindAll(x => x.BaseURI.ToUpperInvariant() == serverUrl.ToUpperInvariant() && string.IsNullOrEmpty(x.PlatformURL) || x.PlatformURL?.ToUpperInvariant() == serverUrl.ToUpperInvariant()));
         }

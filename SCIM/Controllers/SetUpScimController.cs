@@ -141,7 +141,7 @@ public class SetUpScimController : Controller
 
                                 #region "Update config file"
 
-                                _configManager.UpdateSSEndpoint(endpoint.Id, endpoint);
+                                await _configManager.UpdateSSEndpoint(endpoint.Id, endpoint);
 
                                 #endregion
 
@@ -455,6 +455,11 @@ public class SetUpScimController : Controller
                     _httpClientHelper.ResetSecretServerToken(baseURI, platformUrl);
                     //refreshing the token so, it can apply the creteria for secret
                     _ = await _httpClientHelper.GetToken(baseURI, endpoint.UserName, endpoint.Domain, endpoint.Password, await ParsePlatformUrl(endpoint.PlatformURL), true);
+                }
+                else
+                {
+                    var error = await ConfigManager.SSError(resultToken);
+                    return await Task.FromResult(new BadRequestObjectResult(error));
                 }
 
                 return null;// successfull

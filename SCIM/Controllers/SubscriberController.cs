@@ -94,6 +94,7 @@ namespace SCIM.Controllers
             if (isHttpResponse != null)
                 return new BadRequestObjectResult(isHttpResponse);
 
+            subscriber.Id = id;
             var responseSub = await CheckSubscriber(subscriber);
             if (responseSub != null)
             {

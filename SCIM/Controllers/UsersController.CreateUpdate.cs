@@ -58,7 +58,7 @@ namespace SCIM.Controllers
             var userEmailId = _configManager.Is_Emailid_Optional ? user.Emails?.FirstOrDefault()?.Value : user.Emails?.FirstOrDefault()?.Value ?? user.UserName + "@YOUR_DOMAIN_HERE.com"; 
 
             // checking whether username exist
-            var userGetResponse = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl()+string.Format(ScimConstants.SS_URL.SS_UsersFilterUrl, user.UserName)), await SSBaseUrl(), await PlatformBaseUrl());
+            var userGetResponse = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl()+string.Format(ScimConstants.SS_URL.SS_UsersFilterUrl, Uri.EscapeDataString(user.UserName))), await SSBaseUrl(), await PlatformBaseUrl());
 
             if (userGetResponse.IsSuccessStatusCode)
             {
@@ -75,7 +75,7 @@ namespace SCIM.Controllers
 
                 if (!string.IsNullOrEmpty(userEmailId))
                 {
-                    var userGetbyEmailResponse = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl() + string.Format(ScimConstants.SS_URL.SS_UsersFilterUrl, userEmailId)), await SSBaseUrl(), await PlatformBaseUrl());
+                    var userGetbyEmailResponse = await _httpClientHelper.GetURI(new Uri(await SSBaseUrl() + string.Format(ScimConstants.SS_URL.SS_UsersFilterUrl, Uri.EscapeDataString(userEmailId))), await SSBaseUrl(), await PlatformBaseUrl());
 
                     if (userGetbyEmailResponse.IsSuccessStatusCode)
                     {

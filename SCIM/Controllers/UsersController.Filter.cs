@@ -114,7 +114,7 @@ namespace SCIM.Controllers
                     usr.DisplayName = Convert.ToString(dr["displayName"]);
                     usr.NickName = Convert.ToString(dr["NickName"]);
                     usr.Active = Convert.ToBoolean(dr["Active"]);
-                    usr.ProfileUrl = dr["profileUrl"] as Uri;
+                    usr.ProfileUrl = Uri.TryCreate(Convert.ToString(dr["profileUrl"]), UriKind.Absolute, out var profileUrl) ? profileUrl : null;
                     usr.UserType = Convert.ToString(dr["UserType"]);                    
                     usr.Title= Convert.ToString(dr["Title"]);
                     usr.PreferredLanguage = Convert.ToString(dr["PreferredLanguage"]);

@@ -49,7 +49,7 @@ namespace SCIM.Extensions
                     }
                     
                     authToken = Encoding.Default.GetString(Convert.FromBase64String(authToken));
-                    string[] split = authToken.Split(':');
+                    string[] split = authToken.Split(new[] { ':' }, 2);
                     if (split.Length < 2)
                     {
                         filterContext.Response = GetErrorResponse(filterContext, HttpStatusCode.Unauthorized);

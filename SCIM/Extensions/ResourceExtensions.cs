@@ -13,7 +13,8 @@ namespace SCIM.Extensions
             var property = resource.GetType().GetProperty(name);
             if (property == null || !property.CanWrite || (property.PropertyType != typeof(string) && !property.PropertyType.IsValueType))
                 return;
-            property.SetValue(resource, value == null ? null : Convert.ChangeType(value, property.PropertyType));
+            var type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
+            property.SetValue(resource, value == null ? null : type.IsEnum ? Enum.Parse(type, value, true) : Convert.ChangeType(value, type));
         }
     }
 }

@@ -268,6 +268,8 @@ namespace SCIM.Helpers
             else
             {
                 var secretByIdResponse = await _httpClientHelper.GetURI(new Uri(baseURI + string.Format(ScimConstants.SS_URL.SS_SecretByIDUrl + secretId, Array.Empty<object>())), baseURI, platformUrl);
+                if (!secretByIdResponse.IsSuccessStatusCode)
+                    return await ConfigManager.SSError(secretByIdResponse);
                 var existingSecretModel = JsonConvert.DeserializeObject<SecretServerSecretModel>(secretByIdResponse.Content.ReadAsStringAsync().Result);
 
                 existingSecretModel.FolderId = endpoint?.FolderId;

@@ -247,8 +247,9 @@ namespace SCIM.Services
             else
             {
                 var result = await response.Content.ReadAsStringAsync();
-                var responseResult = JsonConvert.DeserializeObject<JObject>(result);
-                var message = Convert.ToString(responseResult["message"] ?? responseResult["error"]);
+                JObject? responseResult = null;
+                try { responseResult = JsonConvert.DeserializeObject<JObject>(result); } catch (JsonReaderException) { }
+                var message = Convert.ToString(responseResult?["message"] ?? responseResult?["error"] ?? response.ReasonPhrase);
                 var ssResponse = new SSErrorType("Forbidden", message, "");
 
                 await LogManager.Add(ssResponse.Message, HttpStatusCode.BadRequest, response);

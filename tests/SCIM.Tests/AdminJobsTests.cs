@@ -69,6 +69,7 @@ namespace SCIM.Tests
             Assert.Contains(await Read(await _fx.Client.GetAsync("/SSEndpoint/SecretServerList"), HttpStatusCode.OK), u => (string)u == (string)endpoint["baseURI"]);
             Assert.Equal((string)endpoint["id"], (string)(await Read(await admin.GetAsync("/SSEndpoint/" + endpoint["id"]), HttpStatusCode.OK))["id"]);
             Assert.Single(await Read(await admin.GetAsync("/SSEndpoint/GetEndpointsByServerUrl?serverUrl=" + endpoint["baseURI"]), HttpStatusCode.OK));
+            await Read(await admin.GetAsync("/SSEndpoint/GetEndpointsByServerUrl"), HttpStatusCode.BadRequest);
 
             var added = await Read(await admin.PostAsync("/SSEndpoint", Json(new JObject { ["baseURI"] = "other.example/secretserver", ["platformURL"] = "" })), HttpStatusCode.Created);
             await Read(await admin.PostAsync("/SSEndpoint", Json(new JObject { ["baseURI"] = "other.example/secretserver" })), HttpStatusCode.BadRequest);
@@ -97,6 +98,8 @@ namespace SCIM.Tests
 
             var update = NewSubscriber("Crud IdP 2", "https://idp2.example/scim");
             update["id"] = id;
+            await Read(await admin.PutAsync("/Subscriber/" + id, Json(update)), HttpStatusCode.Created);
+            update.Remove("id");
             await Read(await admin.PutAsync("/Subscriber/" + id, Json(update)), HttpStatusCode.Created);
             var got = await Read(await admin.GetAsync($"/Subscriber/{id}?serverUrl={_fx.SSBase}"), HttpStatusCode.OK);
             Assert.Equal("Crud IdP 2", (string)got["name"]);

@@ -47,10 +47,10 @@ namespace SCIM.Tests
 
             var stub = await _fx.StubAdminClient();
             var created = await stub.PostAsync("/SecretServer/api/v1/users", new StringContent(
-                "{\"userName\":\"plainuser\",\"displayName\":\"Plain\",\"password\":\"Plain#123\",\"enabled\":true}", System.Text.Encoding.UTF8, "application/json"));
+                "{\"userName\":\"plainuser\",\"displayName\":\"Plain\",\"password\":\"Plain+123\",\"enabled\":true}", System.Text.Encoding.UTF8, "application/json"));
             Assert.True(created.IsSuccessStatusCode);
             // first login to this Secret Server (another name for the stand-in): no SetUpSCIM secret yet, the admin permission decides
-            var notAdmin = await _fx.Login("plainuser", "Plain#123", _fx.SSBase.Replace("127.0.0.1", "localhost"));
+            var notAdmin = await _fx.Login("plainuser", "Plain+123", _fx.SSBase.Replace("127.0.0.1", "localhost"));
             Assert.Equal(HttpStatusCode.BadRequest, notAdmin.StatusCode);
             Assert.Equal("NotAdmin", (string)JObject.Parse(await notAdmin.Content.ReadAsStringAsync())["key"]);
         }

@@ -121,7 +121,9 @@ namespace SCIM.Tests
             // a name that is taken only under another parent is free at this level
             var other = NewName();
             await NewContainer(app, other, (string)(await NewContainer(app, NewName()))["id"]);
-            Assert.Equal(other, (string)(await Read(await app.PutAsync("/v2/Containers/" + container["id"], Json(new JObject { ["name"] = other })), HttpStatusCode.OK))["name"]);
+            put = await Read(await app.PutAsync("/v2/Containers/" + container["id"], Json(new JObject { ["name"] = other, ["privilegedData"] = new JArray() })), HttpStatusCode.OK);
+            Assert.Equal(other, (string)put["name"]);
+            Assert.Empty(Values(put["privilegedData"]));
         }
 
         [Fact]
@@ -246,6 +248,11 @@ namespace SCIM.Tests
             Assert.Equal((string)permission["id"], (string)put["id"]);
             Assert.Equal("Owner", (string)put["rights"].Single());
             Assert.Equal("Edit", (string)(await SSPermission(put))["secretAccessRoleName"]);
+
+            // the id in the route is the one replaced; the body need not repeat it
+            body.Remove("id");
+            body["rights"] = new JArray("Edit");
+            Assert.Equal("Edit", (string)(await Read(await app.PutAsync("/v2/ContainerPermissions/" + permission["id"], Json(body)), HttpStatusCode.OK))["rights"].Single());
         }
 
         [Fact]

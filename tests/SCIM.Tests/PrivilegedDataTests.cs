@@ -217,6 +217,10 @@ namespace SCIM.Tests
             ((JObject)permission)["rights"] = new JArray("View");
             var replaced = await Read(await app.PutAsync(PermissionsUrl + "/" + permission["id"], Json(permission)), HttpStatusCode.OK);
             Assert.Equal("View", (string)replaced["rights"].Single());
+            // the id in the route is the one replaced; the body need not repeat it
+            ((JObject)permission).Remove("id");
+            ((JObject)permission)["rights"] = new JArray("Edit");
+            Assert.Equal("Edit", (string)(await Read(await app.PutAsync(PermissionsUrl + "/" + replaced["id"], Json(permission)), HttpStatusCode.OK))["rights"].Single());
         }
 
         [Fact]

@@ -155,10 +155,16 @@ namespace SCIM.Tests
                 ["displayName"] = group, ["members"] = new JArray(new JObject { ["value"] = user["id"] })
             })), HttpStatusCode.Created);
             var created = new List<JObject>();
+            var groupsPosted = new List<string>();
             await ThirdParty(other =>
             {
                 other.MapGet("/v2/ResourceTypes", () => List(new JObject { ["name"] = "User" }, new JObject { ["name"] = "Group" }));
                 other.MapGet("/v2/Groups", () => List(new JObject { ["id"] = "tp-9", ["displayName"] = group }));
+                other.MapPost("/v2/Groups", async (HttpRequest request) =>
+                {
+                    groupsPosted.Add(await new StreamReader(request.Body).ReadToEndAsync());
+                    return Results.StatusCode(409);
+                });
                 other.MapGet("/v2/Users", () => List());
                 other.MapPost("/v2/Users", async (HttpRequest request) =>
                 {
@@ -173,6 +179,7 @@ namespace SCIM.Tests
             var arrived = created.Single(u => (string)u["userName"] == name);
             Assert.Equal(name + "@example.com", (string)arrived["emails"][0]["value"]);
             Assert.Equal("tp-9", (string)arrived["groups"].Single()["value"]);
+            Assert.DoesNotContain("", groupsPosted);
             Assert.Equal(HttpStatusCode.MethodNotAllowed, (await client.GetAsync("/v2/SCIMConnectorSync/SyncUser")).StatusCode);
         }
 

@@ -67,9 +67,10 @@ namespace SCIM.Tests
             await Create(app, a);
             await Create(app, b);
 
-            var one = await Read(await app.GetAsync($"/v2/users?filter=userName eq \"{a}\"&attributes=userName,emails"), HttpStatusCode.OK);
+            var one = await Read(await app.GetAsync($"/v2/users?filter=userName eq \"{a}\"&attributes=userName,emails,profileUrl"), HttpStatusCode.OK);
             Assert.Equal(1, (int)one["totalResults"]);
             Assert.Equal(a + "@example.com", (string)one["Resources"][0]["emails"][0]["value"]);
+            Assert.EndsWith("v2/users/" + a, (string)one["Resources"][0]["profileUrl"]);
             Assert.Null(one["Resources"][0]["displayName"]);
 
             var sorted = await Read(await app.GetAsync($"/v2/users?filter=emails co \"@example.com\" and (userName eq \"{a}\" or userName eq \"{b}\")&sortBy=userName&sortOrder=descending&startIndex=2&count=1&excludedAttributes=emails"), HttpStatusCode.OK);
@@ -131,6 +132,9 @@ namespace SCIM.Tests
             var sameEmail = NewUser(NewName());
             sameEmail["emails"][0]["value"] = name + "@example.com";
             await Read(await app.PostAsync("/v2/users", Json(sameEmail)), HttpStatusCode.Conflict);
+            var plus = NewUser("a+" + name + "@example.com");
+            await Create(app, (string)plus["userName"]);
+            await Read(await app.PostAsync("/v2/users", Json(plus)), HttpStatusCode.Conflict);
             var noName = NewUser(NewName());
             noName.Remove("userName");
             await Read(await app.PostAsync("/v2/users", Json(noName)), HttpStatusCode.BadRequest);
@@ -206,6 +210,7 @@ namespace SCIM.Tests
 
             Assert.Equal("invalidFilter", (string)(await Read(await app.GetAsync("/v2/users?filter=userName eq"), HttpStatusCode.BadRequest))["scimType"]);
             await PatchUser(app, id, Patch(Op("move", "active", true)), HttpStatusCode.BadRequest);
+            Assert.Equal("Attribute 'value' is required.", (string)(await PatchUser(app, id, Patch(new JObject { ["op"] = "Replace", ["path"] = "displayName" }), HttpStatusCode.BadRequest))["detail"]);
             Assert.Equal("mutability", (string)(await PatchUser(app, id, Patch(Op("replace", "id", "5")), HttpStatusCode.BadRequest))["scimType"]);
             await Read(await app.GetAsync("/v2/users/" + GroupUrn + "1"), HttpStatusCode.NotFound);
             await Read(await app.DeleteAsync("/v2/users/not-a-urn"), HttpStatusCode.NotFound);

@@ -10,6 +10,8 @@ namespace SCIMConnector.Helpers
 {
     public static class DelayResponseHelper
     {
+        private static readonly object FailedLoginFileLock = new object();
+
         private static string FailedLoginFilePath
         {
             get
@@ -31,27 +33,30 @@ namespace SCIMConnector.Helpers
                     User = user,
                     LockedOutTime = DateTime.Now.AddSeconds(1)
                 };
-                var entries = GetFailedEntries();
-                bool exists = false;
-                if (entries != null)
+                lock (FailedLoginFileLock)
                 {
-                    entries.Where(entry => entry.User == user).ToList().ForEach(entry =>
+                    var entries = GetFailedEntries();
+                    bool exists = false;
+                    if (entries != null)
                     {
-                        exists = true;
-                        entry.LockedOutTime = DateTime.Now.AddMilliseconds(Math.Pow(2, entry.FailedLoginCount = entry.FailedLoginCount + 1) * 2000);
-                        flEntry = entry;
-                    });
+                        entries.Where(entry => entry.User == user).ToList().ForEach(entry =>
+                        {
+                            exists = true;
+                            entry.LockedOutTime = DateTime.Now.AddMilliseconds(Math.Pow(2, entry.FailedLoginCount = entry.FailedLoginCount + 1) * 2000);
+                            flEntry = entry;
+                        });
+                    }
+                    else
+                    {
+                        entries = new List<FailedLogin>();
+                    }
+                    if(!exists)
+                    {
+                        entries.Add(flEntry);
+                    }
+                    UpdateFailedEntries(entries);
+                    return flEntry;
                 }
-                else
-                {
-                    entries = new List<FailedLogin>();
-                }
-                if(!exists)
-                {
-                    entries.Add(flEntry);
-                }
-                UpdateFailedEntries(entries);
-                return flEntry;
             }
             else
             {
@@ -61,11 +66,14 @@ namespace SCIMConnector.Helpers
 
         public static void ResetCounter(string user)
         {
-            var entries= GetFailedEntries();
-            if (entries != null)
+            lock (FailedLoginFileLock)
             {
-                entries.RemoveAll(entry=>entry.User==user);
-                UpdateFailedEntries(entries);
+                var entries= GetFailedEntries();
+                if (entries != null)
+                {
+                    entries.RemoveAll(entry=>entry.User==user);
+                    UpdateFailedEntries(entries);
+                }
             }
         }
 
@@ -89,28 +97,34 @@ namespace SCIMConnector.Helpers
 
         public static List<FailedLogin> GetFailedEntries()
         {
-            using (FileStream fs = new FileStream(FailedLoginFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            lock (FailedLoginFileLock)
             {
-                using (StreamReader sr = new StreamReader(fs))
+                using (FileStream fs = new FileStream(FailedLoginFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
                 {
-                    var json = sr.ReadToEnd();
-                    if (!String.IsNullOrEmpty(json))
+                    using (StreamReader sr = new StreamReader(fs))
                     {
-                        return JsonConvert.DeserializeObject<List<FailedLogin>>(json);
+                        var json = sr.ReadToEnd();
+                        if (!String.IsNullOrEmpty(json))
+                        {
+                            return JsonConvert.DeserializeObject<List<FailedLogin>>(json);
+                        }
+                        return null;
                     }
-                    return null;
                 }
             }
         }
         public static void UpdateFailedEntries(List<FailedLogin> failedLogins)
         {
-            using (FileStream fs = new FileStream(FailedLoginFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
+            lock (FailedLoginFileLock)
             {
-                using (StreamWriter sw = new StreamWriter(fs))
+                using (FileStream fs = new FileStream(FailedLoginFilePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
                 {
-                    fs.SetLength(0);
-                    sw.Write(JsonConvert.SerializeObject(failedLogins));
-                    sw.Flush();
+                    using (StreamWriter sw = new StreamWriter(fs))
+                    {
+                        fs.SetLength(0);
+                        sw.Write(JsonConvert.SerializeObject(failedLogins));
+                        sw.Flush();
+                    }
                 }
             }
         }
